@@ -1,0 +1,5 @@
+namespace ApiPolaris.Dorrilix.Models
+{
+    public class DorrilixConfig : RepCommon.DorrilixConfig {
+    }
+}
