@@ -6,7 +6,7 @@ using System.Linq;
 using System.Text;
 using System.Threading.Tasks;
 using ApiCatalog.Model;
-using ApiRensaren.ApiRFID.Models;
+using ApiPolaris.ApiRFID.Models;
 using piu_GestionStock.Metier.Mouvement;
 using static piu_GestionStock.Metier.Mouvement.MetierMvt;
 using RepCommon;
@@ -17,7 +17,7 @@ using TemplateObjet.API;
 using WebServiceCore.RestApi;
 using WebServiceCore.SQL;
 
-namespace ApiRensaren.ApiRFID
+namespace ApiPolaris.ApiRFID
 {
     [RestApiDoc("L'API Stocks permet d'interroger le système d'information sur les données de stock, la base des prix et de mouvementer le stock vers/depuis les dépôts/magasins")]
     public class Stocks : ApiRFID, IRestAPI

@@ -55,7 +55,7 @@ using TemplateObjet.SerializableJSON;
 using System.Xml.Serialization;
 using piu_GestionStock.Parties.BarcodeReader;
 using RepGestionBase.GestionStructure;
-using ApiRensaren.CommonApi.Models;
+using ApiPolaris.CommonApi.Models;
 using RespMetier.Services.Mail;
 using piu_Referencier.Piloteur;
 using RepCommon.Cache;
@@ -70,7 +70,7 @@ using RepGestionBase.Schema.Actions;
 using piu_GestionStock.Parties.MediaRetouche;
 using piu_GestionStock.Parties.Cadencier;
 using Zen.Barcode;
-using ApiRensaren.CommonApi.Models;
+using ApiPolaris.CommonApi.Models;
 using TemplateObjetClients.Services.StockTournant;
 using RespMetier.Translations;
 using TemplateObjet.Workflows;
@@ -82,7 +82,7 @@ using TemplateObjet.TemplateObjets.Externes;
 using piu_GestionStock.Comparaison;
 using WebServiceCore.Util;
 
-namespace ApiRensaren.CommonApi
+namespace ApiPolaris.CommonApi
 {
   /// <summary>
   /// Point d'entrée pour l'API Query

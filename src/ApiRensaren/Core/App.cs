@@ -29,15 +29,13 @@ using System.Net.Http.Headers;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Threading.Tasks;
-using System.Web.UI;
-using System.Web.UI.WebControls;
 using TemplateObjet.GestionFichier.API;
 using WebServiceCore.RestApi;
 using Service = RepDaemon.WebService2.Service;
 using Job = ManagedReports.Configuration.Job;
 using WebPush;
 
-namespace ApiRensaren.Core
+namespace ApiPolaris.Core
 {
     /// <summary>
     /// Les API App permettent de manipuler les associations d'applications et ce système.

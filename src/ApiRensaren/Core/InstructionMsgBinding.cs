@@ -8,7 +8,7 @@ using System.Text;
 using System.Threading.Tasks;
 using TemplateObjet.API;
 
-namespace ApiRensaren.Core
+namespace ApiPolaris.Core
 {
     /// <summary>
     /// Instruction lancée par RepServeur pour envoyer un lien de jumelage

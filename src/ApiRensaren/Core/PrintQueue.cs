@@ -7,7 +7,7 @@ using RepDaemon.WebService2;
 using RepGestionBase;
 using WebServiceCore.RestApi;
 
-namespace ApiRensaren.Core
+namespace ApiPolaris.Core
 {
     /// <summary>
     /// API de gestion de la file d'impression partagée (RepDaemon.Impression.PrintQueueManager).
@@ -23,7 +23,7 @@ namespace ApiRensaren.Core
         [RestApiDoc("Prend un ticket dans la file de l'imprimante visée. Le ticket est accordé tout de suite si l'imprimante est libre, sinon il attend son tour.")]
         [return: RestApiDoc("Ticket d'impression")]
         public RestApiResult<PrintTicketInfo> PostTicket(ContexteReplicateur ctx, WebServiceSessionProfil session,
-            [RestApiDoc("Imprimante visée et informations d'affichage")] [RestApiParam(Location = ParamLocation.Body)] ApiRensaren.Core.Models.PrintTicketDemande demande)
+            [RestApiDoc("Imprimante visée et informations d'affichage")] [RestApiParam(Location = ParamLocation.Body)] ApiPolaris.Core.Models.PrintTicketDemande demande)
         {
             // The printer key is the queue identity; without it the ticket cannot be placed in any
             // queue.

@@ -22,15 +22,13 @@ using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Security.Cryptography.X509Certificates;
 using System.Web;
-using System.Web.UI;
-using System.Web.UI.WebControls;
 using TemplateObjet.GestionFichier.API;
 using WebServiceCore.RestApi;
 using Service = RepDaemon.WebService2.Service;
 using WebPush;
 using IOLicence.API.Administration.Sites;
 
-namespace ApiRensaren.Core
+namespace ApiPolaris.Core
 {
     /// <summary>
     /// Les API Terminal sont réservées au terminal d'accès.

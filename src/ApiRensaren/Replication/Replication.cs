@@ -12,10 +12,10 @@ using WebServiceCore.RestApi;
 using System;
 using System.Collections.Generic;
 using System.IO;
-using ApiRensaren.Core.Models;
+using ApiPolaris.Core.Models;
 using System.Data.SqlClient;
 
-namespace ApiRensaren.Replication
+namespace ApiPolaris.Replication
 {
     [RestApiDoc("API de réplication de données")]
     public class Replication : IRestAPI

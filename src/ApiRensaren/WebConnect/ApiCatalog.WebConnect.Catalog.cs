@@ -7,13 +7,13 @@ using RepGestionBase;
 using RepCommon;
 using ApiCatalog.Model;
 using piu_GestionStock.Metier.BaseSetup.MetierClassification;
-using ApiRensaren.Identify;
+using ApiPolaris.Identify;
 using piu_GestionStock.Metier.BaseSetup.MetierMarque;
 using piu_GestionStock.Metier.BaseSetup.MetierMagasin;
 using piu_GestionStock.Metier.BaseSetup.MetierGroupeThemes;
 using piu_GestionStock.Metier.BaseSetup.MetierCollection;
 
-namespace ApiRensaren.WebConnect
+namespace ApiPolaris.WebConnect
 {
     /// <summary>
     /// Accès aux données du catalogue.

@@ -9,7 +9,7 @@ using RepGestionBase.Crit;
 using System;
 using RepGestionBase;
 using RepDaemon.WebService2;
-using ApiRensaren.Model;
+using ApiPolaris.Model;
 using piu_GestionStock.Metier.BaseSetup.MetierSaison;
 using piu_GestionStock.Metier.BaseSetup.MetierTaille;
 using ApiCatalog.Model;
@@ -18,7 +18,7 @@ using piu_GestionStock.Metier.BaseSetup.MetierClassification;
 using piu_GestionStock.Metier.BaseSetup.MetierCategorie;
 using piu_GestionStock.Metier.BaseSetup.MetierNiveau;
 
-namespace ApiRensaren.WebConnect
+namespace ApiPolaris.WebConnect
 {
     public partial class Catalog : WebConnect, IRestAPI
     {

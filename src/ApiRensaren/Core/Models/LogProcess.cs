@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 
-namespace ApiRensaren.Core.Models
+namespace ApiPolaris.Core.Models
 {
     public class JobProcess
     {

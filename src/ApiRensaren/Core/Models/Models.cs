@@ -7,7 +7,7 @@ using RepCommon.Constantes;
 using System;
 using System.Collections.Generic;
 
-namespace ApiRensaren.Core.Models
+namespace ApiPolaris.Core.Models
 {
     /// <summary>
     /// Options d'archive

@@ -1,0 +1,37 @@
+-- Schema of the tables, views and functions the back end's SQL reads and writes (plainest working form).
+
+-- Replication: every instruction sent to the replicator stand-in
+CREATE TABLE operations (
+    op_id bigserial PRIMARY KEY,
+    op_date timestamp NOT NULL DEFAULT now(),
+    priority integer NOT NULL,
+    jobtype integer NOT NULL,
+    instructions text
+);
+
+CREATE TABLE profil (
+    no_profil bigint PRIMARY KEY,
+    nom varchar(100),
+    utilisateur varchar(100)
+);
+
+-- Metrics collected from the terminal
+CREATE TABLE metrics (
+    no_metric bigserial PRIMARY KEY,
+    code varchar(100),
+    value double precision,
+    pushed boolean,
+    collected timestamp NOT NULL DEFAULT now()
+);
+
+-- Paired applications
+CREATE TABLE appaccess (
+    no_appaccess bigserial PRIMARY KEY,
+    guid varchar(64) NOT NULL,
+    secret varchar(128),
+    sharedkey varchar(128),
+    pin varchar(16),
+    pindate timestamp,
+    pushsubscription text,
+    apps text
+);
