@@ -35,3 +35,11 @@ CREATE TABLE appaccess (
     pushsubscription text,
     apps text
 );
+
+-- Settings by profile (profile 0 holds the defaults)
+CREATE TABLE parametres (
+    no_profil bigint NOT NULL DEFAULT 0,
+    cle varchar(200) NOT NULL,
+    valeur text,
+    PRIMARY KEY (no_profil, cle)
+);

@@ -1,0 +1,70 @@
+// Stand-in for the missing TemplateObjet and RepCommon libraries (text, SQL and JSON helpers): only the members this back end calls.
+using System;
+using System.Collections.Generic;
+using System.Data;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Text.RegularExpressions;
+using System.Xml.Serialization;
+using Newtonsoft.Json;
+
+namespace TemplateObjet
+{
+    public class SerializableJSON<T>
+    {
+        public static T LoadFromJSON(string json) => json == null ? default(T) : JsonConvert.DeserializeObject<T>(json);
+        public static string ToJSON(T value) => JsonConvert.SerializeObject(value);
+        public string ToJSON() => JsonConvert.SerializeObject(this);
+    }
+
+    public class SerializableXml<T>
+    {
+        public static T LoadFromXML(string xml)
+        {
+            using var reader = new StringReader(xml);
+            return (T)new XmlSerializer(typeof(T)).Deserialize(reader);
+        }
+    }
+
+    public static class TmpStream
+    {
+        /// <summary>A seekable scratch stream (in memory up to the given size, then a temporary file).</summary>
+        public static Stream CreateWithMb(int mb) => new FileStream(Path.GetTempFileName(), FileMode.Create, FileAccess.ReadWrite, FileShare.None, 81920, FileOptions.DeleteOnClose);
+    }
+}
+
+namespace TemplateObjet.API
+{
+    public static partial class FormatString
+    {
+        /// <summary>Capitalised words ("JEAN-PAUL dupont" → "Jean-Paul Dupont").</summary>
+        public static string Style(string s) => s == null ? null : Regex.Replace(s.Trim().ToLowerInvariant(), @"(^|[\s\-'])(\p{L})", m => m.Groups[1].Value + m.Groups[2].Value.ToUpperInvariant());
+        public static string StylePrenom(string s) => Style(s);
+        public static string UcFirst(this string s) => string.IsNullOrEmpty(s) ? s : char.ToUpperInvariant(s[0]) + s.Substring(1);
+        public static string SqlEscape(this string s) => s?.Replace("'", "''");
+        public static bool IsMail(string s) => s != null && Regex.IsMatch(s, @"^[^@\s]+@[^@\s]+\.[^@\s]+$");
+        public static bool IsEntier(this string s) => s != null && Regex.IsMatch(s, @"^-?\d+$");
+    }
+
+    public static partial class ExtDataReader
+    {
+        public static object GetValue(this IDataReader reader, string name)
+        {
+            var v = reader.GetValue(reader.GetOrdinal(name));
+            return v is DBNull ? null : v;
+        }
+    }
+}
+
+namespace RepCommon
+{
+    public static partial class StringSQL
+    {
+        public static string GenerationIN(IEnumerable<long> values) => string.Join(",", values.Select(v => v.ToString(CultureInfo.InvariantCulture)));
+        public static string GenerationINCote(IEnumerable<string> values) => string.Join(",", values.Select(v => "'" + v.Replace("'", "''") + "'"));
+        public static string FormatSQLDate(DateTime d) => d.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
+        public static string FormatSQLDateTime(DateTime d) => d.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
+        public static DateTime FromSQLDateTime(string s) => DateTime.Parse(s.Trim('\''), CultureInfo.InvariantCulture);
+    }
+}
