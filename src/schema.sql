@@ -43,3 +43,139 @@ CREATE TABLE parametres (
     valeur text,
     PRIMARY KEY (no_profil, cle)
 );
+
+-- till
+-- Sales days, tickets (ligvte.signature: version, time, signature, previous signature, tab-separated), lines, payments
+CREATE TABLE entvte (
+    no_entvte bigserial PRIMARY KEY,
+    no_magasin bigint NOT NULL,
+    date_vte date NOT NULL DEFAULT CURRENT_DATE,
+    libelle varchar(100),
+    cloture boolean NOT NULL DEFAULT false,
+    protege boolean NOT NULL DEFAULT false,
+    mode_ecole boolean NOT NULL DEFAULT false,
+    quarantaine integer NOT NULL DEFAULT 0
+);
+
+CREATE TABLE ligvte (
+    no_ligvte bigserial PRIMARY KEY,
+    no_entvte bigint NOT NULL,
+    ndebit bigint NOT NULL,
+    heure timestamp NOT NULL DEFAULT now(),
+    no_caissier bigint,
+    no_carte bigint,
+    no_membre bigint,
+    montant numeric(14,2) NOT NULL DEFAULT 0,
+    typevente integer NOT NULL DEFAULT 0,
+    annulation boolean NOT NULL DEFAULT false,
+    nom_logiciel varchar(50),
+    tag varchar(100),
+    impression_email boolean NOT NULL DEFAULT false,
+    impression_demande boolean NOT NULL DEFAULT false,
+    signature text
+);
+
+CREATE TABLE detvte (
+    no_detvte bigserial PRIMARY KEY,
+    no_ligvte bigint NOT NULL,
+    no_article bigint,
+    code_barre varchar(50),
+    libelle varchar(200),
+    qt_vte integer NOT NULL DEFAULT 1,
+    pvt numeric(14,2) NOT NULL DEFAULT 0,
+    pvtttc numeric(14,2) NOT NULL DEFAULT 0,
+    statut integer NOT NULL DEFAULT 0,
+    defectueux boolean NOT NULL DEFAULT false
+);
+
+-- Payment types (type_reg: "ESP", "CB", "BON", ...; taux: rate of the type's currency)
+CREATE TABLE reglement (
+    no_reglement bigint PRIMARY KEY,
+    type_reg varchar(20) NOT NULL,
+    libelle varchar(100),
+    taux numeric(14,6) NOT NULL DEFAULT 1
+);
+
+CREATE TABLE modreg (
+    no_modreg bigserial PRIMARY KEY,
+    no_ligvte bigint NOT NULL,
+    no_reglement bigint,
+    no_bon bigint,
+    rg numeric(14,2) NOT NULL DEFAULT 0,
+    rg_devise numeric(14,2),
+    quarantaine integer NOT NULL DEFAULT 0
+);
+
+-- NF525 audit log: each line signed with the line before it
+CREATE TABLE nf525_audit (
+    id integer NOT NULL,
+    terminal varchar(20) NOT NULL,
+    operation integer NOT NULL,
+    descriptif varchar(200),
+    horodatage timestamp NOT NULL,
+    informations text,
+    notes text,
+    utilisateur varchar(100),
+    derniere_signature text,
+    signature text NOT NULL,
+    PRIMARY KEY (terminal, id)
+);
+
+-- Printer stand-in: each print or e-mail of a document
+CREATE TABLE impression (
+    no_impression bigserial PRIMARY KEY,
+    date timestamp NOT NULL DEFAULT now(),
+    imprimante varchar(100),
+    document varchar(200),
+    raison text,
+    email varchar(200),
+    fichier text
+);
+
+-- Minimal catalogue / customer tables the till reads (owned by catalog and customers; reconcile at merge)
+CREATE TABLE code (
+    no_code bigserial PRIMARY KEY,
+    code varchar(50) NOT NULL,
+    type integer NOT NULL DEFAULT 0
+);
+
+CREATE TABLE critcode (
+    no_code bigint NOT NULL,
+    no_critmod bigint NOT NULL,
+    no_libtaille bigint
+);
+
+CREATE TABLE critmod (
+    no_critmod bigint PRIMARY KEY,
+    libelle varchar(200)
+);
+
+CREATE TABLE libtaille (
+    no_libtaille bigint PRIMARY KEY,
+    libelle varchar(50)
+);
+
+CREATE TABLE article (
+    no_article bigserial PRIMARY KEY,
+    no_critmod bigint NOT NULL,
+    no_magasin bigint NOT NULL,
+    no_libtaille bigint,
+    stock numeric(14,3) NOT NULL DEFAULT 0,
+    pva numeric(14,2)
+);
+
+CREATE TABLE carteclient (
+    no_carte bigint PRIMARY KEY,
+    no_membre bigint,
+    code varchar(50),
+    no_magasin bigint,
+    points numeric(14,2) NOT NULL DEFAULT 0,
+    date_fin date
+);
+
+CREATE TABLE bon (
+    no_bon bigint PRIMARY KEY,
+    code varchar(50) NOT NULL,
+    montant numeric(14,2) NOT NULL,
+    utilise boolean NOT NULL DEFAULT false
+);

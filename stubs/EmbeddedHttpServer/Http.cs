@@ -75,7 +75,7 @@ namespace EmbeddedHttpServer.Core
 
         public void ConfigureResponseFile(string path, string contentType, HttpStatusCode status, int cacheSeconds)
         {
-            ConfigureResponseStream(File.OpenRead(path), contentType ?? "application/octet-stream");
+            ConfigureResponseStream(File.OpenRead(path), contentType ?? (path.EndsWith(".pdf", StringComparison.OrdinalIgnoreCase) ? "application/pdf" : "application/octet-stream"));
             Status = status;
             if (cacheSeconds > 0) SetHeader("Cache-Control", "max-age=" + cacheSeconds);
         }

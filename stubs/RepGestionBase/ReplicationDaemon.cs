@@ -39,6 +39,7 @@ namespace RepGestionBase
             Settings = settings;
             ConnectionString = connectionString;
             Logs = new ULog(Folder("Logs"), (int?)settings["Shop"]?["NUR"] ?? 0);
+            Logs.NF525 = new logger.AuditNF525(connectionString, Logs.NUR);
             Env = settings["Env"]?.ToObject<DaemonEnv>() ?? new DaemonEnv();
             Config = new DaemonConfig { ZonePath = Folder("Zone") };
             IsTLR = (bool?)settings["Shop"]?["IsTLR"] ?? false;

@@ -5,7 +5,7 @@ using System.IO;
 
 namespace RepGestionBase
 {
-    public class ULog
+    public partial class ULog
     {
         private static readonly object fileLock = new object();
         public string LogSystem { get; }
