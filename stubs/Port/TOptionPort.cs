@@ -36,8 +36,9 @@ namespace Port
             }
         }
 
-        /// <summary>The ticket (or gift ticket) as a PDF file; gives its path.</summary>
-        public string PrintTicketFilePDF(ContexteMetier ctx, MetierDebit ticket, bool cadeau) => TicketPdf.Write(ctx, ticket, cadeau);
+        /// <summary>The saved ticket (or gift ticket) as a PDF file; gives its path.</summary>
+        public string PrintTicketFilePDF(ContexteMetier ctx, MetierDebit ticket, bool cadeau) =>
+            ticket.IsCreation() ? throw new InvalidOperationException("Le ticket n'est pas enregistré") : TicketPdf.Write(ctx, ticket, cadeau);
 
         /// <summary>Sends a PDF to the printer: a copy in the folder "Prints".</summary>
         protected void Print(ContexteMetier ctx, string pdf, string document, string raison)
