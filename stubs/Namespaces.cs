@@ -150,7 +150,6 @@ namespace TemplateObjet.RepClientSQL { internal static class NamespaceMarker { }
 namespace TemplateObjet.SectionDirectory { internal static class NamespaceMarker { } }
 namespace TemplateObjet.SerializableJSON { internal static class NamespaceMarker { } }
 namespace TemplateObjet.Services.Mail { internal static class NamespaceMarker { } }
-namespace TemplateObjet.SystemCaches { internal static class NamespaceMarker { } }
 namespace TemplateObjet.TemplateObjets { internal static class NamespaceMarker { } }
 namespace TemplateObjet.TemplateObjets.Externes { internal static class NamespaceMarker { } }
 namespace TemplateObjet.TemplateObjets.Parties { internal static class NamespaceMarker { } }
@@ -203,7 +202,6 @@ namespace Zen.Barcode { internal static class NamespaceMarker { } }
 namespace logger { internal static class NamespaceMarker { } }
 namespace piu_Clients { internal static class NamespaceMarker { } }
 namespace piu_Clients.CalculRemises.Papp { internal static class NamespaceMarker { } }
-namespace piu_Clients.MetierClient.OrderFilters { internal static class NamespaceMarker { } }
 namespace piu_GestionStock { internal static class NamespaceMarker { } }
 namespace piu_GestionStock.Comparaison { internal static class NamespaceMarker { } }
 namespace piu_GestionStock.Fabrication.Ordonnancement { internal static class NamespaceMarker { } }

@@ -1,0 +1,94 @@
+using Microsoft.VisualStudio.TestTools.UnitTesting;
+using System.Net;
+using static ApiPolaris.TestAPIWeb;
+
+namespace ApiPolaris
+{
+    [TestClass]
+    public class CustomersTests
+    {
+        const string D = "/api/Dorrilix/Dorrilix/";
+
+        [ClassInitialize]
+        public static void Init(TestContext context)
+        {
+            Sql("INSERT INTO magasin (no_magasin, code_magasin, nom) VALUES (8501, 8501, 'Dorrilix A'), (8502, 8502, 'Dorrilix B') ON CONFLICT DO NOTHING;" +
+                "INSERT INTO classification (libelle, t_coderef) VALUES ('Cust mode', 'Q8'), ('Cust robes', 'Q801'), ('Cust jupes', 'Q802');");
+        }
+
+        [TestMethod]
+        public void DorrilixClientsEtAvoirs()
+        {
+            var r = Call("POST", D + "Client", "{\"RefsExt\":[\"T8-1\"],\"Nom\":\"Martin\",\"Mail\":\"t8-1@example.org\"}");
+            Assert.AreEqual(HttpStatusCode.OK, r.Status, r.Body);
+            long no = (long)Sql("SELECT no_membre FROM membre_refext WHERE prefix = 'Dorrilix' AND refext = 'T8-1'");
+            // a second push with the same reference updates the same account, only the given fields
+            r = Call("POST", D + "Client", "{\"RefsExt\":[\"T8-1\"],\"Ville\":\"Nantes\"}");
+            StringAssert.Contains(r.Body, "\"Nom\":\"Martin\"");
+            Assert.AreEqual("Nantes", Sql($"SELECT ville FROM membre WHERE no_membre = {no}"));
+            Sql($"INSERT INTO bon (code, type, montant, solde, no_membre) VALUES ('T8-AV', 0, 12, 12, {no}), ('T8-CC', 1, 30, 30, {no})");
+            r = Call("GET", D + "Client?RefsExt=T8-1");
+            StringAssert.Contains(r.Body, "T8-AV");
+            Assert.IsFalse(r.Body.Contains("T8-CC"), r.Body);
+            Assert.AreEqual(HttpStatusCode.OK, Call("GET", D + "Bon?codeBon=T8-AV").Status);
+            // a gift cheque is not a credit voucher: not found
+            Assert.AreEqual(HttpStatusCode.NotFound, Call("GET", D + "Bon?codeBon=T8-CC").Status);
+            r = Call("GET", D + "Bons?derniereModifDate=2000-01-01&Nb=1000");
+            StringAssert.Contains(r.Body, "T8-AV");
+            Assert.IsFalse(r.Body.Contains("T8-CC"));
+        }
+
+        [TestMethod]
+        public void DorrilixClientErreurs()
+        {
+            // no identifier at all, and an internal number that matches nothing
+            Assert.AreEqual(HttpStatusCode.InternalServerError, Call("POST", D + "Client", "{\"Nom\":\"Personne\"}").Status);
+            Assert.AreEqual(HttpStatusCode.NotFound, Call("POST", D + "Client", "{\"No\":987654321,\"Nom\":\"X\"}").Status);
+            Assert.AreEqual(HttpStatusCode.NotFound, Call("GET", D + "Client?RefsExt=T8-inconnu").Status);
+        }
+
+        [TestMethod]
+        public void DorrilixReferences()
+        {
+            Call("POST", D + "Client", "{\"RefsExt\":[\"T8-V\"],\"Nom\":\"Vendeur\",\"Mail\":\"t8-v@example.org\"}");
+            var r = Call("POST", D + "Reference", "{\"Code\":\"T8-R1\",\"Description\":\"Robe\",\"PVTTC\":40,\"MontantCH\":20,\"RefsExt\":[\"T8-V\"],\"Classification\":\"Q801\",\"CodeMagasin\":8501}");
+            Assert.AreEqual("[0]", r.Body);
+            Assert.AreEqual("[0]", Call("POST", D + "Reference", "{\"Code\":\"T8-R2\",\"Description\":\"Jupe\",\"PVTTC\":30,\"MontantCH\":10,\"Email\":\"t8-v@example.org\",\"Classification\":\"Q802\",\"CodeMagasin\":8502}").Body);
+            r = Call("GET", D + "References?CodeMagasin=8501");
+            StringAssert.Contains(r.Body, "T8-R1");
+            Assert.IsFalse(r.Body.Contains("T8-R2"));
+            // once sold, the item leaves the unsold list and shows in the sales
+            Sql("UPDATE dorrilix SET date_vente = now(), pv_vente = 35 WHERE code = 'T8-R1'");
+            Assert.IsFalse(Call("GET", D + "References?CodeMagasin=8501").Body.Contains("T8-R1"));
+            StringAssert.Contains(Call("GET", D + "Ventes?date=2000-01-01&CodeMagasin=8501").Body, "\"PrixVente\":35");
+            Assert.AreEqual("true", Call("DELETE", D + "Reference", "\"T8-R2\"").Body);
+            Assert.IsFalse(Call("GET", D + "References?CodeMagasin=8502").Body.Contains("T8-R2"));
+            Assert.AreEqual(HttpStatusCode.NotFound, Call("DELETE", D + "Reference", "\"T8-absent\"").Status);
+        }
+
+        [TestMethod]
+        public void DorrilixReferenceErreurs()
+        {
+            var r = Call("POST", D + "Reference", "{\"Code\":\"\",\"PVTTC\":0,\"MontantCH\":0,\"Email\":\"pas-un-mail\",\"Classification\":\"Q8ZZ\",\"CodeMagasin\":8599}");
+            Assert.AreEqual("[1,2,3,4,5,6,8]", r.Body);
+            // without classification and without a default one: 7; nothing saved
+            Call("POST", D + "Client", "{\"RefsExt\":[\"T8-W\"],\"Nom\":\"Vendeur 2\"}");
+            r = Call("POST", D + "Reference", "{\"Code\":\"T8-R9\",\"PVTTC\":5,\"MontantCH\":2,\"RefsExt\":[\"T8-W\"],\"CodeMagasin\":8501}");
+            Assert.AreEqual("[7]", r.Body);
+            Assert.AreEqual(0L, Sql("SELECT count(*) FROM dorrilix WHERE code = 'T8-R9'"));
+        }
+
+        [TestMethod]
+        public void DorrilixClassifications()
+        {
+            var r = Call("GET", D + "Classifications?codeClassification=Q8");
+            StringAssert.Contains(r.Body, "Q801");
+            StringAssert.Contains(r.Body, "Q802");
+            // the parent is not of the finest level
+            Assert.IsFalse(r.Body.Contains("\"Q8\""), r.Body);
+            r = Call("GET", D + "Classifications?libelleClassification=cust rob");
+            StringAssert.Contains(r.Body, "Q801");
+            Assert.IsFalse(r.Body.Contains("Q802"));
+        }
+    }
+}
