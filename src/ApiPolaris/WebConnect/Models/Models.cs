@@ -405,23 +405,6 @@ namespace ApiPolaris.WebConnect.Models
 	}
 
 	/// <summary>
-	/// WebConnectConfig
-	/// </summary>
-	public class WebConnectConfig : RepCommon.WebConnectConfig
-	{
-		#region Constructor
-
-		/// <summary>
-		/// Constructeur
-		/// </summary>
-		public WebConnectConfig() : base()
-		{
-		}
-
-		#endregion
-	}
-
-	/// <summary>
 	/// Relevé de stock
 	/// </summary>
 	[Description("Relevé de stock")]
