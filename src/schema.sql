@@ -43,3 +43,448 @@ CREATE TABLE parametres (
     valeur text,
     PRIMARY KEY (no_profil, cle)
 );
+
+-- catalog (web-shop catalogue: models, variants, articles, sizes, reference lists, hierarchy, brands)
+CREATE TABLE modele (
+    no_modele bigint PRIMARY KEY,
+    quarantaine integer NOT NULL DEFAULT 0,
+    coderef varchar(20),
+    code_modele varchar(50),
+    libelle varchar(255),
+    zonage varchar(50),
+    no_marque bigint,
+    no_classification bigint,
+    no_categorie1 bigint,
+    no_categorie2 bigint,
+    no_categorie3 bigint,
+    no_categorie4 bigint,
+    no_grille_taille bigint,
+    no_pays bigint,
+    no_groupe_taxe bigint,
+    codedouane varchar(20),
+    encombrement integer NOT NULL DEFAULT 0,
+    poids integer NOT NULL DEFAULT 0,
+    volume integer[],
+    ecotaxeht numeric(12,2) NOT NULL DEFAULT 0,
+    flag integer NOT NULL DEFAULT 0,
+    no_saison bigint,
+    no_couleur bigint,
+    no_gabar bigint,
+    no_moyen bigint,
+    no_taille bigint,
+    no_genre bigint,
+    t_lastmodif timestamp NOT NULL DEFAULT now(),
+    propriete1 varchar(255),
+    propriete2 varchar(255),
+    propriete3 varchar(255),
+    propriete4 varchar(255),
+    propriete5 varchar(255),
+    propriete6 varchar(255),
+    propriete7 varchar(255),
+    propriete8 varchar(255),
+    propriete9 varchar(255),
+    propriete10 varchar(255),
+    propriete11 varchar(255),
+    propriete12 varchar(255),
+    propriete13 varchar(255),
+    propriete14 varchar(255),
+    propriete15 varchar(255),
+    propriete16 varchar(255),
+    propriete17 varchar(255),
+    propriete18 varchar(255),
+    propriete19 varchar(255),
+    propriete20 varchar(255),
+    propriete21 varchar(255),
+    propriete22 varchar(255),
+    propriete23 varchar(255),
+    propriete24 varchar(255),
+    propriete25 varchar(255),
+    propriete26 varchar(255),
+    propriete27 varchar(255),
+    propriete28 varchar(255),
+    propriete29 varchar(255),
+    propriete30 varchar(255),
+    propriete31 varchar(255),
+    propriete32 varchar(255),
+    propriete33 varchar(255),
+    propriete34 varchar(255),
+    propriete35 varchar(255),
+    propriete36 varchar(255),
+    propriete37 varchar(255),
+    propriete38 varchar(255),
+    propriete39 varchar(255),
+    propriete40 varchar(255),
+    propriete41 varchar(255),
+    propriete42 varchar(255),
+    propriete43 varchar(255),
+    propriete44 varchar(255),
+    propriete45 varchar(255),
+    propriete46 varchar(255),
+    propriete47 varchar(255),
+    propriete48 varchar(255),
+    propriete49 varchar(255),
+    propriete50 varchar(255),
+    propriete51 varchar(255),
+    propriete52 varchar(255),
+    propriete53 varchar(255),
+    propriete54 varchar(255),
+    propriete55 varchar(255),
+    propriete56 varchar(255),
+    propriete57 varchar(255),
+    propriete58 varchar(255),
+    propriete59 varchar(255),
+    propriete60 varchar(255)
+);
+CREATE TABLE critmod (
+    no_critmod bigint PRIMARY KEY,
+    no_modele bigint,
+    quarantaine integer NOT NULL DEFAULT 0,
+    coderef varchar(20),
+    t_n_artenstock integer NOT NULL DEFAULT 0,
+    no_sequencephoto bigint,
+    no_collection bigint,
+    no_saison bigint,
+    no_niveau1 bigint,
+    no_niveau2 bigint,
+    no_niveau3 bigint,
+    no_niveau4 bigint,
+    libelle varchar(255),
+    zonage varchar(50),
+    premiere_date_liv date,
+    t_lastmaj timestamp NOT NULL DEFAULT now(),
+    t_lastmodif timestamp NOT NULL DEFAULT now(),
+    propriete1 varchar(255),
+    propriete2 varchar(255),
+    propriete3 varchar(255),
+    propriete4 varchar(255),
+    propriete5 varchar(255),
+    propriete6 varchar(255),
+    propriete7 varchar(255),
+    propriete8 varchar(255),
+    propriete9 varchar(255),
+    propriete10 varchar(255),
+    propriete11 varchar(255),
+    propriete12 varchar(255),
+    propriete13 varchar(255),
+    propriete14 varchar(255),
+    propriete15 varchar(255),
+    propriete16 varchar(255),
+    propriete17 varchar(255),
+    propriete18 varchar(255),
+    propriete19 varchar(255),
+    propriete20 varchar(255),
+    propriete21 varchar(255),
+    propriete22 varchar(255),
+    propriete23 varchar(255),
+    propriete24 varchar(255),
+    propriete25 varchar(255),
+    propriete26 varchar(255),
+    propriete27 varchar(255),
+    propriete28 varchar(255),
+    propriete29 varchar(255),
+    propriete30 varchar(255),
+    propriete31 varchar(255),
+    propriete32 varchar(255),
+    propriete33 varchar(255),
+    propriete34 varchar(255),
+    propriete35 varchar(255),
+    propriete36 varchar(255),
+    propriete37 varchar(255),
+    propriete38 varchar(255),
+    propriete39 varchar(255),
+    propriete40 varchar(255)
+);
+CREATE TABLE si_critmod (
+    no_critmod bigint NOT NULL,
+    no_si_site bigint NOT NULL,
+    published integer NOT NULL DEFAULT 0,
+    libelle varchar(255),
+    summary text,
+    description text,
+    new_until date,
+    t_lastmodif timestamp NOT NULL DEFAULT now(),
+    PRIMARY KEY (no_critmod, no_si_site)
+);
+CREATE TABLE si_modele (
+    no_modele bigint NOT NULL,
+    no_si_site bigint NOT NULL,
+    libelle varchar(255),
+    summary text,
+    description text,
+    t_lastmodif timestamp NOT NULL DEFAULT now(),
+    PRIMARY KEY (no_modele, no_si_site)
+);
+CREATE TABLE dispotaille (
+    no_dispotaille bigint PRIMARY KEY,
+    libellefour varchar(50),
+    zonage varchar(50),
+    coderef integer
+);
+CREATE TABLE article (
+    no_article bigint PRIMARY KEY,
+    no_critmod bigint NOT NULL,
+    no_magasin bigint NOT NULL,
+    no_libtaille bigint,
+    no_dispotaille bigint,
+    stock integer NOT NULL DEFAULT 0,
+    qrev integer NOT NULL DEFAULT 0,
+    qtrarep integer NOT NULL DEFAULT 0,
+    cde integer NOT NULL DEFAULT 0,
+    pva numeric(12,2) NOT NULL DEFAULT 0,
+    pa numeric(12,2) NOT NULL DEFAULT 0,
+    pa_hc numeric(12,2) NOT NULL DEFAULT 0,
+    pamp numeric(12,2) NOT NULL DEFAULT 0,
+    quarantaine integer NOT NULL DEFAULT 0,
+    t_lastmodif timestamp NOT NULL DEFAULT now()
+);
+CREATE TABLE libtaille (
+    no_libtaille bigint PRIMARY KEY,
+    libelle varchar(50),
+    ordre integer NOT NULL DEFAULT 0,
+    quarantaine integer NOT NULL DEFAULT 0,
+    t_lastmodif timestamp NOT NULL DEFAULT now()
+);
+CREATE TABLE grille_taille (
+    no_grille_taille bigint PRIMARY KEY,
+    libelle varchar(100)
+);
+CREATE TABLE code (
+    no_code bigint PRIMARY KEY,
+    code varchar(50) NOT NULL,
+    type integer NOT NULL DEFAULT 0
+);
+CREATE TABLE critcode (
+    no_code bigint NOT NULL,
+    no_critmod bigint NOT NULL,
+    no_libtaille bigint
+);
+CREATE TABLE re_critmod (
+    no_critmod bigint NOT NULL,
+    champ varchar(100)
+);
+CREATE TABLE classification (
+    no_classification bigint PRIMARY KEY,
+    libelle varchar(255),
+    quarantaine integer NOT NULL DEFAULT 0,
+    hscode varchar(20),
+    t_coderef varchar(50) NOT NULL DEFAULT '',
+    t_lastmodif timestamp NOT NULL DEFAULT now()
+);
+CREATE TABLE si_classification (
+    no_classification bigint NOT NULL,
+    no_si_site bigint NOT NULL,
+    libelle varchar(255)
+);
+CREATE TABLE marque (
+    no_marque bigint PRIMARY KEY,
+    code varchar(50),
+    nom varchar(255),
+    quarantaine integer NOT NULL DEFAULT 0,
+    t_lastmodif timestamp NOT NULL DEFAULT now()
+);
+CREATE TABLE si_marque (
+    no_si_marque bigserial PRIMARY KEY,
+    no_marque bigint NOT NULL,
+    no_si_site bigint NOT NULL,
+    libelle varchar(255)
+);
+CREATE TABLE niveau1 (
+    no_niveau1 bigint PRIMARY KEY,
+    code varchar(50),
+    libelle varchar(255),
+    quarantaine integer NOT NULL DEFAULT 0,
+    t_lastmodif timestamp NOT NULL DEFAULT now()
+);
+CREATE TABLE si_niveau1 (
+    no_niveau1 bigint NOT NULL,
+    no_si_site bigint NOT NULL,
+    libelle varchar(255),
+    generic_name varchar(255)
+);
+CREATE TABLE niveau2 (
+    no_niveau2 bigint PRIMARY KEY,
+    code varchar(50),
+    libelle varchar(255),
+    quarantaine integer NOT NULL DEFAULT 0,
+    t_lastmodif timestamp NOT NULL DEFAULT now()
+);
+CREATE TABLE si_niveau2 (
+    no_niveau2 bigint NOT NULL,
+    no_si_site bigint NOT NULL,
+    libelle varchar(255),
+    generic_name varchar(255)
+);
+CREATE TABLE niveau3 (
+    no_niveau3 bigint PRIMARY KEY,
+    code varchar(50),
+    libelle varchar(255),
+    quarantaine integer NOT NULL DEFAULT 0,
+    t_lastmodif timestamp NOT NULL DEFAULT now()
+);
+CREATE TABLE si_niveau3 (
+    no_niveau3 bigint NOT NULL,
+    no_si_site bigint NOT NULL,
+    libelle varchar(255),
+    generic_name varchar(255)
+);
+CREATE TABLE niveau4 (
+    no_niveau4 bigint PRIMARY KEY,
+    code varchar(50),
+    libelle varchar(255),
+    quarantaine integer NOT NULL DEFAULT 0,
+    t_lastmodif timestamp NOT NULL DEFAULT now()
+);
+CREATE TABLE si_niveau4 (
+    no_niveau4 bigint NOT NULL,
+    no_si_site bigint NOT NULL,
+    libelle varchar(255),
+    generic_name varchar(255)
+);
+CREATE TABLE categorie1 (
+    no_categorie1 bigint PRIMARY KEY,
+    code varchar(50),
+    libelle varchar(255),
+    quarantaine integer NOT NULL DEFAULT 0,
+    t_lastmodif timestamp NOT NULL DEFAULT now()
+);
+CREATE TABLE si_categorie1 (
+    no_categorie1 bigint NOT NULL,
+    no_si_site bigint NOT NULL,
+    libelle varchar(255)
+);
+CREATE TABLE categorie2 (
+    no_categorie2 bigint PRIMARY KEY,
+    code varchar(50),
+    libelle varchar(255),
+    quarantaine integer NOT NULL DEFAULT 0,
+    t_lastmodif timestamp NOT NULL DEFAULT now()
+);
+CREATE TABLE si_categorie2 (
+    no_categorie2 bigint NOT NULL,
+    no_si_site bigint NOT NULL,
+    libelle varchar(255)
+);
+CREATE TABLE categorie3 (
+    no_categorie3 bigint PRIMARY KEY,
+    code varchar(50),
+    libelle varchar(255),
+    quarantaine integer NOT NULL DEFAULT 0,
+    t_lastmodif timestamp NOT NULL DEFAULT now()
+);
+CREATE TABLE si_categorie3 (
+    no_categorie3 bigint NOT NULL,
+    no_si_site bigint NOT NULL,
+    libelle varchar(255)
+);
+CREATE TABLE categorie4 (
+    no_categorie4 bigint PRIMARY KEY,
+    code varchar(50),
+    libelle varchar(255),
+    quarantaine integer NOT NULL DEFAULT 0,
+    t_lastmodif timestamp NOT NULL DEFAULT now()
+);
+CREATE TABLE si_categorie4 (
+    no_categorie4 bigint NOT NULL,
+    no_si_site bigint NOT NULL,
+    libelle varchar(255)
+);
+CREATE TABLE collection (
+    no_collection bigint PRIMARY KEY,
+    code varchar(50),
+    libelle varchar(255),
+    quarantaine integer NOT NULL DEFAULT 0,
+    t_lastmodif timestamp NOT NULL DEFAULT now()
+);
+CREATE TABLE saison (
+    no_saison bigint PRIMARY KEY,
+    code varchar(50),
+    libelle varchar(255),
+    defaut boolean NOT NULL DEFAULT false,
+    quarantaine integer NOT NULL DEFAULT 0,
+    t_lastmodif timestamp NOT NULL DEFAULT now()
+);
+CREATE TABLE groupetheme (
+    no_groupetheme bigint PRIMARY KEY,
+    code varchar(50),
+    libelle varchar(255),
+    quarantaine integer NOT NULL DEFAULT 0,
+    t_lastmodif timestamp NOT NULL DEFAULT now()
+);
+CREATE TABLE theme (
+    no_theme bigint PRIMARY KEY,
+    code varchar(50),
+    libelle varchar(255),
+    no_groupetheme bigint,
+    quarantaine integer NOT NULL DEFAULT 0,
+    t_lastmodif timestamp NOT NULL DEFAULT now()
+);
+CREATE TABLE si_theme (
+    no_theme bigint NOT NULL,
+    no_si_site bigint NOT NULL,
+    libelle varchar(255)
+);
+CREATE TABLE thememodele (
+    no_theme bigint NOT NULL,
+    no_modele bigint NOT NULL
+);
+CREATE TABLE couleur (
+    no_couleur bigint PRIMARY KEY,
+    code varchar(50),
+    libelle varchar(255),
+    quarantaine integer NOT NULL DEFAULT 0,
+    t_lastmodif timestamp NOT NULL DEFAULT now()
+);
+CREATE TABLE gabaritmodele (
+    no_gabar bigint PRIMARY KEY,
+    code varchar(50),
+    libelle varchar(255),
+    quarantaine integer NOT NULL DEFAULT 0,
+    t_lastmodif timestamp NOT NULL DEFAULT now()
+);
+CREATE TABLE genre (
+    no_genre bigint PRIMARY KEY,
+    code varchar(50),
+    libelle varchar(255),
+    quarantaine integer NOT NULL DEFAULT 0,
+    t_lastmodif timestamp NOT NULL DEFAULT now()
+);
+CREATE TABLE moyenne (
+    no_moyen bigint PRIMARY KEY,
+    code varchar(50),
+    libelle varchar(255),
+    quarantaine integer NOT NULL DEFAULT 0,
+    t_lastmodif timestamp NOT NULL DEFAULT now()
+);
+CREATE TABLE pays (
+    no_pays bigint PRIMARY KEY,
+    libelle varchar(100),
+    iso_3166a2 char(2),
+    iso_3166a3 char(3)
+);
+CREATE TABLE monnaies (
+    no_monnaies bigint PRIMARY KEY,
+    code_int_a char(3)
+);
+CREATE TABLE magasin (
+    no_magasin bigint PRIMARY KEY,
+    code_magasin integer,
+    nom varchar(255),
+    quarantaine integer NOT NULL DEFAULT 0,
+    no_pays bigint,
+    no_monnaies bigint,
+    t_lastmodif timestamp NOT NULL DEFAULT now()
+);
+CREATE TABLE urlproduit (
+    no_critmod bigint NOT NULL,
+    no_magasin bigint,
+    url text,
+    index integer NOT NULL DEFAULT 0,
+    typeurl integer NOT NULL DEFAULT 0
+);
+-- Reference code of a variant: the model's code followed by the variant's.
+CREATE FUNCTION coderef(m text, c text) RETURNS text LANGUAGE sql IMMUTABLE AS $$ SELECT COALESCE(TRIM(m), '') || COALESCE(TRIM(c), '') $$;
+CREATE FUNCTION coderefint(m text, c text) RETURNS bigint LANGUAGE sql IMMUTABLE AS $$ SELECT COALESCE(NULLIF(regexp_replace(coderef(m, c), '[^0-9]', '', 'g'), '')::bigint, 0) $$;
+-- A 12-digit code completed with its EAN-13 check digit; other codes unchanged.
+CREATE FUNCTION calcodage(s text) RETURNS text LANGUAGE sql IMMUTABLE AS $$
+  SELECT CASE WHEN s ~ '^[0-9]{12}$' THEN s || ((10 - (SELECT sum(substr(s, i, 1)::int * CASE WHEN i % 2 = 0 THEN 3 ELSE 1 END) FROM generate_series(1, 12) i) % 10) % 10)::text ELSE s END $$;
+CREATE AGGREGATE array_accum(anycompatible) (SFUNC = array_append, STYPE = anycompatiblearray, INITCOND = '{}');

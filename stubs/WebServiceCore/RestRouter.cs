@@ -105,6 +105,7 @@ namespace WebServiceCore.RestApi
             var request = new HttpRequest(c.Request, Daemon.HttpServer);
             var response = new HttpResponse(c.Response, request);
             ContexteReplicateur ctx = null;
+            RestCall call = null;
             try
             {
                 var values = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
@@ -112,6 +113,7 @@ namespace WebServiceCore.RestApi
                     ?? throw new HttpErrorException(HttpStatusCode.NotFound, "Route inconnue", false);
                 var session = WebServiceSession.Resolve(c.Request.Headers["Authorization"], Daemon);
                 request.Session = session;
+                RestCall.Current = call = new RestCall(Daemon, session);
                 CheckAccess(e.Method, session);
 
                 byte[] body;
@@ -156,7 +158,7 @@ namespace WebServiceCore.RestApi
                     response.ConfigureResponseString(ex.Message, "text/plain; charset=utf-8", HttpStatusCode.InternalServerError);
                 }
             }
-            finally { ctx?.Dispose(); }
+            finally { ctx?.Dispose(); call?.Dispose(); }
             await Send(c, response);
         }
 
