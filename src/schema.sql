@@ -43,3 +43,25 @@ CREATE TABLE parametres (
     valeur text,
     PRIMARY KEY (no_profil, cle)
 );
+
+-- smsmeta: photos (store shared with imports/catalog), SMS gateway stand-in
+CREATE TABLE photo (
+    no_photo bigserial PRIMARY KEY,
+    size bigint NOT NULL DEFAULT 0,
+    format varchar(10),
+    typemedia integer,
+    quarantaine integer NOT NULL DEFAULT 0,
+    t_lastmaj timestamp NOT NULL DEFAULT now()
+);
+
+CREATE TABLE sequencephoto (
+    no_sequencephoto bigserial PRIMARY KEY,
+    nom varchar(200)
+);
+
+CREATE TABLE listesequencephoto (
+    no_sequencephoto bigint NOT NULL,
+    no_photo bigint NOT NULL,
+    index integer NOT NULL DEFAULT 0,
+    PRIMARY KEY (no_sequencephoto, no_photo)
+);
