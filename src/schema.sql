@@ -488,3 +488,24 @@ CREATE FUNCTION coderefint(m text, c text) RETURNS bigint LANGUAGE sql IMMUTABLE
 CREATE FUNCTION calcodage(s text) RETURNS text LANGUAGE sql IMMUTABLE AS $$
   SELECT CASE WHEN s ~ '^[0-9]{12}$' THEN s || ((10 - (SELECT sum(substr(s, i, 1)::int * CASE WHEN i % 2 = 0 THEN 3 ELSE 1 END) FROM generate_series(1, 12) i) % 10) % 10)::text ELSE s END $$;
 CREATE AGGREGATE array_accum(anycompatible) (SFUNC = array_append, STYPE = anycompatiblearray, INITCOND = '{}');
+-- smsmeta: photos (store shared with imports/catalog), SMS gateway stand-in
+CREATE TABLE photo (
+    no_photo bigserial PRIMARY KEY,
+    size bigint NOT NULL DEFAULT 0,
+    format varchar(10),
+    typemedia integer,
+    quarantaine integer NOT NULL DEFAULT 0,
+    t_lastmaj timestamp NOT NULL DEFAULT now()
+);
+
+CREATE TABLE sequencephoto (
+    no_sequencephoto bigserial PRIMARY KEY,
+    nom varchar(200)
+);
+
+CREATE TABLE listesequencephoto (
+    no_sequencephoto bigint NOT NULL,
+    no_photo bigint NOT NULL,
+    index integer NOT NULL DEFAULT 0,
+    PRIMARY KEY (no_sequencephoto, no_photo)
+);
