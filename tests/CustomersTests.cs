@@ -13,7 +13,7 @@ namespace ApiPolaris
         public static void Init(TestContext context)
         {
             Sql("INSERT INTO magasin (no_magasin, code_magasin, nom) VALUES (8501, 8501, 'Dorrilix A'), (8502, 8502, 'Dorrilix B') ON CONFLICT DO NOTHING;" +
-                "INSERT INTO classification (libelle, t_coderef) VALUES ('Cust mode', 'Q8'), ('Cust robes', 'Q801'), ('Cust jupes', 'Q802');");
+                "INSERT INTO classification (no_classification, libelle, t_coderef) VALUES (8501, 'Cust mode', 'Q8'), (8502, 'Cust robes', 'Q801'), (8503, 'Cust jupes', 'Q802') ON CONFLICT DO NOTHING;");
         }
 
         [TestMethod]
