@@ -15,7 +15,7 @@ namespace ApiPolaris
         {
             TestAPIWeb.Sql(@"INSERT INTO entvte (no_entvte, no_magasin, libelle) SELECT 970001, 1, 'Till tests' WHERE NOT EXISTS (SELECT 1 FROM entvte WHERE no_entvte = 970001);
 INSERT INTO reglement VALUES (97901, 'ESP', 'Espèces', 1), (97902, 'CB', 'Carte bancaire', 1), (97903, 'BON', 'Bon d''achat', 1) ON CONFLICT DO NOTHING;
-INSERT INTO critmod VALUES (97101, 'Pull till') ON CONFLICT DO NOTHING;
+INSERT INTO critmod (no_critmod, libelle) VALUES (97101, 'Pull till') ON CONFLICT DO NOTHING;
 INSERT INTO libtaille VALUES (97201, 'L') ON CONFLICT DO NOTHING;
 INSERT INTO code (no_code, code) VALUES (97301, '9700000000011') ON CONFLICT DO NOTHING;
 INSERT INTO critcode SELECT 97301, 97101, 97201 WHERE NOT EXISTS (SELECT 1 FROM critcode WHERE no_code = 97301);
@@ -45,7 +45,7 @@ INSERT INTO parametres VALUES (0, 'paramscaissiervendeur', '7'), (0, 'paramsPara
         [TestMethod]
         public void TillSaleStepByStep()
         {
-            TestAPIWeb.Sql("INSERT INTO bon VALUES (97701, 'B97701', 25, false) ON CONFLICT DO NOTHING");
+            TestAPIWeb.Sql("INSERT INTO bon (no_bon, code, montant, solde) VALUES (97701, 'B97701', 25, 25) ON CONFLICT DO NOTHING");
             long m = NewTicket();
             long d2 = (long)Post("Detail", $"{{\"MagicTicket\":{m},\"CodeBarre\":\"9700000000011\",\"Qte\":3}}")["MagicDetail"];
             Assert.AreEqual("true", TestAPIWeb.Call("POST", V + "DetailAnnulation", $"{{\"MagicTicket\":{m},\"MagicDetail\":{d2}}}").Body);
@@ -55,7 +55,7 @@ INSERT INTO parametres VALUES (0, 'paramscaissiervendeur', '7'), (0, 'paramsPara
             var saved = Post("Ticket?sauvegarde=true", $"{{\"MagicTicket\":{m}}}");
             long no = (long)saved["NoLigVte"];
             Assert.AreEqual(30.00m, (decimal)TestAPIWeb.Sql($"SELECT montant FROM ligvte WHERE no_ligvte = {no} AND no_carte = 97501 AND nom_logiciel = 'CaisseWeb'"));
-            Assert.AreEqual(true, TestAPIWeb.Sql("SELECT utilise FROM bon WHERE no_bon = 97701"));
+            Assert.AreEqual(0m, (decimal)TestAPIWeb.Sql("SELECT solde FROM bon WHERE no_bon = 97701"));
             var read = JObject.Parse(TestAPIWeb.Call("GET", V + $"Ticket?NoTicket={no}").Body);
             Assert.AreEqual(1, ((JArray)read["Details"]).Count);
             Assert.AreEqual(2, ((JArray)read["Reglements"]).Count);

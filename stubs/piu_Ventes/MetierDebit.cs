@@ -225,16 +225,17 @@ WHERE c.code = {0} AND a.no_magasin = {1} LIMIT 1", codeBarre, MetierJourneeVent
         public ModReg AddModReg(string type) => AddModReg(typesReglement.FirstOrDefault(t => string.Equals(t.Type, type, StringComparison.OrdinalIgnoreCase)));
         public ModReg AddModReg(long noReglement) => AddModReg(typesReglement.FirstOrDefault(t => t.NoReglement == noReglement));
 
-        /// <summary>A payment by an unused voucher of table bon (type "BON"); null when unknown, used or already on the ticket.</summary>
+        /// <summary>A payment by a valid voucher of table bon with a balance (type "BON"), for at most what is due;
+        /// null when unknown, spent, out of date or already on the ticket.</summary>
         public ModReg AddBonModReg(ContexteMetier ctx, string codeBarre)
         {
-            var bon = Db.Rows(ctx, "SELECT no_bon, montant FROM bon WHERE code = {0} AND NOT utilise", codeBarre).FirstOrDefault();
+            var bon = Db.Rows(ctx, "SELECT no_bon, solde FROM bon WHERE code = {0} AND quarantaine = 0 AND solde > 0 AND (date_validite IS NULL OR date_validite >= CURRENT_DATE)", codeBarre).FirstOrDefault();
             if (bon == null || reglements.Any(r => r.NoBon == (long)bon[0])) return null;
             var reg = AddModReg("BON");
             if (reg == null) return null;
             reg.NoBon = (long)bon[0];
             reg.CodeBarre = codeBarre;
-            reg.Rg = (decimal)bon[1];
+            reg.Rg = reg.Rg > 0 ? Math.Min((decimal)bon[1], reg.Rg) : (decimal)bon[1];
             return reg;
         }
 
@@ -279,7 +280,7 @@ WHERE c.code = {0} AND a.no_magasin = {1} LIMIT 1", codeBarre, MetierJourneeVent
             _ => base.DescriptionError(error),
         };
 
-        /// <summary>Saves a new ticket: next number of its day, signature chained to the last ticket's, lines, payments, used vouchers, stock.</summary>
+        /// <summary>Saves a new ticket: next number of its day, signature chained to the last ticket's, lines, payments, voucher balances, stock.</summary>
         public override void Sauvegarde(ContexteMetier ctx, bool commit)
         {
             if (!IsCreation()) return;
@@ -304,7 +305,7 @@ VALUES ({0}, {1}, {2}, {3}, {4}, {5}, {6}, {7}, {8}, {9}, {10}, {11}) RETURNING 
                 foreach (var r in reglements)
                 {
                     ctx.SqlGet<int>("INSERT INTO modreg (no_ligvte, no_reglement, no_bon, rg, rg_devise) VALUES ({0}, {1}, {2}, {3}, {4})", noLigVte.Value, r.NoReglement, r.NoBon, r.Rg, r.RgDevise);
-                    if (r.NoBon != null) ctx.SqlGet<int>("UPDATE bon SET utilise = true WHERE no_bon = {0}", r.NoBon.Value);
+                    if (r.NoBon != null) ctx.SqlGet<int>("UPDATE bon SET solde = solde - {0}, t_lastmodif = now() WHERE no_bon = {1}", r.Rg, r.NoBon.Value);
                 }
                 ctx.Commit();
             }
