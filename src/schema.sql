@@ -28,6 +28,10 @@ CREATE TABLE metrics (
 CREATE TABLE appaccess (
     no_appaccess bigserial PRIMARY KEY,
     guid varchar(64) NOT NULL,
+    titre varchar(200),
+    api boolean NOT NULL DEFAULT false,
+    url varchar(500),
+    no_rep_replicateur bigint,
     secret varchar(128),
     sharedkey varchar(128),
     pin varchar(16),
@@ -64,4 +68,32 @@ CREATE TABLE listesequencephoto (
     no_photo bigint NOT NULL,
     index integer NOT NULL DEFAULT 0,
     PRIMARY KEY (no_sequencephoto, no_photo)
+);
+
+-- app (pairing, push, maintenance)
+-- Pushes the web-push stand-in was asked to send
+CREATE TABLE webpush (
+    no_webpush bigserial PRIMARY KEY,
+    no_appaccess bigint,
+    endpoint text,
+    message text,
+    sent timestamp NOT NULL DEFAULT now()
+);
+
+-- Photo repairs planned (RepDaemon.PlanPhotoRepair)
+CREATE TABLE photorepair (
+    no_photorepair bigserial PRIMARY KEY,
+    size varchar(20),
+    backupserviceurl text,
+    force boolean,
+    planned timestamp NOT NULL DEFAULT now()
+);
+
+-- Maintenance accesses opened with a licence server token
+CREATE TABLE maintenanceaccess (
+    no_maintenanceaccess bigserial PRIMARY KEY,
+    utilisateur varchar(100),
+    kind varchar(30),
+    token text,
+    opened timestamp NOT NULL DEFAULT now()
 );

@@ -17,7 +17,7 @@ namespace RepDaemon.WebService2
             cmd.Parameters.AddWithValue("guid", guid);
             cmd.Parameters.AddWithValue("secret", secret);
             var no = cmd.ExecuteScalar();
-            return no == null ? null : new WebServiceSessionApi { NoAppAccess = (long)no };
+            return no == null ? null : new WebServiceSessionApi { NoAppAccess = (long)no, Access = piu_Systeme.Core.MetierAppAccess.LoadFromNo(daemon, (long)no) };
         }
     }
 }

@@ -64,7 +64,7 @@ namespace RepGestionBase
             cnx.Dispose();
         }
 
-        public IDisposable Doing(string fmt, params object[] args) => ProgressTraitment.Doing(fmt, args);
+        public ProgressTraitment.DoLogToken Doing(string fmt, params object[] args) => ProgressTraitment.Doing(fmt, args);
         public IDisposable LogDoing(string fmt, params object[] args) => ProgressTraitment.Doing(fmt, args);
 
         internal NpgsqlCommand Command(string sql, params object[] args)

@@ -16,7 +16,7 @@ namespace RepGestionBase
         public string TLRUrl { get; set; }
     }
 
-    public class DaemonConfig
+    public partial class DaemonConfig
     {
         public string ZonePath { get; set; }
     }
@@ -40,7 +40,7 @@ namespace RepGestionBase
             ConnectionString = connectionString;
             Logs = new ULog(Folder("Logs"), (int?)settings["Shop"]?["NUR"] ?? 0);
             Env = settings["Env"]?.ToObject<DaemonEnv>() ?? new DaemonEnv();
-            Config = new DaemonConfig { ZonePath = Folder("Zone") };
+            Config = new DaemonConfig { ZonePath = Folder("Zone"), Proxy = settings["Proxy"]?.ToObject<ProxyConfig>() };
             IsTLR = (bool?)settings["Shop"]?["IsTLR"] ?? false;
             SqlPool = new RepGestionSQL.SqlConnectionsPool(connectionString);
         }
