@@ -86,7 +86,9 @@ CREATE TABLE photorepair (
     size varchar(20),
     backupserviceurl text,
     force boolean,
-    planned timestamp NOT NULL DEFAULT now()
+    planned timestamp NOT NULL DEFAULT now(),
+    missing integer,
+    done timestamp
 );
 
 -- Maintenance accesses opened with a licence server token

@@ -128,8 +128,13 @@ namespace ApiPolaris
         {
             Assert.AreEqual(HttpStatusCode.OK, TestAPIWeb.Call("POST", Maint + "ReinitDb", "").Status);
             Assert.AreEqual(HttpStatusCode.Forbidden, TestAPIWeb.Call("POST", Maint + "ReinitDb", "", "clerk-token").Status);
+            TestAPIWeb.Sql("INSERT INTO photo (no_photo, size, format) VALUES (910500, 1234, 'jpg') ON CONFLICT DO NOTHING");
             Assert.AreEqual(HttpStatusCode.OK, TestAPIWeb.Call("POST", Maint + "PhotoRepair?size=MEDIUM&backupServiceUrl=http://127.0.0.1:9/b9105", "").Status);
             Assert.AreEqual("MEDIUM", TestAPIWeb.Sql("SELECT size FROM photorepair WHERE backupserviceurl = 'http://127.0.0.1:9/b9105'"));
+            // the planned repair counts the photos whose file is missing (this one has none)
+            object missing = null;
+            for (int i = 0; i < 40 && missing is not int; i++) { Thread.Sleep(100); missing = TestAPIWeb.Sql("SELECT missing FROM photorepair WHERE backupserviceurl = 'http://127.0.0.1:9/b9105'"); }
+            Assert.IsTrue(missing is int m && m >= 1);
 
             // a script runs only with a reason, and leaves its audit line
             Assert.AreEqual(HttpStatusCode.BadRequest, TestAPIWeb.Call("POST", Maint + "QueryAsync?Replicate=false", "INSERT INTO profil (no_profil) VALUES (9105);").Status);

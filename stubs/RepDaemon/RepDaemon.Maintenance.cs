@@ -53,12 +53,24 @@ namespace RepDaemon
 
         public DaemonEnvironment Environment => new DaemonEnvironment { NUR = (int?)Settings["Shop"]?["NUR"] ?? 0 };
 
-        /// <summary>Plans the repair of the missing photos: recorded in "photorepair" for the photo store to carry out.</summary>
+        /// <summary>Plans the repair of the missing photos (a row of "photorepair"), then looks in the background for the photos
+        /// whose file is missing from the folder "Photos". No replication source exists here and the backup service is not
+        /// called: the missing photos are counted on the row.</summary>
         public void PlanPhotoRepair(ContexteReplicateur ctx, PhotoSize? size, string backupServiceUrl, bool force)
         {
-            using (var cmd = ctx.Command("INSERT INTO photorepair (size, backupserviceurl, force) VALUES ({0}, {1}, {2})", size?.ToString(), backupServiceUrl, force))
-                cmd.ExecuteNonQuery();
-            ctx.Logs.Info("Réparation des photos planifiée (taille {0}, sauvegarde {1})", size?.ToString() ?? "auto", backupServiceUrl ?? "aucune");
+            long no = ctx.SqlGet<long>("INSERT INTO photorepair (size, backupserviceurl, force) VALUES ({0}, {1}, {2}) RETURNING no_photorepair", size?.ToString(), backupServiceUrl, force);
+            ctx.Logs.Info("Réparation des photos n°{0} planifiée (taille {1}, sauvegarde {2})", no, size?.ToString() ?? "auto", backupServiceUrl ?? "aucune");
+            BackgroundTaskRun(async tt =>
+            {
+                using var taskCtx = await CreateContextAsync(tt);
+                string folder = Folder("Photos");
+                int missing = 0;
+                using (var cmd = taskCtx.Command("SELECT no_photo, COALESCE(format, 'jpg') FROM photo WHERE quarantaine = 0 AND size > 0"))
+                using (var r = cmd.ExecuteReader())
+                    while (r.Read())
+                        if (!System.IO.File.Exists(System.IO.Path.Combine(folder, r.GetInt64(0) + "." + r.GetString(1)))) missing++;
+                taskCtx.SqlGet<object>("UPDATE photorepair SET missing = {0}, done = now() WHERE no_photorepair = {1}", missing, no);
+            });
         }
 
         /// <summary>Opens maintenance access for a token the licence server gave: recorded in "maintenanceaccess".</summary>
