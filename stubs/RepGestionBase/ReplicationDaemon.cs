@@ -16,7 +16,7 @@ namespace RepGestionBase
         public string TLRUrl { get; set; }
     }
 
-    public class DaemonConfig
+    public partial class DaemonConfig
     {
         public string ZonePath { get; set; }
     }
@@ -41,7 +41,7 @@ namespace RepGestionBase
             Logs = new ULog(Folder("Logs"), (int?)settings["Shop"]?["NUR"] ?? 0);
             Logs.NF525 = new logger.AuditNF525(connectionString, Logs.NUR);
             Env = settings["Env"]?.ToObject<DaemonEnv>() ?? new DaemonEnv();
-            Config = new DaemonConfig { ZonePath = Folder("Zone") };
+            Config = new DaemonConfig { ZonePath = Folder("Zone"), Proxy = settings["Proxy"]?.ToObject<ProxyConfig>() };
             IsTLR = (bool?)settings["Shop"]?["IsTLR"] ?? false;
             SqlPool = new RepGestionSQL.SqlConnectionsPool(connectionString);
         }
