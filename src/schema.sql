@@ -65,3 +65,33 @@ CREATE TABLE listesequencephoto (
     index integer NOT NULL DEFAULT 0,
     PRIMARY KEY (no_sequencephoto, no_photo)
 );
+
+-- SMS gateway stand-in (Zalvaren.PolarisMailing): accounts, campaigns (status: 0 draft, 1 canceled,
+-- 2 completed, 3 ready, 4 sending, 5 running, 6 error) and their messages
+CREATE TABLE smsaccount (
+    code varchar(50) PRIMARY KEY,
+    apikey varchar(64) NOT NULL,
+    sendername varchar(11),
+    credits integer NOT NULL DEFAULT 0
+);
+
+CREATE TABLE smscampaign (
+    id bigserial PRIMARY KEY,
+    accountcode varchar(50) NOT NULL,
+    name varchar(200),
+    message text,
+    creationdate timestamp NOT NULL DEFAULT now(),
+    planneddate timestamp,
+    senddate timestamp,
+    isadvertising boolean NOT NULL DEFAULT false,
+    status integer NOT NULL DEFAULT 0,
+    creditused integer NOT NULL DEFAULT 0
+);
+
+CREATE TABLE smsmessage (
+    id bigserial PRIMARY KEY,
+    idcampaign bigint NOT NULL,
+    address varchar(30) NOT NULL,
+    status varchar(30) NOT NULL,
+    statusdate timestamp
+);

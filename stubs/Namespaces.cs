@@ -198,7 +198,6 @@ namespace WebServiceCore.Util { internal static class NamespaceMarker { } }
 namespace WebServiceCore.Utils { internal static class NamespaceMarker { } }
 namespace WebServiceCore.Web { internal static class NamespaceMarker { } }
 namespace WebServiceCore.WebService { internal static class NamespaceMarker { } }
-namespace Zalvaren.PolarisMailing { internal static class NamespaceMarker { } }
 namespace Zen.Barcode { internal static class NamespaceMarker { } }
 namespace logger { internal static class NamespaceMarker { } }
 namespace piu_Clients { internal static class NamespaceMarker { } }

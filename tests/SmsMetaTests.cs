@@ -12,6 +12,48 @@ namespace ApiPolaris
         /// <summary>A tiny valid PNG (1x1).</summary>
         static readonly byte[] Png = System.Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAIAAACQd1PeAAAADElEQVR4nGP4z8AAAAMBAQDJ/pLvAAAAAElFTkSuQmCC");
 
+        static void SmsAccount()
+        {
+            var key = System.Convert.ToHexString(System.Security.Cryptography.SHA1.HashData(System.Text.Encoding.UTF8.GetBytes("SMS_API_SALT_PLACEHOLDERdemo"))).ToLower();
+            TestAPIWeb.Sql($"INSERT INTO smsaccount (code, apikey, sendername, credits) VALUES ('C0001', '{key}', 'SHOP', 500) ON CONFLICT DO NOTHING;"
+                + "INSERT INTO smscampaign (id, accountcode, name, creationdate, senddate, isadvertising, status, creditused) VALUES "
+                + "(88501, 'C0001', 'Sent88', '2030-01-01', '2030-01-02 10:00', true, 2, 4), (88502, 'C0001', 'Ready88', '2030-01-03', NULL, false, 3, 0), (88503, 'OTHER', 'Other88', '2030-01-03', NULL, false, 3, 0) ON CONFLICT DO NOTHING;"
+                + "INSERT INTO smsmessage (idcampaign, address, status) SELECT 88501, '+3388000001', 'Delivered' WHERE NOT EXISTS (SELECT 1 FROM smsmessage WHERE idcampaign = 88501)");
+        }
+
+        [TestMethod]
+        public void Sms_Campaigns_ListedReplannedCancelled()
+        {
+            SmsAccount();
+            var list = Call("GET", "/api/Mailing/SMS/Campaigns?Nb=100");
+            StringAssert.Contains(list.Body, "Ready88");
+            Assert.IsFalse(list.Body.Contains("Other88"));
+            Assert.AreEqual(HttpStatusCode.NotFound, Call("GET", "/api/Mailing/SMS/Campaign?campaignId=88503").Status);
+            StringAssert.Contains(Call("POST", "/api/Mailing/SMS/ChangeCampaignExpeditionDate?campaignId=88502", "\"2030-02-01T09:00:00\"").Body, "2030-02-01T09:00:00");
+            Assert.AreEqual(HttpStatusCode.Conflict, Call("POST", "/api/Mailing/SMS/CancelCampaign?campaignId=88501", "").Status);
+            Call("POST", "/api/Mailing/SMS/CancelCampaign?campaignId=88502", "");
+            Assert.AreEqual(1, (int)TestAPIWeb.Sql("SELECT status FROM smscampaign WHERE id = 88502"));
+            StringAssert.Contains(Call("POST", "/api/Mailing/SMS/DeliveryCheck?idCampaign=88501", "[\"+3388000001\"]").Body, "Delivered");
+            StringAssert.Contains(Call("GET", "/api/Mailing/SMS/AddressDeliveries?address=%2B3388000001").Body, "Sent88");
+            Assert.AreEqual(HttpStatusCode.Forbidden, Call("GET", "/api/Mailing/SMS/Campaigns", token: "clerk-token").Status);
+        }
+
+        [TestMethod]
+        public void Sms_Account_SenderAuditedAndSignedStatement()
+        {
+            SmsAccount();
+            StringAssert.Contains(Call("PUT", "/api/Mailing/SMS/Account", "{\"SenderNameForSMS\":\"SHOP88\"}").Body, "\"SenderNameForSMS\":\"SHOP88\"");
+            Assert.AreEqual(HttpStatusCode.BadRequest, Call("PUT", "/api/Mailing/SMS/Account", "{\"SenderNameForSMS\":\"FAR TOO LONG NAME\"}").Status);
+            StringAssert.Contains(File.ReadAllText(Path.Combine(TestAPIWeb.Server.Daemon.Folder("Logs"), $"service-{System.DateTime.Now:yyyyMMdd}.log")), "→ SHOP88");
+            StringAssert.Contains(Call("GET", "/api/Mailing/SMS/Statistics").Body, "\"CreditsUsedTotal\":4");
+            var link = Call("GET", "/api/Mailing/SMS/ReportDownloadLink?from=2030-01-01&to=2030-01-31").Body.Trim('"');
+            var pdf = Call("GET", link, token: null);
+            Assert.AreEqual(HttpStatusCode.OK, pdf.Status);
+            StringAssert.StartsWith(pdf.Body, "%PDF");
+            StringAssert.Contains(pdf.Body, "Sent88");
+            Assert.AreEqual(HttpStatusCode.Forbidden, Call("GET", link.Substring(0, link.Length - 1) + "x", token: null).Status);
+        }
+
         [TestMethod]
         public void Photos_ListedSinceDate_AndServedResized()
         {

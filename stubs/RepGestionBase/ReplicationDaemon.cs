@@ -43,6 +43,7 @@ namespace RepGestionBase
             Config = new DaemonConfig { ZonePath = Folder("Zone") };
             IsTLR = (bool?)settings["Shop"]?["IsTLR"] ?? false;
             SqlPool = new RepGestionSQL.SqlConnectionsPool(connectionString);
+            Current = this;
         }
 
         /// <summary>A folder named in the settings' "Folders", created when absent.</summary>
