@@ -95,3 +95,83 @@ CREATE TABLE smsmessage (
     status varchar(30) NOT NULL,
     statusdate timestamp
 );
+
+-- Stores, currencies and payment modes (PolarisPlus; magasin is owned by lists, the sale tables by till:
+-- defined here as the dashboard reads them)
+CREATE TABLE monnaies (
+    no_monnaies bigint PRIMARY KEY,
+    code_int integer,
+    code_int_a varchar(3),
+    nom varchar(50),
+    symbole varchar(5)
+);
+
+CREATE TABLE magasin (
+    no_magasin bigint PRIMARY KEY,
+    code_magasin integer NOT NULL,
+    nom varchar(100),
+    ville varchar(100),
+    ordre integer NOT NULL DEFAULT 0,
+    no_monnaies bigint,
+    no_site bigint,
+    quarantaine integer NOT NULL DEFAULT 0,
+    t_lastmodif timestamp NOT NULL DEFAULT now()
+);
+
+CREATE TABLE reglement (
+    no_reglement bigint PRIMARY KEY,
+    type_reg varchar(10) NOT NULL,
+    libelle varchar(100),
+    quarantaine integer NOT NULL DEFAULT 0
+);
+
+CREATE TABLE entvte (
+    no_entvte bigserial PRIMARY KEY,
+    no_magasin bigint NOT NULL,
+    date_vte date NOT NULL,
+    libelle varchar(100),
+    quarantaine integer NOT NULL DEFAULT 0
+);
+
+CREATE TABLE ligvte (
+    no_ligvte bigserial PRIMARY KEY,
+    no_entvte bigint NOT NULL,
+    heure time NOT NULL DEFAULT now(),
+    annulation boolean NOT NULL DEFAULT false,
+    typevente integer NOT NULL DEFAULT 0
+);
+
+CREATE TABLE detvte (
+    no_detvte bigserial PRIMARY KEY,
+    no_ligvte bigint NOT NULL,
+    no_article bigint,
+    pvtttc numeric(12,2),
+    qt_vte numeric(12,3)
+);
+
+CREATE TABLE modreg (
+    no_modreg bigserial PRIMARY KEY,
+    no_ligvte bigint NOT NULL,
+    no_reglement bigint NOT NULL,
+    rg numeric(12,2),
+    quarantaine integer NOT NULL DEFAULT 0
+);
+
+-- Footfall counters (sens 0 in, 1 both, 2 out) and sales targets
+CREATE TABLE compterpassage (
+    no_compterpassage bigserial PRIMARY KEY,
+    no_magasin bigint NOT NULL,
+    date date NOT NULL,
+    heure time NOT NULL,
+    passage integer NOT NULL DEFAULT 0,
+    sens integer NOT NULL DEFAULT 0,
+    quarantaine integer NOT NULL DEFAULT 0
+);
+
+CREATE TABLE objectif (
+    no_objectif bigserial PRIMARY KEY,
+    no_magasin bigint NOT NULL,
+    date_vte date NOT NULL,
+    ca_prev numeric(12,2),
+    quarantaine integer NOT NULL DEFAULT 0
+);

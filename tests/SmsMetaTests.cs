@@ -1,4 +1,5 @@
 using System.IO;
+using System.Linq;
 using System.Net;
 using Microsoft.VisualStudio.TestTools.UnitTesting;
 
@@ -52,6 +53,32 @@ namespace ApiPolaris
             StringAssert.StartsWith(pdf.Body, "%PDF");
             StringAssert.Contains(pdf.Body, "Sent88");
             Assert.AreEqual(HttpStatusCode.Forbidden, Call("GET", link.Substring(0, link.Length - 1) + "x", token: null).Status);
+        }
+
+        [TestMethod]
+        public void PolarisPlus_StoresAndPeriodFigures()
+        {
+            TestAPIWeb.Sql(@"INSERT INTO monnaies VALUES (88001, 978, 'EUR', 'euro', 'E') ON CONFLICT DO NOTHING;
+                INSERT INTO magasin (no_magasin, code_magasin, nom, ordre, no_monnaies) VALUES (88081, 881, 'S1', 1, 88001), (88082, 882, 'S2', 2, 88001);
+                INSERT INTO reglement VALUES (88001, 'CB88', 'Carte', 0) ON CONFLICT DO NOTHING;
+                INSERT INTO entvte (no_entvte, no_magasin, date_vte, libelle) VALUES (88001, 88081, '2031-03-10', 'S1');
+                INSERT INTO ligvte (no_ligvte, no_entvte, heure, annulation) VALUES (88001, 88001, '10:15', false), (88002, 88001, '11:00', true);
+                INSERT INTO detvte (no_ligvte, pvtttc, qt_vte) VALUES (88001, 40, 2), (88002, 999, 1);
+                INSERT INTO modreg (no_ligvte, no_reglement, rg) VALUES (88001, 88001, 40);
+                INSERT INTO compterpassage (no_magasin, date, heure, passage, sens) VALUES (88081, '2031-03-10', '10:00', 9, 0), (88081, '2031-03-10', '10:00', 5, 2);
+                INSERT INTO objectif (no_magasin, date_vte, ca_prev) VALUES (88081, '2031-03-10', 100)");
+            var d = Call("GET", "/api/PolarisPlus/PolarisPlus/DescriptionSysteme").Body;
+            StringAssert.Contains(d, "\"Code\":-978,\"Nom\":\"Total\"");
+            StringAssert.Contains(d, "CB88");
+            var r = Call("GET", "/api/PolarisPlus/PolarisPlus/InfosPeriode?Periodes=" + System.Uri.EscapeDataString("[{\"CodePeriode\":\"J\",\"DateDebut\":\"2031-03-10\",\"DateFin\":\"2031-03-10\"}]"));
+            Assert.AreEqual(HttpStatusCode.OK, r.Status, r.Body);
+            var s1 = Newtonsoft.Json.Linq.JArray.Parse(r.Body).First(i => (int)i["CodeMagasin"] == 881);
+            Assert.AreEqual(40m, (decimal)s1["CAnetTTC"]);
+            Assert.AreEqual(1, (int)s1["NbTickets"]);
+            Assert.AreEqual(9, (int)s1["NbVisites"]);
+            Assert.AreEqual(100m, (decimal)s1["Objectif"]);
+            Assert.AreEqual(40m, (decimal)s1["DetailPaiements"][0]["Montant"]);
+            Assert.AreEqual(HttpStatusCode.Forbidden, Call("GET", "/api/PolarisPlus/PolarisPlus/DescriptionSysteme", token: "clerk-token").Status);
         }
 
         [TestMethod]
