@@ -58,7 +58,7 @@ namespace ApiPolaris
         [TestMethod]
         public void PolarisPlus_StoresAndPeriodFigures()
         {
-            TestAPIWeb.Sql(@"INSERT INTO monnaies VALUES (88001, 978, 'EUR', 'euro', 'E') ON CONFLICT DO NOTHING;
+            TestAPIWeb.Sql(@"INSERT INTO monnaies (no_monnaies, code_int, code_int_a, nom, symbole) VALUES (88001, 978, 'EUR', 'euro', 'E') ON CONFLICT DO NOTHING;
                 INSERT INTO magasin (no_magasin, code_magasin, nom, ordre, no_monnaies) VALUES (88081, 881, 'S1', 1, 88001), (88082, 882, 'S2', 2, 88001);
                 INSERT INTO reglement VALUES (88001, 'CB88', 'Carte', 0) ON CONFLICT DO NOTHING;
                 INSERT INTO entvte (no_entvte, no_magasin, date_vte, libelle) VALUES (88001, 88081, '2031-03-10', 'S1');
