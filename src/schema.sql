@@ -540,49 +540,9 @@ CREATE TABLE smsmessage (
     statusdate timestamp
 );
 
--- Stores and currencies (tables of catalog) as the dashboard reads them, payment modes, sales (tables of
--- till: defined here as the dashboard reads them)
+-- Stores and currencies (tables of catalog) as the dashboard reads them; sales and payments are till's tables
 ALTER TABLE monnaies ADD COLUMN code_int integer, ADD COLUMN nom varchar(50), ADD COLUMN symbole varchar(5);
 ALTER TABLE magasin ADD COLUMN ville varchar(100), ADD COLUMN ordre integer NOT NULL DEFAULT 0;
-
-CREATE TABLE reglement (
-    no_reglement bigint PRIMARY KEY,
-    type_reg varchar(10) NOT NULL,
-    libelle varchar(100),
-    quarantaine integer NOT NULL DEFAULT 0
-);
-
-CREATE TABLE entvte (
-    no_entvte bigserial PRIMARY KEY,
-    no_magasin bigint NOT NULL,
-    date_vte date NOT NULL,
-    libelle varchar(100),
-    quarantaine integer NOT NULL DEFAULT 0
-);
-
-CREATE TABLE ligvte (
-    no_ligvte bigserial PRIMARY KEY,
-    no_entvte bigint NOT NULL,
-    heure time NOT NULL DEFAULT now(),
-    annulation boolean NOT NULL DEFAULT false,
-    typevente integer NOT NULL DEFAULT 0
-);
-
-CREATE TABLE detvte (
-    no_detvte bigserial PRIMARY KEY,
-    no_ligvte bigint NOT NULL,
-    no_article bigint,
-    pvtttc numeric(12,2),
-    qt_vte numeric(12,3)
-);
-
-CREATE TABLE modreg (
-    no_modreg bigserial PRIMARY KEY,
-    no_ligvte bigint NOT NULL,
-    no_reglement bigint NOT NULL,
-    rg numeric(12,2),
-    quarantaine integer NOT NULL DEFAULT 0
-);
 
 -- Footfall counters (sens 0 in, 1 both, 2 out) and sales targets
 CREATE TABLE compterpassage (
@@ -668,77 +628,100 @@ CREATE TABLE dorrilix (
     t_lastmodif timestamp NOT NULL DEFAULT now()
 );
 
--- Loyalty cards of customers (points); no_magasin null = every store
-CREATE TABLE carteclient (
-    no_carte bigserial PRIMARY KEY,
-    code varchar(50) NOT NULL UNIQUE,
-    no_membre bigint,
-    no_magasin bigint,
-    points numeric(12,2) NOT NULL DEFAULT 0,
-    date_debut date,
-    date_fin date,
-    quarantaine integer NOT NULL DEFAULT 0,
-    t_lastmodif timestamp NOT NULL DEFAULT now()
-);
-
--- Prepaid cards
-CREATE TABLE cpcarte (
-    no_cpcarte bigserial PRIMARY KEY,
-    code varchar(50) NOT NULL UNIQUE,
-    montant numeric(12,2) NOT NULL DEFAULT 0,
-    solde numeric(12,2) NOT NULL DEFAULT 0,
-    no_membre bigint,
-    no_magasin bigint,
-    date_emission timestamp NOT NULL DEFAULT now(),
-    date_validite date,
-    quarantaine integer NOT NULL DEFAULT 0,
-    t_lastmodif timestamp NOT NULL DEFAULT now()
-);
-
--- Customer mailing lists and their members
-CREATE TABLE clidiffusion (
-    no_diffusion bigserial PRIMARY KEY,
-    libelle varchar(200),
+-- till
+-- Sales days, tickets (ligvte.signature: version, time, signature, previous signature, tab-separated), lines, payments
+CREATE TABLE entvte (
+    no_entvte bigserial PRIMARY KEY,
+    no_magasin bigint NOT NULL,
+    date_vte date NOT NULL DEFAULT CURRENT_DATE,
+    libelle varchar(100),
+    cloture boolean NOT NULL DEFAULT false,
+    protege boolean NOT NULL DEFAULT false,
+    mode_ecole boolean NOT NULL DEFAULT false,
     quarantaine integer NOT NULL DEFAULT 0
 );
 
-CREATE TABLE membre_diffusion (
-    no_diffusion bigint NOT NULL,
-    no_membre bigint NOT NULL,
-    PRIMARY KEY (no_diffusion, no_membre)
-);
-
--- Reservations (click and collect) of a web channel (prefix): etat 0 open, 1 prepaid, 9 cancelled
-CREATE TABLE cdeclient (
-    no_cdeclient bigserial PRIMARY KEY,
-    code varchar(30) NOT NULL UNIQUE,
-    prefix varchar(50) NOT NULL DEFAULT '',
-    refext varchar(100),
+CREATE TABLE ligvte (
+    no_ligvte bigserial PRIMARY KEY,
+    no_entvte bigint NOT NULL,
+    ndebit bigint NOT NULL,
+    heure timestamp NOT NULL DEFAULT now(),
+    no_caissier bigint,
+    no_carte bigint,
     no_membre bigint,
-    no_magasin bigint NOT NULL,
-    etat integer NOT NULL DEFAULT 0,
-    date_creation timestamp NOT NULL DEFAULT now(),
-    date_retrait date,
-    montant numeric(12,2) NOT NULL DEFAULT 0,
-    acompte numeric(12,2) NOT NULL DEFAULT 0,
-    t_lastmodif timestamp NOT NULL DEFAULT now()
+    montant numeric(14,2) NOT NULL DEFAULT 0,
+    typevente integer NOT NULL DEFAULT 0,
+    annulation boolean NOT NULL DEFAULT false,
+    nom_logiciel varchar(50),
+    tag varchar(100),
+    impression_email boolean NOT NULL DEFAULT false,
+    impression_demande boolean NOT NULL DEFAULT false,
+    signature text
 );
 
-CREATE TABLE detcdeclient (
-    no_detcdeclient bigserial PRIMARY KEY,
-    no_cdeclient bigint NOT NULL,
+CREATE TABLE detvte (
+    no_detvte bigserial PRIMARY KEY,
+    no_ligvte bigint NOT NULL,
     no_article bigint,
-    code_barre varchar(50) NOT NULL,
+    code_barre varchar(50),
     libelle varchar(200),
-    qte integer NOT NULL,
-    pu numeric(12,2) NOT NULL DEFAULT 0
+    qt_vte integer NOT NULL DEFAULT 1,
+    pvt numeric(14,2) NOT NULL DEFAULT 0,
+    pvtttc numeric(14,2) NOT NULL DEFAULT 0,
+    statut integer NOT NULL DEFAULT 0,
+    defectueux boolean NOT NULL DEFAULT false
 );
 
-CREATE TABLE reglcdeclient (
-    no_reglcdeclient bigserial PRIMARY KEY,
-    no_cdeclient bigint NOT NULL,
-    type varchar(20) NOT NULL,
-    montant numeric(12,2) NOT NULL,
-    reference varchar(100),
-    date timestamp NOT NULL DEFAULT now()
+-- Payment types (type_reg: "ESP", "CB", "BON", ...; taux: rate of the type's currency)
+CREATE TABLE reglement (
+    no_reglement bigint PRIMARY KEY,
+    type_reg varchar(20) NOT NULL,
+    libelle varchar(100),
+    taux numeric(14,6) NOT NULL DEFAULT 1
+);
+
+CREATE TABLE modreg (
+    no_modreg bigserial PRIMARY KEY,
+    no_ligvte bigint NOT NULL,
+    no_reglement bigint,
+    no_bon bigint,
+    rg numeric(14,2) NOT NULL DEFAULT 0,
+    rg_devise numeric(14,2),
+    quarantaine integer NOT NULL DEFAULT 0
+);
+
+-- NF525 audit log: each line signed with the line before it
+CREATE TABLE nf525_audit (
+    id integer NOT NULL,
+    terminal varchar(20) NOT NULL,
+    operation integer NOT NULL,
+    descriptif varchar(200),
+    horodatage timestamp NOT NULL,
+    informations text,
+    notes text,
+    utilisateur varchar(100),
+    derniere_signature text,
+    signature text NOT NULL,
+    PRIMARY KEY (terminal, id)
+);
+
+-- Printer stand-in: each print or e-mail of a document
+CREATE TABLE impression (
+    no_impression bigserial PRIMARY KEY,
+    date timestamp NOT NULL DEFAULT now(),
+    imprimante varchar(100),
+    document varchar(200),
+    raison text,
+    email varchar(200),
+    fichier text
+);
+
+-- Loyalty cards of customers (membre); catalogue tables (code, critcode, critmod, libtaille, article) and bon are catalog's and customers'
+CREATE TABLE carteclient (
+    no_carte bigint PRIMARY KEY,
+    no_membre bigint,
+    code varchar(50),
+    no_magasin bigint,
+    points numeric(14,2) NOT NULL DEFAULT 0,
+    date_fin date
 );

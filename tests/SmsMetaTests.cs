@@ -60,9 +60,9 @@ namespace ApiPolaris
         {
             TestAPIWeb.Sql(@"INSERT INTO monnaies (no_monnaies, code_int, code_int_a, nom, symbole) VALUES (88001, 978, 'EUR', 'euro', 'E') ON CONFLICT DO NOTHING;
                 INSERT INTO magasin (no_magasin, code_magasin, nom, ordre, no_monnaies) VALUES (88081, 881, 'S1', 1, 88001), (88082, 882, 'S2', 2, 88001);
-                INSERT INTO reglement VALUES (88001, 'CB88', 'Carte', 0) ON CONFLICT DO NOTHING;
+                INSERT INTO reglement (no_reglement, type_reg, libelle) VALUES (88001, 'CB88', 'Carte') ON CONFLICT DO NOTHING;
                 INSERT INTO entvte (no_entvte, no_magasin, date_vte, libelle) VALUES (88001, 88081, '2031-03-10', 'S1');
-                INSERT INTO ligvte (no_ligvte, no_entvte, heure, annulation) VALUES (88001, 88001, '10:15', false), (88002, 88001, '11:00', true);
+                INSERT INTO ligvte (no_ligvte, no_entvte, ndebit, heure, annulation) VALUES (88001, 88001, 1, '2031-03-10 10:15', false), (88002, 88001, 2, '2031-03-10 11:00', true);
                 INSERT INTO detvte (no_ligvte, pvtttc, qt_vte) VALUES (88001, 40, 2), (88002, 999, 1);
                 INSERT INTO modreg (no_ligvte, no_reglement, rg) VALUES (88001, 88001, 40);
                 INSERT INTO compterpassage (no_magasin, date, heure, passage, sens) VALUES (88081, '2031-03-10', '10:00', 9, 0), (88081, '2031-03-10', '10:00', 5, 2);

@@ -14,7 +14,7 @@ namespace piu_GestionStock.Metier.BaseSetup.MetierReglement
         public static List<WebConnectReglement> Load(ContexteMetier ctx)
         {
             var list = new List<WebConnectReglement>();
-            ctx.SQLReader("SELECT no_reglement, type_reg, libelle FROM reglement WHERE quarantaine = 0 ORDER BY type_reg, no_reglement", r =>
+            ctx.SQLReader("SELECT no_reglement, type_reg, libelle FROM reglement ORDER BY type_reg, no_reglement", r =>
                 list.Add(new WebConnectReglement { No = r.DataReader.GetInt64("no_reglement"), Type = r.DataReader.GetString("type_reg"), Libelle = r.DataReader.GetString("libelle") }));
             return list;
         }
