@@ -574,3 +574,43 @@ CREATE TABLE dorrilix (
     pv_vente numeric(12,2),
     t_lastmodif timestamp NOT NULL DEFAULT now()
 );
+
+-- Loyalty cards of customers (points); no_magasin null = every store
+CREATE TABLE carteclient (
+    no_carte bigserial PRIMARY KEY,
+    code varchar(50) NOT NULL UNIQUE,
+    no_membre bigint,
+    no_magasin bigint,
+    points numeric(12,2) NOT NULL DEFAULT 0,
+    date_debut date,
+    date_fin date,
+    quarantaine integer NOT NULL DEFAULT 0,
+    t_lastmodif timestamp NOT NULL DEFAULT now()
+);
+
+-- Prepaid cards
+CREATE TABLE cpcarte (
+    no_cpcarte bigserial PRIMARY KEY,
+    code varchar(50) NOT NULL UNIQUE,
+    montant numeric(12,2) NOT NULL DEFAULT 0,
+    solde numeric(12,2) NOT NULL DEFAULT 0,
+    no_membre bigint,
+    no_magasin bigint,
+    date_emission timestamp NOT NULL DEFAULT now(),
+    date_validite date,
+    quarantaine integer NOT NULL DEFAULT 0,
+    t_lastmodif timestamp NOT NULL DEFAULT now()
+);
+
+-- Customer mailing lists and their members
+CREATE TABLE clidiffusion (
+    no_diffusion bigserial PRIMARY KEY,
+    libelle varchar(200),
+    quarantaine integer NOT NULL DEFAULT 0
+);
+
+CREATE TABLE membre_diffusion (
+    no_diffusion bigint NOT NULL,
+    no_membre bigint NOT NULL,
+    PRIMARY KEY (no_diffusion, no_membre)
+);

@@ -90,5 +90,61 @@ namespace ApiPolaris
             StringAssert.Contains(r.Body, "Q801");
             Assert.IsFalse(r.Body.Contains("Q802"));
         }
+        const string W = "/api/WebConnect/Clients/";
+        const string Web = "webshop-token", Off = "webshop-off-token";
+
+        [TestMethod]
+        public void WebConnectClientsEtFidelite()
+        {
+            var r = Call("POST", W + "Client", "{\"RefsExt\":[\"T7-1\"],\"Nom\":\"Leroy\",\"Mail\":\"t7-1@example.org\"}", Web);
+            Assert.AreEqual(HttpStatusCode.OK, r.Status, r.Body);
+            long no = (long)Sql("SELECT no_membre FROM membre_refext WHERE prefix = 'WEB' AND refext = 'T7-1'");
+            Sql($"INSERT INTO carteclient (code, no_membre, no_magasin, points, date_fin) VALUES ('T7-OLD', {no}, 1, 5, '2020-01-01'), ('T7-CF', {no}, 1, 100, NULL);" +
+                $"INSERT INTO clidiffusion (no_diffusion, libelle) VALUES (8701, 'T7 liste'); INSERT INTO membre_diffusion VALUES (8701, {no});");
+            StringAssert.Contains(Call("GET", W + "Clients?Nom=Leroy", null, Web).Body, "T7-CF");
+            // without a card code, the first card valid today is changed (the expired one is skipped)
+            r = Call("PUT", W + "ClientCarte?RefsExt=T7-1", "{\"Ajout\":-30}", Web);
+            Assert.AreEqual(HttpStatusCode.OK, r.Status, r.Body);
+            Assert.AreEqual(70m, Sql("SELECT points FROM carteclient WHERE code = 'T7-CF'"));
+            Assert.AreEqual(5m, Sql("SELECT points FROM carteclient WHERE code = 'T7-OLD'"));
+            Assert.AreEqual(HttpStatusCode.NotFound, Call("PUT", W + "ClientCarte?RefsExt=T7-1&codeCarte=T7-NONE", "{\"Points\":1}", Web).Status);
+            StringAssert.Contains(Call("GET", W + "Diffusion", null, Web).Body, "\"Libelle\":\"T7 liste\",\"NbClients\":1");
+            // deletion anonymises and quarantines the account
+            r = Call("DELETE", "/api/WebConnect/Clients?RefsExt=T7-1", null, Web);
+            Assert.AreEqual(HttpStatusCode.OK, r.Status, r.Body);
+            Assert.AreEqual(1, Sql($"SELECT quarantaine FROM membre WHERE no_membre = {no} AND nom IS NULL AND email IS NULL"));
+        }
+
+        [TestMethod]
+        public void WebConnectClientsRegles()
+        {
+            // e-mails are exported by this channel: an account without one is refused
+            Assert.AreEqual(HttpStatusCode.BadRequest, Call("POST", W + "Client", "{\"RefsExt\":[\"T7-2\"],\"Nom\":\"SansMail\"}", Web).Status);
+            Assert.AreEqual(HttpStatusCode.NotFound, Call("GET", W + "Client?No=987654321", null, Web).Status);
+            // every flag off: each endpoint refuses
+            foreach (var (m, u) in new[] { ("GET", "Clients"), ("GET", "Client?No=1"), ("POST", "Client"), ("PUT", "ClientCarte?No=1"), ("GET", "Diffusion"),
+                ("GET", "Bons"), ("GET", "Bon?codeBon=x"), ("POST", "Bon"), ("GET", "CartePrePayes"), ("GET", "CartePrePaye?codeCarte=x") })
+                Assert.AreEqual(HttpStatusCode.Forbidden, Call(m, W + u, m == "GET" ? null : "{\"Mail\":\"t7-x@example.org\",\"Ajout\":1}", Off).Status, u);
+            Assert.AreEqual(HttpStatusCode.Forbidden, Call("DELETE", "/api/WebConnect/Clients?No=1", null, Off).Status);
+        }
+
+        [TestMethod]
+        public void WebConnectBonsEtCartesPrepayees()
+        {
+            Call("POST", W + "Client", "{\"RefsExt\":[\"T7-3\"],\"Nom\":\"Petit\",\"Mail\":\"t7-3@example.org\"}", Web);
+            var r = Call("POST", W + "Bon", "{\"Code\":\"T7-B1\",\"Type\":1,\"Montant\":40,\"Client\":{\"RefsExt\":[\"T7-3\"]}}", Web);
+            Assert.AreEqual(HttpStatusCode.OK, r.Status, r.Body);
+            StringAssert.Contains(r.Body, "\"RefsExtClient\":[\"T7-3\"]");
+            Assert.AreEqual(40m, Sql("SELECT solde FROM bon WHERE code = 'T7-B1'"));
+            // the same code twice, and an unknown customer, are refused
+            Assert.AreEqual(HttpStatusCode.InternalServerError, Call("POST", W + "Bon", "{\"Code\":\"T7-B1\",\"Montant\":5}", Web).Status);
+            Assert.AreEqual(HttpStatusCode.NotFound, Call("POST", W + "Bon", "{\"Montant\":5,\"Client\":{\"RefsExt\":[\"T7-none\"]}}", Web).Status);
+            StringAssert.Contains(Call("GET", W + "Bon?codeBon=T7-B1", null, Web).Body, "\"Montant\":40");
+            StringAssert.Contains(Call("GET", W + "Bons?derniereModifDate=2000-01-01&Nb=1000", null, Web).Body, "T7-B1");
+            Sql("INSERT INTO cpcarte (code, montant, solde) VALUES ('T7-CP', 100, 60)");
+            StringAssert.Contains(Call("GET", W + "CartePrePaye?codeCarte=T7-CP", null, Web).Body, "\"Solde\":60");
+            StringAssert.Contains(Call("GET", W + "CartePrePayes?derniereModifDate=2000-01-01&Nb=1000", null, Web).Body, "T7-CP");
+            Assert.AreEqual(HttpStatusCode.NotFound, Call("GET", W + "CartePrePaye?codeCarte=T7-none", null, Web).Status);
+        }
     }
 }

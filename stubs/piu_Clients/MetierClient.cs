@@ -187,5 +187,100 @@ namespace piu_Clients
             }
         }
         #endregion
+        #region WebConnect
+        public class WebConnectFiltreClient : FiltreClient
+        {
+            /// <summary>Also export the e-mail addresses.</summary>
+            public bool? ExEmail { get; set; }
+        }
+
+        public class WebConnectClientId : ClientFiche
+        {
+            public long? GetNoMembre(ContexteMetier ctx, RepCommon.WebConnectConfig cfg) => GetNoMembre(ctx, cfg.Prefix);
+        }
+
+        public class WebConnectClientUpdateable : WebConnectClientId
+        {
+            public void UpdateMetierClient(ContexteMetier ctx, MetierClient existing, RepCommon.WebConnectConfig cfg) => Ecrire(ctx, existing, cfg.Prefix, cfg.NoMagasin);
+        }
+
+        /// <summary>A change of the points of a loyalty card: a new balance, or points to add (negative to take off).</summary>
+        public class WebConnectCarteFideliteModification
+        {
+            public decimal? Points;
+            public decimal? Ajout;
+
+            public void Update(ContexteMetier ctx, MetierCarteClient carte)
+            {
+                if (Points == null && Ajout == null)
+                    throw new LoadResources.LException("Précisez le nouveau nombre de points ou les points à ajouter");
+                carte.Points = Points ?? carte.Points + Ajout.Value;
+                ctx.SqlGet<int>("UPDATE carteclient SET points = {0}, t_lastmodif = now() WHERE no_carte = {1}", carte.Points, carte.GetCarteClientNoCarte());
+            }
+        }
+
+        public class WebConnectClient : ClientExport
+        {
+            public List<piu_GestionStock.Metier.Vente.MetierBon.WebConnectBonClient> Bons;
+            public List<MetierCarteClient> Cartes;
+
+            public static PagedResult<WebConnectClient> Load(ContexteMetier ctx, RepCommon.WebConnectConfig cfg, WebConnectFiltreClient filtre, PagerConfig pager, bool withBons, bool withEmail)
+            {
+                var args = new List<object>();
+                string where = Filtrer(filtre, args);
+                if (cfg.NoMagasinsClients != null && cfg.NoMagasinsClients.Count > 0) { where += " AND no_magasin = ANY({" + args.Count + "})"; args.Add(cfg.NoMagasinsClients.ToArray()); }
+                return Load<WebConnectClient>(ctx, cfg.Prefix, where, args, pager, withEmail, c => c.Completer(ctx, cfg, withBons));
+            }
+
+            public static WebConnectClient Load(ContexteMetier ctx, RepCommon.WebConnectConfig cfg, long noMembre, bool withBons)
+                => Load<WebConnectClient>(ctx, cfg.Prefix, "no_membre = {0}", new List<object> { noMembre }, null, cfg.ExportClientsMail, c => c.Completer(ctx, cfg, withBons)).Items.FirstOrDefault();
+
+            private void Completer(ContexteMetier ctx, RepCommon.WebConnectConfig cfg, bool withBons)
+            {
+                Cartes = MetierCarteClient.LoadFromCarteClient(ctx, null, No, null);
+                if (withBons)
+                    Bons = piu_GestionStock.Metier.Vente.MetierBon.WebConnectBonClient.Load(ctx, cfg, No, null, null, false, false, PagerConfig.All).Items;
+            }
+        }
+        #endregion
+    }
+
+    /// <summary>A loyalty card of a customer: a row of table carteclient.</summary>
+    public class MetierCarteClient
+    {
+        public long No;
+        public string Code;
+        public long? NoMembre, NoMagasin;
+        public decimal Points;
+        public DateTime? DateDebut, DateFin;
+        public int Quarantaine;
+
+        public long GetCarteClientNoCarte() => No;
+        public long? GetCarteClientNoMembre() => NoMembre;
+
+        /// <summary>Cards by number, customer, store and/or code.</summary>
+        public static List<MetierCarteClient> LoadFromCarteClient(ContexteMetier ctx, long? noCarte, long? noMembre, long? noMagasin = null, string strCode = null)
+        {
+            var args = new List<object>();
+            string where = "TRUE";
+            if (noCarte != null) { where += " AND no_carte = {" + args.Count + "}"; args.Add(noCarte.Value); }
+            if (noMembre != null) { where += " AND no_membre = {" + args.Count + "}"; args.Add(noMembre.Value); }
+            if (noMagasin != null) { where += " AND no_magasin = {" + args.Count + "}"; args.Add(noMagasin.Value); }
+            if (strCode != null) { where += " AND code = {" + args.Count + "}"; args.Add(strCode.Trim()); }
+            var list = new List<MetierCarteClient>();
+            using (var cmd = ctx.Command("SELECT no_carte, code, no_membre, no_magasin, points, date_debut, date_fin, quarantaine FROM carteclient WHERE " + where + " ORDER BY no_carte", args.ToArray()))
+            using (var rd = cmd.ExecuteReader())
+            {
+                var r = new DataVega(rd);
+                while (rd.Read())
+                    list.Add(new MetierCarteClient { No = r.Get<long>("no_carte"), Code = r.Get<string>("code"), NoMembre = r.Get<long?>("no_membre"), NoMagasin = r.Get<long?>("no_magasin"),
+                        Points = r.Get<decimal>("points"), DateDebut = r.Get<DateTime?>("date_debut"), DateFin = r.Get<DateTime?>("date_fin"), Quarantaine = r.Get<int>("quarantaine") });
+            }
+            return list;
+        }
+
+        /// <summary>Usable in this store on this date: not quarantined, of this store or of every store, within its dates.</summary>
+        public bool IsCarteValide(long noMagasin, DateTime date)
+            => Quarantaine == 0 && (NoMagasin == null || NoMagasin == 0 || NoMagasin == noMagasin) && (DateDebut == null || DateDebut.Value.Date <= date.Date) && (DateFin == null || DateFin.Value.Date >= date.Date);
     }
 }

@@ -41,6 +41,10 @@ namespace piu_Clients
         }
 
         /// <summary>A column value or the type's default for SQL NULL.</summary>
-        public static T Get<T>(this DataVega r, string name) => ContexteMetier.Convert<T>(r.GetValue(name));
+        public static T Get<T>(this DataVega r, string name)
+        {
+            object v = r.GetValue(name);
+            return ContexteMetier.Convert<T>(v is DateOnly d ? d.ToDateTime(TimeOnly.MinValue) : v);
+        }
     }
 }
