@@ -614,3 +614,38 @@ CREATE TABLE membre_diffusion (
     no_membre bigint NOT NULL,
     PRIMARY KEY (no_diffusion, no_membre)
 );
+
+-- Reservations (click and collect) of a web channel (prefix): etat 0 open, 1 prepaid, 9 cancelled
+CREATE TABLE cdeclient (
+    no_cdeclient bigserial PRIMARY KEY,
+    code varchar(30) NOT NULL UNIQUE,
+    prefix varchar(50) NOT NULL DEFAULT '',
+    refext varchar(100),
+    no_membre bigint,
+    no_magasin bigint NOT NULL,
+    etat integer NOT NULL DEFAULT 0,
+    date_creation timestamp NOT NULL DEFAULT now(),
+    date_retrait date,
+    montant numeric(12,2) NOT NULL DEFAULT 0,
+    acompte numeric(12,2) NOT NULL DEFAULT 0,
+    t_lastmodif timestamp NOT NULL DEFAULT now()
+);
+
+CREATE TABLE detcdeclient (
+    no_detcdeclient bigserial PRIMARY KEY,
+    no_cdeclient bigint NOT NULL,
+    no_article bigint,
+    code_barre varchar(50) NOT NULL,
+    libelle varchar(200),
+    qte integer NOT NULL,
+    pu numeric(12,2) NOT NULL DEFAULT 0
+);
+
+CREATE TABLE reglcdeclient (
+    no_reglcdeclient bigserial PRIMARY KEY,
+    no_cdeclient bigint NOT NULL,
+    type varchar(20) NOT NULL,
+    montant numeric(12,2) NOT NULL,
+    reference varchar(100),
+    date timestamp NOT NULL DEFAULT now()
+);
