@@ -248,14 +248,14 @@ namespace piu_Clients
     /// <summary>A loyalty card of a customer: a row of table carteclient.</summary>
     public class MetierCarteClient
     {
-        public long No;
+        public long NoCarte;
         public string Code;
         public long? NoMembre, NoMagasin;
         public decimal Points;
         public DateTime? DateDebut, DateFin;
         public int Quarantaine;
 
-        public long GetCarteClientNoCarte() => No;
+        public long GetCarteClientNoCarte() => NoCarte;
         public long? GetCarteClientNoMembre() => NoMembre;
 
         /// <summary>Cards by number, customer, store and/or code.</summary>
@@ -273,7 +273,7 @@ namespace piu_Clients
             {
                 var r = new DataVega(rd);
                 while (rd.Read())
-                    list.Add(new MetierCarteClient { No = r.Get<long>("no_carte"), Code = r.Get<string>("code"), NoMembre = r.Get<long?>("no_membre"), NoMagasin = r.Get<long?>("no_magasin"),
+                    list.Add(new MetierCarteClient { NoCarte = r.Get<long>("no_carte"), Code = r.Get<string>("code"), NoMembre = r.Get<long?>("no_membre"), NoMagasin = r.Get<long?>("no_magasin"),
                         Points = r.Get<decimal>("points"), DateDebut = r.Get<DateTime?>("date_debut"), DateFin = r.Get<DateTime?>("date_fin"), Quarantaine = r.Get<int>("quarantaine") });
             }
             return list;
