@@ -628,6 +628,81 @@ CREATE TABLE dorrilix (
     t_lastmodif timestamp NOT NULL DEFAULT now()
 );
 
+-- Loyalty cards of customers (points); no_magasin null = every store
+CREATE TABLE carteclient (
+    no_carte bigserial PRIMARY KEY,
+    no_membre bigint,
+    code varchar(50) UNIQUE,
+    no_magasin bigint,
+    points numeric(12,2) NOT NULL DEFAULT 0,
+    date_fin date,
+    date_debut date,
+    quarantaine integer NOT NULL DEFAULT 0,
+    t_lastmodif timestamp NOT NULL DEFAULT now()
+);
+
+-- Prepaid cards
+CREATE TABLE cpcarte (
+    no_cpcarte bigserial PRIMARY KEY,
+    code varchar(50) NOT NULL UNIQUE,
+    montant numeric(12,2) NOT NULL DEFAULT 0,
+    solde numeric(12,2) NOT NULL DEFAULT 0,
+    no_membre bigint,
+    no_magasin bigint,
+    date_emission timestamp NOT NULL DEFAULT now(),
+    date_validite date,
+    quarantaine integer NOT NULL DEFAULT 0,
+    t_lastmodif timestamp NOT NULL DEFAULT now()
+);
+
+-- Customer mailing lists and their members
+CREATE TABLE clidiffusion (
+    no_diffusion bigserial PRIMARY KEY,
+    libelle varchar(200),
+    quarantaine integer NOT NULL DEFAULT 0
+);
+
+CREATE TABLE membre_diffusion (
+    no_diffusion bigint NOT NULL,
+    no_membre bigint NOT NULL,
+    PRIMARY KEY (no_diffusion, no_membre)
+);
+
+-- Reservations (click and collect) of a web channel (prefix): etat 0 open, 1 prepaid, 9 cancelled
+CREATE TABLE cdeclient (
+    no_cdeclient bigserial PRIMARY KEY,
+    code varchar(30) NOT NULL UNIQUE,
+    prefix varchar(50) NOT NULL DEFAULT '',
+    refext varchar(100),
+    no_membre bigint,
+    no_magasin bigint NOT NULL,
+    etat integer NOT NULL DEFAULT 0,
+    date_creation timestamp NOT NULL DEFAULT now(),
+    date_retrait date,
+    montant numeric(12,2) NOT NULL DEFAULT 0,
+    acompte numeric(12,2) NOT NULL DEFAULT 0,
+    t_lastmodif timestamp NOT NULL DEFAULT now()
+);
+
+CREATE TABLE detcdeclient (
+    no_detcdeclient bigserial PRIMARY KEY,
+    no_cdeclient bigint NOT NULL,
+    no_article bigint,
+    code_barre varchar(50) NOT NULL,
+    libelle varchar(200),
+    qte integer NOT NULL,
+    pu numeric(12,2) NOT NULL DEFAULT 0
+);
+
+CREATE TABLE reglcdeclient (
+    no_reglcdeclient bigserial PRIMARY KEY,
+    no_cdeclient bigint NOT NULL,
+    type varchar(20) NOT NULL,
+    montant numeric(12,2) NOT NULL,
+    reference varchar(100),
+    date timestamp NOT NULL DEFAULT now()
+);
+
 -- till
 -- Sales days, tickets (ligvte.signature: version, time, signature, previous signature, tab-separated), lines, payments
 CREATE TABLE entvte (
@@ -716,12 +791,4 @@ CREATE TABLE impression (
     fichier text
 );
 
--- Loyalty cards of customers (membre); catalogue tables (code, critcode, critmod, libtaille, article) and bon are catalog's and customers'
-CREATE TABLE carteclient (
-    no_carte bigint PRIMARY KEY,
-    no_membre bigint,
-    code varchar(50),
-    no_magasin bigint,
-    points numeric(14,2) NOT NULL DEFAULT 0,
-    date_fin date
-);
+-- Catalogue tables (code, critcode, critmod, libtaille, article) are catalog's; carteclient and bon are customers'
