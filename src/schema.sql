@@ -792,3 +792,18 @@ CREATE TABLE impression (
 );
 
 -- Catalogue tables (code, critcode, critmod, libtaille, article) are catalog's; carteclient and bon are customers'
+
+-- Central exchange (Meta): movement tables as rfid defines them (IF NOT EXISTS: rfid's section holds them),
+-- suppliers as rfid/imports define them, and a last-change date on the reference tables it sends
+CREATE SEQUENCE IF NOT EXISTS mvt_seq;
+CREATE TABLE IF NOT EXISTS mvtmagasin (no_mvtmagasin bigint PRIMARY KEY, no_mvtent bigint, code_ent bigint, typeent integer NOT NULL, soustypemvt integer NOT NULL DEFAULT 0,
+    no_magasin bigint, no_magasinlien bigint, lien bigint, tag varchar(100), libelle varchar(200), no_collection bigint, no_barreent bigint,
+    date_mvt timestamp NOT NULL DEFAULT now(), datecreate timestamp NOT NULL DEFAULT now(), isnotmaj boolean NOT NULL DEFAULT false,
+    annulation boolean NOT NULL DEFAULT false, quarantaine integer NOT NULL DEFAULT 0, maj integer NOT NULL DEFAULT 2,
+    t_qt_cde integer NOT NULL DEFAULT 0, t_qt_mvtcde integer NOT NULL DEFAULT 0, t_qt_a integer NOT NULL DEFAULT 0, t_lastmodif timestamp NOT NULL DEFAULT now());
+CREATE TABLE IF NOT EXISTS mvtmagasindet (no_mvtmagasindet bigserial PRIMARY KEY, no_mvtmagasin bigint, no_article bigint, qte integer NOT NULL DEFAULT 0,
+    qte_cde integer NOT NULL DEFAULT 0, pva numeric(12,2), t_lastmodif timestamp NOT NULL DEFAULT now());
+CREATE TABLE IF NOT EXISTS fournisseur (no_fournisseur bigint PRIMARY KEY, nom varchar(100));
+ALTER TABLE fournisseur ADD COLUMN IF NOT EXISTS t_lastmodif timestamp NOT NULL DEFAULT now();
+ALTER TABLE grille_taille ADD COLUMN IF NOT EXISTS t_lastmodif timestamp NOT NULL DEFAULT now();
+ALTER TABLE clidiffusion ADD COLUMN IF NOT EXISTS t_lastmodif timestamp NOT NULL DEFAULT now();

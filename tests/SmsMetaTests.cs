@@ -81,6 +81,62 @@ namespace ApiPolaris
             Assert.AreEqual(HttpStatusCode.Forbidden, Call("GET", "/api/PolarisPlus/PolarisPlus/DescriptionSysteme", token: "clerk-token").Status);
         }
 
+        static void MetaData()
+        {
+            TestAPIWeb.Sql(@"INSERT INTO magasin (no_magasin, code_magasin, nom) VALUES (88091, 891, 'M1') ON CONFLICT DO NOTHING;
+                INSERT INTO classification (no_classification, libelle, t_lastmodif) VALUES (88010, 'C88', '2032-01-01') ON CONFLICT DO NOTHING;
+                INSERT INTO modele (no_modele, code_modele, libelle, no_classification) VALUES (88500, 'M88', 'Modele 88', 88010) ON CONFLICT DO NOTHING;
+                INSERT INTO critmod (no_critmod, no_modele, coderef, t_lastmodif) VALUES (88501, 88500, '001', '2032-01-02') ON CONFLICT DO NOTHING;
+                INSERT INTO libtaille (no_libtaille, libelle, ordre) VALUES (88001, 'T88', 1) ON CONFLICT DO NOTHING;
+                INSERT INTO article (no_article, no_critmod, no_magasin, no_libtaille, stock) VALUES (88601, 88501, 88081, 88001, 3), (88602, 88501, 88091, 88001, 9) ON CONFLICT DO NOTHING;
+                INSERT INTO code (no_code, code) VALUES (88001, '8800000000017') ON CONFLICT DO NOTHING;
+                INSERT INTO critcode (no_code, no_critmod, no_libtaille) SELECT 88001, 88501, 88001 WHERE NOT EXISTS (SELECT 1 FROM critcode WHERE no_code = 88001);
+                INSERT INTO reglement (no_reglement, type_reg, libelle) VALUES (88002, 'ESP88', 'Especes') ON CONFLICT DO NOTHING;
+                INSERT INTO membre (no_membre, nom, t_lastmodif) VALUES (88701, 'Client88', '2032-01-03') ON CONFLICT DO NOTHING");
+        }
+
+        [TestMethod]
+        public void Meta_ServerStateReferencesAndModels()
+        {
+            MetaData();
+            StringAssert.Contains(Call("GET", "/api/Meta/Structure/EtatServeur?LicenceID=LIC-88").Body, "\"NoMagasins\":[88081,88082]");
+            Assert.AreEqual(HttpStatusCode.NotFound, Call("GET", "/api/Meta/Structure/EtatServeur?LicenceID=LIC-XX").Status);
+            var cls = Call("GET", "/api/Meta/Structure/Classifications?DateModif=2032-01-01").Body;
+            Assert.AreEqual("[{\"No\":88010,\"Libelle\":\"C88\",\"DerniereModification\":\"2032-01-01T00:00:00\"}]", cls);
+            var models = Newtonsoft.Json.Linq.JArray.Parse(Call("GET", "/api/Meta/Referencier/Modele?Gencod=8800000000017&NoMagasins=88081,88082").Body);
+            Assert.AreEqual(88501L, (long)models[0]["NoCritmod"]);
+            Assert.AreEqual(3, (int)models[0]["Tailles"][0]["Stock"], "only the server's stores count");
+            Assert.AreEqual("[]", Call("GET", "/api/Meta/Referencier/Modeles?DateModif=2032-01-03&NoMagasins=88081").Body);
+            StringAssert.Contains(Call("GET", "/api/Meta/Client/Clients?DateRef=2032-01-02").Body, "Client88");
+            Assert.AreEqual(HttpStatusCode.Forbidden, Call("GET", "/api/Meta/Client/Clients", token: "clerk-token").Status);
+        }
+
+        [TestMethod]
+        public void Meta_ImportsCustomersSalesMovementsFootfallStock()
+        {
+            MetaData();
+            Call("PUT", "/api/Meta/Client/Clients", "[{\"NoMembre\":88701,\"Nom\":\"Client88\",\"Ville\":\"Lille88\"},{\"Nom\":\"New88\"}]");
+            Assert.AreEqual("Lille88", TestAPIWeb.Sql("SELECT ville FROM membre WHERE no_membre = 88701"));
+            Assert.AreEqual(88081L, TestAPIWeb.Sql("SELECT no_magasin FROM membre WHERE nom = 'New88'"));
+            Assert.AreEqual(HttpStatusCode.BadRequest, Call("PUT", "/api/Meta/Client/Client", "{\"Prenom\":\"x\"}").Status);
+            var ticket = "{\"Date\":\"2032-02-01T10:00:00\",\"Tag\":\"V88\",\"Lignes\":[{\"NoArticle\":88601,\"Qte\":1,\"PvTTC\":25}],\"Reglements\":[{\"TypeReg\":\"ESP88\",\"Montant\":MT}]}";
+            Assert.AreEqual(HttpStatusCode.BadRequest, Call("PUT", "/api/Meta/Mouvement/Vente", ticket.Replace("MT", "20")).Status);
+            Call("PUT", "/api/Meta/Mouvement/Vente", ticket.Replace("MT", "25"));
+            Call("PUT", "/api/Meta/Mouvement/Vente", ticket.Replace("MT", "25"));
+            Assert.AreEqual(1L, TestAPIWeb.Sql("SELECT count(*) FROM ligvte WHERE tag = 'V88'"));
+            var mvt = "{\"Tag\":\"ZZ88\",\"Type\":32,\"NoMagasin\":88081,\"Lignes\":[{\"NoArticle\":88601,\"Qte\":5}]}";
+            Assert.AreEqual(HttpStatusCode.OK, Call("PUT", "/api/Meta/Mouvement/Mouvement", mvt, token: null).Status);
+            Call("PUT", "/api/Meta/Mouvement/Mouvement", mvt, token: null);
+            Assert.AreEqual(7, TestAPIWeb.Sql("SELECT stock FROM article WHERE no_article = 88601"), "3 - 1 sold + 5 received once");
+            StringAssert.Contains(Call("POST", "/api/Meta/Mouvement/Mouvement", "\"ZZ87\"").Body, "\"Tag\":\"ZZ88\"");
+            Call("PUT", "/api/Meta/Mouvement/Passage", "[{\"Date\":\"2032-02-01\",\"Heure\":\"10:00:00\",\"Nombre\":4}]");
+            Call("PUT", "/api/Meta/Mouvement/Passage", "[{\"Date\":\"2032-02-01\",\"Heure\":\"10:00:00\",\"Nombre\":6}]");
+            Assert.AreEqual(6L, TestAPIWeb.Sql("SELECT sum(passage) FROM compterpassage WHERE no_magasin = 88081 AND date = '2032-02-01'"));
+            Call("PUT", "/api/Meta/Mouvement/Stock", "{\"Stocks\":[{\"NoArticle\":88601,\"Stock\":2}]}");
+            Assert.AreEqual(2, TestAPIWeb.Sql("SELECT stock FROM article WHERE no_article = 88601"));
+            Assert.AreEqual(HttpStatusCode.NotFound, Call("PUT", "/api/Meta/Mouvement/Stock", "{\"Stocks\":[{\"NoArticle\":88602,\"Stock\":1}]}").Status);
+        }
+
         [TestMethod]
         public void Photos_ListedSinceDate_AndServedResized()
         {

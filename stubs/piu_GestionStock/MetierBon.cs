@@ -143,7 +143,7 @@ namespace piu_Ventes
 namespace piu_GestionStock.Metier
 {
     /// <summary>Customer mailing lists: table clidiffusion, members in membre_diffusion.</summary>
-    public class MetierCliDiffusion
+    public partial class MetierCliDiffusion
     {
         public class WebConnecListDiffusionId
         {

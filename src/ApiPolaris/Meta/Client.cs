@@ -1,8 +1,8 @@
 namespace ApiPolaris.Meta
 {
     using EmbeddedHttpServer.Utils;
-    using piu_Systeme.MetaCentral;
-    using piu_Clients.MetierClient;
+    using static piu_Systeme.MetaCentral;
+    using static piu_Clients.MetierClient;
     using RepDaemon.WebService2;
     using RepGestionBase;
     using System.Collections.Generic;
