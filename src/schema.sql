@@ -514,6 +514,59 @@ CREATE TABLE listesequencephoto (
     PRIMARY KEY (no_sequencephoto, no_photo)
 );
 
+-- SMS gateway stand-in (Zalvaren.PolarisMailing): accounts, campaigns (status: 0 draft, 1 canceled,
+-- 2 completed, 3 ready, 4 sending, 5 running, 6 error) and their messages
+CREATE TABLE smsaccount (
+    code varchar(50) PRIMARY KEY,
+    apikey varchar(64) NOT NULL,
+    sendername varchar(11),
+    credits integer NOT NULL DEFAULT 0
+);
+
+CREATE TABLE smscampaign (
+    id bigserial PRIMARY KEY,
+    accountcode varchar(50) NOT NULL,
+    name varchar(200),
+    message text,
+    creationdate timestamp NOT NULL DEFAULT now(),
+    planneddate timestamp,
+    senddate timestamp,
+    isadvertising boolean NOT NULL DEFAULT false,
+    status integer NOT NULL DEFAULT 0,
+    creditused integer NOT NULL DEFAULT 0
+);
+
+CREATE TABLE smsmessage (
+    id bigserial PRIMARY KEY,
+    idcampaign bigint NOT NULL,
+    address varchar(30) NOT NULL,
+    status varchar(30) NOT NULL,
+    statusdate timestamp
+);
+
+-- Stores and currencies (tables of catalog) as the dashboard reads them; sales and payments are till's tables
+ALTER TABLE monnaies ADD COLUMN code_int integer, ADD COLUMN nom varchar(50), ADD COLUMN symbole varchar(5);
+ALTER TABLE magasin ADD COLUMN ville varchar(100), ADD COLUMN ordre integer NOT NULL DEFAULT 0;
+
+-- Footfall counters (sens 0 in, 1 both, 2 out) and sales targets
+CREATE TABLE compterpassage (
+    no_compterpassage bigserial PRIMARY KEY,
+    no_magasin bigint NOT NULL,
+    date date NOT NULL,
+    heure time NOT NULL,
+    passage integer NOT NULL DEFAULT 0,
+    sens integer NOT NULL DEFAULT 0,
+    quarantaine integer NOT NULL DEFAULT 0
+);
+
+CREATE TABLE objectif (
+    no_objectif bigserial PRIMARY KEY,
+    no_magasin bigint NOT NULL,
+    date_vte date NOT NULL,
+    ca_prev numeric(12,2),
+    quarantaine integer NOT NULL DEFAULT 0
+);
+
 -- customers
 -- Customer accounts (members); quarantaine 1 = marked for deletion (anonymised)
 CREATE TABLE membre (
@@ -609,6 +662,81 @@ CREATE TABLE maintenanceaccess (
     opened timestamp NOT NULL DEFAULT now()
 );
 
+-- Loyalty cards of customers (points); no_magasin null = every store
+CREATE TABLE carteclient (
+    no_carte bigserial PRIMARY KEY,
+    no_membre bigint,
+    code varchar(50) UNIQUE,
+    no_magasin bigint,
+    points numeric(12,2) NOT NULL DEFAULT 0,
+    date_fin date,
+    date_debut date,
+    quarantaine integer NOT NULL DEFAULT 0,
+    t_lastmodif timestamp NOT NULL DEFAULT now()
+);
+
+-- Prepaid cards
+CREATE TABLE cpcarte (
+    no_cpcarte bigserial PRIMARY KEY,
+    code varchar(50) NOT NULL UNIQUE,
+    montant numeric(12,2) NOT NULL DEFAULT 0,
+    solde numeric(12,2) NOT NULL DEFAULT 0,
+    no_membre bigint,
+    no_magasin bigint,
+    date_emission timestamp NOT NULL DEFAULT now(),
+    date_validite date,
+    quarantaine integer NOT NULL DEFAULT 0,
+    t_lastmodif timestamp NOT NULL DEFAULT now()
+);
+
+-- Customer mailing lists and their members
+CREATE TABLE clidiffusion (
+    no_diffusion bigserial PRIMARY KEY,
+    libelle varchar(200),
+    quarantaine integer NOT NULL DEFAULT 0
+);
+
+CREATE TABLE membre_diffusion (
+    no_diffusion bigint NOT NULL,
+    no_membre bigint NOT NULL,
+    PRIMARY KEY (no_diffusion, no_membre)
+);
+
+-- Reservations (click and collect) of a web channel (prefix): etat 0 open, 1 prepaid, 9 cancelled
+CREATE TABLE cdeclient (
+    no_cdeclient bigserial PRIMARY KEY,
+    code varchar(30) NOT NULL UNIQUE,
+    prefix varchar(50) NOT NULL DEFAULT '',
+    refext varchar(100),
+    no_membre bigint,
+    no_magasin bigint NOT NULL,
+    etat integer NOT NULL DEFAULT 0,
+    date_creation timestamp NOT NULL DEFAULT now(),
+    date_retrait date,
+    montant numeric(12,2) NOT NULL DEFAULT 0,
+    acompte numeric(12,2) NOT NULL DEFAULT 0,
+    t_lastmodif timestamp NOT NULL DEFAULT now()
+);
+
+CREATE TABLE detcdeclient (
+    no_detcdeclient bigserial PRIMARY KEY,
+    no_cdeclient bigint NOT NULL,
+    no_article bigint,
+    code_barre varchar(50) NOT NULL,
+    libelle varchar(200),
+    qte integer NOT NULL,
+    pu numeric(12,2) NOT NULL DEFAULT 0
+);
+
+CREATE TABLE reglcdeclient (
+    no_reglcdeclient bigserial PRIMARY KEY,
+    no_cdeclient bigint NOT NULL,
+    type varchar(20) NOT NULL,
+    montant numeric(12,2) NOT NULL,
+    reference varchar(100),
+    date timestamp NOT NULL DEFAULT now()
+);
+
 -- till
 -- Sales days, tickets (ligvte.signature: version, time, signature, previous signature, tab-separated), lines, payments
 CREATE TABLE entvte (
@@ -697,12 +825,19 @@ CREATE TABLE impression (
     fichier text
 );
 
--- Loyalty cards of customers (membre); catalogue tables (code, critcode, critmod, libtaille, article) and bon are catalog's and customers'
-CREATE TABLE carteclient (
-    no_carte bigint PRIMARY KEY,
-    no_membre bigint,
-    code varchar(50),
-    no_magasin bigint,
-    points numeric(14,2) NOT NULL DEFAULT 0,
-    date_fin date
-);
+-- Catalogue tables (code, critcode, critmod, libtaille, article) are catalog's; carteclient and bon are customers'
+
+-- Central exchange (Meta): movement tables as rfid defines them (IF NOT EXISTS: rfid's section holds them),
+-- suppliers as rfid/imports define them, and a last-change date on the reference tables it sends
+CREATE SEQUENCE IF NOT EXISTS mvt_seq;
+CREATE TABLE IF NOT EXISTS mvtmagasin (no_mvtmagasin bigint PRIMARY KEY, no_mvtent bigint, code_ent bigint, typeent integer NOT NULL, soustypemvt integer NOT NULL DEFAULT 0,
+    no_magasin bigint, no_magasinlien bigint, lien bigint, tag varchar(100), libelle varchar(200), no_collection bigint, no_barreent bigint,
+    date_mvt timestamp NOT NULL DEFAULT now(), datecreate timestamp NOT NULL DEFAULT now(), isnotmaj boolean NOT NULL DEFAULT false,
+    annulation boolean NOT NULL DEFAULT false, quarantaine integer NOT NULL DEFAULT 0, maj integer NOT NULL DEFAULT 2,
+    t_qt_cde integer NOT NULL DEFAULT 0, t_qt_mvtcde integer NOT NULL DEFAULT 0, t_qt_a integer NOT NULL DEFAULT 0, t_lastmodif timestamp NOT NULL DEFAULT now());
+CREATE TABLE IF NOT EXISTS mvtmagasindet (no_mvtmagasindet bigserial PRIMARY KEY, no_mvtmagasin bigint, no_article bigint, qte integer NOT NULL DEFAULT 0,
+    qte_cde integer NOT NULL DEFAULT 0, pva numeric(12,2), t_lastmodif timestamp NOT NULL DEFAULT now());
+CREATE TABLE IF NOT EXISTS fournisseur (no_fournisseur bigint PRIMARY KEY, nom varchar(100));
+ALTER TABLE fournisseur ADD COLUMN IF NOT EXISTS t_lastmodif timestamp NOT NULL DEFAULT now();
+ALTER TABLE grille_taille ADD COLUMN IF NOT EXISTS t_lastmodif timestamp NOT NULL DEFAULT now();
+ALTER TABLE clidiffusion ADD COLUMN IF NOT EXISTS t_lastmodif timestamp NOT NULL DEFAULT now();

@@ -44,6 +44,7 @@ namespace RepGestionBase
             Config = new DaemonConfig { ZonePath = Folder("Zone"), Proxy = settings["Proxy"]?.ToObject<ProxyConfig>() };
             IsTLR = (bool?)settings["Shop"]?["IsTLR"] ?? false;
             SqlPool = new RepGestionSQL.SqlConnectionsPool(connectionString);
+            Current = this;
         }
 
         /// <summary>A folder named in the settings' "Folders", created when absent.</summary>

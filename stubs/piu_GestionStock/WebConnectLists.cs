@@ -139,9 +139,10 @@ namespace piu_GestionStock.Metier.BaseSetup.MetierMagasin
     public class WebConnectMagasin
     {
         public long NoMagasin; public int Code; public string Nom; public DateTime DerniereModification;
-        internal const string Select = "SELECT t.no_magasin AS \"NoMagasin\", t.code_magasin AS \"Code\", t.nom AS \"Nom\", mo.code_int_a AS \"Devise\", p.iso_3166a2 AS \"CodePays\", t.quarantaine <> 0 AS \"Quarantaine\", t.t_lastmodif AS \"DerniereModification\" FROM magasin AS t LEFT JOIN monnaies AS mo ON (mo.no_monnaies = t.no_monnaies) LEFT JOIN pays AS p ON (p.no_pays = t.no_pays)";
-        public static Task<PagedResult<WebConnectMagasin>> LoadAsync(ContexteMetier ctx, long noSite, string keys, DateTime? since = null, PagerConfig pager = null) =>
-            L.LoadAsync<WebConnectMagasin>(ctx, Select, "t.no_magasin", keys, noSite, since, pager, "t.quarantaine = 0");
+        public string Ville; public int Ordre; public string CodeMonnaie, CodeMonnaieA, SymboleMonnaie, NomMonnaie;
+        internal const string Select = "SELECT t.no_magasin AS \"NoMagasin\", t.code_magasin AS \"Code\", t.nom AS \"Nom\", t.ville AS \"Ville\", t.ordre AS \"Ordre\", mo.code_int::text AS \"CodeMonnaie\", mo.code_int_a AS \"CodeMonnaieA\", mo.symbole AS \"SymboleMonnaie\", mo.nom AS \"NomMonnaie\", mo.code_int_a AS \"Devise\", p.iso_3166a2 AS \"CodePays\", t.quarantaine <> 0 AS \"Quarantaine\", t.t_lastmodif AS \"DerniereModification\" FROM magasin AS t LEFT JOIN monnaies AS mo ON (mo.no_monnaies = t.no_monnaies) LEFT JOIN pays AS p ON (p.no_pays = t.no_pays)";
+        public static Task<PagedResult<WebConnectMagasin>> LoadAsync(ContexteMetier ctx, long? noSite, string keys, DateTime? since = null, PagerConfig pager = null) =>
+            L.LoadAsync<WebConnectMagasin>(ctx, Select, "t.no_magasin", keys, noSite ?? 0, since, pager, "t.quarantaine = 0");
     }
 
     public class WebConnectMagasinComplet : WebConnectMagasin
