@@ -650,6 +650,12 @@ CREATE TABLE reglcdeclient (
     date timestamp NOT NULL DEFAULT now()
 );
 
+-- Web sales cancelled through their channel (the cancelling ticket is a ticket of its own)
+CREATE TABLE ligvte_annulee (
+    no_ligvte bigint PRIMARY KEY,
+    date_annulation timestamp NOT NULL DEFAULT now()
+);
+
 -- till
 -- Sales days, tickets (ligvte.signature: version, time, signature, previous signature, tab-separated), lines, payments
 CREATE TABLE entvte (

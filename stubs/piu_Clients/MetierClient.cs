@@ -188,6 +188,11 @@ namespace piu_Clients
         }
         #endregion
         #region WebConnect
+        /// <summary>Imported by the web-shop files (Ventes.cs, Media.cs); nothing of it is used.</summary>
+        public static class OrderFilters { }
+
+        /// <summary>Sales of one customer (any identifier); every sale when empty.</summary>
+        public class WebConnectFiltreClientVente : WebConnectClientId { }
         public class WebConnectFiltreClient : FiltreClient
         {
             /// <summary>Also export the e-mail addresses.</summary>
