@@ -6,7 +6,8 @@ CREATE TABLE operations (
     op_date timestamp NOT NULL DEFAULT now(),
     priority integer NOT NULL,
     jobtype integer NOT NULL,
-    instructions text
+    instructions text,
+    flag integer NOT NULL DEFAULT 0
 );
 
 CREATE TABLE profil (
@@ -42,4 +43,66 @@ CREATE TABLE parametres (
     cle varchar(200) NOT NULL,
     valeur text,
     PRIMARY KEY (no_profil, cle)
+);
+
+-- lists
+-- Shops and companies (Magasins cache, health check, shop lists)
+CREATE TABLE societe (
+    no_societe bigint PRIMARY KEY,
+    nom varchar(100),
+    siret varchar(20),
+    adresse varchar(200),
+    ville varchar(100),
+    quarantaine integer NOT NULL DEFAULT 0
+);
+
+CREATE TABLE magasin (
+    no_magasin bigint PRIMARY KEY,
+    code_magasin integer,
+    nom varchar(100),
+    ville varchar(100),
+    email varchar(200) NOT NULL DEFAULT '',
+    ordermagasin integer NOT NULL DEFAULT 0,
+    no_societe bigint,
+    quarantaine integer NOT NULL DEFAULT 0
+);
+
+-- List options by profile (no_profil NULL: the default ones)
+CREATE TABLE userguid (
+    no_profil bigint,
+    guid varchar(100) NOT NULL,
+    option text,
+    UNIQUE NULLS NOT DISTINCT (no_profil, guid)
+);
+
+-- User definitions (XML): category 128 lists, 256 search categories, 512 mini-sheets
+CREATE TABLE definitions (
+    no_definitions bigserial PRIMARY KEY,
+    def text NOT NULL,
+    category integer NOT NULL,
+    no_profil bigint,
+    t_lastmodif timestamp NOT NULL DEFAULT now()
+);
+
+-- Service data (last backup, update state)
+CREATE TABLE internaldatas (
+    data_name varchar(100) PRIMARY KEY,
+    data_value text
+);
+
+-- Models to prepare
+CREATE TABLE tableprepare (
+    no_tableprepare bigint PRIMARY KEY,
+    tag varchar(64),
+    code varchar(100),
+    nbcolis integer,
+    transporteur varchar(100),
+    no_fournisseur bigint,
+    quarantaine integer NOT NULL DEFAULT 0
+);
+
+CREATE TABLE tablepreparecritmod (
+    no_tableprepare bigint NOT NULL,
+    no_critmod bigint NOT NULL,
+    PRIMARY KEY (no_tableprepare, no_critmod)
 );

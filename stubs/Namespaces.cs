@@ -10,7 +10,6 @@ namespace CustomReports { internal static class NamespaceMarker { } }
 namespace EmbeddedHttpServer.Sessions { internal static class NamespaceMarker { } }
 namespace EmbeddedHttpServer.Tools { internal static class NamespaceMarker { } }
 namespace EmbeddedHttpServer.Utils { internal static class NamespaceMarker { } }
-namespace Filters { internal static class NamespaceMarker { } }
 namespace Filters.Extractor { internal static class NamespaceMarker { } }
 namespace Filters.Extractor.Filters { internal static class NamespaceMarker { } }
 namespace Filters.Fields { internal static class NamespaceMarker { } }
@@ -26,7 +25,6 @@ namespace ManagedReports.PadEditorWindow { internal static class NamespaceMarker
 namespace ModelesObjet { internal static class NamespaceMarker { } }
 namespace ModelesObjet.Defs { internal static class NamespaceMarker { } }
 namespace NetworkLayer { internal static class NamespaceMarker { } }
-namespace NetworkLayer.Comm { internal static class NamespaceMarker { } }
 namespace NetworkLayer.ManagedHttpServer { internal static class NamespaceMarker { } }
 namespace NetworkLayer.Metier { internal static class NamespaceMarker { } }
 namespace NetworkLayer.NWCmd.Cmd { internal static class NamespaceMarker { } }
@@ -72,8 +70,6 @@ namespace RepDaemon.CLFile { internal static class NamespaceMarker { } }
 namespace RepDaemon.Http { internal static class NamespaceMarker { } }
 namespace RepDaemon.Impression { internal static class NamespaceMarker { } }
 namespace RepDaemon.ServiceCommun { internal static class NamespaceMarker { } }
-namespace RepDaemon.Systeme { internal static class NamespaceMarker { } }
-namespace RepDaemon.Utilitaires { internal static class NamespaceMarker { } }
 namespace RepDaemon.WebService { internal static class NamespaceMarker { } }
 namespace RepDaemon.Zen { internal static class NamespaceMarker { } }
 namespace RepGestionBase.Addons { internal static class NamespaceMarker { } }
@@ -102,10 +98,8 @@ namespace RepGestionParamGeneraux { internal static class NamespaceMarker { } }
 namespace RepGestionParamGeneraux.Utilitaire { internal static class NamespaceMarker { } }
 namespace RepGestionPersonnesPhysiques.SQLObject { internal static class NamespaceMarker { } }
 namespace RepGestionRegimeTaxe { internal static class NamespaceMarker { } }
-namespace RepGestionSQL.AutoSql { internal static class NamespaceMarker { } }
 namespace RepGestionSQL.Core { internal static class NamespaceMarker { } }
 namespace RepGestionSQL.GenerateurRequetes { internal static class NamespaceMarker { } }
-namespace RepGestionSQL.Meta { internal static class NamespaceMarker { } }
 namespace RepGestionSQL.Operators { internal static class NamespaceMarker { } }
 namespace RepGestionSQL.Pager { internal static class NamespaceMarker { } }
 namespace RepGestionSQL.SQLFormatter { internal static class NamespaceMarker { } }
@@ -115,7 +109,6 @@ namespace RepGestionSQL.SqlParametre { internal static class NamespaceMarker { }
 namespace RepGestionSQL.Updatable { internal static class NamespaceMarker { } }
 namespace RepGestionStock { internal static class NamespaceMarker { } }
 namespace RepGestionTools { internal static class NamespaceMarker { } }
-namespace RepMetier { internal static class NamespaceMarker { } }
 namespace RepMetier.Client { internal static class NamespaceMarker { } }
 namespace RepMetier.CommonTypes { internal static class NamespaceMarker { } }
 namespace RepMetier.Communs { internal static class NamespaceMarker { } }
@@ -136,7 +129,6 @@ namespace RespMetier.Email2.ReceptionMail { internal static class NamespaceMarke
 namespace RespMetier.Services.Mail { internal static class NamespaceMarker { } }
 namespace RespMetier.Services.Mail.GenerateurServiceMail { internal static class NamespaceMarker { } }
 namespace RespMetier.Translations { internal static class NamespaceMarker { } }
-namespace TemplateObjet.API { internal static class NamespaceMarker { } }
 namespace TemplateObjet.Exceptions { internal static class NamespaceMarker { } }
 namespace TemplateObjet.GestionFichier.API { internal static class NamespaceMarker { } }
 namespace TemplateObjet.Helpers { internal static class NamespaceMarker { } }
@@ -144,13 +136,10 @@ namespace TemplateObjet.Lang { internal static class NamespaceMarker { } }
 namespace TemplateObjet.Metier { internal static class NamespaceMarker { } }
 namespace TemplateObjet.MiseEnFormeTabulaire { internal static class NamespaceMarker { } }
 namespace TemplateObjet.ModelesObjet { internal static class NamespaceMarker { } }
-namespace TemplateObjet.ParamsControl { internal static class NamespaceMarker { } }
-namespace TemplateObjet.ParamsControl.TypeParametre { internal static class NamespaceMarker { } }
 namespace TemplateObjet.RepClientSQL { internal static class NamespaceMarker { } }
 namespace TemplateObjet.SectionDirectory { internal static class NamespaceMarker { } }
 namespace TemplateObjet.SerializableJSON { internal static class NamespaceMarker { } }
 namespace TemplateObjet.Services.Mail { internal static class NamespaceMarker { } }
-namespace TemplateObjet.SystemCaches { internal static class NamespaceMarker { } }
 namespace TemplateObjet.TemplateObjets { internal static class NamespaceMarker { } }
 namespace TemplateObjet.TemplateObjets.Externes { internal static class NamespaceMarker { } }
 namespace TemplateObjet.TemplateObjets.Parties { internal static class NamespaceMarker { } }
@@ -200,7 +189,6 @@ namespace WebServiceCore.Web { internal static class NamespaceMarker { } }
 namespace WebServiceCore.WebService { internal static class NamespaceMarker { } }
 namespace Zalvaren.PolarisMailing { internal static class NamespaceMarker { } }
 namespace Zen.Barcode { internal static class NamespaceMarker { } }
-namespace logger { internal static class NamespaceMarker { } }
 namespace piu_Clients { internal static class NamespaceMarker { } }
 namespace piu_Clients.CalculRemises.Papp { internal static class NamespaceMarker { } }
 namespace piu_Clients.MetierClient.OrderFilters { internal static class NamespaceMarker { } }
@@ -211,9 +199,7 @@ namespace piu_GestionStock.Lorraria { internal static class NamespaceMarker { } 
 namespace piu_GestionStock.Metier { internal static class NamespaceMarker { } }
 namespace piu_GestionStock.Metier.Articles.Modeles { internal static class NamespaceMarker { } }
 namespace piu_GestionStock.Metier.Autre { internal static class NamespaceMarker { } }
-namespace piu_GestionStock.Metier.BaseSetup { internal static class NamespaceMarker { } }
 namespace piu_GestionStock.Metier.BaseSetup.Clients { internal static class NamespaceMarker { } }
-namespace piu_GestionStock.Metier.BaseSetup.CommonApi.Models { internal static class NamespaceMarker { } }
 namespace piu_GestionStock.Metier.BaseSetup.CritModifCritmod.Divers { internal static class NamespaceMarker { } }
 namespace piu_GestionStock.Metier.BaseSetup.Fournisseurs { internal static class NamespaceMarker { } }
 namespace piu_GestionStock.Metier.BaseSetup.MetierArticle { internal static class NamespaceMarker { } }

@@ -94,12 +94,20 @@ namespace RepGestionBase
             return value is DBNull ? null : value;
         }
 
+        /// <summary>Each row to onRow; a cancel of the context's treatment stops the query with a CancelException.</summary>
         public void SQLReader(string sql, Action<SQLReaderResult> onRow)
         {
             using var cmd = Command(sql);
-            using var reader = cmd.ExecuteReader();
-            var row = new SQLReaderResult(new DataVega(reader));
-            while (reader.Read()) onRow(row);
+            var token = ProgressTraitment.CancellationToken;
+            using var cancel = token.Register(() => { try { cmd.Cancel(); } catch (Exception) { } });
+            try
+            {
+                using var reader = cmd.ExecuteReader();
+                var row = new SQLReaderResult(new DataVega(reader));
+                while (reader.Read() && !token.IsCancellationRequested) onRow(row);
+            }
+            catch (Exception) when (token.IsCancellationRequested) { }
+            if (token.IsCancellationRequested) throw new CancelException();
         }
 
         /// <summary>With the planner limits geqo_threshold, from_collapse_limit and join_collapse_limit.</summary>

@@ -72,7 +72,8 @@ namespace RepGestionSQL
         public SQLReaderResult(RepGestionBase.DataVega reader) { DataReader = reader; }
         public bool Has(string name) => DataReader.HasColumnName(name);
         public bool HasColumnName(string name) => DataReader.HasColumnName(name);
-        public object GetValue(string name) => DataReader.GetValue(name);
+        /// <summary>The column's value, null for SQL NULL or a column the row does not have.</summary>
+        public object GetValue(string name) => DataReader.HasColumnName(name) && !DataReader.IsDBNull(name) ? DataReader.GetValue(name) : null;
         public bool IsDBNull(string name) => DataReader.IsDBNull(name);
         public string GetStr(string name) => DataReader.GetString(name);
         public int GetInt32(string name) => DataReader.GetInt32(name);

@@ -13,7 +13,7 @@ namespace RepGestionBase.Replication
     public class Field
     {
         public string Name { get; }
-        public object Value { get; }
+        public object Value { get; internal set; }
         public Field(string name, object value) { Name = name; Value = value; }
         internal object DbValue => Value == null || "%nil%".Equals(Value) ? DBNull.Value : Value;
     }
@@ -31,11 +31,12 @@ namespace RepGestionBase.Replication
         }
 
         /// <summary>Updates the rows whose keys match, inserts when none does.</summary>
-        internal static void Upsert(ContexteMetier ctx, string table, Field[] fields, string[] keys)
+        internal static void Upsert(ContexteMetier ctx, string table, Field[] fields, string[] keys, RepGestionBase.NoReturns returns = null)
         {
+            MagicField.Resolve(ctx, table, fields, returns);
             var indexed = fields.Select((f, i) => (f, i)).ToList();
             var sets = indexed.Where(x => !keys.Contains(x.f.Name)).Select(x => $"{x.f.Name} = @f{x.i}").ToList();
-            var wheres = indexed.Where(x => keys.Contains(x.f.Name)).Select(x => $"{x.f.Name} = @f{x.i}").ToList();
+            var wheres = indexed.Where(x => keys.Contains(x.f.Name)).Select(x => $"{x.f.Name} IS NOT DISTINCT FROM @f{x.i}").ToList();
             int n = 0;
             if (sets.Count > 0)
                 using (var cmd = Command(ctx, $"UPDATE {table} SET {string.Join(", ", sets)} WHERE {string.Join(" AND ", wheres)}", fields))
@@ -73,15 +74,15 @@ namespace RepGestionBase.Replication
         }
     }
 
-    /// <summary>Inserts the row, or updates it when a row with the same keys (by default the first field) exists.</summary>
+    /// <summary>Inserts the row, or updates it when a row with the same keys (by default the table's key, else the first field) exists.</summary>
     public class InstInsertToUpdateMagic : Instruction
     {
         public string Table { get; }
         public string[] Keys { get; }
         public Field[] Fields { get; }
-        public InstInsertToUpdateMagic(string table, params Field[] fields) : this(table, new[] { fields[0].Name }, fields) { }
+        public InstInsertToUpdateMagic(string table, params Field[] fields) : this(table, (string[])null, fields) { }
         public InstInsertToUpdateMagic(string table, string[] keys, params Field[] fields) { Table = table; Keys = keys; Fields = fields; }
-        internal override void Apply(ContexteMetier ctx, RepGestionBase.NoReturns returns) => Upsert(ctx, Table, Fields, Keys);
+        internal override void Apply(ContexteMetier ctx, RepGestionBase.NoReturns returns) => Upsert(ctx, Table, Fields, Keys ?? MagicField.DefaultKeys(ctx, Table, Fields), returns);
     }
 
     /// <summary>A replication operation, as stored in "operations".</summary>

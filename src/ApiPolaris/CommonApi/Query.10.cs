@@ -1,7 +1,7 @@
 using EmbeddedHttpServer;
 using EmbeddedHttpServer.Exceptions;
 using piu_GestionStock.Metier.BaseSetup.CommonApi.Models;
-using piu_Referencier.Importateur.IModeleNew;
+using static piu_Referencier.Importateur.IModeleNew;
 using TemplateObjet;
 using System;
 using System.Collections.Generic;
@@ -33,22 +33,18 @@ using LoadResources;
 using piu_Referencier.Metier.Articles;
 using piu_Systeme.Metier.MotPasse;
 using RepGestionBase.Configuration;
-using ApiPolaris.CommonApi.Models.RetourArticleDispoTaille;
 using piu_Ventes.Metier.Reunion;
 using ApiPolaris.CommonApi.Models;
 using TemplateObjet.API;
 using EmbeddedHttpServer.Sessions;
 using piu_GestionStock.Metier.BaseSetup.Fournisseurs;
 using piu_GestionStock.Metier.Mouvement.Barre;
-using ApiPolaris.CommonApi.Models.RetourGetEncoursLivraison;
 using RepGestionBase.ConfigurationStandard;
 using RepGestionBase.Browse;
 using piu_Ventes.Metier.Publipostage;
-using ApiPolaris.CommonApi.Messenger;
 using PlugIns;
 using RepGestionBase.ServerSideScript;
 using piu_GestionStock.Metier.BaseSetup;
-using ApiPolaris.CommonApi.Models.Chiffrage;
 using piu_GestionStock.Metier.IServices;
 using piu_GestionStock.Metier.BaseSetup.Clients;
 using WebServiceCore.RestApi.Filters;
@@ -67,6 +63,7 @@ namespace ApiPolaris.CommonApi
 {
 	public partial class Query : IRestAPI
 	{
+#if LEGACY_BROWSE_READERS // older GetBrowse/GetFiche readers, used nowhere (their other partial half is absent)
 		private sealed partial class ef {
 			internal void aam (SQLReaderResult  data) {
 				try {
@@ -633,6 +630,7 @@ namespace ApiPolaris.CommonApi
 			}
 		}
 
+#endif
 		private sealed class TailleLecteur {
 			public List<tailleDispo> tailles;
 			public List<infocritere> infoCriteres;

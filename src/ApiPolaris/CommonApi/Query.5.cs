@@ -12,7 +12,6 @@ using Filters;
 using System.Collections.Generic;
 using System;
 using System.Text;
-using ApiPolaris.Metier.BaseSetup.CommonApi.Models;
 
 namespace ApiPolaris.CommonApi
 {
@@ -632,7 +631,7 @@ namespace ApiPolaris.CommonApi
                                 No_tarif = (long?)row.GetValue("NoTar"),
                                 Niveau = row.Has("Niveau") ? row.GetInt32("Niveau") : 0,
                                 Champ = cat.Tor.Select(t => row.GetValue(t.AliasNo)).ToDictionary(d => d),
-                                Data = cat.GetColumnsData(row, ColonnesAdd)
+                                Datas = cat.GetColumnsData(row, ColonnesAdd)
                             });
                         }
                         else if (pager.Nb != 0)

@@ -1,4 +1,3 @@
-using ApiPolaris.CommonApi.Exceptions;
 using APIPolaris.MyAttributes;
 using APIPolaris.StockServices.Services.API;
 using Newtonsoft.Json;

@@ -8,7 +8,7 @@ namespace ApiPolaris.CommonApi.Models
     /// <summary>
     /// A page of rows with column info and per-column totals.
     /// </summary>
-    public class PagedResultBrowse : PagedResult<Pageligne>
+    public partial class PagedResultBrowse : PagedResult<Pageligne>
     {
         public bool IsFiltrable { get; set; }
         /// <summary>
@@ -18,7 +18,7 @@ namespace ApiPolaris.CommonApi.Models
         public Dictionary<string, ColonneTotal> Totals = new Dictionary<string, ColonneTotal>();
         public bool Exportable { get; set; } = true;
     }
-    public class Pageligne : IAutoSql
+    public partial class Pageligne : IAutoSql
     {
         public string No { get; set; }
         public string[] Datas { get; set; }

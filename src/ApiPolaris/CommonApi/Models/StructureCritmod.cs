@@ -1,4 +1,4 @@
-using piu_Referencier.Importateur.IModeleNew;
+using static piu_Referencier.Importateur.IModeleNew;
 using System.ComponentModel;
 
 namespace ApiPolaris.CommonApi.Models
