@@ -466,15 +466,6 @@ CREATE TABLE monnaies (
     no_monnaies bigint PRIMARY KEY,
     code_int_a char(3)
 );
-CREATE TABLE magasin (
-    no_magasin bigint PRIMARY KEY,
-    code_magasin integer,
-    nom varchar(255),
-    quarantaine integer NOT NULL DEFAULT 0,
-    no_pays bigint,
-    no_monnaies bigint,
-    t_lastmodif timestamp NOT NULL DEFAULT now()
-);
 CREATE TABLE urlproduit (
     no_critmod bigint NOT NULL,
     no_magasin bigint,
@@ -485,7 +476,7 @@ CREATE TABLE urlproduit (
 -- Reference code of a variant: the model's code followed by the variant's.
 CREATE FUNCTION coderef(m text, c text) RETURNS text LANGUAGE sql IMMUTABLE AS $$ SELECT COALESCE(TRIM(m), '') || COALESCE(TRIM(c), '') $$;
 CREATE FUNCTION coderefint(m text, c text) RETURNS bigint LANGUAGE sql IMMUTABLE AS $$ SELECT COALESCE(NULLIF(regexp_replace(coderef(m, c), '[^0-9]', '', 'g'), '')::bigint, 0) $$;
--- A 12-digit code completed with its EAN-13 check digit; other codes unchanged.
+-- A 12-digit code completed with its EAN-13 check digit (other codes unchanged).
 CREATE FUNCTION calcodage(s text) RETURNS text LANGUAGE sql IMMUTABLE AS $$
   SELECT CASE WHEN s ~ '^[0-9]{12}$' THEN s || ((10 - (SELECT sum(substr(s, i, 1)::int * CASE WHEN i % 2 = 0 THEN 3 ELSE 1 END) FROM generate_series(1, 12) i) % 10) % 10)::text ELSE s END $$;
 CREATE AGGREGATE array_accum(anycompatible) (SFUNC = array_append, STYPE = anycompatiblearray, INITCOND = '{}');
@@ -509,6 +500,8 @@ CREATE TABLE listesequencephoto (
     no_photo bigint NOT NULL,
     index integer NOT NULL DEFAULT 0,
     PRIMARY KEY (no_sequencephoto, no_photo)
+);
+
 -- lists
 -- Shops and companies (Magasins cache, health check, shop lists)
 CREATE TABLE societe (
@@ -569,4 +562,54 @@ CREATE TABLE tablepreparecritmod (
     no_tableprepare bigint NOT NULL,
     no_critmod bigint NOT NULL,
     PRIMARY KEY (no_tableprepare, no_critmod)
+);
+
+-- catalog: the stores' country and currency (table magasin of lists), sale and promotion plans (prices of the web-shop feed)
+ALTER TABLE magasin ADD COLUMN no_pays bigint, ADD COLUMN no_monnaies bigint, ADD COLUMN t_lastmodif timestamp NOT NULL DEFAULT now();
+CREATE TABLE soldeentete (
+    no_soldeentete bigint PRIMARY KEY,
+    libelle varchar(255),
+    quarantaine integer NOT NULL DEFAULT 0,
+    magasin boolean NOT NULL DEFAULT true,
+    internet boolean NOT NULL DEFAULT true,
+    promotion boolean NOT NULL DEFAULT false,
+    codepromo varchar(50) NOT NULL DEFAULT '',
+    t_lastmodif timestamp NOT NULL DEFAULT now()
+);
+CREATE TABLE soldemagasin (
+    no_soldemagasin bigint PRIMARY KEY,
+    no_soldeentete bigint NOT NULL,
+    no_magasin bigint NOT NULL,
+    quarantaine integer NOT NULL DEFAULT 0,
+    date1 date, date2 date, date3 date, date4 date, date5 date, date6 date,
+    date_fin date,
+    t_lastmodif timestamp NOT NULL DEFAULT now()
+);
+CREATE TABLE soldeprix (
+    no_soldeprix bigint PRIMARY KEY,
+    no_soldemagasin bigint NOT NULL,
+    no_article bigint NOT NULL,
+    quarantaine integer NOT NULL DEFAULT 0,
+    pvs1 numeric(12,2), pvs2 numeric(12,2), pvs3 numeric(12,2), pvs4 numeric(12,2), pvs5 numeric(12,2), pvs6 numeric(12,2),
+    t_lastmodif timestamp NOT NULL DEFAULT now()
+);
+-- Lowest price of an article in the plans running on day d (period 1..6 by its start date) among the
+-- kinds asked (sale / promotion, web / shop), code-free plans or the plan of the given code, 0 when none.
+CREATE FUNCTION returnsolde(art bigint, d timestamp, solde boolean, promo boolean, internet boolean, magasin boolean, code varchar) RETURNS numeric LANGUAGE sql STABLE AS $$
+  SELECT COALESCE(MIN(CASE WHEN d::date >= sm.date6 THEN sp.pvs6 WHEN d::date >= sm.date5 THEN sp.pvs5 WHEN d::date >= sm.date4 THEN sp.pvs4
+                           WHEN d::date >= sm.date3 THEN sp.pvs3 WHEN d::date >= sm.date2 THEN sp.pvs2 ELSE sp.pvs1 END), 0)
+  FROM soldeprix AS sp JOIN soldemagasin AS sm ON (sm.no_soldemagasin = sp.no_soldemagasin) JOIN soldeentete AS se ON (se.no_soldeentete = sm.no_soldeentete)
+  WHERE sp.no_article = art AND sp.quarantaine = 0 AND sm.quarantaine = 0 AND se.quarantaine = 0 AND d::date BETWEEN sm.date1 AND sm.date_fin
+    AND ((se.promotion AND promo) OR (NOT se.promotion AND solde)) AND ((se.internet AND internet) OR (se.magasin AND magasin))
+    AND (se.codepromo = '' OR se.codepromo = code) $$;
+CREATE TABLE taxe (
+    no_taxe bigint PRIMARY KEY,
+    no_groupe_taxe bigint,
+    no_pays bigint
+);
+CREATE TABLE tauxtaxe (
+    no_taxe bigint NOT NULL,
+    taux numeric(6,3) NOT NULL,
+    date_debut timestamp NOT NULL,
+    date_fin timestamp NOT NULL
 );

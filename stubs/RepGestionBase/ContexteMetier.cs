@@ -148,12 +148,19 @@ namespace RepGestionBase
             return list;
         }
 
+        /// <summary>The rows are read first, so that the callback may query the same connection.</summary>
         public async Task SqlForEachAsync(string sql, Action<DataVega> onRow)
         {
-            using var cmd = Command(sql);
-            using var reader = await cmd.ExecuteReaderAsync();
-            var row = new DataVega(reader);
-            while (await reader.ReadAsync()) onRow(row);
+            var table = new System.Data.DataTable();
+            using (var cmd = Command(sql))
+            using (var reader = await cmd.ExecuteReaderAsync())
+            {
+                for (int i = 0; i < reader.FieldCount; i++) table.Columns.Add(reader.GetName(i) + (table.Columns.Contains(reader.GetName(i)) ? "#" + i : ""), reader.GetFieldType(i));
+                while (await reader.ReadAsync()) { var values = new object[reader.FieldCount]; reader.GetValues(values); table.Rows.Add(values); }
+            }
+            using var rows = table.CreateDataReader();
+            var row = new DataVega(rows);
+            while (rows.Read()) onRow(row);
         }
 
         public Task<DbConnection> GetDbConnectionAsync() => Task.FromResult<DbConnection>(cnx);

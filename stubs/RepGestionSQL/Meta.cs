@@ -43,7 +43,7 @@ namespace RepGestionSQL.Meta
         }
     }
 
-    public class SchemaPool
+    public partial class SchemaPool
     {
         public BaseSchema BaseSchema { get; }
         internal SchemaPool(ContexteMetier ctx) { BaseSchema = new BaseSchema(ctx); }

@@ -5,13 +5,19 @@ using System;
 using System.Threading.Tasks;
 using RepGestionBase;
 using WebServiceCore.SQL;
+using RepGestionSQL.AutoSql;
 using L = piu_GestionStock.Metier.BaseSetup.WebConnectLoader;
 
 namespace piu_GestionStock.Metier.BaseSetup.MetierSaison
 {
-    public class WebConnectSaison
+    /// <summary>A season (in a product: the season of alias sa).</summary>
+    public class WebConnectSaison : IAutoSql
     {
-        public long No; public string Code; public string Libelle; public bool Defaut; public DateTime DerniereModification;
+        [AutoSql("sa.no_saison")] public long No;
+        [AutoSql("sa.code")] public string Code;
+        [AutoSql("sa.libelle")] public string Libelle;
+        [AutoSql("COALESCE(sa.defaut, false)")] public bool Defaut;
+        [AutoSql("sa.t_lastmodif")] public DateTime DerniereModification;
         public static Task<PagedResult<WebConnectSaison>> LoadAsync(ContexteMetier ctx, long noSite, string keys, DateTime? since = null, PagerConfig pager = null) =>
             L.LoadAsync<WebConnectSaison>(ctx, "SELECT t.no_saison AS \"No\", t.code AS \"Code\", t.libelle AS \"Libelle\", t.defaut AS \"Defaut\", t.t_lastmodif AS \"DerniereModification\" FROM saison AS t", "t.no_saison", keys, noSite, since, pager, "t.quarantaine = 0");
     }
@@ -58,6 +64,14 @@ namespace piu_GestionStock.Metier.BaseSetup.MetierGroupeThemes
 
 namespace piu_GestionStock.Metier.BaseSetup.MetierCollection
 {
+    /// <summary>The collection of a product (alias co).</summary>
+    public class WebConnectProductCollection : IAutoSql
+    {
+        [AutoSql("co.no_collection")] public long No;
+        [AutoSql("co.code")] public string Code;
+        [AutoSql("co.libelle")] public string Libelle;
+    }
+
     public class WebConnectCollection
     {
         public long No; public string Code; public string Libelle; public DateTime DerniereModification;
@@ -118,9 +132,13 @@ namespace piu_GestionStock.Metier.BaseSetup.MetierModele
 
 namespace piu_GestionStock.Metier.BaseSetup.MetierMarque
 {
-    public class WebConnectMarque
+    /// <summary>A brand (in a product: the brand of alias ma, with the site label of sma).</summary>
+    public class WebConnectMarque : IAutoSql
     {
-        public long NoMarque; public string CodeMarque; public string NomMarque; public DateTime DerniereModification;
+        [AutoSql("ma.no_marque")] public long NoMarque;
+        [AutoSql("ma.code")] public string CodeMarque;
+        [AutoSql("COALESCE(NULLIF(TRIM(sma.libelle), ''), ma.nom)")] public string NomMarque;
+        [AutoSql("ma.t_lastmodif")] public DateTime DerniereModification;
         internal const string Select = "SELECT t.no_marque AS \"NoMarque\", t.code AS \"CodeMarque\", COALESCE(NULLIF(TRIM(sm.libelle), ''), t.nom) AS \"NomMarque\", t.nom AS \"Nom\", sm.no_si_marque IS NOT NULL AS \"EnLigne\", t.quarantaine <> 0 AS \"Quarantaine\", t.t_lastmodif AS \"DerniereModification\" FROM marque AS t LEFT JOIN si_marque AS sm ON (sm.no_marque = t.no_marque AND sm.no_si_site = @site)";
         public static Task<PagedResult<WebConnectMarque>> LoadAsync(ContexteMetier ctx, long noSite, string keys, DateTime? since = null, PagerConfig pager = null) =>
             L.LoadAsync<WebConnectMarque>(ctx, Select, "t.no_marque", keys, noSite, since, pager, "t.quarantaine = 0");
@@ -155,6 +173,14 @@ namespace piu_GestionStock.Metier.BaseSetup.MetierMagasin
 namespace piu_GestionStock.Metier.BaseSetup.MetierCategorie
 {
     /// <summary>A category of level 1 to 4 (tables categorie1..4 with the site labels of si_categorie1..4).</summary>
+    /// <summary>The category of level %1 of a product (aliases c%1, sc%1).</summary>
+    public class WebConnectProductCategorie : IAutoSql
+    {
+        [AutoSql("c%1.no_categorie%1")] public long No;
+        [AutoSql("c%1.code")] public string Code;
+        [AutoSql("COALESCE(NULLIF(sc%1.libelle, ''), c%1.libelle)")] public string Libelle;
+    }
+
     public class WebConnectCategorie
     {
         public long No; public int Niveau; public string Code; public string Libelle; public DateTime DerniereModification;
@@ -181,6 +207,14 @@ namespace piu_GestionStock.Metier.BaseSetup.MetierCategorie
 namespace piu_GestionStock.Metier.BaseSetup.MetierNiveau
 {
     /// <summary>A level (attribute) of type 1 to 4 (tables niveau1..4 with the site labels of si_niveau1..4).</summary>
+    /// <summary>The level %1 of a product (aliases n%1, sn%1).</summary>
+    public class WebConnectProductNiveau : IAutoSql
+    {
+        [AutoSql("n%1.no_niveau%1")] public long No;
+        [AutoSql("n%1.code")] public string Code;
+        [AutoSql("COALESCE(NULLIF(sn%1.libelle, ''), n%1.libelle)")] public string Nom;
+    }
+
     public class WebConnectNiveau
     {
         public long No; public int Niveau; public string Code; public string Libelle; public DateTime DerniereModification;
@@ -204,9 +238,14 @@ namespace piu_GestionStock.Metier.BaseSetup.MetierClassification
     /// A node of the classification tree. The tree is read from the codes (t_coderef): a node's parent is
     /// the node with the longest code that starts its own, its level the number of codes that start it.
     /// </summary>
-    public class WebConnectClassification
+    public class WebConnectClassification : IAutoSql
     {
-        public long No; public string Code; public string Libelle; public long? NoParent; public int Niveau; public DateTime DerniereModification;
+        [AutoSql("cl.no_classification")] public long No;
+        [AutoSql("cl.t_coderef")] public string Code;
+        [AutoSql("COALESCE(NULLIF(scl.libelle, ''), cl.libelle)")] public string Libelle;
+        [AutoSql("(SELECT p.no_classification FROM classification AS p WHERE p.t_coderef <> '' AND p.no_classification <> cl.no_classification AND cl.t_coderef LIKE p.t_coderef || '%' ORDER BY length(p.t_coderef) DESC LIMIT 1)")] public long? NoParent;
+        [AutoSql("(SELECT count(*) FROM classification AS p WHERE p.t_coderef <> '' AND cl.t_coderef LIKE p.t_coderef || '%')")] public int Niveau;
+        [AutoSql("cl.t_lastmodif")] public DateTime DerniereModification;
         internal const string Select = "SELECT t.no_classification AS \"No\", t.t_coderef AS \"Code\", COALESCE(NULLIF(s.libelle, ''), t.libelle) AS \"Libelle\", t.libelle AS \"Nom\", t.hscode AS \"HsCode\", t.quarantaine <> 0 AS \"Quarantaine\", t.t_lastmodif AS \"DerniereModification\", " +
             "(SELECT p.no_classification FROM classification AS p WHERE p.t_coderef <> '' AND p.no_classification <> t.no_classification AND t.t_coderef LIKE p.t_coderef || '%' ORDER BY length(p.t_coderef) DESC LIMIT 1) AS \"NoParent\", " +
             "(SELECT count(*) FROM classification AS p WHERE p.t_coderef <> '' AND t.t_coderef LIKE p.t_coderef || '%') AS \"Niveau\" " +

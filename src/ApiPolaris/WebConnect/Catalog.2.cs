@@ -34,6 +34,7 @@ using TemplateObjet.API;
 using WebConnect;
 using WebServiceCore.RestApi;
 using WebServiceCore.SQL;
+using ParamsControl = TemplateObjet.ParamsControl;
 
 namespace ApiPolaris.WebConnect
 {
@@ -59,9 +60,8 @@ namespace ApiPolaris.WebConnect
             WebServiceCore.SQL.PagerConfig pager = null
         )
         {
-            // Level type 3 uses the extended form. See RetournerNiveauxExt with the "#NIV3"
-            // marker.
-            return await RetournerNiveauxExt(ctx, session, filtreProduit, derniereModification, pager, "#NIV3").ConfigureAwait(false);
+            // Level type 3 uses the extended form. See GetNiveaux3Complete.
+            return await GetNiveaux3Complete(session, ctx, derniereModification, pager, filtreProduit).ConfigureAwait(false);
         }
 
         /// <summary>
@@ -86,7 +86,7 @@ namespace ApiPolaris.WebConnect
         {
             // Level type 4 is returned in the basic form. GetNiveaux4Ext returns the extended form
             // of the same level.
-            return await RetournerNiveaux(ctx, session, filtreProduit, derniereModification, pager, "#NIV4").ConfigureAwait(false);
+            return await GetNiveaux4(session, ctx, derniereModification, pager, filtreProduit).ConfigureAwait(false);
         }
 
         /// <summary>
@@ -109,7 +109,7 @@ namespace ApiPolaris.WebConnect
             WebServiceCore.SQL.PagerConfig pager = null
         )
         {
-            return await RetournerNiveauxExt(ctx, session, filtreProduit, derniereModification, pager, "#NIV4").ConfigureAwait(false);
+            return await GetNiveaux4Complete(session, ctx, derniereModification, pager, filtreProduit).ConfigureAwait(false);
         }
 
         /// <summary>
@@ -397,6 +397,7 @@ namespace ApiPolaris.WebConnect
         /// <param name="session">Session WebConnect</param>
         /// <param name="filtreProduit">Filtres à appliquer pour obtenir les produits</param>
         /// <param name="pager">Informations sur comment paginer les résultats</param>
+        [RestApi]
         public async Task<PagedResult<ProduitGroupe>> GetGroupeProduits(
                 ContexteReplicateur ctx,
                 WebServiceSession session,

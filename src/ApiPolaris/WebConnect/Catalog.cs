@@ -366,30 +366,7 @@ namespace ApiPolaris.WebConnect
                 PagerConfig pager = null
             )
         {
-
-            // The start time is used only for the duration written to the log at the end, together
-            // with the total count and the page size.
-            DateTime debut = DateTime.Now;
-            pager = Catalog.AssureDefaultPager(pager);
-
-            // The configuration built from the session supplies the site, the store restriction
-            // and the publication rules used by the filter query.
-            var cfg = new WebConnectConfig(ctx, session, WebConnectConfig.WebConnectOptions.None);
-
-            var paged = await GetListWebConnect<WebConnectMagasin>(
-                parts: GetCritmodQueryFromFilter(ctx, cfg, "DISTINCT article.no_magasin", filtreProduit),
-                fields: $@"magasin.no_magasin AS NoMagasin,
-                        magasin.t_n_magasin AS Code,
-                        magasin.t_v_m_nom AS Nom
-                ",
-                useFilter: true,
-                pager: pager,
-                defaultSort: "NoPhotoModele",
-                derniereModification: derniereModification
-            );
-
-            ctx.Logger.LogInformation($"Catalog.GetMagasins", $"{(DateTime.Now - debut).TotalSeconds}s {paged.NbTotal} {paged.Data?.Count}");
-            return paged;
+            return await GetMagasinsAsync(session, ctx, filtreProduit, derniereModification, pager);
         }
 
 
@@ -405,23 +382,7 @@ namespace ApiPolaris.WebConnect
                 DateTime? derniereModification = default
         , PagerConfig pager = null)
         {
-            DateTime debut = DateTime.Now;
-            pager = AssureDefaultPager(pager);
-
-            var cfg = new WebConnectConfig(ctx, session, WebConnectConfig.WebConnectOptions.None);
-
-            var fields = GetFieldsMagasinComplet();
-            var paged = await GetListWebConnect<WebConnectMagasinComplet>(
-                        fields: $@"
-                                    {fields}
-                                ",
-                        parts: GetCritmodQueryFromFilter(ctx, cfg, "DISTINCT article.no_magasin", filtreProduit),
-                        pager: pager,
-                        derniereModification: derniereModification
-                    );
-
-            ctx.Logger.LogInformation($"Catalog.GetMagasinsExt", $"{(DateTime.Now - debut).TotalSeconds}s {paged.NbTotal} {paged.Data?.Count}");
-            return paged;
+            return await GetMagasinsCompletAsync(session, ctx, filtreProduit, derniereModification, pager);
         }
 
 
@@ -435,30 +396,7 @@ namespace ApiPolaris.WebConnect
                 long no
         )
         {
-            DateTime debut = DateTime.Now;
-
-            var fields = GetFieldsMagasinComplet();
-
-            var db = GetSiteSql(session);
-            WebConnectMagasinComplet webConnect = null;
-            using (piu_GestionStock.Metier.BaseSetup.MetierMagasin.MagasinsDAO dao = new piu_GestionStock.Metier.BaseSetup.MetierMagasin.MagasinsDAO(db))
-            {
-                // A single row is read by its key, so the DAO's distinct handling is turned off.
-                dao.IsAssureDistinct = false;
-
-                string sql = $@" SELECT                                    {fields}
-                                FROM magasin
-                                WHERE magasin.no_magasin = {no}
-                                    ";
-
-                var data = dao.ReadByStatement(sql);
-                // Returns null when no store matches the number.
-                if (data?.Length > 0)
-                    webConnect = new WebConnectMagasinComplet(dao.RetourneToutModelEnLot(data));
-
-                ctx.Logger.LogInformation($"Catalog.GetMagasin", $"{(DateTime.Now - debut).TotalSeconds}s");
-                return webConnect;
-            }
+            return await GetMagasinAsync(session, ctx, no);
         }
 
 
@@ -474,24 +412,7 @@ namespace ApiPolaris.WebConnect
                 DateTime? derniereModification = default
             , PagerConfig pager = null)
         {
-            DateTime debut = DateTime.Now;
-            pager = AssureDefaultPager(pager);
-
-            var cfg = new WebConnectConfig(ctx, session, WebConnectConfig.WebConnectOptions.None);
-
-            var paged = await GetListWebConnect<WebConnectMarque>(
-                        parts: GetCritmodQueryFromFilter(ctx, cfg, "DISTINCT modele.no_marque", filtreProduit),
-                        fields: $@"
-                                    marque.no_marque NoMarque,
-                                    marque.code CodeMarque,
-                                 IF(si_marque.libelle IS NOT NULL AND TRIM(si_marque.libelle) <> '', si_marque.libelle, marque.nom) NomMarque
-                                ",
-                        pager: pager,
-                        defaultSort: "CodeMarque",
-                        derniereModification: derniereModification
-                    );
-            ctx.Logger.LogInformation($"Catalog.GetMarques", $"{(DateTime.Now - debut).TotalSeconds}s {paged.NbTotal} {paged.Data?.Count}");
-            return paged;
+            return await GetMarquesAsync(session, ctx, filtreProduit, derniereModification, pager);
         }
 
 
@@ -507,27 +428,7 @@ namespace ApiPolaris.WebConnect
                 DateTime? derniereModification = default
             , PagerConfig pager = null)
         {
-            DateTime debut = DateTime.Now;
-            pager = AssureDefaultPager(pager);
-
-            var cfg = new WebConnectConfig(ctx, session, WebConnectConfig.WebConnectOptions.None);
-
-            var fields = GetFieldsWebConnectMarqueComplete();
-
-            // EnLignePositif keeps only brands that have a site row, and EnLigneNegatif keeps only
-            // brands without one. The positive flag wins if both are set; with neither set, no
-            // condition is added.
-            string afterWhere = $@"{GetCritmodQueryFromFilter(ctx, cfg, "DISTINCT modele.no_marque", filtreProduit)}
-                                                    AND {(filtreProduit?.EnLignePositif == true ? "si_marque.no_si_marque IS NOT NULL" : filtreProduit?.EnLigneNegatif == true ? "si_marque.no_si_marque IS NULL" : "true")}";
-            var paged = await GetListWebConnect<WebConnectMarqueComplete>(
-                        parts: afterWhere,
-                        fields: $@"{fields}"
-                        , pager: pager
-                        , defaultSort: "CodeMarque"
-                        , derniereModification: derniereModification
-                    );
-            ctx.Logger.LogInformation($"Catalog.GetMarquesExt", $"{(DateTime.Now - debut).TotalSeconds}s {paged.NbTotal} {paged.Data?.Count}");
-            return paged;
+            return await GetMarques(session, ctx, derniereModification, pager, filtreProduit);
         }
 
 
@@ -541,28 +442,7 @@ namespace ApiPolaris.WebConnect
                 long no
         )
         {
-            DateTime debut = DateTime.Now;
-            var fields = GetFieldsWebConnectMarqueComplete();
-
-            var db = GetSiteSql(session);
-            WebConnectMarqueComplete webConnect = null;
-            using (piu_GestionStock.Metier.BaseSetup.MetierMarque.MarquesDAO dao = new piu_GestionStock.Metier.BaseSetup.MetierMarque.MarquesDAO(db))
-            {
-                dao.IsAssureDistinct = false;
-                var sql = $@"
-                        SELECT
-                                {fields}
-                            FROM marque
-                            WHERE no_marque = {no}";
-
-                var data = dao.ReadByStatement(sql);
-                // Returns null when no brand matches the number.
-                if (data?.Length > 0)
-                    webConnect = new WebConnectMarqueComplete(dao.RetourneToutModelEnLot(data));
-
-                ctx.Logger.LogInformation($"Catalog.GetMarque", $"{(DateTime.Now - debut).TotalSeconds}s");
-                return webConnect;
-            }
+            return await GetMarqueAsync(session, ctx, no);
         }
 
         #endregion
@@ -580,21 +460,7 @@ namespace ApiPolaris.WebConnect
                 DateTime? derniereModification = default
             , PagerConfig pager = null)
         {
-            DateTime debut = DateTime.Now;
-            pager = AssureDefaultPager(pager);
-
-            var cfg = new WebConnectConfig(ctx, session, WebConnectConfig.WebConnectOptions.None);
-
-            var fields = GetFieldsGroupeTheme();
-
-            var paged = await GetListWebConnect<WebConnectGroupeThemes>(
-                        fields: $@"{fields}",
-                        parts: GetCritmodQueryFromFilter(ctx, cfg, "DISTINCT sthg.no_theme_grp", filtreProduit),
-                        pager: pager,
-                        derniereModification: derniereModification
-                    );
-            ctx.Logger.LogInformation($"Catalog.GetGroupesThemes", $"{(DateTime.Now - debut).TotalSeconds}s {paged.NbTotal} {paged.Data?.Count}");
-            return paged;
+            return await GetGroupesThemesAsync(session, ctx, filtreProduit, derniereModification, pager);
         }
 
 
@@ -612,24 +478,7 @@ namespace ApiPolaris.WebConnect
                 DateTime? derniereModification = default
             , PagerConfig pager = null)
         {
-            DateTime debut = DateTime.Now;
-            pager = AssureDefaultPager(pager);
-
-            var cfg = new WebConnectConfig(ctx, session, WebConnectConfig.WebConnectOptions.None);
-
-            var paged = await GetListWebConnect<WebConnectTheme>(
-                        parts: GetCritmodQueryFromFilter(ctx, cfg, "DISTINCT theme.no_theme", filtreProduit),
-                        fields: $@"
-                                theme.no_theme AS NoTheme,
-                                theme.t_n_theme AS Code,
-                                theme.t_v_th_libelle AS Libelle
-                        ",
-                        pager: pager,
-                        defaultSort: "Code",
-                        derniereModification: derniereModification
-                    );
-            ctx.Logger.LogInformation($"Catalog.GetThemes", $"{(DateTime.Now - debut).TotalSeconds}s {paged.NbTotal} {paged.Data?.Count}");
-            return paged;
+            return await GetListeTheme(session, ctx, filtreProduit, derniereModification, pager);
         }
 
 
@@ -645,22 +494,7 @@ namespace ApiPolaris.WebConnect
                 DateTime? derniereModification = default
             , PagerConfig pager = null)
         {
-            DateTime debut = DateTime.Now;
-            pager = AssureDefaultPager(pager);
-
-            var cfg = new WebConnectConfig(ctx, session, WebConnectConfig.WebConnectOptions.None);
-
-            var fields = GetFieldsTheme();
-
-            var paged = await GetListWebConnect<WebConnectThemeComplete>(
-                        parts: GetCritmodQueryFromFilter(ctx, cfg, "DISTINCT critmod.no_theme", filtreProduit),
-                        fields: $@"{fields}",
-                        pager: pager,
-                        defaultSort: "Code",
-                        derniereModification: derniereModification
-                    );
-            ctx.Logger.LogInformation($"Catalog.GetThemesExt", $"{(DateTime.Now - debut).TotalSeconds}s {paged.NbTotal} {paged.Data?.Count}");
-            return paged;
+            return await GetListeThemeComplete(session, ctx, filtreProduit, derniereModification, pager);
         }
 
         #endregion
@@ -679,21 +513,7 @@ namespace ApiPolaris.WebConnect
                 DateTime? derniereModification = default
             , PagerConfig pager = null)
         {
-            DateTime debut = DateTime.Now;
-            pager = AssureDefaultPager(pager);
-
-            var cfg = new WebConnectConfig(ctx, session, WebConnectConfig.WebConnectOptions.None);
-
-            var fields = GetFieldsCollection();
-
-            var paged = await GetListWebConnect<WebConnectCollection>(
-                        parts: GetCritmodQueryFromFilter(ctx, cfg, "DISTINCT collection.no_collection", filtreProduit),
-                        fields: $@"{fields}",
-                        pager: pager,                        
-                        derniereModification: derniereModification
-                    );
-            ctx.Logger.LogInformation($"Catalog.GetCollections", $"{(DateTime.Now - debut).TotalSeconds}s {paged.NbTotal} {paged.Data?.Count}");
-            return paged;
+            return await GetCollectionsAsync(session, ctx, filtreProduit, derniereModification, pager);
         }
 
         #endregion

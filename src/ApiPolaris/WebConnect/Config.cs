@@ -1,6 +1,6 @@
 using ApiPolaris.WebConnect.Models;
 using LoadResources;
-using static piu_GestionStock.Metier.BaseSetup.MetierMagasin;
+using piu_GestionStock.Metier.BaseSetup.MetierMagasin;
 using RepCommon;
 using RepDaemon.WebService2;
 using RepGestionBase;

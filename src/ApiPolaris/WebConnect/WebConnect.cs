@@ -16,5 +16,11 @@ namespace ApiPolaris.WebConnect
 		{
 			return session.GetMandatoryData<WebConnectConfig>("WebConnect.Cfg");
 		}
+
+		/// <summary>The call being served (the [Url] handlers read its session from here).</summary>
+		protected RestCall ws => RestCall.Current;
+
+		/// <summary>A context on the given session, closed when the call ends.</summary>
+		protected RepGestionBase.ContexteReplicateur GetContexteReplicateur(WebServiceSession session) => ws.NewContext(session);
 	}
 }

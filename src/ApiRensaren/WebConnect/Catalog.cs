@@ -26,9 +26,8 @@ namespace ApiPolaris.WebConnect
         #region Saison
 
         /// <summary>
-        /// Each REST entry point below follows the same shape. The session-aware overload keeps
-        /// only the session id from session.operatorID and passes every filter through unchanged to
-        /// the overload that takes the id. Optional parameters left null apply no restriction.
+        /// Each REST entry point below follows the same shape: it passes every filter through
+        /// unchanged to the method holding the body. Optional parameters left null apply no restriction.
         /// </summary>
         [RestApiDoc("Obtient les informations de saisons des produits")]
         [RestApi]
@@ -40,9 +39,7 @@ namespace ApiPolaris.WebConnect
             DateTime? derniereModification = null,
             PagerConfig pager = null)
         {
-            // The session id scopes the query to the caller's operator session. Filtering and
-            // paging are left to the id-based overload.
-            return await GetSaisons(ctx, session.operatorID.SessionId, filtreProduit, derniereModification, pager);
+            return await GetListeSaison(session, ctx, filtreProduit, derniereModification, pager);
         }
         #endregion Saison
 
@@ -62,7 +59,7 @@ namespace ApiPolaris.WebConnect
             DateTime? derniereModification = null,
             PagerConfig pager = null)
         {
-            return await GetTailles(ctx, session.operatorID.SessionId, filtreProduit, derniereModification, pager);
+            return await GetListeTaille(session, ctx, filtreProduit, derniereModification, pager);
         }
         #endregion Taille
 
@@ -133,7 +130,7 @@ namespace ApiPolaris.WebConnect
             // The arguments keep the declared order: filter, parent, level, date, then pager.
             // Reordering them in the overload would silently swap noParent and niveau, since both
             // are nullable numbers.
-            return await GetClassifications(ctx, session.operatorID.SessionId, filtreProduit, noParent, niveau, derniereModification, pager);
+            return await GetClassificationsAsync(session, ctx, filtreProduit, noParent, niveau, derniereModification, pager);
         }
         #endregion Classification
 
@@ -157,7 +154,7 @@ namespace ApiPolaris.WebConnect
             DateTime? derniereModification = null,
             PagerConfig pager = null)
         {
-            return await GetClassificationsExt(ctx, session.operatorID.SessionId, filtreProduit, noParent, niveau, derniereModification, pager);
+            return await GetClassificationsCompleteAsync(session, ctx, filtreProduit, noParent, niveau, derniereModification, pager);
 
         }
         #endregion Classification Ext
@@ -175,7 +172,7 @@ namespace ApiPolaris.WebConnect
             [RestApiDoc("Numéro interne de la classification à récupérer")]
             long no)
         {
-            return await GetClassification(ctx, session.operatorID.SessionId, no);
+            var cfg = GetCfg(session); return (await WebConnectClassificationComplete.LoadAsync(ctx, cfg.NoSite, no.ToString()).ConfigureAwait(false)).Items.FirstOrDefault();
         }
         #endregion Classification ID
 
@@ -195,7 +192,7 @@ namespace ApiPolaris.WebConnect
             DateTime? derniereModification = null,
             PagerConfig pager = null)
         {
-            return await GetCategories1(ctx, session.operatorID.SessionId, filtreProduit, derniereModification, pager);
+            var cfg = GetCfg(session); return await WebConnectCategorie.LoadAsync(ctx, 1, cfg.NoSite, GetCritmodQueryFromFilter(ctx, cfg, "modele.no_categorie1", filtreProduit), derniereModification, AssureDefaultPager(pager, "DerniereModification")).ConfigureAwait(false);
         }
 
         /// <summary>
@@ -212,7 +209,7 @@ namespace ApiPolaris.WebConnect
             DateTime? derniereModification = null,
             PagerConfig pager = null)
         {
-            return await GetCategories1Ext(ctx, session.operatorID.SessionId, filtreProduit, derniereModification, pager);
+            var cfg = GetCfg(session); return await WebConnectCategorieComplete.LoadAsync(ctx, 1, cfg.NoSite, GetCritmodQueryFromFilter(ctx, cfg, "modele.no_categorie1", filtreProduit), derniereModification, AssureDefaultPager(pager, "DerniereModification")).ConfigureAwait(false);
         }
         #endregion Categorie Type 1
 
@@ -228,7 +225,7 @@ namespace ApiPolaris.WebConnect
             DateTime? derniereModification = null,
             PagerConfig pager = null)
         {
-            return await GetCategories2(ctx, session.operatorID.SessionId, filtreProduit, derniereModification, pager);
+            var cfg = GetCfg(session); return await WebConnectCategorie.LoadAsync(ctx, 2, cfg.NoSite, GetCritmodQueryFromFilter(ctx, cfg, "modele.no_categorie2", filtreProduit), derniereModification, AssureDefaultPager(pager, "DerniereModification")).ConfigureAwait(false);
         }
 
         [RestApiDoc("Obtient les informations étendues de catégories de type 2 des produits")]
@@ -241,7 +238,7 @@ namespace ApiPolaris.WebConnect
             DateTime? derniereModification = null,
             PagerConfig pager = null)
         {
-            return await GetCategories2Ext(ctx, session.operatorID.SessionId, filtreProduit, derniereModification, pager);
+            var cfg = GetCfg(session); return await WebConnectCategorieComplete.LoadAsync(ctx, 2, cfg.NoSite, GetCritmodQueryFromFilter(ctx, cfg, "modele.no_categorie2", filtreProduit), derniereModification, AssureDefaultPager(pager, "DerniereModification")).ConfigureAwait(false);
         }
         #endregion Categorie Type 2
 
@@ -257,7 +254,7 @@ namespace ApiPolaris.WebConnect
             DateTime? derniereModification = null,
             PagerConfig pager = null)
         {
-            return await GetCategories3(ctx, session.operatorID.SessionId, filtreProduit, derniereModification, pager);
+            var cfg = GetCfg(session); return await WebConnectCategorie.LoadAsync(ctx, 3, cfg.NoSite, GetCritmodQueryFromFilter(ctx, cfg, "modele.no_categorie3", filtreProduit), derniereModification, AssureDefaultPager(pager, "DerniereModification")).ConfigureAwait(false);
         }
 
         [RestApiDoc("Obtient les informations étendues de catégories de type 3 des produits")]
@@ -270,7 +267,7 @@ namespace ApiPolaris.WebConnect
             DateTime? derniereModification = null,
             PagerConfig pager = null)
         {
-            return await GetCategories3Ext(ctx, session.operatorID.SessionId, filtreProduit, derniereModification, pager);
+            var cfg = GetCfg(session); return await WebConnectCategorieComplete.LoadAsync(ctx, 3, cfg.NoSite, GetCritmodQueryFromFilter(ctx, cfg, "modele.no_categorie3", filtreProduit), derniereModification, AssureDefaultPager(pager, "DerniereModification")).ConfigureAwait(false);
         }
         #endregion Categorie Type 3
 
@@ -285,7 +282,7 @@ namespace ApiPolaris.WebConnect
             DateTime? derniereModification = null,
             PagerConfig pager = null)
         {
-            return await GetCategories4(ctx, session.operatorID.SessionId, filtreProduit, derniereModification, pager);
+            var cfg = GetCfg(session); return await WebConnectCategorie.LoadAsync(ctx, 4, cfg.NoSite, GetCritmodQueryFromFilter(ctx, cfg, "modele.no_categorie4", filtreProduit), derniereModification, AssureDefaultPager(pager, "DerniereModification")).ConfigureAwait(false);
         }
 
         [RestApiDoc("Obtient les informations étendues de catégories de type 4 des produits")]
@@ -298,7 +295,7 @@ namespace ApiPolaris.WebConnect
             DateTime? derniereModification = null,
             PagerConfig pager = null)
         {
-            return await GetCategories4Ext(ctx, session.operatorID.SessionId, filtreProduit, derniereModification, pager);
+            var cfg = GetCfg(session); return await WebConnectCategorieComplete.LoadAsync(ctx, 4, cfg.NoSite, GetCritmodQueryFromFilter(ctx, cfg, "modele.no_categorie4", filtreProduit), derniereModification, AssureDefaultPager(pager, "DerniereModification")).ConfigureAwait(false);
         }
         #endregion Categorie Type 4
 
@@ -318,7 +315,7 @@ namespace ApiPolaris.WebConnect
             DateTime? derniereModification = null,
             PagerConfig pager = null)
         {
-            return await GetNiveaux1(ctx, session.operatorID.SessionId, filtreProduit, derniereModification, pager);
+            return await GetNiveaux(session, ctx, derniereModification, pager, filtreProduit);
         }
 
         [RestApiDoc("Obtient les informations étendues de niveaux de type 1 des produits")]
@@ -331,7 +328,7 @@ namespace ApiPolaris.WebConnect
             DateTime? derniereModification = null,
             PagerConfig pager = null)
         {
-            return await GetNiveaux1Ext(ctx, session.operatorID.SessionId, filtreProduit, derniereModification, pager);
+            return await GetNiveaux1Complete(session, ctx, derniereModification, pager, filtreProduit);
         }
         #endregion Niveau Type 1
 
@@ -347,7 +344,7 @@ namespace ApiPolaris.WebConnect
             DateTime? derniereModification = null,
             PagerConfig pager = null)
         {
-            return await GetNiveaux2(ctx, session.operatorID.SessionId, filtreProduit, derniereModification, pager);
+            return await GetNiveaux2(session, ctx, derniereModification, pager, filtreProduit);
         }
 
         [RestApiDoc("Obtient les informations étendues de niveaux de type 2 des produits")]
@@ -360,7 +357,7 @@ namespace ApiPolaris.WebConnect
             DateTime? derniereModification = null,
             PagerConfig pager = null)
         {
-            return await GetNiveaux2Ext(ctx, session.operatorID.SessionId, filtreProduit, derniereModification, pager);
+            return await GetNiveaux2Complete(session, ctx, derniereModification, pager, filtreProduit);
         }
         #endregion Niveau Type 2
 
@@ -376,7 +373,7 @@ namespace ApiPolaris.WebConnect
             DateTime? derniereModification = null,
             PagerConfig pager = null)
         {
-            return await GetNiveaux3(ctx, session.operatorID.SessionId, filtreProduit, derniereModification, pager);
+            return await GetNiveaux3(session, ctx, derniereModification, pager, filtreProduit);
         }
 
         #endregion Niveau Type 3

@@ -21,7 +21,7 @@ namespace TemplateObjet.ParamsControl
         public ParamCodeBarresData ParamCodeBarres { get; set; } = new ParamCodeBarresData();
 
         public LocalComportement() { }
-        public LocalComportement(UserParams up) { ParamCodeBarres.PrologBase = up.GetBool("ParamCodeBarresPrologBase"); }
+        public LocalComportement(UserParams up) { this.up = up; ParamCodeBarres.PrologBase = up.GetBool("ParamCodeBarresPrologBase"); }
     }
 
     /// <summary>The classification levels named in the settings "ParamsClassNameRFS0".."ParamsClassNameRFS7".</summary>

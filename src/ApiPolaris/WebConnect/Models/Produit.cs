@@ -9,6 +9,13 @@ namespace ApiPolaris.WebConnect.Models
     using RepMetier.CommonTypes;
     using piu_Ventes;
     using piu_GestionStock.Metier.BaseSetup;
+    using AutoSql = RepGestionSQL.AutoSql;
+    using MetierNiveau = piu_GestionStock.Metier.BaseSetup.MetierNiveau;
+    using MetierCategorie = piu_GestionStock.Metier.BaseSetup.MetierCategorie;
+    using MetierClassification = piu_GestionStock.Metier.BaseSetup.MetierClassification;
+    using MetierMarque = piu_GestionStock.Metier.BaseSetup.MetierMarque;
+    using MetierCollection = piu_GestionStock.Metier.BaseSetup.MetierCollection;
+    using MetierSaison = piu_GestionStock.Metier.BaseSetup.MetierSaison;
 
 
     [Description("Produit Polaris.\nUn produit est décliné en plusieurs tailles, chacune ayant une référence propre stable (code barres Polaris), que vous pouvez utiliser en SKU.")]
