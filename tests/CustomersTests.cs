@@ -91,14 +91,14 @@ namespace ApiPolaris
             Assert.IsFalse(r.Body.Contains("Q802"));
         }
         const string W = "/api/WebConnect/Clients/";
-        const string Web = "webshop-token", Off = "webshop-off-token";
+        const string Web = "webconnect-clients-token", Off = "webconnect-off-token";
 
         [TestMethod]
         public void WebConnectClientsEtFidelite()
         {
             var r = Call("POST", W + "Client", "{\"RefsExt\":[\"T7-1\"],\"Nom\":\"Leroy\",\"Mail\":\"t7-1@example.org\"}", Web);
             Assert.AreEqual(HttpStatusCode.OK, r.Status, r.Body);
-            long no = (long)Sql("SELECT no_membre FROM membre_refext WHERE prefix = 'WEB' AND refext = 'T7-1'");
+            long no = (long)Sql("SELECT no_membre FROM membre_refext WHERE prefix = 'WEBC' AND refext = 'T7-1'");
             Sql($"INSERT INTO carteclient (code, no_membre, no_magasin, points, date_fin) VALUES ('T7-OLD', {no}, 1, 5, '2020-01-01'), ('T7-CF', {no}, 1, 100, NULL);" +
                 $"INSERT INTO clidiffusion (no_diffusion, libelle) VALUES (8701, 'T7 liste'); INSERT INTO membre_diffusion VALUES (8701, {no});");
             StringAssert.Contains(Call("GET", W + "Clients?Nom=Leroy", null, Web).Body, "T7-CF");

@@ -8,6 +8,4 @@ namespace RepCommon
         public long NoMagasin { get; set; }
     }
 
-    /// <summary>Quarantine state of a row (column quarantaine).</summary>
-    public enum TypeQuarantaine { Aucune = 0, Marquée_Pour_Suppression = 1, QuarantaineTest = 2 }
 }

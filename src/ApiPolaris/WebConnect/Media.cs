@@ -16,7 +16,7 @@ using piu_Ventes;
 using ApiCatalog.Model;
 using NetworkLayer;
 using TemplateObjet;
-using piu_Clients.MetierClient;
+using static piu_Clients.MetierClient;
 using RepGestionSQL;
 using TemplateObjet.SectionDirectory;
 using Port;
@@ -31,7 +31,7 @@ using GestionStockVariations;
 using piu_Ventes.CdeClient.WebConnect;
 using piu_Ventes.CdeClient;
 using WebServiceCore.SQL.ReportingSQL;
-using piu_Clients.MetierClient.OrderFilters;
+using static piu_Clients.MetierClient.OrderFilters;
 using PlugInInterfaces.Commun.WebRequests;
 
 namespace ApiPolaris.WebConnect
