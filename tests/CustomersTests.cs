@@ -146,5 +146,79 @@ namespace ApiPolaris
             StringAssert.Contains(Call("GET", W + "CartePrePayes?derniereModifDate=2000-01-01&Nb=1000", null, Web).Body, "T7-CP");
             Assert.AreEqual(HttpStatusCode.NotFound, Call("GET", W + "CartePrePaye?codeCarte=T7-none", null, Web).Status);
         }
+        const string V = "/api/WebConnect/Ventes/";
+
+        /// <summary>A sales day of store 1 today, payment types, article 87001 (barcode 8700000000017, 25.00, stock 10) in store 1.</summary>
+        static void Magasin1()
+        {
+            Sql(@"INSERT INTO entvte (no_entvte, no_magasin, libelle) SELECT 870001, 1, 'Customers tests' WHERE NOT EXISTS (SELECT 1 FROM entvte WHERE no_entvte = 870001);
+INSERT INTO reglement VALUES (87901, 'CB', 'Carte', 1) ON CONFLICT DO NOTHING;
+INSERT INTO critmod (no_critmod, libelle) VALUES (87001, 'T7 pull') ON CONFLICT DO NOTHING;
+INSERT INTO libtaille (no_libtaille, libelle) VALUES (87001, 'M') ON CONFLICT DO NOTHING;
+INSERT INTO code (no_code, code, type) VALUES (87001, '8700000000017', 0) ON CONFLICT DO NOTHING;
+INSERT INTO critcode SELECT 87001, 87001, 87001 WHERE NOT EXISTS (SELECT 1 FROM critcode WHERE no_code = 87001);
+INSERT INTO article (no_article, no_critmod, no_magasin, no_libtaille, stock, pva) VALUES (87001, 87001, 1, 87001, 10, 25) ON CONFLICT DO NOTHING;");
+        }
+
+        [TestMethod]
+        public void WebConnectVentes()
+        {
+            Magasin1();
+            Call("POST", W + "Client", "{\"RefsExt\":[\"T7-V\"],\"Nom\":\"Acheteur\",\"Mail\":\"t7-v@example.org\"}", Web);
+            var stock = (int)Sql("SELECT stock FROM article WHERE no_article = 87001");
+            var r = Call("POST", V + "Vente", "{\"RefExt\":\"T7-CMD1\",\"Client\":{\"RefsExt\":[\"T7-V\"]},\"Lignes\":[{\"CodeBarre\":\"8700000000017\",\"Qte\":2}],\"Paiements\":[{\"Type\":\"CB\",\"Montant\":50}]}", Web);
+            Assert.AreEqual(HttpStatusCode.OK, r.Status, r.Body);
+            Assert.IsFalse(r.Body.Contains("\"NoTicket\":null"), r.Body);
+            Assert.AreEqual(stock - 2, Sql("SELECT stock FROM article WHERE no_article = 87001"));
+            StringAssert.Contains(Call("GET", V + "Ventes?RefsExt=T7-V", null, Web).Body, "\"RefExt\":\"T7-CMD1\"");
+            // a draft is computed, not recorded
+            r = Call("POST", V + "Vente?brouillon=true", "{\"RefExt\":\"T7-CMD2\",\"Lignes\":[{\"CodeBarre\":\"8700000000017\"}],\"Paiements\":[{\"Type\":\"CB\",\"Montant\":25}]}", Web);
+            StringAssert.Contains(r.Body, "\"NoTicket\":null");
+            Assert.AreEqual(0L, Sql("SELECT count(*) FROM ligvte WHERE tag = 'WEBC-T7-CMD2'"));
+            // cancelling gives the stock back, once
+            r = Call("DELETE", V + "Vente", "{\"RefExt\":\"T7-CMD1\",\"RefExtAnnulation\":\"T7-ANN1\"}", Web);
+            Assert.AreEqual(HttpStatusCode.OK, r.Status, r.Body);
+            StringAssert.Contains(r.Body, "WEBC-T7-ANN1");
+            Assert.AreEqual(stock, Sql("SELECT stock FROM article WHERE no_article = 87001"));
+            Assert.AreEqual(HttpStatusCode.NotFound, Call("DELETE", V + "Vente", "{\"RefExt\":\"T7-CMD1\"}", Web).Status);
+        }
+
+        [TestMethod]
+        public void WebConnectVentesRegles()
+        {
+            Magasin1();
+            // payments short of the total, an unknown barcode, no external reference: nothing recorded
+            var r = Call("POST", V + "Vente", "{\"RefExt\":\"T7-CMD3\",\"Lignes\":[{\"CodeBarre\":\"8700000000017\"}],\"Paiements\":[{\"Type\":\"CB\",\"Montant\":5}]}", Web);
+            Assert.AreEqual(HttpStatusCode.BadRequest, r.Status, r.Body);
+            Assert.AreEqual(HttpStatusCode.BadRequest, Call("POST", V + "Vente", "{\"RefExt\":\"T7-CMD4\",\"Lignes\":[{\"CodeBarre\":\"87-none\"}]}", Web).Status);
+            Assert.AreEqual(HttpStatusCode.BadRequest, Call("POST", V + "Vente", "{\"Lignes\":[]}", Web).Status);
+            Assert.AreEqual(0L, Sql("SELECT count(*) FROM ligvte WHERE tag IN ('WEBC-T7-CMD3', 'WEBC-T7-CMD4')"));
+            Assert.AreEqual(HttpStatusCode.Forbidden, Call("POST", V + "Vente", "{}", Off).Status);
+            Assert.AreEqual(HttpStatusCode.Forbidden, Call("DELETE", V + "Vente", "{\"RefExt\":\"x\"}", Off).Status);
+            Assert.AreEqual(HttpStatusCode.Forbidden, Call("GET", V + "Ventes", null, Off).Status);
+        }
+
+        [TestMethod]
+        public void WebConnectReservations()
+        {
+            Magasin1();
+            int qrev = (int)Sql("SELECT qrev FROM article WHERE no_article = 87001");
+            var r = Call("POST", V + "Reservation", "{\"RefExt\":\"T7-RES1\",\"Lignes\":[{\"CodeBarre\":\"8700000000017\",\"Qte\":3}]}", Web);
+            Assert.AreEqual(HttpStatusCode.OK, r.Status, r.Body);
+            string code = (string)Sql("SELECT code FROM cdeclient WHERE prefix = 'WEBC' AND refext = 'T7-RES1'");
+            Assert.AreEqual(qrev + 3, Sql("SELECT qrev FROM article WHERE no_article = 87001"));
+            StringAssert.Contains(Call("GET", V + "Reservations?RefExt=T7-RES1", null, Web).Body, "\"Montant\":75");
+            // more than what is left to pay is refused; paying the rest makes it prepaid
+            Assert.AreEqual(HttpStatusCode.BadRequest, Call("POST", V + "ReservationPrepaiement?codeReservation=" + code, "{\"Paiements\":[{\"Type\":\"CB\",\"Montant\":80}]}", Web).Status);
+            r = Call("POST", V + "ReservationPrepaiement?codeReservation=" + code, "{\"Paiements\":[{\"Type\":\"CB\",\"Montant\":75}]}", Web);
+            StringAssert.Contains(r.Body, "\"Etat\":1");
+            r = Call("DELETE", V + "Reservation?codeReservation=" + code, null, Web);
+            StringAssert.Contains(r.Body, "\"Etat\":9");
+            Assert.AreEqual(qrev, Sql("SELECT qrev FROM article WHERE no_article = 87001"));
+            Assert.AreEqual(HttpStatusCode.BadRequest, Call("DELETE", V + "Reservation?codeReservation=" + code, null, Web).Status);
+            Assert.AreEqual(HttpStatusCode.NotFound, Call("DELETE", V + "Reservation?codeReservation=T7-none", null, Web).Status);
+            Assert.AreEqual(HttpStatusCode.Forbidden, Call("GET", V + "Reservations", null, Off).Status);
+            Assert.AreEqual(HttpStatusCode.Forbidden, Call("POST", V + "Reservation", "{}", Off).Status);
+        }
     }
 }
