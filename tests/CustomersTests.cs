@@ -121,6 +121,10 @@ namespace ApiPolaris
             // e-mails are exported by this channel: an account without one is refused
             Assert.AreEqual(HttpStatusCode.BadRequest, Call("POST", W + "Client", "{\"RefsExt\":[\"T7-2\"],\"Nom\":\"SansMail\"}", Web).Status);
             Assert.AreEqual(HttpStatusCode.NotFound, Call("GET", W + "Client?No=987654321", null, Web).Status);
+            // the import right creates accounts; changing an existing one also needs the modify right
+            Assert.AreEqual(HttpStatusCode.OK, Call("POST", W + "Client", "{\"RefsExt\":[\"T7-4\"],\"Nom\":\"Nouveau\"}", "webconnect-import-token").Status);
+            Assert.AreEqual(HttpStatusCode.Forbidden, Call("POST", W + "Client", "{\"RefsExt\":[\"T7-4\"],\"Nom\":\"Change\"}", "webconnect-import-token").Status);
+            Assert.AreEqual(1L, Sql("SELECT count(*) FROM membre WHERE nom = 'Nouveau'"));
             // every flag off: each endpoint refuses
             foreach (var (m, u) in new[] { ("GET", "Clients"), ("GET", "Client?No=1"), ("POST", "Client"), ("PUT", "ClientCarte?No=1"), ("GET", "Diffusion"),
                 ("GET", "Bons"), ("GET", "Bon?codeBon=x"), ("POST", "Bon"), ("GET", "CartePrePayes"), ("GET", "CartePrePaye?codeCarte=x") })
