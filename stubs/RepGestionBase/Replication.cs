@@ -26,7 +26,9 @@ namespace RepGestionBase.Replication
         {
             var cmd = ctx.Command(sql);
             int i = 0;
-            foreach (var f in fields) cmd.Parameters.AddWithValue("f" + i++, f.DbValue);
+            // Text goes untyped, so the column's type reads it (the replicator ships values as text).
+            foreach (var f in fields)
+                cmd.Parameters.Add(f.DbValue is string s ? new NpgsqlParameter("f" + i++, NpgsqlTypes.NpgsqlDbType.Unknown) { Value = s } : new NpgsqlParameter("f" + i++, f.DbValue));
             return cmd;
         }
 

@@ -9,6 +9,14 @@ namespace RepGestionBase
 {
     public partial class UserParams
     {
+        /// <summary>The product's values of the settings no row of "parametres" gives.</summary>
+        public static readonly Dictionary<string, string> Defaults = new Dictionary<string, string>
+        {
+            ["SepOptionsListes"] = ";",
+            ["Paramscote"] = "\"",
+            ["Paramsspedecimal"] = ",",
+        };
+
         private readonly Dictionary<string, string> guids = new Dictionary<string, string>();
         private SystemCache systemCache;
 

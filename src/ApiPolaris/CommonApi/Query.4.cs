@@ -376,7 +376,7 @@ namespace ApiPolaris.CommonApi
                         continue;
                     if (contextID != null && log.CtxId != contextID)
                         continue;
-                    if (niveaux.Count > 0 && niveaux.Contains(log.Level))
+                    if (niveaux.Count > 0 && !niveaux.Contains(log.Level))
                         continue;
 
                     DateTime time = log.Horodatage.DateTime;

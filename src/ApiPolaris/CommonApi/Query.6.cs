@@ -417,7 +417,7 @@ namespace ApiPolaris.CommonApi
 			}
 			finally
 			{
-				foreach (string filesdel in pdfs)
+				foreach (string filesdel in curTempFile)
 				{
 					File.Delete(filesdel);
 				}
