@@ -43,6 +43,9 @@ namespace ApiPolaris
             // by number, and a list filter with its parameter
             Assert.AreEqual("Zlb Beta", (string)JObject.Parse(Call("GET", $"BrowseNo?GUID={Shops}&no=9402").Body)["Items"][0]["Datas"][nom]);
             Assert.AreEqual(1, JObject.Parse(Call("GET", $"BrowseSansTotal?GUID={Shops}&FiltreGUID=ville&FiltreParams=autreville").Body)["Items"].Count());
+            // a static filter chosen by the user (JSON of values by column)
+            var f = Uri.EscapeDataString("filtresstatique|{\"m.ville\":[\"Autreville\"]}");
+            Assert.AreEqual(1, JObject.Parse(Call("GET", $"Browse?GUID={Shops}&rechercher=zlb&FiltreParams={f}").Body)["Items"].Count());
             // an unknown list gives an empty page
             Assert.AreEqual(0, JObject.Parse(Call("GET", "Browse?GUID=%7Binconnue%7D").Body)["Items"].Count());
         }
@@ -147,6 +150,7 @@ namespace ApiPolaris
             Assert.IsFalse((bool)p["droit:INCONNU"]);
             Assert.AreEqual("profil1", (string)p["ZltReglage"]);
             Assert.IsFalse(p.ContainsKey("zlt_absente"));
+            Assert.AreEqual("{\"BorneArrondis\":[]}", (string)JArray.Parse(Call("GET", "Params?paramsKeys=ParamsArrondi").Body)[0]["Value"]);
             Assert.AreEqual("\"general\"", JObject.Parse(Call("GET", "Param?paramsKey=ZltReglage", token: "clerk-token").Body)["Value"].ToString(Newtonsoft.Json.Formatting.None));
             // without a session only the public keys are given
             var pub = JArray.Parse(Call("GET", "Params?paramsKeys=nur,ZltReglage", token: null).Body);

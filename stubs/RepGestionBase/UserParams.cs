@@ -26,8 +26,9 @@ namespace RepGestionBase
         public object GetValue(string key)
         {
             if (changed.TryGetValue(key, out var v)) return v;
-            return ctx.SqlGet<string>("SELECT valeur FROM parametres WHERE cle = {0} AND no_profil IN ({1}, 0) ORDER BY no_profil DESC LIMIT 1", key, Convert.ToInt64(No_Profil))
+            string value = ctx.SqlGet<string>("SELECT valeur FROM parametres WHERE cle = {0} AND no_profil IN ({1}, 0) ORDER BY no_profil DESC LIMIT 1", key, Convert.ToInt64(No_Profil))
                 ?? (Defaults.TryGetValue(key, out var d) ? d : null);
+            return Typed.TryGetValue(key, out var read) ? read(value) : value;
         }
 
         public string GetString(string key) => GetValue(key)?.ToString() ?? "";

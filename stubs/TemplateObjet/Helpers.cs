@@ -13,7 +13,17 @@ namespace TemplateObjet
 {
     public class SerializableJSON<T>
     {
-        public static T LoadFromJSON(string json) => json == null ? default(T) : JsonConvert.DeserializeObject<T>(json);
+        /// <summary>An untyped dictionary comes back with nested Dictionary&lt;string, object&gt; objects and ArrayList arrays.</summary>
+        public static T LoadFromJSON(string json) => json == null ? default(T)
+            : typeof(T) == typeof(Dictionary<string, object>) ? (T)Plain(Newtonsoft.Json.Linq.JToken.Parse(json)) : JsonConvert.DeserializeObject<T>(json);
+
+        private static object Plain(Newtonsoft.Json.Linq.JToken t) => t switch
+        {
+            Newtonsoft.Json.Linq.JObject o => o.Properties().ToDictionary(p => p.Name, p => Plain(p.Value)),
+            Newtonsoft.Json.Linq.JArray a => new System.Collections.ArrayList(a.Select(Plain).ToList()),
+            Newtonsoft.Json.Linq.JValue v => v.Value,
+            _ => null,
+        };
         public static string ToJSON(T value) => JsonConvert.SerializeObject(value);
         public string ToJSON() => JsonConvert.SerializeObject(this);
     }
