@@ -114,7 +114,7 @@ namespace ApiPolaris
             Assert.AreEqual(HttpStatusCode.OK, Call("DELETE", $"Table?GUID={Shops}", "[9411]").Status);
             Assert.AreEqual(HttpStatusCode.OK, Call("DELETE", "Table?GUID=magasin", "[9412]").Status);
             Assert.AreEqual(HttpStatusCode.OK, Call("DELETE", "Table?GUID=%7Binconnue%7D", "[9401]").Status);
-            Assert.AreEqual(2L, Sql("SELECT count(*) FROM magasin WHERE no_magasin IN (9411, 9412) AND quarantaine = 1"));
+            Assert.AreEqual(2L, Sql("SELECT count(*) FROM magasin WHERE no_magasin IN (9411, 9412) AND quarantaine = 2"));
             Assert.AreEqual(0, (int)Sql("SELECT quarantaine FROM magasin WHERE no_magasin = 9401"));
             Assert.AreEqual(0, JObject.Parse(Call("GET", $"Browse?GUID={Shops}&rechercher=zlt%20del").Body)["Items"].Count());
         }

@@ -6,7 +6,8 @@ using RepCommon;
 
 namespace RepCommon
 {
-    public enum TypeQuarantaine { QuarantaineTest, Marquée_Pour_Suppression }
+    /// <summary>Quarantine state of a row (column quarantaine).</summary>
+    public enum TypeQuarantaine { Aucune = 0, Marquée_Pour_Suppression = 1, QuarantaineTest = 2 }
 }
 
 namespace RepGestionBase.Replication
@@ -59,7 +60,7 @@ namespace RepGestionBase.Replication
         }
     }
 
-    /// <summary>Puts the row numbered no in quarantine (column quarantaine: 1 to test, 2 marked for deletion).</summary>
+    /// <summary>Puts the row numbered no in quarantine (column quarantaine takes the state's value).</summary>
     public class InstructionQuarantaine : Instruction
     {
         public string Table { get; }
@@ -70,7 +71,7 @@ namespace RepGestionBase.Replication
         internal override void Apply(ContexteMetier ctx, RepGestionBase.NoReturns returns)
         {
             using var cmd = Command(ctx, $"UPDATE {Table} SET quarantaine = @q WHERE no_{Table}::text = @key", new Field[0]);
-            cmd.Parameters.AddWithValue("q", (int)Type + 1);
+            cmd.Parameters.AddWithValue("q", (int)Type);
             cmd.Parameters.AddWithValue("key", No);
             cmd.ExecuteNonQuery();
         }

@@ -3,7 +3,6 @@ using System;
 using System.Collections.Generic;
 using IOLicence;
 using TemplateObjet.ParamsControl;
-using TemplateObjet.ParamsControl.TypeParametre;
 using TemplateObjet.SystemCaches;
 
 namespace RepGestionBase
@@ -16,12 +15,7 @@ namespace RepGestionBase
             ["SepOptionsListes"] = ";",
             ["Paramscote"] = "\"",
             ["Paramsspedecimal"] = ",",
-        };
-
-        /// <summary>The settings whose value is an object, read from their text.</summary>
-        public static readonly Dictionary<string, Func<string, object>> Typed = new Dictionary<string, Func<string, object>>
-        {
-            ["ParamsArrondi"] = s => string.IsNullOrEmpty(s) ? Arrondi.Empty() : Newtonsoft.Json.JsonConvert.DeserializeObject<Arrondi>(s),
+            ["ParamsArrondi"] = "{}",
         };
 
         private readonly Dictionary<string, string> guids = new Dictionary<string, string>();

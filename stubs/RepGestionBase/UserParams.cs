@@ -26,9 +26,8 @@ namespace RepGestionBase
         public object GetValue(string key)
         {
             if (changed.TryGetValue(key, out var v)) return v;
-            string value = ctx.SqlGet<string>("SELECT valeur FROM parametres WHERE cle = {0} AND no_profil IN ({1}, 0) ORDER BY no_profil DESC LIMIT 1", key, Convert.ToInt64(No_Profil))
-                ?? (Defaults.TryGetValue(key, out var d) ? d : null);
-            return Typed.TryGetValue(key, out var read) ? read(value) : value;
+            return Typed(key, ctx.SqlGet<string>("SELECT valeur FROM parametres WHERE cle = {0} AND no_profil IN ({1}, 0) ORDER BY no_profil DESC LIMIT 1", key, Convert.ToInt64(No_Profil))
+                ?? (Defaults.TryGetValue(key, out var d) ? d : null));
         }
 
         public string GetString(string key) => GetValue(key)?.ToString() ?? "";

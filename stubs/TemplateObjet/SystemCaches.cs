@@ -10,6 +10,7 @@ namespace TemplateObjet.SystemCaches
     public class Magasin
     {
         public long No { get; set; }
+        public long NoMagasin { get => No; set => No = value; }
         public int Code { get; set; }
         public string Nom { get; set; }
         public string Ville { get; set; }
@@ -59,6 +60,7 @@ namespace TemplateObjet.SystemCaches
         /// <summary>With mustExist, an unknown number throws.</summary>
         public Magasin GetByNo(string no, bool mustExist) => GetByNo(no) ?? (mustExist ? throw new KeyNotFoundException("Magasin inconnu : " + no) : null);
         public Magasin GetByCode(int code) => All.FirstOrDefault(m => m.Code == code);
+        public Magasin GetByCode(int code, bool mustExist) => GetByCode(code) ?? (mustExist ? throw new KeyNotFoundException("Magasin inconnu : " + code) : null);
     }
 
     public class Profils

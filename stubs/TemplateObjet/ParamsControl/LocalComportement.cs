@@ -46,6 +46,7 @@ namespace TemplateObjet.ParamsControl
 namespace TemplateObjet.ParamsControl.TypeParametre
 {
     /// <summary>Rounding bounds of prices (setting "ParamsArrondi").</summary>
+    [RepGestionBase.UserParamKey("ParamsArrondi")]
     public class Arrondi
     {
         public class BorneArrondi
