@@ -509,3 +509,88 @@ CREATE TABLE listesequencephoto (
     index integer NOT NULL DEFAULT 0,
     PRIMARY KEY (no_sequencephoto, no_photo)
 );
+-- rfid (movements by barcode/GTIN, stock and price feed, markdowns, RFID serials, parcels)
+-- Columns the movement and scan SQL reads on catalog's tables (size -> variant and size label, code -> size)
+ALTER TABLE dispotaille ADD COLUMN no_critmod bigint, ADD COLUMN no_libtaille bigint;
+ALTER TABLE critcode ADD COLUMN no_dispotaille bigint;
+CREATE TABLE fournisseur (no_fournisseur bigint PRIMARY KEY, nom varchar(100));
+
+-- Markdown (solde) and promotion plans: steps 1..6 start at dateN with pN % off and price pvsN, until date_fin
+CREATE TABLE soldeentete (no_soldeentete bigint PRIMARY KEY, libelle varchar(100), code varchar(50) NOT NULL DEFAULT '',
+    magasin boolean NOT NULL DEFAULT true, internet boolean NOT NULL DEFAULT false, promotion boolean NOT NULL DEFAULT false,
+    quarantaine integer NOT NULL DEFAULT 0, t_lastmodif timestamp NOT NULL DEFAULT now());
+CREATE TABLE soldemagasin (no_soldemagasin bigint PRIMARY KEY, no_soldeentete bigint, no_magasin bigint,
+    date1 date, date2 date, date3 date, date4 date, date5 date, date6 date, date_fin date,
+    quarantaine integer NOT NULL DEFAULT 0, t_lastmodif timestamp NOT NULL DEFAULT now());
+CREATE TABLE soldeprix (no_soldeprix bigserial PRIMARY KEY, no_soldemagasin bigint, no_article bigint,
+    p1 numeric(6,2) NOT NULL DEFAULT 0, p2 numeric(6,2) NOT NULL DEFAULT 0, p3 numeric(6,2) NOT NULL DEFAULT 0,
+    p4 numeric(6,2) NOT NULL DEFAULT 0, p5 numeric(6,2) NOT NULL DEFAULT 0, p6 numeric(6,2) NOT NULL DEFAULT 0,
+    pvs1 numeric(12,2) NOT NULL DEFAULT 0, pvs2 numeric(12,2) NOT NULL DEFAULT 0, pvs3 numeric(12,2) NOT NULL DEFAULT 0,
+    pvs4 numeric(12,2) NOT NULL DEFAULT 0, pvs5 numeric(12,2) NOT NULL DEFAULT 0, pvs6 numeric(12,2) NOT NULL DEFAULT 0,
+    quarantaine integer NOT NULL DEFAULT 0, t_lastmodif timestamp NOT NULL DEFAULT now());
+
+-- Price of the step of a price row running on a date (0 when none)
+CREATE FUNCTION soldeprix_pvs(sp soldeprix, sm soldemagasin, d date) RETURNS numeric LANGUAGE sql STABLE AS $$
+    SELECT CASE WHEN d < sm.date1 OR d > sm.date_fin THEN 0
+        WHEN sm.date6 IS NOT NULL AND d >= sm.date6 THEN sp.pvs6 WHEN sm.date5 IS NOT NULL AND d >= sm.date5 THEN sp.pvs5
+        WHEN sm.date4 IS NOT NULL AND d >= sm.date4 THEN sp.pvs4 WHEN sm.date3 IS NOT NULL AND d >= sm.date3 THEN sp.pvs3
+        WHEN sm.date2 IS NOT NULL AND d >= sm.date2 THEN sp.pvs2 ELSE sp.pvs1 END $$;
+
+-- Best markdown or promotion price of an article on a date among the plans asked for (0 when none)
+CREATE FUNCTION returnsolde(bigint, varchar, boolean, boolean, boolean, boolean, varchar) RETURNS numeric LANGUAGE sql STABLE AS $$
+    SELECT COALESCE(MIN(p), 0) FROM (
+        SELECT soldeprix_pvs(sp, sm, $2::date) AS p FROM soldeprix sp
+        JOIN soldemagasin sm ON sm.no_soldemagasin = sp.no_soldemagasin JOIN soldeentete se ON se.no_soldeentete = sm.no_soldeentete
+        WHERE sp.no_article = $1 AND sp.quarantaine = 0 AND sm.quarantaine = 0 AND se.quarantaine = 0
+          AND ((se.promotion AND $4) OR (NOT se.promotion AND $3)) AND ((se.internet AND $5) OR (se.magasin AND $6))
+          AND ($7 = '' OR se.code = $7)) AS t WHERE p > 0 $$;
+
+-- Purchase orders
+CREATE TABLE entcde (no_entcde bigint PRIMARY KEY, code_ent bigint, no_collection bigint, no_fournisseur bigint, no_magasin bigint, coef_pa numeric(8,4),
+    entmulti boolean NOT NULL DEFAULT false, tag varchar(100), annulation boolean NOT NULL DEFAULT false, quarantaine integer NOT NULL DEFAULT 0,
+    maj integer NOT NULL DEFAULT 2, qt_cde integer NOT NULL DEFAULT 0, qt_liv integer NOT NULL DEFAULT 0, qt_ann integer NOT NULL DEFAULT 0);
+CREATE TABLE ligcde (no_ligcde bigint PRIMARY KEY, no_entcde bigint, no_critmod bigint);
+CREATE TABLE detcde (no_detcde bigserial PRIMARY KEY, no_ligcde bigint, no_article bigint, qt_cde integer NOT NULL DEFAULT 0,
+    qt_liv integer NOT NULL DEFAULT 0, qt_ann integer NOT NULL DEFAULT 0, date_liv date, t_lastmodif timestamp NOT NULL DEFAULT now());
+
+-- Stock movements: ids are (sequence << 14) | NUR; code_ent likewise (printed as NUR-sequence)
+CREATE SEQUENCE mvt_seq;
+CREATE TABLE mvtent (no_mvtent bigint PRIMARY KEY, no_collection bigint);
+CREATE TABLE mvtmagasin (no_mvtmagasin bigint PRIMARY KEY, no_mvtent bigint, code_ent bigint, typeent integer NOT NULL, soustypemvt integer NOT NULL DEFAULT 0,
+    no_magasin bigint, no_magasinlien bigint, lien bigint, tag varchar(100), libelle varchar(200), no_collection bigint, no_barreent bigint,
+    date_mvt timestamp NOT NULL DEFAULT now(), datecreate timestamp NOT NULL DEFAULT now(), isnotmaj boolean NOT NULL DEFAULT false,
+    annulation boolean NOT NULL DEFAULT false, quarantaine integer NOT NULL DEFAULT 0, maj integer NOT NULL DEFAULT 2,
+    t_qt_cde integer NOT NULL DEFAULT 0, t_qt_mvtcde integer NOT NULL DEFAULT 0, t_qt_a integer NOT NULL DEFAULT 0, t_lastmodif timestamp NOT NULL DEFAULT now());
+CREATE TABLE mvtmagasindet (no_mvtmagasindet bigserial PRIMARY KEY, no_mvtmagasin bigint, no_article bigint, qte integer NOT NULL DEFAULT 0,
+    qte_cde integer NOT NULL DEFAULT 0, pva numeric(12,2), t_lastmodif timestamp NOT NULL DEFAULT now());
+CREATE VIEW _view_mouvement AS
+    SELECT e.no_mvtmagasin AS keytlr, e.lien, e.code_ent, e.date_mvt, e.typeent AS typemvt, e.soustypemvt, e.no_magasin, m.code_magasin,
+        e.no_magasinlien, ml.code_magasin AS code_magasinlien, e.datecreate, e.isnotmaj, e.tag, e.libelle, e.annulation,
+        (e.t_qt_cde - e.t_qt_mvtcde - e.t_qt_a) > 0 AS reste, e.t_qt_cde, e.t_qt_mvtcde, e.maj, e.t_lastmodif
+    FROM mvtmagasin e LEFT JOIN magasin m ON m.no_magasin = e.no_magasin LEFT JOIN magasin ml ON ml.no_magasin = e.no_magasinlien
+    WHERE e.quarantaine = 0;
+CREATE VIEW _view_mouvementdet AS
+    SELECT d.no_mvtmagasindet, e.no_mvtmagasin AS keytlr, e.lien, e.typeent AS typemvt, d.qte_cde > d.qte AS reste, e.no_magasin, e.no_magasinlien,
+        d.no_article, d.qte, d.qte_cde, d.pva, GREATEST(d.t_lastmodif, e.t_lastmodif) AS t_lastmodif
+    FROM mvtmagasindet d JOIN mvtmagasin e ON e.no_mvtmagasin = d.no_mvtmagasin WHERE e.quarantaine = 0;
+
+-- Movement entry by barcode: a header, its links (orders or movements) and its scanned codes
+CREATE TABLE barreent (no_barreent bigserial PRIMARY KEY, typeent integer NOT NULL, libelle varchar(200), no_magasin bigint, no_magasinlien bigint,
+    no_membre bigint, no_invent bigint, no_profil bigint, coefpa numeric(8,4), notask bigint, tag varchar(100), lienauto boolean NOT NULL DEFAULT false,
+    politique integer, option text, cloture boolean NOT NULL DEFAULT false, datecreate timestamp NOT NULL DEFAULT now(), t_lastmodif timestamp NOT NULL DEFAULT now());
+CREATE TABLE barrelien (no_barreent bigint NOT NULL, no_lien bigint NOT NULL);
+CREATE TABLE barrecode (no_barrecode bigserial PRIMARY KEY, no_barreent bigint NOT NULL, code varchar(50), qte integer NOT NULL DEFAULT 1,
+    no_dispotaille bigint, no_critmod bigint, datescan timestamp NOT NULL DEFAULT now());
+
+-- Bulk edits queued by scan (price change chgpv), applied at close
+CREATE TABLE scanjob (no_scanjob bigserial PRIMARY KEY, session varchar(64), commande varchar(20), code varchar(50), info varchar(100),
+    no_dispotaille bigint, datescan timestamp NOT NULL DEFAULT now());
+
+-- RFID serials printed per GTIN, NUR and store (serialrfid = (sequence << 14) | NUR)
+CREATE TABLE serialrfid (gtin varchar(14), serialrfid bigint, nur integer, no_magasin bigint, no_dispotaille bigint, t_lastmodif timestamp NOT NULL DEFAULT now());
+
+-- Parcels on the preparation tables and the variants they hold
+CREATE TABLE tableprepare (no_tableprepare bigint PRIMARY KEY, nomtable varchar(50), nbcolis integer NOT NULL DEFAULT 0, transporteur varchar(100),
+    no_fournisseur bigint, dateinsert timestamp NOT NULL DEFAULT now(), annuler boolean NOT NULL DEFAULT false, quarantaine integer NOT NULL DEFAULT 0,
+    tag varchar(100), t_lastmodif timestamp NOT NULL DEFAULT now());
+CREATE TABLE tablepreparecritmod (no_tableprepare bigint, no_critmod bigint);

@@ -6,7 +6,7 @@ using TemplateObjet;
 namespace RepGestionSQL
 {
     /// <summary>The daemon's connections (Npgsql's pool underneath).</summary>
-    public class SqlConnectionsPool
+    public partial class SqlConnectionsPool
     {
         public class SqlConnectionInfo
         {

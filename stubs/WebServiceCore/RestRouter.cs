@@ -196,6 +196,7 @@ namespace WebServiceCore.RestApi
         private static object FromJson(string text, Type t)
         {
             if (t == typeof(string) && !text.TrimStart().StartsWith("\"")) return text;
+            if (t == typeof(string)) try { return JsonConvert.DeserializeObject(text, t); } catch (JsonException) { return text; }
             return JsonConvert.DeserializeObject(text, t);
         }
 

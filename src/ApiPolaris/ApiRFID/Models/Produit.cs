@@ -9,12 +9,12 @@ using RepGestionSQL.AutoSql;
 using APIPolaris.StockServices.Services.API;
 using TemplateObjet.API;
 using APIPolaris.CommonApi;
-using static piu_GestionStock.Metier.BaseSetup.MetierNiveau;
-using static piu_GestionStock.Metier.BaseSetup.MetierCategorie;
-using static piu_GestionStock.Metier.BaseSetup.MetierClassification;
-using static piu_GestionStock.Metier.BaseSetup.MetierMarque;
-using static piu_GestionStock.Metier.BaseSetup.MetierCollection;
-using static piu_GestionStock.Metier.BaseSetup.MetierSaison;
+using piu_GestionStock.Metier.BaseSetup.MetierNiveau;
+using piu_GestionStock.Metier.BaseSetup.MetierCategorie;
+using piu_GestionStock.Metier.BaseSetup.MetierClassification;
+using piu_GestionStock.Metier.BaseSetup.MetierMarque;
+using piu_GestionStock.Metier.BaseSetup.MetierCollection;
+using piu_GestionStock.Metier.BaseSetup.MetierSaison;
 using RepGestionSQL;
 using RepCommon;
 

@@ -1,0 +1,17 @@
+// Stand-in for the missing RepGestionBase library (data context): only the members this back end calls.
+using System;
+using System.Data.Common;
+
+namespace RepGestionBase
+{
+    public partial class ContexteMetier
+    {
+        /// <summary>Each row of a query whose {n} placeholders are parameters.</summary>
+        internal void ForEach(string sql, Action<DbDataReader> onRow, params object[] args)
+        {
+            using var cmd = Command(sql, args);
+            using var reader = cmd.ExecuteReader();
+            while (reader.Read()) onRow(reader);
+        }
+    }
+}
