@@ -551,7 +551,7 @@ CREATE TABLE entcde (no_entcde bigint PRIMARY KEY, code_ent bigint, no_collectio
     maj integer NOT NULL DEFAULT 2, qt_cde integer NOT NULL DEFAULT 0, qt_liv integer NOT NULL DEFAULT 0, qt_ann integer NOT NULL DEFAULT 0);
 CREATE TABLE ligcde (no_ligcde bigint PRIMARY KEY, no_entcde bigint, no_critmod bigint);
 CREATE TABLE detcde (no_detcde bigserial PRIMARY KEY, no_ligcde bigint, no_article bigint, qt_cde integer NOT NULL DEFAULT 0,
-    qt_liv integer NOT NULL DEFAULT 0, qt_ann integer NOT NULL DEFAULT 0, date_liv date, t_lastmodif timestamp NOT NULL DEFAULT now());
+    qt_liv integer NOT NULL DEFAULT 0, qt_ann integer NOT NULL DEFAULT 0, date_liv timestamp, t_lastmodif timestamp NOT NULL DEFAULT now());
 
 -- Stock movements: ids are (sequence << 14) | NUR; code_ent likewise (printed as NUR-sequence)
 CREATE SEQUENCE mvt_seq;

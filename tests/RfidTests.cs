@@ -30,7 +30,17 @@ INSERT INTO article (no_article, no_critmod, no_libtaille, no_dispotaille, no_ma
  (7100021, 710001, 7101, 71000101, 2, 2, 50, 20, 0), (7100022, 710001, 7102, 71000102, 2, 0, 50, 20, 0);
 INSERT INTO code (no_code, code, type) VALUES (7100101, '2710001010017', 0), (7100102, '03760710001017', 14), (7100201, '2710001020016', 0), (7100202, '03760710001024', 14);
 INSERT INTO critcode (no_code, no_critmod, no_libtaille, no_dispotaille) VALUES (7100101, 710001, 7101, 71000101), (7100102, 710001, 7101, 71000101),
- (7100201, 710001, 7102, 71000102), (7100202, 710001, 7102, 71000102);");
+ (7100201, 710001, 7102, 71000102), (7100202, 710001, 7102, 71000102);
+INSERT INTO soldeentete (no_soldeentete, libelle, magasin) VALUES (7101, 'Soldes hiver', true);
+INSERT INTO soldemagasin (no_soldemagasin, no_soldeentete, no_magasin, date1, date2, date_fin) VALUES (7101, 7101, 1, CURRENT_DATE - 3, CURRENT_DATE + 5, CURRENT_DATE + 20);
+INSERT INTO soldeprix (no_soldemagasin, no_article, p1, pvs1, p2, pvs2) VALUES (7101, 7100011, 30, 35, 50, 25);
+INSERT INTO serialrfid VALUES ('03760710001017', (5::bigint << 14) | 1, 1, 2, 71000101, now());
+INSERT INTO fournisseur VALUES (7101, 'Lainages SA');
+INSERT INTO tableprepare (no_tableprepare, nomtable, nbcolis, transporteur, no_fournisseur, tag) VALUES (7101, 'T1', 3, 'Colis Express', 7101, 'COLIS-7101');
+INSERT INTO tablepreparecritmod VALUES (7101, 710001);
+INSERT INTO entcde (no_entcde, code_ent, no_collection, no_fournisseur, no_magasin, tag, qt_cde) VALUES (7101, (7::bigint << 14) | 1, NULL, 7101, 1, 'CDE-7101', 4);
+INSERT INTO ligcde VALUES (7101, 7101, 710001);
+INSERT INTO detcde (no_ligcde, no_article, qt_cde, date_liv) VALUES (7101, 7100012, 4, CURRENT_DATE + 10);");
                 loaded = true;
             }
         }
@@ -122,10 +132,89 @@ INSERT INTO critcode (no_code, no_critmod, no_libtaille, no_dispotaille) VALUES 
         }
 
         [TestMethod]
+        public void StockFeedGivesSizesStoresPricesAndMarkdown()
+        {
+            Data();
+            var item = Json("GET", "/api/ApiRFID/Stocks/Stocks?NoProduits=710001")["Items"].Single();
+            Assert.AreEqual(710001L, (long)item["No"]);
+            var s = item["Tailles"].Single(t => (string)t["Taille"] == "S");
+            CollectionAssert.Contains(s["GTIN_P"].ToObject<string[]>(), "03760710001017");
+            var paris = s["Magasins"].Single(m => (int)m["CodeMagasin"] == 11);
+            Assert.AreEqual(35m, (decimal)paris["PrixTTC"]);
+            Assert.AreEqual(50m, (decimal)paris["PrixNormalTTC"]);
+            Assert.IsTrue((bool)paris["EnSolde"]);
+            Assert.IsFalse((bool)s["Magasins"].Single(m => (int)m["CodeMagasin"] == 12)["EnSolde"]);
+            Assert.AreEqual(0, Json("GET", "/api/ApiRFID/Stocks/Stocks?NoProduits=710001&derniereModification=2099-01-01")["Items"].Count());
+            // The feed needs a session that names its stores
+            Assert.AreEqual(HttpStatusCode.Unauthorized, TestAPIWeb.Call("GET", "/api/ApiRFID/Stocks/Stocks", null, null).Status);
+            Assert.AreEqual(HttpStatusCode.Forbidden, TestAPIWeb.Call("GET", "/api/ApiRFID/Stocks/Stocks", null, "clerk-token").Status);
+        }
+
+        [TestMethod]
+        public void MarkdownLabelDataListsRunningAndComingSteps()
+        {
+            Data();
+            var info = Json("GET", "/api/ApiRFID/Solde/SoldeInfos?NoMagasins=1")["Items"].Single(i => (string)i["GTIN_P"] == "03760710001017");
+            Assert.AreEqual(7101L, (long)info["IdEntete"]);
+            Assert.AreEqual(2, info["Demarques"].Count());
+            Assert.AreEqual(35m, (decimal)info["Demarques"][0]["PVS"]);
+            Assert.AreEqual(0, Json("GET", "/api/ApiRFID/Solde/SoldeInfos?NoMagasins=2")["Items"].Count(i => (string)i["GTIN_P"] == "03760710001017"));
+            Assert.IsTrue(Json("GET", "/api/ApiRFID/Solde/SoldeInfoEntetes")["Items"].Any(e => (long)e["Id"] == 7101));
+        }
+
+        [TestMethod]
+        public void MovementsReadOutWithDetailCodes()
+        {
+            Data();
+            long id = (long)Json("POST", "/api/ApiRFID/MouvementsGTIN/BarreSaisie", "{\"TypeEnt\":\"controle\",\"Tag\":\"RFID-CTRL-1\",\"NoMagasin\":1}")["Id"];
+            Json("PUT", "/api/ApiRFID/MouvementsGTIN/BarreCode", $"{{\"IDParent\":{id},\"Code\":\"03760710001017\"}}");
+            Json("PUT", "/api/ApiRFID/MouvementsGTIN/BarreCloture", id.ToString());
+            long no = (long)TestAPIWeb.Sql($"SELECT no_mvtmagasin FROM mvtmagasin WHERE no_barreent = {id}");
+            var ent = Json("GET", $"/api/ApiRFID/Stocks/Mouvements?NoBons={no}")["Items"].Single();
+            Assert.AreEqual(64, (int)ent["TypeMVT"]);
+            Assert.IsTrue((bool)ent["IsNotMoveStock"]);
+            Assert.AreEqual(1, Json("GET", "/api/ApiRFID/Stocks/Mouvements?Tag=rfid-ctrl-%25&TypeMVT=CONTROLE")["Items"].Count());
+            var det = Json("GET", $"/api/ApiRFID/Stocks/Mouvement?NoBon={no}")["Items"].Single();
+            Assert.AreEqual("S", (string)det["Taille"]);
+            CollectionAssert.Contains(det["GTIN_P"].ToObject<string[]>(), "03760710001017");
+            Assert.AreEqual(0, Json("GET", "/api/ApiRFID/Stocks/Mouvement?NoBon=1")["Items"].Count());
+        }
+
+        [TestMethod]
+        public void SerialNumbersGiveTheSgtin96Epc()
+        {
+            Data();
+            var serial = Json("GET", "/api/ApiRFID/Stocks/SerialRFID?NoMagasins=2")["Items"].Single(i => (string)i["gtin"] == "3760710001017");
+            Assert.AreEqual((1L << 24) + 5, (long)serial["serialrfid"]);
+            Assert.AreEqual("3014E5891800194001000005", (string)serial["EPCHex"]);
+            Assert.AreEqual(12, (int)serial["CodeMagasin"]);
+        }
+
+        [TestMethod]
+        public void ParcelsOnTheTableListOrderedGtins()
+        {
+            Data();
+            var parcel = Json("GET", "/api/ApiRFID/Stocks/SurLaTable")["Items"].Single(p => (long)p["No"] == 7101);
+            Assert.AreEqual("COLIS-7101", (string)parcel["Tag"]);
+            Assert.AreEqual("Lainages SA", (string)parcel["Fournisseur"]);
+            var gtins = parcel["ArticleSurLaTables"].Select(a => (string)a["GTIN_P"]).ToList();
+            CollectionAssert.AreEquivalent(new[] { "03760710001017", "03760710001024" }, gtins);
+        }
+
+        [TestMethod]
         public void ConnectTestAndUnknownPhoto()
         {
             StringAssert.StartsWith((string)Json("GET", "/api/Barcode/Scan/ConnectTest")[0], "Processed 10000 getConnection");
             Assert.AreEqual(HttpStatusCode.NotFound, TestAPIWeb.Call("GET", "/api/ApiRFID/Media/Photo?noPhoto=7199999").Status);
+            // A known photo comes back as an image, sizes above LARGE being served as LARGE
+            string folder = (string)Program.LoadSettings()["Folders"]["Photos"];
+            Directory.CreateDirectory(folder);
+            File.WriteAllBytes(Path.Combine(folder, "7199998.png"), System.Convert.FromBase64String(
+                "iVBORw0KGgoAAAANSUhEUgAAAAQAAAAECAIAAAAmkwkpAAAAEElEQVR4nGP4z8AARwzEcQCukw/x0F8jngAAAABJRU5ErkJggg=="));
+            TestAPIWeb.Sql("INSERT INTO photo (no_photo, size, format) VALUES (7199998, 100, 'png')");
+            var r = TestAPIWeb.Client.GetAsync("/api/ApiRFID/Media/Photo?noPhoto=7199998&photoSize=ORIGINAL").Result;
+            Assert.AreEqual(HttpStatusCode.OK, r.StatusCode);
+            Assert.IsTrue(File.Exists(Path.Combine(folder, "LARGE", "7199998.jpg")));
         }
     }
 }

@@ -1,6 +1,6 @@
 // Stand-in for the missing RepGestionSQL library (AutoSql: models mapped to SQL by attributes, paged queries): only the members this back end calls.
 // {table} in an expression is the alias that table has in the FROM clause; @@Member is the expression of
-// that member (or a macro given with SetCustomMacro). The pager's From is the offset of the page.
+// that member (or a macro given with SetCustomMacro). Each column is named after its member; the pager's From is the offset of the page.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -142,7 +142,7 @@ namespace RepGestionSQL.AutoSql
 
         internal string Select()
         {
-            var cols = Columns.Select((c, i) => Expand(c.Expr) + " AS \"c" + i + "\"").ToList();
+            var cols = Columns.Select(c => Expand(c.Expr) + " AS \"" + c.Name + "\"").ToList();
             if (!string.IsNullOrWhiteSpace(ExtraSelect)) cols.Add(Expand(ExtraSelect));
             return "SELECT " + (cols.Count == 0 ? "1" : string.Join(", ", cols));
         }

@@ -7,6 +7,7 @@ using System.Text;
 using System.Threading.Tasks;
 using ApiCatalog.Model;
 using ApiPolaris.ApiRFID.Models;
+using ApiPolaris.WebConnect;
 using piu_GestionStock.Metier.Mouvement;
 using static piu_GestionStock.Metier.Mouvement.MetierMvt;
 using RepCommon;
