@@ -28,13 +28,13 @@ namespace ApiPolaris.WebConnect
 			var rows = await ctx.SqlListAsync<object[]>($@"SELECT ARRAY[a.no_critmod::text, TRIM(lt.libelle), TRIM(COALESCE(NULLIF(d.libellefour, ''), lt.libelle)), TRIM(d.zonage), mag.code_magasin::text,
 					GREATEST(a.stock - a.qrev, 0)::text, a.qtrarep::text, a.cde::text, a.pva::text, returnsolde(a.no_article, {{1}}, {{2}}, {{3}}, {{4}}, {{5}}, {{6}})::text,
 					EXISTS (SELECT 1 FROM soldeprix AS sp LEFT JOIN soldemagasin AS sm ON (sm.no_soldemagasin = sp.no_soldemagasin) LEFT JOIN soldeentete AS se ON (se.no_soldeentete = sm.no_soldeentete)
-						WHERE sp.no_article = a.no_article AND sp.quarantaine = 0 AND sm.quarantaine = 0 AND se.quarantaine = 0 AND {{1}} BETWEEN sm.date1 AND sm.date_fin AND se.promotion = FALSE)::text,
+						WHERE sp.no_article = a.no_article AND sp.quarantaine = 0 AND sm.quarantaine = 0 AND se.quarantaine = 0 AND CAST({{1}} AS date) BETWEEN sm.date1 AND sm.date_fin AND se.promotion = FALSE)::text,
 					mon.code_int_a, a.pa_hc::text, a.pa::text, a.pamp::text, {codes(0)}::text, {codes(1)}::text, {codes(14)}::text, {codes(16)}::text]
 				FROM article AS a LEFT JOIN libtaille AS lt ON (lt.no_libtaille = a.no_libtaille) LEFT JOIN dispotaille AS d ON (d.no_dispotaille = a.no_dispotaille)
 					LEFT JOIN magasin AS mag ON (mag.no_magasin = a.no_magasin) LEFT JOIN monnaies AS mon ON (mon.no_monnaies = mag.no_monnaies)
 				WHERE a.quarantaine = 0 AND a.no_critmod = ANY({{0}}) AND (CAST({{7}} AS bigint[]) IS NULL AND mag.quarantaine = 0 OR a.no_magasin = ANY({{7}}))
 				ORDER BY a.no_critmod, lt.ordre, a.no_magasin",
-				critmods.Keys.ToArray(), (dateSolde ?? DateTime.Now).Date, isSolde, isPromo, isInternet, isMagasin, codePromo ?? "", cfg.NoMagasins?.ToArray()).ConfigureAwait(false);
+				critmods.Keys.ToArray(), StringSQL.FormatSQLDate(dateSolde ?? DateTime.Now), isSolde, isPromo, isInternet, isMagasin, codePromo ?? "", cfg.NoMagasins?.ToArray()).ConfigureAwait(false);
 
 			foreach (var r in rows.Select(x => Array.ConvertAll((object[])x, v => v as string)))
 			{
