@@ -89,7 +89,7 @@ namespace ApiPolaris.ApiRFID
         /// Adds sizes to each critmod, each with one price and stock entry per shop, using the sale
         /// plans that apply on dateSolde. Existing size entries are reused by label.
         /// </summary>
-        internal static async Task FillStocksAsync<T>(ContexteReplicateur ctx, ApiRFIDConfig cfg, Dictionary<long, T> critmods,
+        internal static async Task FillStocksAsync<T>(ContexteReplicateur ctx, WebConnectConfig cfg, Dictionary<long, T> critmods,
             [RestApiDoc("Date de prise en compte des plans de promotion ou de solde, par défaut la date de jour est utilisé")] DateTime? dateSolde = null,
             [RestApiDoc("Le plan est en plan de solde")] bool isSolde = true,
             [RestApiDoc("Le plan est en plan de promotions")] bool isPromo = true,
