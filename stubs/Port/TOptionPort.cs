@@ -11,7 +11,7 @@ namespace Port
 {
     /// <summary>Printer options stored as JSON in a setting, e.g. {"OptionPort":{"Imprimante":"caisse-1"}}.</summary>
     [UserParamKey("paramsParamsTicket", "paramsMvtImprimante", "paramsMvtImprimantep")]
-    public class SerialiseurOption
+    public partial class SerialiseurOption
     {
         public TOptionPort OptionPort { get; set; }
     }

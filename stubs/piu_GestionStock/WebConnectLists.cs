@@ -174,12 +174,12 @@ namespace piu_GestionStock.Metier.BaseSetup.MetierMagasin
 namespace piu_GestionStock.Metier.BaseSetup.MetierCategorie
 {
     /// <summary>A category of level 1 to 4 (tables categorie1..4 with the site labels of si_categorie1..4).</summary>
-    /// <summary>The category of level %1 of a product (aliases c%1, sc%1).</summary>
+    /// <summary>The category of level Arg1 of a product (aliases c{0}, sc{0}).</summary>
     public class WebConnectProductCategorie : IAutoSql
     {
-        [AutoSql("c%1.no_categorie%1")] public long No;
-        [AutoSql("c%1.code")] public string Code;
-        [AutoSql("COALESCE(NULLIF(sc%1.libelle, ''), c%1.libelle)")] public string Libelle;
+        [AutoSql("c{0}.no_categorie{0}")] public long No;
+        [AutoSql("c{0}.code")] public string Code;
+        [AutoSql("COALESCE(NULLIF(sc{0}.libelle, ''), c{0}.libelle)")] public string Libelle;
     }
 
     public class WebConnectCategorie
@@ -208,12 +208,12 @@ namespace piu_GestionStock.Metier.BaseSetup.MetierCategorie
 namespace piu_GestionStock.Metier.BaseSetup.MetierNiveau
 {
     /// <summary>A level (attribute) of type 1 to 4 (tables niveau1..4 with the site labels of si_niveau1..4).</summary>
-    /// <summary>The level %1 of a product (aliases n%1, sn%1).</summary>
+    /// <summary>The level Arg1 of a product (aliases n{0}, sn{0}).</summary>
     public class WebConnectProductNiveau : IAutoSql
     {
-        [AutoSql("n%1.no_niveau%1")] public long No;
-        [AutoSql("n%1.code")] public string Code;
-        [AutoSql("COALESCE(NULLIF(sn%1.libelle, ''), n%1.libelle)")] public string Nom;
+        [AutoSql("n{0}.no_niveau{0}")] public long No;
+        [AutoSql("n{0}.code")] public string Code;
+        [AutoSql("COALESCE(NULLIF(sn{0}.libelle, ''), n{0}.libelle)")] public string Nom;
     }
 
     public class WebConnectNiveau
