@@ -49,6 +49,68 @@ CREATE TABLE parametres (
     PRIMARY KEY (no_profil, cle)
 );
 
+-- lists
+-- Shops and companies (Magasins cache, health check, shop lists)
+CREATE TABLE societe (
+    no_societe bigint PRIMARY KEY,
+    nom varchar(100),
+    siret varchar(20),
+    adresse varchar(200),
+    ville varchar(100),
+    quarantaine integer NOT NULL DEFAULT 0
+);
+
+CREATE TABLE magasin (
+    no_magasin bigint PRIMARY KEY,
+    code_magasin integer,
+    nom varchar(100),
+    ville varchar(100),
+    email varchar(200) NOT NULL DEFAULT '',
+    ordermagasin integer NOT NULL DEFAULT 0,
+    no_societe bigint,
+    quarantaine integer NOT NULL DEFAULT 0
+);
+
+-- List options by profile (no_profil NULL: the default ones)
+CREATE TABLE userguid (
+    no_profil bigint,
+    guid varchar(100) NOT NULL,
+    option text,
+    UNIQUE NULLS NOT DISTINCT (no_profil, guid)
+);
+
+-- User definitions (XML): category 128 lists, 256 search categories, 512 mini-sheets
+CREATE TABLE definitions (
+    no_definitions bigserial PRIMARY KEY,
+    def text NOT NULL,
+    category integer NOT NULL,
+    no_profil bigint,
+    t_lastmodif timestamp NOT NULL DEFAULT now()
+);
+
+-- Service data (last backup, update state)
+CREATE TABLE internaldatas (
+    data_name varchar(100) PRIMARY KEY,
+    data_value text
+);
+
+-- Models to prepare
+CREATE TABLE tableprepare (
+    no_tableprepare bigint PRIMARY KEY,
+    tag varchar(64),
+    code varchar(100),
+    nbcolis integer,
+    transporteur varchar(100),
+    no_fournisseur bigint,
+    quarantaine integer NOT NULL DEFAULT 0
+);
+
+CREATE TABLE tablepreparecritmod (
+    no_tableprepare bigint NOT NULL,
+    no_critmod bigint NOT NULL,
+    PRIMARY KEY (no_tableprepare, no_critmod)
+);
+
 -- catalog (web-shop catalogue: models, variants, articles, sizes, reference lists, hierarchy, brands)
 CREATE TABLE modele (
     no_modele bigint PRIMARY KEY,
@@ -538,7 +600,7 @@ CREATE TABLE smsmessage (
 
 -- Stores and currencies (tables of catalog) as the dashboard reads them; sales and payments are till's tables
 ALTER TABLE monnaies ADD COLUMN code_int integer, ADD COLUMN nom varchar(50), ADD COLUMN symbole varchar(5);
-ALTER TABLE magasin ADD COLUMN ville varchar(100), ADD COLUMN ordre integer NOT NULL DEFAULT 0;
+ALTER TABLE magasin ADD COLUMN ordre integer NOT NULL DEFAULT 0;
 
 -- Footfall counters (sens 0 in, 1 both, 2 out) and sales targets
 CREATE TABLE compterpassage (
@@ -839,68 +901,6 @@ CREATE TABLE IF NOT EXISTS fournisseur (no_fournisseur bigint PRIMARY KEY, nom v
 ALTER TABLE fournisseur ADD COLUMN IF NOT EXISTS t_lastmodif timestamp NOT NULL DEFAULT now();
 ALTER TABLE grille_taille ADD COLUMN IF NOT EXISTS t_lastmodif timestamp NOT NULL DEFAULT now();
 ALTER TABLE clidiffusion ADD COLUMN IF NOT EXISTS t_lastmodif timestamp NOT NULL DEFAULT now();
--- lists
--- Shops and companies (Magasins cache, health check, shop lists)
-CREATE TABLE societe (
-    no_societe bigint PRIMARY KEY,
-    nom varchar(100),
-    siret varchar(20),
-    adresse varchar(200),
-    ville varchar(100),
-    quarantaine integer NOT NULL DEFAULT 0
-);
-
-CREATE TABLE magasin (
-    no_magasin bigint PRIMARY KEY,
-    code_magasin integer,
-    nom varchar(100),
-    ville varchar(100),
-    email varchar(200) NOT NULL DEFAULT '',
-    ordermagasin integer NOT NULL DEFAULT 0,
-    no_societe bigint,
-    quarantaine integer NOT NULL DEFAULT 0
-);
-
--- List options by profile (no_profil NULL: the default ones)
-CREATE TABLE userguid (
-    no_profil bigint,
-    guid varchar(100) NOT NULL,
-    option text,
-    UNIQUE NULLS NOT DISTINCT (no_profil, guid)
-);
-
--- User definitions (XML): category 128 lists, 256 search categories, 512 mini-sheets
-CREATE TABLE definitions (
-    no_definitions bigserial PRIMARY KEY,
-    def text NOT NULL,
-    category integer NOT NULL,
-    no_profil bigint,
-    t_lastmodif timestamp NOT NULL DEFAULT now()
-);
-
--- Service data (last backup, update state)
-CREATE TABLE internaldatas (
-    data_name varchar(100) PRIMARY KEY,
-    data_value text
-);
-
--- Models to prepare
-CREATE TABLE tableprepare (
-    no_tableprepare bigint PRIMARY KEY,
-    tag varchar(64),
-    code varchar(100),
-    nbcolis integer,
-    transporteur varchar(100),
-    no_fournisseur bigint,
-    quarantaine integer NOT NULL DEFAULT 0
-);
-
-CREATE TABLE tablepreparecritmod (
-    no_tableprepare bigint NOT NULL,
-    no_critmod bigint NOT NULL,
-    PRIMARY KEY (no_tableprepare, no_critmod)
-);
-
 -- catalog: the stores' country and currency (table magasin of lists), the taxes of the web-shop feed
 ALTER TABLE magasin ADD COLUMN no_pays bigint, ADD COLUMN no_monnaies bigint, ADD COLUMN t_lastmodif timestamp NOT NULL DEFAULT now();
 CREATE TABLE taxe (
