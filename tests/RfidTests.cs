@@ -69,6 +69,12 @@ INSERT INTO detcde (no_ligcde, no_article, qt_cde, date_liv) VALUES (7101, 71000
             Assert.IsTrue((bool)Json("GET", $"/api/Barcode/Scan/BarreClotureTermine?idParent={id}"));
             Assert.AreEqual(before + 3, Stock(7100011));
             Assert.AreEqual(2L, (long)TestAPIWeb.Sql($"SELECT typeent::bigint FROM mvtmagasin WHERE no_barreent = {id}"));
+            // The list of codes goes to the movement printer (a file in Prints); an unknown header prints nothing
+            TestAPIWeb.Sql("INSERT INTO parametres VALUES (1, 'paramsMvtImprimantep', '{\"OptionPort\":{\"Imprimante\":\"rfid-mvt\"}}') ON CONFLICT DO NOTHING");
+            Assert.IsTrue((bool)Json("POST", $"/api/Barcode/Scan/BarrePrint?NoBarreEnt={id}"));
+            string prints = (string)Program.LoadSettings()["Folders"]["Prints"];
+            Assert.IsTrue(Directory.GetFiles(prints, $"saisie-{id}-*.txt").Any(f => File.ReadAllText(f).Contains("rfid-mvt")));
+            Assert.IsFalse((bool)Json("POST", "/api/Barcode/Scan/BarrePrint?NoBarreEnt=7199999"));
             // A closed header takes no more codes
             Json("PUT", "/api/Barcode/Scan/BarreCode", $"{{\"IDParent\":{id},\"Code\":\"2710001010017\"}}", HttpStatusCode.InternalServerError);
         }
@@ -128,6 +134,9 @@ INSERT INTO detcde (no_ligcde, no_article, qt_cde, date_liv) VALUES (7101, 71000
             Json("PUT", "/api/Barcode/Scan/Barcodes", "\"chgpv\";\"2710001020016\";\"39.90\"");
             Assert.IsTrue((bool)Json("PUT", "/api/Barcode/Scan/Cloture?options=printetq", "chgpv"));
             Assert.AreEqual(39.90m, (decimal)TestAPIWeb.Sql("SELECT pva FROM article WHERE no_article = 7100012"));
+            long receipt = (long)TestAPIWeb.Sql("SELECT max(no_mvtmagasin) FROM mvtmagasin WHERE soustypemvt = 3");
+            string prints = (string)Program.LoadSettings()["Folders"]["Prints"];
+            Assert.IsTrue(Directory.GetFiles(prints, $"etiquettes-{receipt}-*.txt").Any(f => File.ReadAllText(f).Contains("etiq-rfid") && File.ReadAllText(f).Contains("39.90")));
             Assert.IsFalse((bool)Json("PUT", "/api/Barcode/Scan/Cloture", "zonemodele"));
         }
 

@@ -26,8 +26,7 @@ namespace RepGestionBase
         public object GetValue(string key)
         {
             if (changed.TryGetValue(key, out var v)) return v;
-            string raw = ctx.SqlGet<string>("SELECT valeur FROM parametres WHERE cle = {0} AND no_profil IN ({1}, 0) ORDER BY no_profil DESC LIMIT 1", key, Convert.ToInt64(No_Profil));
-            return ValueTypes.TryGetValue(key, out var typed) ? typed(raw) : raw;
+            return Typed(key, ctx.SqlGet<string>("SELECT valeur FROM parametres WHERE cle = {0} AND no_profil IN ({1}, 0) ORDER BY no_profil DESC LIMIT 1", key, Convert.ToInt64(No_Profil)));
         }
 
         public string GetString(string key) => GetValue(key)?.ToString() ?? "";

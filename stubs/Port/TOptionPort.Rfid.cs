@@ -13,18 +13,8 @@ namespace Port
 {
     public enum TypeSaisie { TRANSFERT, BARREWEB }
 
-    /// <summary>A printer setting as stored in the user parameters (the printer's name).</summary>
-    public class SerialiseurOption
+    public partial class TOptionPort
     {
-        public TOptionPort OptionPort { get; set; }
-        public static SerialiseurOption FromValue(string value) => new SerialiseurOption { OptionPort = new TOptionPort { Imprimante = value } };
-    }
-
-    public class TOptionPort
-    {
-        public string Imprimante { get; set; }
-        public bool IsParametrage => !string.IsNullOrWhiteSpace(Imprimante);
-
         /// <summary>The transfer ticket of the given movements.</summary>
         public void ImpressionTransfert(ContexteMetier ctx, OptionSaisieBarre param)
         {
