@@ -80,6 +80,21 @@ INSERT INTO detcde (no_ligcde, no_article, qt_cde, date_liv) VALUES (7101, 71000
         }
 
         [TestMethod]
+        public void ReceiptOnAutoSelectedOrderDeliversItAndCancelsTheRemainder()
+        {
+            Data();
+            Json("POST", "/api/Barcode/Scan/BarreAutoCommande", "{\"Tag\":\"RFID-NO-SUCH-TAG\"}");
+            long id = (long)Json("POST", "/api/Barcode/Scan/BarreSaisie", "{\"TypeEnt\":\"SaisieCommande\",\"Tag\":\"RFID-REC-CDE\",\"NoMagasin\":1}")["Id"];
+            Json("PUT", "/api/Barcode/Scan/BarreCode", $"{{\"IDParent\":{id},\"Code\":\"2710001020016\"}}");
+            var ent = Json("POST", "/api/Barcode/Scan/BarreAutoCommande", "{\"Tag\":\"RFID-REC-CDE\"}");
+            CollectionAssert.Contains(ent["LienBons"].ToObject<long[]>(), 7101L);
+            Json("PUT", "/api/Barcode/Scan/BarreCloture?options=reliquat:false,print:false", id.ToString());
+            Assert.AreEqual(1, (int)TestAPIWeb.Sql("SELECT qt_liv FROM detcde WHERE no_ligcde = 7101"));
+            Assert.AreEqual(3, (int)TestAPIWeb.Sql("SELECT qt_ann FROM detcde WHERE no_ligcde = 7101"));
+            Assert.AreEqual(0, (int)TestAPIWeb.Sql("SELECT cde FROM article WHERE no_article = 7100012"));
+        }
+
+        [TestMethod]
         public void UnknownCodeIsKeptButMovesNothing()
         {
             Data();
