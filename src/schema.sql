@@ -6,7 +6,8 @@ CREATE TABLE operations (
     op_date timestamp NOT NULL DEFAULT now(),
     priority integer NOT NULL,
     jobtype integer NOT NULL,
-    instructions text
+    instructions text,
+    flag integer NOT NULL DEFAULT 0
 );
 
 CREATE TABLE profil (
@@ -465,15 +466,6 @@ CREATE TABLE monnaies (
     no_monnaies bigint PRIMARY KEY,
     code_int_a char(3)
 );
-CREATE TABLE magasin (
-    no_magasin bigint PRIMARY KEY,
-    code_magasin integer,
-    nom varchar(255),
-    quarantaine integer NOT NULL DEFAULT 0,
-    no_pays bigint,
-    no_monnaies bigint,
-    t_lastmodif timestamp NOT NULL DEFAULT now()
-);
 CREATE TABLE urlproduit (
     no_critmod bigint NOT NULL,
     no_magasin bigint,
@@ -484,7 +476,7 @@ CREATE TABLE urlproduit (
 -- Reference code of a variant: the model's code followed by the variant's.
 CREATE FUNCTION coderef(m text, c text) RETURNS text LANGUAGE sql IMMUTABLE AS $$ SELECT COALESCE(TRIM(m), '') || COALESCE(TRIM(c), '') $$;
 CREATE FUNCTION coderefint(m text, c text) RETURNS bigint LANGUAGE sql IMMUTABLE AS $$ SELECT COALESCE(NULLIF(regexp_replace(coderef(m, c), '[^0-9]', '', 'g'), '')::bigint, 0) $$;
--- A 12-digit code completed with its EAN-13 check digit; other codes unchanged.
+-- A 12-digit code completed with its EAN-13 check digit (other codes unchanged).
 CREATE FUNCTION calcodage(s text) RETURNS text LANGUAGE sql IMMUTABLE AS $$
   SELECT CASE WHEN s ~ '^[0-9]{12}$' THEN s || ((10 - (SELECT sum(substr(s, i, 1)::int * CASE WHEN i % 2 = 0 THEN 3 ELSE 1 END) FROM generate_series(1, 12) i) % 10) % 10)::text ELSE s END $$;
 CREATE AGGREGATE array_accum(anycompatible) (SFUNC = array_append, STYPE = anycompatiblearray, INITCOND = '{}');
@@ -509,41 +501,130 @@ CREATE TABLE listesequencephoto (
     index integer NOT NULL DEFAULT 0,
     PRIMARY KEY (no_sequencephoto, no_photo)
 );
+-- lists
+-- Shops and companies (Magasins cache, health check, shop lists)
+CREATE TABLE societe (
+    no_societe bigint PRIMARY KEY,
+    nom varchar(100),
+    siret varchar(20),
+    adresse varchar(200),
+    ville varchar(100),
+    quarantaine integer NOT NULL DEFAULT 0
+);
+
+CREATE TABLE magasin (
+    no_magasin bigint PRIMARY KEY,
+    code_magasin integer,
+    nom varchar(100),
+    ville varchar(100),
+    email varchar(200) NOT NULL DEFAULT '',
+    ordermagasin integer NOT NULL DEFAULT 0,
+    no_societe bigint,
+    quarantaine integer NOT NULL DEFAULT 0
+);
+
+-- List options by profile (no_profil NULL: the default ones)
+CREATE TABLE userguid (
+    no_profil bigint,
+    guid varchar(100) NOT NULL,
+    option text,
+    UNIQUE NULLS NOT DISTINCT (no_profil, guid)
+);
+
+-- User definitions (XML): category 128 lists, 256 search categories, 512 mini-sheets
+CREATE TABLE definitions (
+    no_definitions bigserial PRIMARY KEY,
+    def text NOT NULL,
+    category integer NOT NULL,
+    no_profil bigint,
+    t_lastmodif timestamp NOT NULL DEFAULT now()
+);
+
+-- Service data (last backup, update state)
+CREATE TABLE internaldatas (
+    data_name varchar(100) PRIMARY KEY,
+    data_value text
+);
+
+-- Models to prepare
+CREATE TABLE tableprepare (
+    no_tableprepare bigint PRIMARY KEY,
+    tag varchar(64),
+    code varchar(100),
+    nbcolis integer,
+    transporteur varchar(100),
+    no_fournisseur bigint,
+    quarantaine integer NOT NULL DEFAULT 0
+);
+
+CREATE TABLE tablepreparecritmod (
+    no_tableprepare bigint NOT NULL,
+    no_critmod bigint NOT NULL,
+    PRIMARY KEY (no_tableprepare, no_critmod)
+);
+
+-- catalog: the stores' country and currency (table magasin of lists), sale and promotion plans (prices of the web-shop feed)
+ALTER TABLE magasin ADD COLUMN no_pays bigint, ADD COLUMN no_monnaies bigint, ADD COLUMN t_lastmodif timestamp NOT NULL DEFAULT now();
+CREATE TABLE soldeentete (
+    no_soldeentete bigint PRIMARY KEY,
+    libelle varchar(255),
+    quarantaine integer NOT NULL DEFAULT 0,
+    magasin boolean NOT NULL DEFAULT true,
+    internet boolean NOT NULL DEFAULT true,
+    promotion boolean NOT NULL DEFAULT false,
+    codepromo varchar(50) NOT NULL DEFAULT '',
+    t_lastmodif timestamp NOT NULL DEFAULT now()
+);
+CREATE TABLE soldemagasin (
+    no_soldemagasin bigint PRIMARY KEY,
+    no_soldeentete bigint NOT NULL,
+    no_magasin bigint NOT NULL,
+    quarantaine integer NOT NULL DEFAULT 0,
+    date1 date, date2 date, date3 date, date4 date, date5 date, date6 date,
+    date_fin date,
+    t_lastmodif timestamp NOT NULL DEFAULT now()
+);
+CREATE TABLE soldeprix (
+    no_soldeprix bigint PRIMARY KEY,
+    no_soldemagasin bigint NOT NULL,
+    no_article bigint NOT NULL,
+    quarantaine integer NOT NULL DEFAULT 0,
+    pvs1 numeric(12,2), pvs2 numeric(12,2), pvs3 numeric(12,2), pvs4 numeric(12,2), pvs5 numeric(12,2), pvs6 numeric(12,2),
+    t_lastmodif timestamp NOT NULL DEFAULT now()
+);
+-- Lowest price of an article in the plans running on day d (period 1..6 by its start date) among the
+-- kinds asked (sale / promotion, web / shop), code-free plans or the plan of the given code, 0 when none.
+CREATE FUNCTION returnsolde(art bigint, d timestamp, solde boolean, promo boolean, internet boolean, magasin boolean, code varchar) RETURNS numeric LANGUAGE sql STABLE AS $$
+  SELECT COALESCE(MIN(CASE WHEN d::date >= sm.date6 THEN sp.pvs6 WHEN d::date >= sm.date5 THEN sp.pvs5 WHEN d::date >= sm.date4 THEN sp.pvs4
+                           WHEN d::date >= sm.date3 THEN sp.pvs3 WHEN d::date >= sm.date2 THEN sp.pvs2 ELSE sp.pvs1 END), 0)
+  FROM soldeprix AS sp JOIN soldemagasin AS sm ON (sm.no_soldemagasin = sp.no_soldemagasin) JOIN soldeentete AS se ON (se.no_soldeentete = sm.no_soldeentete)
+  WHERE sp.no_article = art AND sp.quarantaine = 0 AND sm.quarantaine = 0 AND se.quarantaine = 0 AND d::date BETWEEN sm.date1 AND sm.date_fin
+    AND ((se.promotion AND promo) OR (NOT se.promotion AND solde)) AND ((se.internet AND internet) OR (se.magasin AND magasin))
+    AND (se.codepromo = '' OR se.codepromo = code) $$;
+CREATE TABLE taxe (
+    no_taxe bigint PRIMARY KEY,
+    no_groupe_taxe bigint,
+    no_pays bigint
+);
+CREATE TABLE tauxtaxe (
+    no_taxe bigint NOT NULL,
+    taux numeric(6,3) NOT NULL,
+    date_debut timestamp NOT NULL,
+    date_fin timestamp NOT NULL
+);
+
 -- rfid (movements by barcode/GTIN, stock and price feed, markdowns, RFID serials, parcels)
 -- Columns the movement and scan SQL reads on catalog's tables (size -> variant and size label, code -> size)
 ALTER TABLE dispotaille ADD COLUMN no_critmod bigint, ADD COLUMN no_libtaille bigint;
 ALTER TABLE critcode ADD COLUMN no_dispotaille bigint;
 CREATE TABLE fournisseur (no_fournisseur bigint PRIMARY KEY, nom varchar(100));
 
--- Markdown (solde) and promotion plans: steps 1..6 start at dateN with pN % off and price pvsN, until date_fin
-CREATE TABLE soldeentete (no_soldeentete bigint PRIMARY KEY, libelle varchar(100), code varchar(50) NOT NULL DEFAULT '',
-    magasin boolean NOT NULL DEFAULT true, internet boolean NOT NULL DEFAULT false, promotion boolean NOT NULL DEFAULT false,
-    quarantaine integer NOT NULL DEFAULT 0, t_lastmodif timestamp NOT NULL DEFAULT now());
-CREATE TABLE soldemagasin (no_soldemagasin bigint PRIMARY KEY, no_soldeentete bigint, no_magasin bigint,
-    date1 date, date2 date, date3 date, date4 date, date5 date, date6 date, date_fin date,
-    quarantaine integer NOT NULL DEFAULT 0, t_lastmodif timestamp NOT NULL DEFAULT now());
-CREATE TABLE soldeprix (no_soldeprix bigserial PRIMARY KEY, no_soldemagasin bigint, no_article bigint,
-    p1 numeric(6,2) NOT NULL DEFAULT 0, p2 numeric(6,2) NOT NULL DEFAULT 0, p3 numeric(6,2) NOT NULL DEFAULT 0,
-    p4 numeric(6,2) NOT NULL DEFAULT 0, p5 numeric(6,2) NOT NULL DEFAULT 0, p6 numeric(6,2) NOT NULL DEFAULT 0,
-    pvs1 numeric(12,2) NOT NULL DEFAULT 0, pvs2 numeric(12,2) NOT NULL DEFAULT 0, pvs3 numeric(12,2) NOT NULL DEFAULT 0,
-    pvs4 numeric(12,2) NOT NULL DEFAULT 0, pvs5 numeric(12,2) NOT NULL DEFAULT 0, pvs6 numeric(12,2) NOT NULL DEFAULT 0,
-    quarantaine integer NOT NULL DEFAULT 0, t_lastmodif timestamp NOT NULL DEFAULT now());
-
--- Price of the step of a price row running on a date (0 when none)
-CREATE FUNCTION soldeprix_pvs(sp soldeprix, sm soldemagasin, d date) RETURNS numeric LANGUAGE sql STABLE AS $$
-    SELECT CASE WHEN d < sm.date1 OR d > sm.date_fin THEN 0
-        WHEN sm.date6 IS NOT NULL AND d >= sm.date6 THEN sp.pvs6 WHEN sm.date5 IS NOT NULL AND d >= sm.date5 THEN sp.pvs5
-        WHEN sm.date4 IS NOT NULL AND d >= sm.date4 THEN sp.pvs4 WHEN sm.date3 IS NOT NULL AND d >= sm.date3 THEN sp.pvs3
-        WHEN sm.date2 IS NOT NULL AND d >= sm.date2 THEN sp.pvs2 ELSE sp.pvs1 END $$;
-
--- Best markdown or promotion price of an article on a date among the plans asked for (0 when none)
-CREATE FUNCTION returnsolde(bigint, varchar, boolean, boolean, boolean, boolean, varchar) RETURNS numeric LANGUAGE sql STABLE AS $$
-    SELECT COALESCE(MIN(p), 0) FROM (
-        SELECT soldeprix_pvs(sp, sm, $2::date) AS p FROM soldeprix sp
-        JOIN soldemagasin sm ON sm.no_soldemagasin = sp.no_soldemagasin JOIN soldeentete se ON se.no_soldeentete = sm.no_soldeentete
-        WHERE sp.no_article = $1 AND sp.quarantaine = 0 AND sm.quarantaine = 0 AND se.quarantaine = 0
-          AND ((se.promotion AND $4) OR (NOT se.promotion AND $3)) AND ((se.internet AND $5) OR (se.magasin AND $6))
-          AND ($7 = '' OR se.code = $7)) AS t WHERE p > 0 $$;
+-- Markdown steps' percentages (label data) on catalog's price rows; steps without a price are 0
+ALTER TABLE soldeprix ADD COLUMN p1 numeric(6,2) NOT NULL DEFAULT 0, ADD COLUMN p2 numeric(6,2) NOT NULL DEFAULT 0, ADD COLUMN p3 numeric(6,2) NOT NULL DEFAULT 0,
+    ADD COLUMN p4 numeric(6,2) NOT NULL DEFAULT 0, ADD COLUMN p5 numeric(6,2) NOT NULL DEFAULT 0, ADD COLUMN p6 numeric(6,2) NOT NULL DEFAULT 0,
+    ALTER COLUMN pvs1 SET DEFAULT 0, ALTER COLUMN pvs1 SET NOT NULL, ALTER COLUMN pvs2 SET DEFAULT 0, ALTER COLUMN pvs2 SET NOT NULL,
+    ALTER COLUMN pvs3 SET DEFAULT 0, ALTER COLUMN pvs3 SET NOT NULL, ALTER COLUMN pvs4 SET DEFAULT 0, ALTER COLUMN pvs4 SET NOT NULL,
+    ALTER COLUMN pvs5 SET DEFAULT 0, ALTER COLUMN pvs5 SET NOT NULL, ALTER COLUMN pvs6 SET DEFAULT 0, ALTER COLUMN pvs6 SET NOT NULL;
 
 -- Purchase orders
 CREATE TABLE entcde (no_entcde bigint PRIMARY KEY, code_ent bigint, no_collection bigint, no_fournisseur bigint, no_magasin bigint, coef_pa numeric(8,4),
@@ -589,8 +670,6 @@ CREATE TABLE scanjob (no_scanjob bigserial PRIMARY KEY, session varchar(64), com
 -- RFID serials printed per GTIN, NUR and store (serialrfid = (sequence << 14) | NUR)
 CREATE TABLE serialrfid (gtin varchar(14), serialrfid bigint, nur integer, no_magasin bigint, no_dispotaille bigint, t_lastmodif timestamp NOT NULL DEFAULT now());
 
--- Parcels on the preparation tables and the variants they hold
-CREATE TABLE tableprepare (no_tableprepare bigint PRIMARY KEY, nomtable varchar(50), nbcolis integer NOT NULL DEFAULT 0, transporteur varchar(100),
-    no_fournisseur bigint, dateinsert timestamp NOT NULL DEFAULT now(), annuler boolean NOT NULL DEFAULT false, quarantaine integer NOT NULL DEFAULT 0,
-    tag varchar(100), t_lastmodif timestamp NOT NULL DEFAULT now());
-CREATE TABLE tablepreparecritmod (no_tableprepare bigint, no_critmod bigint);
+-- Parcels on the preparation tables (lists' tableprepare): table name, arrival, cancellation, last change
+ALTER TABLE tableprepare ADD COLUMN nomtable varchar(50), ADD COLUMN dateinsert timestamp NOT NULL DEFAULT now(),
+    ADD COLUMN annuler boolean NOT NULL DEFAULT false, ADD COLUMN t_lastmodif timestamp NOT NULL DEFAULT now();

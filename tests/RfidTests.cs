@@ -21,7 +21,8 @@ namespace ApiPolaris
                 if (loaded) return;
                 TestAPIWeb.Sql(@"INSERT INTO monnaies (no_monnaies, code_int_a) VALUES (1, 'EUR') ON CONFLICT DO NOTHING;
 INSERT INTO magasin (no_magasin, code_magasin, nom, no_monnaies) VALUES (1, 11, 'Paris', 1), (2, 12, 'Lyon', 1) ON CONFLICT DO NOTHING;
-INSERT INTO modele (no_modele, code_modele, coderef, libelle) VALUES (7100, 'M7100', '7100', 'Pull');
+INSERT INTO classification (no_classification, libelle) VALUES (7100, 'Mailles');
+INSERT INTO modele (no_modele, code_modele, coderef, libelle, no_classification) VALUES (7100, 'M7100', '7100', 'Pull', 7100);
 INSERT INTO critmod (no_critmod, no_modele, coderef, libelle) VALUES (710001, 7100, '01', 'Pull laine bleu');
 INSERT INTO libtaille (no_libtaille, libelle, ordre) VALUES (7101, 'S', 1), (7102, 'M', 2);
 INSERT INTO dispotaille (no_dispotaille, no_critmod, no_libtaille, coderef) VALUES (71000101, 710001, 7101, 1), (71000102, 710001, 7102, 2);
@@ -33,7 +34,7 @@ INSERT INTO critcode (no_code, no_critmod, no_libtaille, no_dispotaille) VALUES 
  (7100201, 710001, 7102, 71000102), (7100202, 710001, 7102, 71000102);
 INSERT INTO soldeentete (no_soldeentete, libelle, magasin) VALUES (7101, 'Soldes hiver', true);
 INSERT INTO soldemagasin (no_soldemagasin, no_soldeentete, no_magasin, date1, date2, date_fin) VALUES (7101, 7101, 1, CURRENT_DATE - 3, CURRENT_DATE + 5, CURRENT_DATE + 20);
-INSERT INTO soldeprix (no_soldemagasin, no_article, p1, pvs1, p2, pvs2) VALUES (7101, 7100011, 30, 35, 50, 25);
+INSERT INTO soldeprix (no_soldeprix, no_soldemagasin, no_article, p1, pvs1, p2, pvs2) VALUES (7101, 7101, 7100011, 30, 35, 50, 25);
 INSERT INTO serialrfid VALUES ('03760710001017', (5::bigint << 14) | 1, 1, 2, 71000101, now());
 INSERT INTO fournisseur VALUES (7101, 'Lainages SA');
 INSERT INTO tableprepare (no_tableprepare, nomtable, nbcolis, transporteur, no_fournisseur, tag) VALUES (7101, 'T1', 3, 'Colis Express', 7101, 'COLIS-7101');

@@ -94,12 +94,20 @@ namespace RepGestionBase
             return value is DBNull ? null : value;
         }
 
+        /// <summary>Each row to onRow; a cancel of the context's treatment stops the query with a CancelException.</summary>
         public void SQLReader(string sql, Action<SQLReaderResult> onRow)
         {
             using var cmd = Command(sql);
-            using var reader = cmd.ExecuteReader();
-            var row = new SQLReaderResult(new DataVega(reader));
-            while (reader.Read()) onRow(row);
+            var token = ProgressTraitment.CancellationToken;
+            using var cancel = token.Register(() => { try { cmd.Cancel(); } catch (Exception) { } });
+            try
+            {
+                using var reader = cmd.ExecuteReader();
+                var row = new SQLReaderResult(new DataVega(reader));
+                while (reader.Read() && !token.IsCancellationRequested) onRow(row);
+            }
+            catch (Exception) when (token.IsCancellationRequested) { }
+            if (token.IsCancellationRequested) throw new CancelException();
         }
 
         /// <summary>With the planner limits geqo_threshold, from_collapse_limit and join_collapse_limit.</summary>
@@ -140,12 +148,19 @@ namespace RepGestionBase
             return list;
         }
 
+        /// <summary>The rows are read first, so that the callback may query the same connection.</summary>
         public async Task SqlForEachAsync(string sql, Action<DataVega> onRow)
         {
-            using var cmd = Command(sql);
-            using var reader = await cmd.ExecuteReaderAsync();
-            var row = new DataVega(reader);
-            while (await reader.ReadAsync()) onRow(row);
+            var table = new System.Data.DataTable();
+            using (var cmd = Command(sql))
+            using (var reader = await cmd.ExecuteReaderAsync())
+            {
+                for (int i = 0; i < reader.FieldCount; i++) table.Columns.Add(reader.GetName(i) + (table.Columns.Contains(reader.GetName(i)) ? "#" + i : ""), reader.GetFieldType(i));
+                while (await reader.ReadAsync()) { var values = new object[reader.FieldCount]; reader.GetValues(values); table.Rows.Add(values); }
+            }
+            using var rows = table.CreateDataReader();
+            var row = new DataVega(rows);
+            while (rows.Read()) onRow(row);
         }
 
         public Task<DbConnection> GetDbConnectionAsync() => Task.FromResult<DbConnection>(cnx);

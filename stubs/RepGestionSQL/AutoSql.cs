@@ -1,5 +1,6 @@
 // Stand-in for the missing RepGestionSQL library (AutoSql: models mapped to SQL by attributes, paged queries): only the members this back end calls.
-// {table} in an expression is the alias that table has in the FROM clause; @@Member is the expression of
+// {table} in an expression is the alias that table has in the FROM clause, %1 the Arg1 of the member holding a
+// nested IAutoSql object; @@Member is the expression of
 // that member (or a macro given with SetCustomMacro). Each column is named after its member; the pager's From is the offset of the page.
 using System;
 using System.Collections;
@@ -30,7 +31,7 @@ namespace RepGestionSQL.AutoSql
         public string Description { get; set; }
         public bool PK { get; set; }
         public bool Aggregate { get; set; }
-        /// <summary>Replaces {0} in the expressions of a nested member.</summary>
+        /// <summary>Replaces %1 in the expressions of a nested member.</summary>
         public string Arg1 { get; set; }
     }
 
@@ -85,8 +86,7 @@ namespace RepGestionSQL.AutoSql
                     if (typeof(IAutoSql).IsAssignableFrom(mt)) AddColumns(mt, p, a.Arg1 ?? arg1);
                     continue;
                 }
-                string expr = arg1 != null ? a.Field.Replace("{0}", arg1) : a.Field;
-                Columns.Add(new Column { Name = string.Join(".", p.Select(x => x.Name)), Expr = expr, PK = a.PK, Aggregate = a.Aggregate, Member = m, Path = p });
+                Columns.Add(new Column { Name = string.Join(".", p.Select(x => x.Name)), Expr = a.Field.Replace("%1", arg1 ?? ""), PK = a.PK && path.Count == 0, Aggregate = a.Aggregate, Member = m, Path = p });
             }
         }
 
@@ -121,6 +121,7 @@ namespace RepGestionSQL.AutoSql
             {
                 string name = raw, dir = "ASC";
                 if (name.StartsWith("-")) { name = name.Substring(1); dir = "DESC"; }
+                name = name.TrimStart('+');
                 var w = name.Split(' ', StringSplitOptions.RemoveEmptyEntries);
                 if (w.Length > 1) { name = w[0]; dir = w[1].ToUpperInvariant() == "DESC" ? "DESC" : "ASC"; }
                 var c = Columns.FirstOrDefault(x => x.Name.Equals(name, StringComparison.OrdinalIgnoreCase));
@@ -222,12 +223,9 @@ namespace RepGestionSQL.AutoSql
             using (var reader = await cmd.ExecuteReaderAsync().ConfigureAwait(false))
                 while (await reader.ReadAsync().ConfigureAwait(false))
                     result.Items.Add(query.Read(reader));
-            if (pager.TI)
-                using (var cmd = query.Command("SELECT count(*) FROM (SELECT 1" + body + ") AS t", cnx))
-                    result.TotalItems = Convert.ToInt64(await cmd.ExecuteScalarAsync().ConfigureAwait(false));
-            else
-                result.TotalItems = offset + result.Items.Count;
-            if (result.Items.Count == nb)
+            using (var cmd = query.Command("SELECT count(*) FROM (SELECT 1" + body + ") AS t", cnx))
+                result.TotalItems = Convert.ToInt64(await cmd.ExecuteScalarAsync().ConfigureAwait(false));
+            if (offset + result.Items.Count < result.TotalItems)
             {
                 result.PagerNext = pager.Clone();
                 result.PagerNext.From = (offset + nb).ToString(CultureInfo.InvariantCulture);
