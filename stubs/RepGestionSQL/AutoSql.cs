@@ -1,5 +1,5 @@
 // Stand-in for the missing RepGestionSQL library (AutoSql: models mapped to SQL by attributes, paged queries): only the members this back end calls.
-// {table} in an expression is the alias that table has in the FROM clause, %1 the Arg1 of the member holding a
+// {table} in an expression is the alias that table has in the FROM clause, {0} the Arg1 of the member holding a
 // nested IAutoSql object; @@Member is the expression of
 // that member (or a macro given with SetCustomMacro). Each column is named after its member; the pager's From is the offset of the page.
 using System;
@@ -31,7 +31,7 @@ namespace RepGestionSQL.AutoSql
         public string Description { get; set; }
         public bool PK { get; set; }
         public bool Aggregate { get; set; }
-        /// <summary>Replaces %1 in the expressions of a nested member.</summary>
+        /// <summary>Replaces {0} in the expressions of a nested member.</summary>
         public string Arg1 { get; set; }
     }
 
@@ -86,7 +86,7 @@ namespace RepGestionSQL.AutoSql
                     if (typeof(IAutoSql).IsAssignableFrom(mt)) AddColumns(mt, p, a.Arg1 ?? arg1);
                     continue;
                 }
-                Columns.Add(new Column { Name = string.Join(".", p.Select(x => x.Name)), Expr = a.Field.Replace("%1", arg1 ?? ""), PK = a.PK && path.Count == 0, Aggregate = a.Aggregate, Member = m, Path = p });
+                Columns.Add(new Column { Name = string.Join(".", p.Select(x => x.Name)), Expr = arg1 != null ? a.Field.Replace("{0}", arg1) : a.Field, PK = a.PK && path.Count == 0, Aggregate = a.Aggregate, Member = m, Path = p });
             }
         }
 

@@ -11,6 +11,7 @@ namespace TemplateObjet.SystemCaches
     {
         public long No { get; set; }
         public int Code { get; set; }
+        public long NoMagasin => No;
         public string Nom { get; set; }
         public string Ville { get; set; }
         public string EMail { get; set; }
@@ -59,6 +60,8 @@ namespace TemplateObjet.SystemCaches
         /// <summary>With mustExist, an unknown number throws.</summary>
         public Magasin GetByNo(string no, bool mustExist) => GetByNo(no) ?? (mustExist ? throw new KeyNotFoundException("Magasin inconnu : " + no) : null);
         public Magasin GetByCode(int code) => All.FirstOrDefault(m => m.Code == code);
+        /// <summary>With exception, an unknown code throws.</summary>
+        public Magasin GetByCode(int code, bool exception) => GetByCode(code) ?? (exception ? throw new KeyNotFoundException("Magasin inconnu : " + code) : null);
     }
 
     public class Profils
