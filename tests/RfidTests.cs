@@ -34,7 +34,7 @@ INSERT INTO critcode (no_code, no_critmod, no_libtaille, no_dispotaille) VALUES 
  (7100201, 710001, 7102, 71000102), (7100202, 710001, 7102, 71000102);
 INSERT INTO soldeentete (no_soldeentete, libelle, magasin) VALUES (7101, 'Soldes hiver', true);
 INSERT INTO soldemagasin (no_soldemagasin, no_soldeentete, no_magasin, date1, date2, date_fin) VALUES (7101, 7101, 1, CURRENT_DATE - 3, CURRENT_DATE + 5, CURRENT_DATE + 20);
-INSERT INTO soldeprix (no_soldemagasin, no_article, p1, pvs1, p2, pvs2) VALUES (7101, 7100011, 30, 35, 50, 25);
+INSERT INTO soldeprix (no_soldeprix, no_soldemagasin, no_article, p1, pvs1, p2, pvs2) VALUES (7101, 7101, 7100011, 30, 35, 50, 25);
 INSERT INTO serialrfid VALUES ('03760710001017', (5::bigint << 14) | 1, 1, 2, 71000101, now());
 INSERT INTO fournisseur VALUES (7101, 'Lainages SA');
 INSERT INTO tableprepare (no_tableprepare, nomtable, nbcolis, transporteur, no_fournisseur, tag) VALUES (7101, 'T1', 3, 'Colis Express', 7101, 'COLIS-7101');
@@ -70,8 +70,29 @@ INSERT INTO detcde (no_ligcde, no_article, qt_cde, date_liv) VALUES (7101, 71000
             Assert.IsTrue((bool)Json("GET", $"/api/Barcode/Scan/BarreClotureTermine?idParent={id}"));
             Assert.AreEqual(before + 3, Stock(7100011));
             Assert.AreEqual(2L, (long)TestAPIWeb.Sql($"SELECT typeent::bigint FROM mvtmagasin WHERE no_barreent = {id}"));
+            // The list of codes goes to the movement printer (a file in Prints); an unknown header prints nothing
+            TestAPIWeb.Sql("INSERT INTO parametres VALUES (1, 'paramsMvtImprimantep', '{\"OptionPort\":{\"Imprimante\":\"rfid-mvt\"}}') ON CONFLICT DO NOTHING");
+            Assert.IsTrue((bool)Json("POST", $"/api/Barcode/Scan/BarrePrint?NoBarreEnt={id}"));
+            string prints = (string)Program.LoadSettings()["Folders"]["Prints"];
+            Assert.IsTrue(Directory.GetFiles(prints, $"saisie-{id}-*.txt").Any(f => File.ReadAllText(f).Contains("rfid-mvt")));
+            Assert.IsFalse((bool)Json("POST", "/api/Barcode/Scan/BarrePrint?NoBarreEnt=7199999"));
             // A closed header takes no more codes
             Json("PUT", "/api/Barcode/Scan/BarreCode", $"{{\"IDParent\":{id},\"Code\":\"2710001010017\"}}", HttpStatusCode.InternalServerError);
+        }
+
+        [TestMethod]
+        public void ReceiptOnAutoSelectedOrderDeliversItAndCancelsTheRemainder()
+        {
+            Data();
+            Json("POST", "/api/Barcode/Scan/BarreAutoCommande", "{\"Tag\":\"RFID-NO-SUCH-TAG\"}");
+            long id = (long)Json("POST", "/api/Barcode/Scan/BarreSaisie", "{\"TypeEnt\":\"SaisieCommande\",\"Tag\":\"RFID-REC-CDE\",\"NoMagasin\":1}")["Id"];
+            Json("PUT", "/api/Barcode/Scan/BarreCode", $"{{\"IDParent\":{id},\"Code\":\"2710001020016\"}}");
+            var ent = Json("POST", "/api/Barcode/Scan/BarreAutoCommande", "{\"Tag\":\"RFID-REC-CDE\"}");
+            CollectionAssert.Contains(ent["LienBons"].ToObject<long[]>(), 7101L);
+            Json("PUT", "/api/Barcode/Scan/BarreCloture?options=reliquat:false,print:false", id.ToString());
+            Assert.AreEqual(1, (int)TestAPIWeb.Sql("SELECT qt_liv FROM detcde WHERE no_ligcde = 7101"));
+            Assert.AreEqual(3, (int)TestAPIWeb.Sql("SELECT qt_ann FROM detcde WHERE no_ligcde = 7101"));
+            Assert.AreEqual(0, (int)TestAPIWeb.Sql("SELECT cde FROM article WHERE no_article = 7100012"));
         }
 
         [TestMethod]
@@ -129,6 +150,9 @@ INSERT INTO detcde (no_ligcde, no_article, qt_cde, date_liv) VALUES (7101, 71000
             Json("PUT", "/api/Barcode/Scan/Barcodes", "\"chgpv\";\"2710001020016\";\"39.90\"");
             Assert.IsTrue((bool)Json("PUT", "/api/Barcode/Scan/Cloture?options=printetq", "chgpv"));
             Assert.AreEqual(39.90m, (decimal)TestAPIWeb.Sql("SELECT pva FROM article WHERE no_article = 7100012"));
+            long receipt = (long)TestAPIWeb.Sql("SELECT max(no_mvtmagasin) FROM mvtmagasin WHERE soustypemvt = 3");
+            string prints = (string)Program.LoadSettings()["Folders"]["Prints"];
+            Assert.IsTrue(Directory.GetFiles(prints, $"etiquettes-{receipt}-*.txt").Any(f => File.ReadAllText(f).Contains("etiq-rfid") && File.ReadAllText(f).Contains("39.90")));
             Assert.IsFalse((bool)Json("PUT", "/api/Barcode/Scan/Cloture", "zonemodele"));
         }
 
