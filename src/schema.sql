@@ -887,20 +887,7 @@ CREATE TABLE impression (
 
 -- Catalogue tables (code, critcode, critmod, libtaille, article) are catalog's; carteclient and bon are customers'
 
--- Central exchange (Meta): movement tables as rfid defines them (IF NOT EXISTS: rfid's section holds them),
--- suppliers as rfid/imports define them, and a last-change date on the reference tables it sends
-CREATE SEQUENCE IF NOT EXISTS mvt_seq;
-CREATE TABLE IF NOT EXISTS mvtmagasin (no_mvtmagasin bigint PRIMARY KEY, no_mvtent bigint, code_ent bigint, typeent integer NOT NULL, soustypemvt integer NOT NULL DEFAULT 0,
-    no_magasin bigint, no_magasinlien bigint, lien bigint, tag varchar(100), libelle varchar(200), no_collection bigint, no_barreent bigint,
-    date_mvt timestamp NOT NULL DEFAULT now(), datecreate timestamp NOT NULL DEFAULT now(), isnotmaj boolean NOT NULL DEFAULT false,
-    annulation boolean NOT NULL DEFAULT false, quarantaine integer NOT NULL DEFAULT 0, maj integer NOT NULL DEFAULT 2,
-    t_qt_cde integer NOT NULL DEFAULT 0, t_qt_mvtcde integer NOT NULL DEFAULT 0, t_qt_a integer NOT NULL DEFAULT 0, t_lastmodif timestamp NOT NULL DEFAULT now());
-CREATE TABLE IF NOT EXISTS mvtmagasindet (no_mvtmagasindet bigserial PRIMARY KEY, no_mvtmagasin bigint, no_article bigint, qte integer NOT NULL DEFAULT 0,
-    qte_cde integer NOT NULL DEFAULT 0, pva numeric(12,2), t_lastmodif timestamp NOT NULL DEFAULT now());
-CREATE TABLE IF NOT EXISTS fournisseur (no_fournisseur bigint PRIMARY KEY, nom varchar(100));
-ALTER TABLE fournisseur ADD COLUMN IF NOT EXISTS t_lastmodif timestamp NOT NULL DEFAULT now();
-ALTER TABLE grille_taille ADD COLUMN IF NOT EXISTS t_lastmodif timestamp NOT NULL DEFAULT now();
-ALTER TABLE clidiffusion ADD COLUMN IF NOT EXISTS t_lastmodif timestamp NOT NULL DEFAULT now();
+
 -- catalog: the stores' country and currency (table magasin of lists), the taxes of the web-shop feed
 ALTER TABLE magasin ADD COLUMN no_pays bigint, ADD COLUMN no_monnaies bigint, ADD COLUMN t_lastmodif timestamp NOT NULL DEFAULT now();
 CREATE TABLE taxe (
@@ -997,3 +984,8 @@ CREATE TABLE serialrfid (gtin varchar(14), serialrfid bigint, nur integer, no_ma
 -- Parcels on the preparation tables and the variants they hold
 -- (tableprepare, tablepreparecritmod: lists' tables, with the columns rfid reads added at the catalog merge)
 ALTER TABLE tableprepare ADD COLUMN nomtable varchar(50), ADD COLUMN dateinsert timestamp NOT NULL DEFAULT now(), ADD COLUMN annuler boolean NOT NULL DEFAULT false, ADD COLUMN t_lastmodif timestamp NOT NULL DEFAULT now();
+
+-- Central exchange (Meta): a last-change date on the reference tables it sends
+ALTER TABLE fournisseur ADD COLUMN IF NOT EXISTS t_lastmodif timestamp NOT NULL DEFAULT now();
+ALTER TABLE grille_taille ADD COLUMN IF NOT EXISTS t_lastmodif timestamp NOT NULL DEFAULT now();
+ALTER TABLE clidiffusion ADD COLUMN IF NOT EXISTS t_lastmodif timestamp NOT NULL DEFAULT now();

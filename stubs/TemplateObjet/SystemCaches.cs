@@ -7,7 +7,7 @@ using RepGestionBase;
 
 namespace TemplateObjet.SystemCaches
 {
-    public class Magasin
+    public partial class Magasin
     {
         public long No { get; set; }
         public long NoMagasin { get => No; set => No = value; }
@@ -28,7 +28,7 @@ namespace TemplateObjet.SystemCaches
         public IEnumerable<Magasin> GetMagasinsRecepteur(Magasins magasins) => magasins.All;
     }
 
-    public class Magasins
+    public partial class Magasins
     {
         private readonly ContexteMetier ctx;
         private List<Magasin> all;

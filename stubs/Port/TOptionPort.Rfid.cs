@@ -13,12 +13,6 @@ namespace Port
 {
     public enum TypeSaisie { TRANSFERT, BARREWEB }
 
-    /// <summary>A printer setting as stored in the user parameters (the printer's name).</summary>
-    public partial class SerialiseurOption
-    {
-        public static SerialiseurOption FromValue(string value) => new SerialiseurOption { OptionPort = new TOptionPort { Imprimante = value } };
-    }
-
     public partial class TOptionPort
     {
         /// <summary>The transfer ticket of the given movements.</summary>
