@@ -466,15 +466,6 @@ CREATE TABLE monnaies (
     no_monnaies bigint PRIMARY KEY,
     code_int_a char(3)
 );
-CREATE TABLE magasin (
-    no_magasin bigint PRIMARY KEY,
-    code_magasin integer,
-    nom varchar(255),
-    quarantaine integer NOT NULL DEFAULT 0,
-    no_pays bigint,
-    no_monnaies bigint,
-    t_lastmodif timestamp NOT NULL DEFAULT now()
-);
 CREATE TABLE urlproduit (
     no_critmod bigint NOT NULL,
     no_magasin bigint,
@@ -509,6 +500,8 @@ CREATE TABLE listesequencephoto (
     no_photo bigint NOT NULL,
     index integer NOT NULL DEFAULT 0,
     PRIMARY KEY (no_sequencephoto, no_photo)
+);
+
 -- lists
 -- Shops and companies (Magasins cache, health check, shop lists)
 CREATE TABLE societe (
@@ -528,7 +521,10 @@ CREATE TABLE magasin (
     email varchar(200) NOT NULL DEFAULT '',
     ordermagasin integer NOT NULL DEFAULT 0,
     no_societe bigint,
-    quarantaine integer NOT NULL DEFAULT 0
+    quarantaine integer NOT NULL DEFAULT 0,
+    no_pays bigint,
+    no_monnaies bigint,
+    t_lastmodif timestamp NOT NULL DEFAULT now()
 );
 
 -- List options by profile (no_profil NULL: the default ones)
@@ -569,4 +565,175 @@ CREATE TABLE tablepreparecritmod (
     no_tableprepare bigint NOT NULL,
     no_critmod bigint NOT NULL,
     PRIMARY KEY (no_tableprepare, no_critmod)
+);
+-- imports (model-import drafts, supplier orders, receipts, transfers and shop orders, preparation tables, tasks)
+-- Columns the catalogue tables above lack and this area's SQL reads.
+ALTER TABLE collection ADD COLUMN IF NOT EXISTS date_debut date;
+ALTER TABLE marque ADD COLUMN IF NOT EXISTS coef_pa numeric(12,4);
+ALTER TABLE libtaille ADD COLUMN IF NOT EXISTS no_grille_taille bigint;
+ALTER TABLE dispotaille ADD COLUMN IF NOT EXISTS no_critmod bigint;
+ALTER TABLE dispotaille ADD COLUMN IF NOT EXISTS no_libtaille bigint;
+ALTER TABLE critcode ADD COLUMN IF NOT EXISTS no_dispotaille bigint;
+ALTER TABLE critmod ADD COLUMN IF NOT EXISTS pm boolean NOT NULL DEFAULT true;
+
+CREATE TABLE fournisseur (
+    no_fournisseur bigserial PRIMARY KEY,
+    nom varchar(255) NOT NULL DEFAULT '',
+    quarantaine integer NOT NULL DEFAULT 0
+);
+
+CREATE TABLE lienfourmarque (
+    no_fournisseur bigint NOT NULL,
+    no_marque bigint NOT NULL,
+    PRIMARY KEY (no_fournisseur, no_marque)
+);
+
+-- Model-import drafts: modele holds the StructureModele JSON
+CREATE TABLE tmpmodele (
+    no_tmpmodele bigserial PRIMARY KEY,
+    modele jsonb,
+    datemodification timestamp,
+    datemodele timestamp,
+    no_fournisseur bigint,
+    no_classification bigint,
+    no_collection bigint,
+    no_marque bigint,
+    no_modele bigint,
+    no_critmod bigint,
+    auto_importation boolean NOT NULL DEFAULT false,
+    iscde boolean NOT NULL DEFAULT false,
+    groupinsert varchar(100),
+    dateinsert timestamp NOT NULL DEFAULT now(),
+    erreur text NOT NULL DEFAULT '',
+    quarantaine integer NOT NULL DEFAULT 0
+);
+
+CREATE TABLE tmpmodelecde (
+    no_entcde bigint NOT NULL,
+    no_tmpmodele bigint NOT NULL,
+    PRIMARY KEY (no_entcde, no_tmpmodele)
+);
+
+-- Preparation tables: what the received-parcel SQL reads besides the lists' columns
+ALTER TABLE tableprepare ADD COLUMN IF NOT EXISTS nomtable varchar(100);
+ALTER TABLE tableprepare ADD COLUMN IF NOT EXISTS dateinsert timestamp NOT NULL DEFAULT now();
+ALTER TABLE tableprepare ADD COLUMN IF NOT EXISTS annuler boolean NOT NULL DEFAULT false;
+ALTER TABLE tableprepare ADD COLUMN IF NOT EXISTS t_lastmodif timestamp NOT NULL DEFAULT now();
+
+-- Supplier orders: one header per shop, the headers of one order share entmulti
+CREATE SEQUENCE entcde_entmulti_seq;
+CREATE TABLE entcde (
+    no_entcde bigserial PRIMARY KEY,
+    code_ent bigint,
+    entmulti bigint NOT NULL,
+    no_magasin bigint NOT NULL,
+    no_fournisseur bigint,
+    no_collection bigint,
+    coef_pa numeric(12,4) NOT NULL DEFAULT 1,
+    libelle varchar(255),
+    flagtype integer NOT NULL DEFAULT 0,
+    t_qt_cde integer NOT NULL DEFAULT 0,
+    annulation boolean NOT NULL DEFAULT false,
+    quarantaine integer NOT NULL DEFAULT 0
+);
+
+CREATE TABLE ligcde (
+    no_ligcde bigserial PRIMARY KEY,
+    no_entcde bigint NOT NULL,
+    no_critmod bigint NOT NULL,
+    dateprev date
+);
+
+CREATE TABLE detcde (
+    no_detcde bigserial PRIMARY KEY,
+    no_ligcde bigint NOT NULL,
+    no_libtaille bigint,
+    no_article bigint,
+    pcf numeric(12,2) NOT NULL DEFAULT 0,
+    pa numeric(12,2) NOT NULL DEFAULT 0,
+    pv numeric(12,2) NOT NULL DEFAULT 0,
+    qt_cde integer NOT NULL DEFAULT 0,
+    qt_liv integer NOT NULL DEFAULT 0,
+    qt_annulee integer NOT NULL DEFAULT 0
+);
+
+-- Receipts of supplier goods (tag = the preparation table's)
+CREATE TABLE entmvt (
+    no_entmvt bigserial PRIMARY KEY,
+    tag varchar(50),
+    no_collection bigint,
+    annulation boolean NOT NULL DEFAULT false,
+    quarantaine integer NOT NULL DEFAULT 0
+);
+
+CREATE TABLE ligmvt (
+    no_ligmvt bigserial PRIMARY KEY,
+    no_entmvt bigint NOT NULL
+);
+
+CREATE TABLE detmvt (
+    no_detmvt bigserial PRIMARY KEY,
+    no_ligmvt bigint NOT NULL,
+    no_article bigint,
+    qt_liv integer NOT NULL DEFAULT 0,
+    t_flag_type integer NOT NULL DEFAULT 0
+);
+
+-- Transfers and shop orders (typeent 32): a header, one row per shop, lines, details
+CREATE TABLE mvtent (
+    no_mvtent bigserial PRIMARY KEY,
+    no_collection bigint,
+    libelle varchar(255),
+    typeent integer NOT NULL DEFAULT 0,
+    tag varchar(100),
+    datemvt date,
+    coef_pa numeric(12,4) NOT NULL DEFAULT 1,
+    quarantaine integer NOT NULL DEFAULT 0
+);
+
+CREATE TABLE mvtmagasin (
+    no_mvtmagasin bigserial PRIMARY KEY,
+    no_mvtent bigint,
+    code_ent bigint,
+    no_magasin bigint,
+    no_magasinlien bigint,
+    tag varchar(100),
+    typeent integer NOT NULL DEFAULT 0,
+    annulation boolean NOT NULL DEFAULT false,
+    quarantaine integer NOT NULL DEFAULT 0,
+    t_qt_cde integer NOT NULL DEFAULT 0,
+    t_qt_mvtcde integer NOT NULL DEFAULT 0,
+    t_qt_a integer NOT NULL DEFAULT 0,
+    datevalidation timestamp
+);
+
+CREATE TABLE mvtlig (
+    no_mvtlig bigserial PRIMARY KEY,
+    no_mvtmagasin bigint NOT NULL,
+    no_critmod bigint
+);
+
+CREATE TABLE mvtdet (
+    no_mvtdet bigserial PRIMARY KEY,
+    no_mvtlig bigint NOT NULL,
+    no_article bigint,
+    no_libtaille bigint,
+    qt_cde integer NOT NULL DEFAULT 0
+);
+
+-- Markdown prices per article and markdown plan (pvs1..pvs5: the steps)
+CREATE TABLE soldeprix (
+    no_article bigint NOT NULL,
+    no_dispotaille bigint,
+    no_soldemagasin bigint NOT NULL,
+    pvs1 numeric(12,2), pvs2 numeric(12,2), pvs3 numeric(12,2), pvs4 numeric(12,2), pvs5 numeric(12,2)
+);
+
+CREATE TABLE task (
+    no_task bigserial PRIMARY KEY,
+    libelle varchar(255),
+    traite boolean NOT NULL DEFAULT false,
+    traite2 boolean NOT NULL DEFAULT false,
+    datemodif timestamp,
+    quarantaine integer NOT NULL DEFAULT 0
 );

@@ -49,7 +49,7 @@ namespace RepGestionBase.Replication
         public long? Where { get; }
         public bool ForceUpdateMaster { get; set; }
         public bool MAJUpdate { get; set; }
-        public InsUpdateMagic(string table, Field[] fields, long? where) { Table = table; Fields = fields; Where = where; }
+        public InsUpdateMagic(string tableName, Field[] fields, long? wheres) { Table = tableName; Fields = fields; Where = wheres; }
 
         internal override void Apply(ContexteMetier ctx, RepGestionBase.NoReturns returns)
         {

@@ -26,7 +26,8 @@ namespace RepGestionBase.Replication
         {
             var cmd = ctx.Command(sql);
             int i = 0;
-            foreach (var f in fields) cmd.Parameters.AddWithValue("f" + i++, f.DbValue);
+            // text goes untyped, so the database casts it to the column's type (jsonb, timestamp, ...)
+            foreach (var f in fields) cmd.Parameters.Add(f.DbValue is string s ? new NpgsqlParameter("f" + i++, NpgsqlTypes.NpgsqlDbType.Unknown) { Value = s } : new NpgsqlParameter("f" + i++, f.DbValue));
             return cmd;
         }
 

@@ -27,8 +27,6 @@ namespace RepGestionBase
         /// <summary>The kind of the session's profile (session data "ProfilToken"), null when not given.</summary>
         public TokenKind? ProfilToken => Enum.TryParse<TokenKind>(ctx.Session?.GetData<string>("ProfilToken", null), true, out var k) ? k : (TokenKind?)null;
 
-        private LocalComportement localComportement;
-        public LocalComportement LocalComportement => localComportement ??= new LocalComportement(this);
 
         public SystemCache SystemCache => systemCache ??= new SystemCache(ctx);
     }

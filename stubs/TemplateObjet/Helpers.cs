@@ -27,10 +27,11 @@ namespace TemplateObjet
         }
     }
 
-    public static class TmpStream
+    public class TmpStream : FileStream
     {
-        /// <summary>A seekable scratch stream (in memory up to the given size, then a temporary file).</summary>
-        public static Stream CreateWithMb(int mb) => new FileStream(Path.GetTempFileName(), FileMode.Create, FileAccess.ReadWrite, FileShare.None, 81920, FileOptions.DeleteOnClose);
+        private TmpStream() : base(Path.GetTempFileName(), FileMode.Create, FileAccess.ReadWrite, FileShare.None, 81920, FileOptions.DeleteOnClose) { }
+        /// <summary>A seekable scratch stream (a temporary file, deleted on close).</summary>
+        public static TmpStream CreateWithMb(int mb) => new TmpStream();
     }
 }
 

@@ -12,7 +12,7 @@ using TemplateObjet;
 using TemplateObjet.SystemCaches;
 using WebServiceCore.RestApi;
 using static piu_Referencier.Importateur.IModeleNew;
-using static RepCommon.Constantes;
+using RepCommon.Constantes;
 
 namespace ApiPolaris.CommonApi
 {

@@ -8,7 +8,7 @@ using piu_GestionStock.Metier.Preparation;
 using piu_GestionStock.Parties;
 using piu_GestionStock.Parties.CliquerPoser;
 using TemplateObjetClients.Base.Export.Fichiers;
-using piu_Referencier.Importateur.IModeleNew;
+using static piu_Referencier.Importateur.IModeleNew;
 using piu_Referencier.Referencier;
 using piu_Referencier.WMS;
 using RepClient;
@@ -311,7 +311,7 @@ namespace ApiPolaris.CommonApi
 
         var dicModeleErreur = new Dictionary<string, piu_GestionStock.Metier.Mouvement.MetierMvt.RefErreur>();
         // All transfer lines go to the automatic collection; without one, nothing is imported.
-        long? no_collection = piu_GestionStock.Metier.BaseSetup.MetierCollection.AutoCollection(ctx);
+        long? no_collection = piu_GestionStock.Metier.BaseSetup.MetierCollection.Collections.AutoCollection(ctx);
 
         if(no_collection == null)
           throw new Exception("Collection non trouvé");

@@ -6,24 +6,6 @@ using RepGestionBase;
 
 namespace TemplateObjet.ParamsControl
 {
-    /// <summary>The shop's local behaviour settings.</summary>
-    public partial class LocalComportement
-    {
-        /// <summary>Kinds of a model/criterion property (settings "Params(Mod|Crit)TypeProprieteN").</summary>
-        public enum TypePropriete { Texte = 0, Entier = 1, Decimal = 2, Date = 3, Booleen = 4, Liste = 5, Description = 6 }
-
-        public class ParamCodeBarresData
-        {
-            /// <summary>Barcodes may be computed codes (setting "ParamCodeBarresPrologBase").</summary>
-            public bool PrologBase { get; set; }
-        }
-
-        public ParamCodeBarresData ParamCodeBarres { get; set; } = new ParamCodeBarresData();
-
-        public LocalComportement() { }
-        public LocalComportement(UserParams up) { ParamCodeBarres.PrologBase = up.GetBool("ParamCodeBarresPrologBase"); }
-    }
-
     /// <summary>The classification levels named in the settings "ParamsClassNameRFS0".."ParamsClassNameRFS7".</summary>
     public class PClassifications
     {
