@@ -575,6 +575,9 @@ ALTER TABLE dispotaille ADD COLUMN IF NOT EXISTS no_critmod bigint;
 ALTER TABLE dispotaille ADD COLUMN IF NOT EXISTS no_libtaille bigint;
 ALTER TABLE critcode ADD COLUMN IF NOT EXISTS no_dispotaille bigint;
 ALTER TABLE critmod ADD COLUMN IF NOT EXISTS pm boolean NOT NULL DEFAULT true;
+-- Report definitions (category 1024 page layout, 2048 custom report) are named by nom or uid
+ALTER TABLE definitions ADD COLUMN IF NOT EXISTS nom varchar(200);
+ALTER TABLE definitions ADD COLUMN IF NOT EXISTS uid varchar(100);
 
 CREATE TABLE fournisseur (
     no_fournisseur bigserial PRIMARY KEY,

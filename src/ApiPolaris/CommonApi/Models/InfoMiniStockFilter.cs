@@ -23,7 +23,7 @@ namespace ApiPolaris.CommonApi.Models
     /// <summary>
     /// One size available in a size grid.
     /// </summary>
-    public class tailleDispo
+    public partial class tailleDispo
     {
         public long NoLibTaille { get; set; }
 
@@ -37,7 +37,7 @@ namespace ApiPolaris.CommonApi.Models
     /// <summary>
     /// One labelled line of stock info, with optional groups under it.
     /// </summary>
-    public class IMFSLine
+    public partial class IMFSLine
     {
         public string libelle { get; set; }
 
@@ -85,7 +85,7 @@ namespace ApiPolaris.CommonApi.Models
         public string[] docs { get; set; }
     }
 
-    public class IMFSGroup
+    public partial class IMFSGroup
     {
         public string libelle { get; set; }
 
@@ -154,7 +154,7 @@ namespace ApiPolaris.CommonApi.Models
     /// <summary>
     /// A criterion for one size and critmod, with its stock level.
     /// </summary>
-    public class infocritere
+    public partial class infocritere
     {
         public string niveau { get; set; }
 
