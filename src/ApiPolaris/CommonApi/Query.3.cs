@@ -255,7 +255,7 @@ namespace ApiPolaris.CommonApi
                                 bool enable_eclat_encours = true;
                                 foreach (structureTaille taille in structureres.Tailles)
                                 {
-                                    if (dicTaille.ContainsKey(taille.Taille.ToLower()))
+                                    if (dicTaille.ContainsKey(taille.Taille))
                                     {
                                         var a = dicTaille[taille.Taille].no_article ?? 0;
                                         // Example: article 512 seen in two collections, with
@@ -507,7 +507,7 @@ namespace ApiPolaris.CommonApi
                         {
                             NoCritmod = no_critmod,
                             NoMagasin = noMagasin,
-                            Fournisseur = new GroupRef() { LibelleFourn = data.DataReader.GetString(2), LibellePolaris = data.DataReader.GetString(3), No = data.DataReader.GetInt64(3) },
+                            Fournisseur = new GroupRef() { LibelleFourn = data.DataReader.GetString(2), LibellePolaris = data.DataReader.GetString(2), No = data.DataReader.GetInt64(3) },
                         };
                         if (!NoNouveauCritmod.HasValue)
                             listcritsansEclatement.Add(a);
