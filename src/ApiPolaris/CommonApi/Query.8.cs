@@ -743,11 +743,11 @@ Le magasin du réplicateur est utilisé par défaut.")] long? NoMagasin = null,
 
 					List<infocritere> infoCriteres = new List<infocritere>();
 
-					string reqCritBase = "SELECT distinct " + col + ", lt.libelle, d.no_dispotaille, (SELECT min(code) FROM code LEFT JOIN critcode as cc using(no_code) WHERE cc.no_dispotaille = d.no_dispotaille ), c.no_critmod, " +
+					string reqCritBase = "SELECT distinct " + col + " AS level1, lt.libelle, d.no_dispotaille, (SELECT min(code) FROM code LEFT JOIN critcode as cc using(no_code) WHERE cc.no_dispotaille = d.no_dispotaille ) AS code, c.no_critmod, " +
 						"COALESCE((SELECT max(type) FROM (" +
 						$"(SELECT 3 as type FROM article as a WHERE a.no_magasin = {NoMagasin} and a.no_libtaille = d.no_libtaille and a.no_critmod = d.no_critmod and a.stock > 0 limit 1) UNION " +
 						$"(SELECT 2 as type FROM article as a WHERE a.no_magasin IN({StringSQL.GenerationIN(magSource)}) and a.no_magasin != {NoMagasin} and a.no_libtaille = d.no_libtaille and a.no_critmod = d.no_critmod and a.stock > 0 limit 1) UNION " +
-						$"(SELECT 1  as type FROM article as a WHERE a.no_magasin IN({StringSQL.GenerationIN(magSource)}) and a.no_libtaille = d.no_libtaille and a.no_critmod = d.no_critmod and a.cde > 0 limit 1)) as st) , 0) " +
+						$"(SELECT 1  as type FROM article as a WHERE a.no_magasin IN({StringSQL.GenerationIN(magSource)}) and a.no_libtaille = d.no_libtaille and a.no_critmod = d.no_critmod and a.cde > 0 limit 1)) as st) , 0) AS st " +
 						"FROM critmod as c " +
 						"LEFT JOIN niveau1 as n1 USING(no_niveau1) LEFT JOIN niveau2 as n2 USING(no_niveau2) LEFT JOIN niveau3 as n3 USING(no_niveau3) LEFT JOIN niveau4 as n4 USING(no_niveau4) " +
 						"LEFT JOIN dispotaille as d USING(no_critmod) LEFT JOIN libtaille as lt USING(no_libtaille) " +
