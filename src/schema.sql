@@ -476,7 +476,7 @@ CREATE TABLE urlproduit (
 -- Reference code of a variant: the model's code followed by the variant's.
 CREATE FUNCTION coderef(m text, c text) RETURNS text LANGUAGE sql IMMUTABLE AS $$ SELECT COALESCE(TRIM(m), '') || COALESCE(TRIM(c), '') $$;
 CREATE FUNCTION coderefint(m text, c text) RETURNS bigint LANGUAGE sql IMMUTABLE AS $$ SELECT COALESCE(NULLIF(regexp_replace(coderef(m, c), '[^0-9]', '', 'g'), '')::bigint, 0) $$;
--- A 12-digit code completed with its EAN-13 check digit; other codes unchanged.
+-- A 12-digit code completed with its EAN-13 check digit (other codes unchanged).
 CREATE FUNCTION calcodage(s text) RETURNS text LANGUAGE sql IMMUTABLE AS $$
   SELECT CASE WHEN s ~ '^[0-9]{12}$' THEN s || ((10 - (SELECT sum(substr(s, i, 1)::int * CASE WHEN i % 2 = 0 THEN 3 ELSE 1 END) FROM generate_series(1, 12) i) % 10) % 10)::text ELSE s END $$;
 CREATE AGGREGATE array_accum(anycompatible) (SFUNC = array_append, STYPE = anycompatiblearray, INITCOND = '{}');
@@ -521,10 +521,7 @@ CREATE TABLE magasin (
     email varchar(200) NOT NULL DEFAULT '',
     ordermagasin integer NOT NULL DEFAULT 0,
     no_societe bigint,
-    quarantaine integer NOT NULL DEFAULT 0,
-    no_pays bigint,
-    no_monnaies bigint,
-    t_lastmodif timestamp NOT NULL DEFAULT now()
+    quarantaine integer NOT NULL DEFAULT 0
 );
 
 -- List options by profile (no_profil NULL: the default ones)
@@ -566,6 +563,102 @@ CREATE TABLE tablepreparecritmod (
     no_critmod bigint NOT NULL,
     PRIMARY KEY (no_tableprepare, no_critmod)
 );
+-- catalog: the stores' country and currency (table magasin of lists), the taxes of the web-shop feed
+ALTER TABLE magasin ADD COLUMN no_pays bigint, ADD COLUMN no_monnaies bigint, ADD COLUMN t_lastmodif timestamp NOT NULL DEFAULT now();
+CREATE TABLE taxe (
+    no_taxe bigint PRIMARY KEY,
+    no_groupe_taxe bigint,
+    no_pays bigint
+);
+CREATE TABLE tauxtaxe (
+    no_taxe bigint NOT NULL,
+    taux numeric(6,3) NOT NULL,
+    date_debut timestamp NOT NULL,
+    date_fin timestamp NOT NULL
+);
+-- rfid (movements by barcode/GTIN, stock and price feed, markdowns, RFID serials, parcels)
+-- Columns the movement and scan SQL reads on catalog's tables (size -> variant and size label, code -> size)
+ALTER TABLE dispotaille ADD COLUMN no_critmod bigint, ADD COLUMN no_libtaille bigint;
+ALTER TABLE critcode ADD COLUMN no_dispotaille bigint;
+CREATE TABLE fournisseur (no_fournisseur bigint PRIMARY KEY, nom varchar(100));
+
+-- Markdown (solde) and promotion plans: steps 1..6 start at dateN with pN % off and price pvsN, until date_fin
+CREATE TABLE soldeentete (no_soldeentete bigint PRIMARY KEY, libelle varchar(100), code varchar(50) NOT NULL DEFAULT '',
+    magasin boolean NOT NULL DEFAULT true, internet boolean NOT NULL DEFAULT false, promotion boolean NOT NULL DEFAULT false,
+    quarantaine integer NOT NULL DEFAULT 0, t_lastmodif timestamp NOT NULL DEFAULT now());
+CREATE TABLE soldemagasin (no_soldemagasin bigint PRIMARY KEY, no_soldeentete bigint, no_magasin bigint,
+    date1 date, date2 date, date3 date, date4 date, date5 date, date6 date, date_fin date,
+    quarantaine integer NOT NULL DEFAULT 0, t_lastmodif timestamp NOT NULL DEFAULT now());
+CREATE TABLE soldeprix (no_soldeprix bigserial PRIMARY KEY, no_soldemagasin bigint, no_article bigint,
+    p1 numeric(6,2) NOT NULL DEFAULT 0, p2 numeric(6,2) NOT NULL DEFAULT 0, p3 numeric(6,2) NOT NULL DEFAULT 0,
+    p4 numeric(6,2) NOT NULL DEFAULT 0, p5 numeric(6,2) NOT NULL DEFAULT 0, p6 numeric(6,2) NOT NULL DEFAULT 0,
+    pvs1 numeric(12,2) NOT NULL DEFAULT 0, pvs2 numeric(12,2) NOT NULL DEFAULT 0, pvs3 numeric(12,2) NOT NULL DEFAULT 0,
+    pvs4 numeric(12,2) NOT NULL DEFAULT 0, pvs5 numeric(12,2) NOT NULL DEFAULT 0, pvs6 numeric(12,2) NOT NULL DEFAULT 0,
+    quarantaine integer NOT NULL DEFAULT 0, t_lastmodif timestamp NOT NULL DEFAULT now());
+
+-- Price of the step of a price row running on a date (0 when none)
+CREATE FUNCTION soldeprix_pvs(sp soldeprix, sm soldemagasin, d date) RETURNS numeric LANGUAGE sql STABLE AS $$
+    SELECT CASE WHEN d < sm.date1 OR d > sm.date_fin THEN 0
+        WHEN sm.date6 IS NOT NULL AND d >= sm.date6 THEN sp.pvs6 WHEN sm.date5 IS NOT NULL AND d >= sm.date5 THEN sp.pvs5
+        WHEN sm.date4 IS NOT NULL AND d >= sm.date4 THEN sp.pvs4 WHEN sm.date3 IS NOT NULL AND d >= sm.date3 THEN sp.pvs3
+        WHEN sm.date2 IS NOT NULL AND d >= sm.date2 THEN sp.pvs2 ELSE sp.pvs1 END $$;
+
+-- Best markdown or promotion price of an article on a date among the plans asked for (0 when none)
+CREATE FUNCTION returnsolde(bigint, varchar, boolean, boolean, boolean, boolean, varchar) RETURNS numeric LANGUAGE sql STABLE AS $$
+    SELECT COALESCE(MIN(p), 0) FROM (
+        SELECT soldeprix_pvs(sp, sm, $2::date) AS p FROM soldeprix sp
+        JOIN soldemagasin sm ON sm.no_soldemagasin = sp.no_soldemagasin JOIN soldeentete se ON se.no_soldeentete = sm.no_soldeentete
+        WHERE sp.no_article = $1 AND sp.quarantaine = 0 AND sm.quarantaine = 0 AND se.quarantaine = 0
+          AND ((se.promotion AND $4) OR (NOT se.promotion AND $3)) AND ((se.internet AND $5) OR (se.magasin AND $6))
+          AND ($7 = '' OR se.code = $7)) AS t WHERE p > 0 $$;
+
+-- Purchase orders
+CREATE TABLE entcde (no_entcde bigint PRIMARY KEY, code_ent bigint, no_collection bigint, no_fournisseur bigint, no_magasin bigint, coef_pa numeric(8,4),
+    entmulti boolean NOT NULL DEFAULT false, tag varchar(100), annulation boolean NOT NULL DEFAULT false, quarantaine integer NOT NULL DEFAULT 0,
+    maj integer NOT NULL DEFAULT 2, qt_cde integer NOT NULL DEFAULT 0, qt_liv integer NOT NULL DEFAULT 0, qt_ann integer NOT NULL DEFAULT 0);
+CREATE TABLE ligcde (no_ligcde bigint PRIMARY KEY, no_entcde bigint, no_critmod bigint);
+CREATE TABLE detcde (no_detcde bigserial PRIMARY KEY, no_ligcde bigint, no_article bigint, qt_cde integer NOT NULL DEFAULT 0,
+    qt_liv integer NOT NULL DEFAULT 0, qt_ann integer NOT NULL DEFAULT 0, date_liv timestamp, t_lastmodif timestamp NOT NULL DEFAULT now());
+
+-- Stock movements: ids are (sequence << 14) | NUR; code_ent likewise (printed as NUR-sequence)
+CREATE SEQUENCE mvt_seq;
+CREATE TABLE mvtent (no_mvtent bigint PRIMARY KEY, no_collection bigint);
+CREATE TABLE mvtmagasin (no_mvtmagasin bigint PRIMARY KEY, no_mvtent bigint, code_ent bigint, typeent integer NOT NULL, soustypemvt integer NOT NULL DEFAULT 0,
+    no_magasin bigint, no_magasinlien bigint, lien bigint, tag varchar(100), libelle varchar(200), no_collection bigint, no_barreent bigint,
+    date_mvt timestamp NOT NULL DEFAULT now(), datecreate timestamp NOT NULL DEFAULT now(), isnotmaj boolean NOT NULL DEFAULT false,
+    annulation boolean NOT NULL DEFAULT false, quarantaine integer NOT NULL DEFAULT 0, maj integer NOT NULL DEFAULT 2,
+    t_qt_cde integer NOT NULL DEFAULT 0, t_qt_mvtcde integer NOT NULL DEFAULT 0, t_qt_a integer NOT NULL DEFAULT 0, t_lastmodif timestamp NOT NULL DEFAULT now());
+CREATE TABLE mvtmagasindet (no_mvtmagasindet bigserial PRIMARY KEY, no_mvtmagasin bigint, no_article bigint, qte integer NOT NULL DEFAULT 0,
+    qte_cde integer NOT NULL DEFAULT 0, pva numeric(12,2), t_lastmodif timestamp NOT NULL DEFAULT now());
+CREATE VIEW _view_mouvement AS
+    SELECT e.no_mvtmagasin AS keytlr, e.lien, e.code_ent, e.date_mvt, e.typeent AS typemvt, e.soustypemvt, e.no_magasin, m.code_magasin,
+        e.no_magasinlien, ml.code_magasin AS code_magasinlien, e.datecreate, e.isnotmaj, e.tag, e.libelle, e.annulation,
+        (e.t_qt_cde - e.t_qt_mvtcde - e.t_qt_a) > 0 AS reste, e.t_qt_cde, e.t_qt_mvtcde, e.maj, e.t_lastmodif
+    FROM mvtmagasin e LEFT JOIN magasin m ON m.no_magasin = e.no_magasin LEFT JOIN magasin ml ON ml.no_magasin = e.no_magasinlien
+    WHERE e.quarantaine = 0;
+CREATE VIEW _view_mouvementdet AS
+    SELECT d.no_mvtmagasindet, e.no_mvtmagasin AS keytlr, e.lien, e.typeent AS typemvt, d.qte_cde > d.qte AS reste, e.no_magasin, e.no_magasinlien,
+        d.no_article, d.qte, d.qte_cde, d.pva, GREATEST(d.t_lastmodif, e.t_lastmodif) AS t_lastmodif
+    FROM mvtmagasindet d JOIN mvtmagasin e ON e.no_mvtmagasin = d.no_mvtmagasin WHERE e.quarantaine = 0;
+
+-- Movement entry by barcode: a header, its links (orders or movements) and its scanned codes
+CREATE TABLE barreent (no_barreent bigserial PRIMARY KEY, typeent integer NOT NULL, libelle varchar(200), no_magasin bigint, no_magasinlien bigint,
+    no_membre bigint, no_invent bigint, no_profil bigint, coefpa numeric(8,4), notask bigint, tag varchar(100), lienauto boolean NOT NULL DEFAULT false,
+    politique integer, option text, cloture boolean NOT NULL DEFAULT false, datecreate timestamp NOT NULL DEFAULT now(), t_lastmodif timestamp NOT NULL DEFAULT now());
+CREATE TABLE barrelien (no_barreent bigint NOT NULL, no_lien bigint NOT NULL);
+CREATE TABLE barrecode (no_barrecode bigserial PRIMARY KEY, no_barreent bigint NOT NULL, code varchar(50), qte integer NOT NULL DEFAULT 1,
+    no_dispotaille bigint, no_critmod bigint, datescan timestamp NOT NULL DEFAULT now());
+
+-- Bulk edits queued by scan (price change chgpv), applied at close
+CREATE TABLE scanjob (no_scanjob bigserial PRIMARY KEY, session varchar(64), commande varchar(20), code varchar(50), info varchar(100),
+    no_dispotaille bigint, datescan timestamp NOT NULL DEFAULT now());
+
+-- RFID serials printed per GTIN, NUR and store (serialrfid = (sequence << 14) | NUR)
+CREATE TABLE serialrfid (gtin varchar(14), serialrfid bigint, nur integer, no_magasin bigint, no_dispotaille bigint, t_lastmodif timestamp NOT NULL DEFAULT now());
+
+-- Parcels on the preparation tables and the variants they hold
+-- (tableprepare, tablepreparecritmod: lists' tables, with the columns rfid reads added at the catalog merge)
+ALTER TABLE tableprepare ADD COLUMN nomtable varchar(50), ADD COLUMN dateinsert timestamp NOT NULL DEFAULT now(), ADD COLUMN annuler boolean NOT NULL DEFAULT false, ADD COLUMN t_lastmodif timestamp NOT NULL DEFAULT now();
 -- imports (model-import drafts, supplier orders, receipts, transfers and shop orders, preparation tables, tasks)
 -- Columns the catalogue tables above lack and this area's SQL reads.
 ALTER TABLE collection ADD COLUMN IF NOT EXISTS date_debut date;
@@ -578,12 +671,6 @@ ALTER TABLE critmod ADD COLUMN IF NOT EXISTS pm boolean NOT NULL DEFAULT true;
 -- Report definitions (category 1024 page layout, 2048 custom report) are named by nom or uid
 ALTER TABLE definitions ADD COLUMN IF NOT EXISTS nom varchar(200);
 ALTER TABLE definitions ADD COLUMN IF NOT EXISTS uid varchar(100);
-
-CREATE TABLE fournisseur (
-    no_fournisseur bigserial PRIMARY KEY,
-    nom varchar(255) NOT NULL DEFAULT '',
-    quarantaine integer NOT NULL DEFAULT 0
-);
 
 CREATE TABLE lienfourmarque (
     no_fournisseur bigint NOT NULL,
@@ -623,43 +710,6 @@ ALTER TABLE tableprepare ADD COLUMN IF NOT EXISTS dateinsert timestamp NOT NULL 
 ALTER TABLE tableprepare ADD COLUMN IF NOT EXISTS annuler boolean NOT NULL DEFAULT false;
 ALTER TABLE tableprepare ADD COLUMN IF NOT EXISTS t_lastmodif timestamp NOT NULL DEFAULT now();
 
--- Supplier orders: one header per shop, the headers of one order share entmulti
-CREATE SEQUENCE entcde_entmulti_seq;
-CREATE TABLE entcde (
-    no_entcde bigserial PRIMARY KEY,
-    code_ent bigint,
-    entmulti bigint NOT NULL,
-    no_magasin bigint NOT NULL,
-    no_fournisseur bigint,
-    no_collection bigint,
-    coef_pa numeric(12,4) NOT NULL DEFAULT 1,
-    libelle varchar(255),
-    flagtype integer NOT NULL DEFAULT 0,
-    t_qt_cde integer NOT NULL DEFAULT 0,
-    annulation boolean NOT NULL DEFAULT false,
-    quarantaine integer NOT NULL DEFAULT 0
-);
-
-CREATE TABLE ligcde (
-    no_ligcde bigserial PRIMARY KEY,
-    no_entcde bigint NOT NULL,
-    no_critmod bigint NOT NULL,
-    dateprev date
-);
-
-CREATE TABLE detcde (
-    no_detcde bigserial PRIMARY KEY,
-    no_ligcde bigint NOT NULL,
-    no_libtaille bigint,
-    no_article bigint,
-    pcf numeric(12,2) NOT NULL DEFAULT 0,
-    pa numeric(12,2) NOT NULL DEFAULT 0,
-    pv numeric(12,2) NOT NULL DEFAULT 0,
-    qt_cde integer NOT NULL DEFAULT 0,
-    qt_liv integer NOT NULL DEFAULT 0,
-    qt_annulee integer NOT NULL DEFAULT 0
-);
-
 -- Receipts of supplier goods (tag = the preparation table's)
 CREATE TABLE entmvt (
     no_entmvt bigserial PRIMARY KEY,
@@ -682,34 +732,6 @@ CREATE TABLE detmvt (
     t_flag_type integer NOT NULL DEFAULT 0
 );
 
--- Transfers and shop orders (typeent 32): a header, one row per shop, lines, details
-CREATE TABLE mvtent (
-    no_mvtent bigserial PRIMARY KEY,
-    no_collection bigint,
-    libelle varchar(255),
-    typeent integer NOT NULL DEFAULT 0,
-    tag varchar(100),
-    datemvt date,
-    coef_pa numeric(12,4) NOT NULL DEFAULT 1,
-    quarantaine integer NOT NULL DEFAULT 0
-);
-
-CREATE TABLE mvtmagasin (
-    no_mvtmagasin bigserial PRIMARY KEY,
-    no_mvtent bigint,
-    code_ent bigint,
-    no_magasin bigint,
-    no_magasinlien bigint,
-    tag varchar(100),
-    typeent integer NOT NULL DEFAULT 0,
-    annulation boolean NOT NULL DEFAULT false,
-    quarantaine integer NOT NULL DEFAULT 0,
-    t_qt_cde integer NOT NULL DEFAULT 0,
-    t_qt_mvtcde integer NOT NULL DEFAULT 0,
-    t_qt_a integer NOT NULL DEFAULT 0,
-    datevalidation timestamp
-);
-
 CREATE TABLE mvtlig (
     no_mvtlig bigserial PRIMARY KEY,
     no_mvtmagasin bigint NOT NULL,
@@ -724,14 +746,6 @@ CREATE TABLE mvtdet (
     qt_cde integer NOT NULL DEFAULT 0
 );
 
--- Markdown prices per article and markdown plan (pvs1..pvs5: the steps)
-CREATE TABLE soldeprix (
-    no_article bigint NOT NULL,
-    no_dispotaille bigint,
-    no_soldemagasin bigint NOT NULL,
-    pvs1 numeric(12,2), pvs2 numeric(12,2), pvs3 numeric(12,2), pvs4 numeric(12,2), pvs5 numeric(12,2)
-);
-
 CREATE TABLE task (
     no_task bigserial PRIMARY KEY,
     libelle varchar(255),
@@ -740,3 +754,17 @@ CREATE TABLE task (
     datemodif timestamp,
     quarantaine integer NOT NULL DEFAULT 0
 );
+
+-- Supplier orders (rfid's entcde/ligcde/detcde): the shop headers of one order share the number entmulti
+CREATE SEQUENCE entcde_entmulti_seq;
+ALTER TABLE entcde ALTER COLUMN entmulti DROP NOT NULL, ALTER COLUMN entmulti DROP DEFAULT, ALTER COLUMN entmulti TYPE bigint USING NULL;
+ALTER TABLE entcde ADD COLUMN IF NOT EXISTS libelle varchar(255), ADD COLUMN IF NOT EXISTS flagtype integer NOT NULL DEFAULT 0;
+ALTER TABLE ligcde ADD COLUMN IF NOT EXISTS dateprev date;
+ALTER TABLE detcde ADD COLUMN IF NOT EXISTS no_libtaille bigint, ADD COLUMN IF NOT EXISTS pcf numeric(12,2) NOT NULL DEFAULT 0,
+    ADD COLUMN IF NOT EXISTS pa numeric(12,2) NOT NULL DEFAULT 0, ADD COLUMN IF NOT EXISTS pv numeric(12,2) NOT NULL DEFAULT 0;
+
+-- Transfers and shop orders (rfid's mvtent/mvtmagasin; typeent 32): lines and details per shop row
+ALTER TABLE mvtent ADD COLUMN IF NOT EXISTS libelle varchar(255), ADD COLUMN IF NOT EXISTS typeent integer NOT NULL DEFAULT 0,
+    ADD COLUMN IF NOT EXISTS tag varchar(100), ADD COLUMN IF NOT EXISTS datemvt date, ADD COLUMN IF NOT EXISTS coef_pa numeric(12,4) NOT NULL DEFAULT 1;
+ALTER TABLE mvtmagasin ADD COLUMN IF NOT EXISTS datevalidation timestamp;
+ALTER TABLE soldeprix ADD COLUMN IF NOT EXISTS no_dispotaille bigint;

@@ -18,7 +18,7 @@ namespace ApiPolaris
         public static void Seed(TestContext context)
         {
             TestAPIWeb.Sql(@"
-INSERT INTO magasin (no_magasin, code_magasin, nom, ville, ordermagasin) VALUES (1, 1, 'Siège', 'Lyon', 1) ON CONFLICT DO NOTHING;
+INSERT INTO magasin (no_magasin, code_magasin, nom, ville, ordermagasin) VALUES (1, 11, 'Paris', 'Paris', 1) ON CONFLICT DO NOTHING;
 INSERT INTO magasin (no_magasin, code_magasin, nom, ville, ordermagasin) VALUES (5102, 5152, 'Boutique Nord', 'Lille', 2), (5103, 5153, 'Boutique Sud', 'Nice', 3);
 INSERT INTO profil (no_profil, nom) VALUES (1, 'Administrateur') ON CONFLICT DO NOTHING;
 INSERT INTO grille_taille VALUES (5100, 'Tailles lettres');
@@ -149,12 +149,12 @@ INSERT INTO parametres (no_profil, cle, valeur) VALUES (0, 'ParamsOrderNiveau', 
         [TestMethod]
         public void AnnuleCde_CancelsWhatIsLeftToDeliver()
         {
-            long entcde = Convert.ToInt64(TestAPIWeb.Sql("INSERT INTO entcde (entmulti, no_magasin, code_ent) VALUES (nextval('entcde_entmulti_seq'), 5102, 95100) RETURNING no_entcde"));
-            TestAPIWeb.Sql($"WITH l AS (INSERT INTO ligcde (no_entcde, no_critmod) VALUES ({entcde}, 5100) RETURNING no_ligcde) INSERT INTO detcde (no_ligcde, no_libtaille, no_article, qt_cde, qt_liv) SELECT no_ligcde, 5101, 5121, 5, 2 FROM l");
+            long entcde = Convert.ToInt64(TestAPIWeb.Sql("INSERT INTO entcde (no_entcde, entmulti, no_magasin, code_ent) VALUES (95100, nextval('entcde_entmulti_seq'), 5102, 95100) RETURNING no_entcde"));
+            TestAPIWeb.Sql("INSERT INTO ligcde (no_ligcde, no_entcde, no_critmod) VALUES (95100, 95100, 5100); INSERT INTO detcde (no_ligcde, no_libtaille, no_article, qt_cde, qt_liv) VALUES (95100, 5101, 5121, 5, 2)");
             Assert.AreEqual(HttpStatusCode.OK, TestAPIWeb.Call("PUT", Q + "MvtAnnuleeCde?options=reliquat", entcde.ToString()).Status);
             for (int i = 0; i < 50 && !(bool)Json("GET", Q + $"MvtTravailleCdeTermine?idMvt={entcde}"); i++) System.Threading.Thread.Sleep(100);
-            Assert.AreEqual(3, TestAPIWeb.Sql($"SELECT qt_annulee FROM detcde d JOIN ligcde USING(no_ligcde) WHERE no_entcde = {entcde}"));
-            Assert.AreEqual(2, TestAPIWeb.Sql($"SELECT t_qt_cde FROM entcde WHERE no_entcde = {entcde}"));
+            Assert.AreEqual(3, TestAPIWeb.Sql($"SELECT qt_ann FROM detcde d JOIN ligcde USING(no_ligcde) WHERE no_entcde = {entcde}"));
+            Assert.AreEqual(3, TestAPIWeb.Sql($"SELECT qt_ann FROM entcde WHERE no_entcde = {entcde}"));
             Assert.AreEqual(HttpStatusCode.InternalServerError, TestAPIWeb.Call("PUT", Q + "MvtAnnuleeCde", "987654").Status);
         }
 
@@ -177,8 +177,9 @@ INSERT INTO parametres (no_profil, cle, valeur) VALUES (0, 'ParamsOrderNiveau', 
         public void StockMagasin_AndInfoTailles()
         {
             var shops = Json("GET", Q + "StockMagasin?NoDispoTaille=5101");
-            CollectionAssert.AreEqual(new[] { 5152, 5153 }, shops.Select(s => (int)s["CodeMagasin"]).ToArray());
-            Assert.AreEqual("5152 - Boutique Nord - Lille", (string)shops[0]["nom"]);
+            // the other shops holding the size (sorted by what they still await from this shop)
+            CollectionAssert.AreEquivalent(new[] { 5152, 5153 }, shops.Select(s => (int)s["CodeMagasin"]).ToArray());
+            Assert.AreEqual("5152 - Boutique Nord - Lille", (string)shops.Single(s => (int)s["CodeMagasin"] == 5152)["nom"]);
             var zone = Json("GET", Q + "InfoTailles?Regoupement=zonage&NoArticle=5111");
             CollectionAssert.AreEqual(new[] { true, true, false }, zone.Select(t => (bool)t["actif"]).ToArray());
             var prix = Json("GET", Q + "InfoTailles?Regoupement=prix&codeBarre=5100000000035");
@@ -189,8 +190,8 @@ INSERT INTO parametres (no_profil, cle, valeur) VALUES (0, 'ParamsOrderNiveau', 
         [TestMethod]
         public void Print_MailsTheTransferAsPdf()
         {
-            long entmvt = Convert.ToInt64(TestAPIWeb.Sql("INSERT INTO mvtent (libelle) VALUES ('t') RETURNING no_mvtent"));
-            TestAPIWeb.Sql($"WITH m AS (INSERT INTO mvtmagasin (no_mvtent, code_ent, no_magasin) VALUES ({entmvt}, 96100, 5102) RETURNING no_mvtmagasin), l AS (INSERT INTO mvtlig (no_mvtmagasin, no_critmod) SELECT no_mvtmagasin, 5100 FROM m RETURNING no_mvtlig) INSERT INTO mvtdet (no_mvtlig, no_libtaille, qt_cde) SELECT no_mvtlig, 5102, 4 FROM l");
+            TestAPIWeb.Sql("INSERT INTO mvtent (no_mvtent, libelle) VALUES (96100, 't'); INSERT INTO mvtmagasin (no_mvtmagasin, no_mvtent, code_ent, typeent, no_magasin) VALUES (96100, 96100, 96100, 32, 5102)");
+            TestAPIWeb.Sql("WITH l AS (INSERT INTO mvtlig (no_mvtmagasin, no_critmod) VALUES (96100, 5100) RETURNING no_mvtlig) INSERT INTO mvtdet (no_mvtlig, no_libtaille, qt_cde) SELECT no_mvtlig, 5102, 4 FROM l");
             string mail = TestAPIWeb.Server.Daemon.Folder("Mail");
             Assert.AreEqual(true, (bool)Json("POST", Q + "Print", "compagnon/#/view-transfert/96100/,compagnon/#/view-inconnue/1/"));
             var pdf = Directory.GetFiles(mail, "*Transfert 96100*.pdf").Single();

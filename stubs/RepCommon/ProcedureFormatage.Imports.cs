@@ -6,7 +6,7 @@ namespace RepCommon
 {
     public static partial class ProcedureFormatage
     {
-        /// <summary>A document code as shown to users: the number on 6 digits at least.</summary>
-        public static string PCode(UserParams up, object unused, long code) => code.ToString("000000");
+        /// <summary>A document code as shown to users: "NUR-sequence" (the code is (sequence &lt;&lt; 14) | NUR).</summary>
+        public static string PCode(UserParams up, object unused, long code) => $"{code & 16383}-{code >> 14:000000}";
     }
 }

@@ -7,10 +7,11 @@ using RepGestionBase;
 
 namespace TemplateObjet.SystemCaches
 {
-    public class Magasin
+    public partial class Magasin
     {
         public long No { get; set; }
         public int Code { get; set; }
+        public long NoMagasin => No;
         public string Nom { get; set; }
         public string Ville { get; set; }
         public string EMail { get; set; }
@@ -27,7 +28,7 @@ namespace TemplateObjet.SystemCaches
         public IEnumerable<Magasin> GetMagasinsRecepteur(Magasins magasins) => magasins.All;
     }
 
-    public class Magasins
+    public partial class Magasins
     {
         private readonly ContexteMetier ctx;
         private List<Magasin> all;
@@ -59,6 +60,8 @@ namespace TemplateObjet.SystemCaches
         /// <summary>With mustExist, an unknown number throws.</summary>
         public Magasin GetByNo(string no, bool mustExist) => GetByNo(no) ?? (mustExist ? throw new KeyNotFoundException("Magasin inconnu : " + no) : null);
         public Magasin GetByCode(int code) => All.FirstOrDefault(m => m.Code == code);
+        /// <summary>With exception, an unknown code throws.</summary>
+        public Magasin GetByCode(int code, bool exception) => GetByCode(code) ?? (exception ? throw new KeyNotFoundException("Magasin inconnu : " + code) : null);
     }
 
     public class Profils

@@ -1,6 +1,7 @@
 // Stand-in for the missing piu_GestionStock library (supplier orders, transfers): only the members this back end calls.
 // Supplier orders: entcde (one header per shop, headers of one order share entmulti), ligcde (one line per
-// critmod), detcde (one detail per size). Transfers and shop orders: mvtent, mvtmagasin, mvtlig, mvtdet.
+// critmod), detcde (one detail per size). Transfers and shop orders: mvtent, mvtmagasin (one row per shop),
+// mvtlig, mvtdet. New numbers are (sequence << 14) | NUR, as the movement code prints them (NUR-sequence).
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -16,7 +17,7 @@ namespace piu_GestionStock.Metier.Mouvement
 
     public enum PolitiqueDeSaisie { TouteLaSaisie }
 
-    public class MetierEntrer
+    public partial class MetierEntrer
     {
         public class Detail
         {
@@ -61,17 +62,19 @@ namespace piu_GestionStock.Metier.Mouvement
         private TypeCde flagType = TypeCde.Cde;
         public bool ModifFull { get; set; }
 
+        internal static long NewNo(ContexteMetier ctx) => ctx.SqlGet<long>("SELECT (nextval('mvt_seq') << 14) | {0}", (long)ctx.NUR);
+
         public static MetierEntrer CreateCommand(ContexteMetier ctx) => new MetierEntrer();
 
         /// <summary>The order of a header: every header sharing its entmulti, with their lines and details.</summary>
         public static MetierEntrer LoadCommand(ContexteMetier ctx, long noEntcde)
         {
             var m = new MetierEntrer();
-            ctx.SQLReader($"SELECT no_entcde, no_magasin, entmulti, libelle, coef_pa, no_collection, no_fournisseur, flagtype FROM entcde WHERE entmulti = (SELECT entmulti FROM entcde WHERE no_entcde = {noEntcde}) ORDER BY no_entcde", data =>
+            ctx.SQLReader($"SELECT no_entcde, no_magasin, entmulti, libelle, coef_pa, no_collection, no_fournisseur, flagtype FROM entcde WHERE no_entcde = {noEntcde} OR entmulti = (SELECT entmulti FROM entcde WHERE no_entcde = {noEntcde}) ORDER BY no_entcde", data =>
             {
                 var r = data.DataReader;
                 m.entetes.Add(new Entete { No = r.GetInt64(0), No_Magasin = r.GetInt64(1) });
-                m.entMulti = r.GetInt64(2);
+                m.entMulti = r.IsDBNull(2) ? null : r.GetInt64(2);
                 m.libelle = r.IsDBNull(3) ? "" : r.GetString(3);
                 m.coefPa = r.IsDBNull(4) ? 1 : r.GetDecimal(4);
                 m.noCollection = r.IsDBNull(5) ? null : r.GetInt64(5);
@@ -84,7 +87,7 @@ namespace piu_GestionStock.Metier.Mouvement
                 ctx.SQLReader($"SELECT no_ligcde, no_critmod, dateprev FROM ligcde WHERE no_entcde = {e.No}", data =>
                     e.Lignes.Add(new Ligne { Entete = e, No = data.DataReader.GetInt64(0), No_CritMod = data.DataReader.GetInt64(1), DatePrev = data.DataReader.IsDBNull(2) ? null : data.DataReader.GetDateTime(2) }));
             foreach (var l in m.entetes.SelectMany(e => e.Lignes))
-                ctx.SQLReader($"SELECT no_detcde, no_libtaille, pcf, pa, pv, qt_cde FROM detcde WHERE no_ligcde = {l.No}", data =>
+                ctx.SQLReader($"SELECT no_detcde, COALESCE(d.no_libtaille, a.no_libtaille), pcf, d.pa, pv, qt_cde FROM detcde AS d LEFT JOIN article AS a USING(no_article) WHERE no_ligcde = {l.No}", data =>
                 {
                     var r = data.DataReader;
                     l.Details.Add(new Detail { No = r.GetInt64(0), NoLibTaille = r.GetInt64(1), PCF = r.GetDecimal(2), PA = r.GetDecimal(3), PV = r.GetDecimal(4), Qte = r.GetInt32(5) });
@@ -122,12 +125,12 @@ namespace piu_GestionStock.Metier.Mouvement
             foreach (var e in entetes)
             {
                 if (e.No == null)
-                    e.No = ctx.SqlGet<long>("INSERT INTO entcde (entmulti, no_magasin, libelle, coef_pa, no_collection, no_fournisseur, flagtype) VALUES ({0}, {1}, {2}, {3}, {4}, {5}, {6}) RETURNING no_entcde",
-                        entMulti.Value, e.No_Magasin, libelle, coefPa, (object)noCollection ?? DBNull.Value, (object)noFournisseur ?? DBNull.Value, (int)flagType);
+                    e.No = ctx.SqlGet<long>("INSERT INTO entcde (no_entcde, code_ent, entmulti, no_magasin, libelle, coef_pa, no_collection, no_fournisseur, flagtype) VALUES ({0}, {0}, {1}, {2}, {3}, {4}, {5}, {6}, {7}) RETURNING no_entcde",
+                        NewNo(ctx), entMulti.Value, e.No_Magasin, libelle, coefPa, (object)noCollection ?? DBNull.Value, (object)noFournisseur ?? DBNull.Value, (int)flagType);
                 foreach (var l in e.Lignes)
                 {
                     if (l.No == null)
-                        l.No = ctx.SqlGet<long>("INSERT INTO ligcde (no_entcde, no_critmod, dateprev) VALUES ({0}, {1}, {2}) RETURNING no_ligcde", e.No.Value, l.No_CritMod, (object)l.DatePrev ?? DBNull.Value);
+                        l.No = ctx.SqlGet<long>("INSERT INTO ligcde (no_ligcde, no_entcde, no_critmod, dateprev) VALUES ({0}, {1}, {2}, {3}) RETURNING no_ligcde", NewNo(ctx), e.No.Value, l.No_CritMod, (object)l.DatePrev ?? DBNull.Value);
                     foreach (var d in l.Details)
                     {
                         long? noArticle = ctx.SqlGet<long?>("SELECT no_article FROM article WHERE no_critmod = {0} AND no_libtaille = {1} AND no_magasin = {2} LIMIT 1", l.No_CritMod, d.NoLibTaille, e.No_Magasin);
@@ -146,8 +149,8 @@ namespace piu_GestionStock.Metier.Mouvement
         {
             foreach (var no in GetNoEntetes())
             {
-                ctx.SqlGet<int>("UPDATE entcde SET code_ent = COALESCE(code_ent, no_entcde), t_qt_cde = (SELECT COALESCE(sum(d.qt_cde - d.qt_annulee), 0) FROM detcde AS d JOIN ligcde AS l USING(no_ligcde) WHERE l.no_entcde = {0}) WHERE no_entcde = {0}", no);
-                ctx.SqlGet<int>("UPDATE article AS a SET cde = (SELECT COALESCE(sum(d.qt_cde - d.qt_liv - d.qt_annulee), 0) FROM detcde AS d JOIN ligcde USING(no_ligcde) JOIN entcde AS e USING(no_entcde) WHERE d.no_article = a.no_article AND e.annulation = false AND e.quarantaine = 0) WHERE a.no_article IN (SELECT d.no_article FROM detcde AS d JOIN ligcde USING(no_ligcde) WHERE no_entcde = {0})", no);
+                ctx.SqlGet<int>("UPDATE entcde SET code_ent = COALESCE(code_ent, no_entcde), qt_cde = t.cde, qt_liv = t.liv, qt_ann = t.ann FROM (SELECT COALESCE(sum(d.qt_cde), 0) AS cde, COALESCE(sum(d.qt_liv), 0) AS liv, COALESCE(sum(d.qt_ann), 0) AS ann FROM detcde AS d JOIN ligcde AS l USING(no_ligcde) WHERE l.no_entcde = {0}) AS t WHERE no_entcde = {0}", no);
+                ctx.SqlGet<int>("UPDATE article AS a SET cde = (SELECT COALESCE(sum(d.qt_cde - d.qt_liv - d.qt_ann), 0) FROM detcde AS d JOIN ligcde USING(no_ligcde) JOIN entcde AS e USING(no_entcde) WHERE d.no_article = a.no_article AND e.annulation = false AND e.quarantaine = 0) WHERE a.no_article IN (SELECT d.no_article FROM detcde AS d JOIN ligcde USING(no_ligcde) WHERE no_entcde = {0})", no);
             }
         }
 
@@ -159,7 +162,7 @@ namespace piu_GestionStock.Metier.Mouvement
         {
             long id = Convert.ToInt64(idCde);
             var nos = GetNoEntetes();
-            ctx.SQLExecute($"UPDATE detcde SET qt_annulee = GREATEST(qt_cde - qt_liv, 0) WHERE no_ligcde IN (SELECT no_ligcde FROM ligcde WHERE no_entcde IN ({RepCommon.StringSQL.GenerationIN(nos)}))");
+            ctx.SQLExecute($"UPDATE detcde SET qt_ann = GREATEST(qt_cde - qt_liv, 0) WHERE no_ligcde IN (SELECT no_ligcde FROM ligcde WHERE no_entcde IN ({RepCommon.StringSQL.GenerationIN(nos)}))");
             ctx.Logs.Info("Annulation des quantités de la commande {0} ({1}) par {2}", idCde, options, session?.NoProfil);
             var daemon = ctx.Daemon;
             enCours[id] = Task.Run(() =>
@@ -179,7 +182,7 @@ namespace piu_GestionStock.Metier.Mouvement
         }
     }
 
-    public class MetierMvt
+    public partial class MetierMvt
     {
         public class RefErreur
         {
@@ -226,12 +229,13 @@ namespace piu_GestionStock.Metier.Mouvement
                 if (!mvts.TryGetValue(key, out var mvt))
                 {
                     mvt = new MetierMvt();
-                    mvt.noMvtEnt = ctx.SqlGet<long>("INSERT INTO mvtent (no_collection, libelle, typeent, tag, datemvt, coef_pa) VALUES ({0}, {1}, {2}, {3}, {4}, {5}) RETURNING no_mvtent",
-                        l.No_Collection, libelle, type, l.TagTra ?? "", l.DateTra, l.Coef_Pa * coef);
-                    long mm = ctx.SqlGet<long>("INSERT INTO mvtmagasin (no_mvtent, no_magasin, no_magasinlien, tag, typeent) VALUES ({0}, {1}, {2}, {3}, {4}) RETURNING no_mvtmagasin",
-                        mvt.noMvtEnt.Value, l.No_MagasinR, l.No_MagasinE, l.TagTra ?? "", type);
-                    ctx.SqlGet<int>("UPDATE mvtmagasin SET code_ent = no_mvtmagasin WHERE no_mvtmagasin = {0}", mm);
-                    mvt.mvtMagasins.Add(mm);
+                    long code = MetierEntrer.NewNo(ctx);
+                    mvt.noMvtEnt = ctx.SqlGet<long>("INSERT INTO mvtent (no_mvtent, no_collection, libelle, typeent, tag, datemvt, coef_pa) VALUES ({0}, {1}, {2}, {3}, {4}, {5}, {6}) RETURNING no_mvtent",
+                        code, l.No_Collection, libelle, type, l.TagTra ?? "", l.DateTra, l.Coef_Pa * coef);
+                    // the sending shop's row (linked to the receiving shop) holds the lines; the receiving shop's row its totals
+                    foreach (var (shop, lien) in new[] { (l.No_MagasinE, l.No_MagasinR), (l.No_MagasinR, l.No_MagasinE) })
+                        mvt.mvtMagasins.Add(ctx.SqlGet<long>("INSERT INTO mvtmagasin (no_mvtmagasin, no_mvtent, code_ent, no_magasin, no_magasinlien, tag, typeent, libelle, no_collection) VALUES ({0}, {1}, {2}, {3}, {4}, {5}, {6}, {7}, {8}) RETURNING no_mvtmagasin",
+                            MetierEntrer.NewNo(ctx), code, code, shop, lien, l.TagTra ?? "", type, libelle, l.No_Collection));
                     mvts.Add(key, mvt);
                 }
                 long lig = ctx.SqlGet<long>("INSERT INTO mvtlig (no_mvtmagasin, no_critmod) VALUES ({0}, {1}) RETURNING no_mvtlig", mvt.mvtMagasins[0], l.No_CritMod);
@@ -259,7 +263,7 @@ namespace piu_GestionStock.Metier.Mouvement
         public void SetValideMvt(ContexteMetier ctx, object unused, bool valide)
         {
             foreach (var mm in mvtMagasins)
-                ctx.SqlGet<int>("UPDATE mvtmagasin SET datevalidation = now(), t_qt_cde = (SELECT COALESCE(sum(d.qt_cde), 0) FROM mvtdet AS d JOIN mvtlig USING(no_mvtlig) WHERE no_mvtmagasin = {0}) WHERE no_mvtmagasin = {0}", mm);
+                ctx.SqlGet<int>("UPDATE mvtmagasin SET datevalidation = now(), t_qt_cde = (SELECT COALESCE(sum(d.qt_cde), 0) FROM mvtdet AS d JOIN mvtlig USING(no_mvtlig) WHERE no_mvtmagasin = {0}) WHERE no_mvtmagasin = {1}", mvtMagasins[0], mm);
         }
     }
 }
@@ -302,6 +306,6 @@ namespace TemplateObjet.TemplateObjets.Commandes
 {
     public static class TemplateTransfert
     {
-        public const int TYPETRANSFERTAUTOMAT = 64;
+        public const int TYPETRANSFERTAUTOMAT = 32;
     }
 }

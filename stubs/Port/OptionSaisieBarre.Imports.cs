@@ -1,12 +1,12 @@
-// Stand-in for the missing piu_GestionStock library (barcode entry print options): only the members this back end calls.
+// Stand-in for the missing Port library (print options of a barcode entry): only the members this back end calls.
+using System;
 using System.Collections.Generic;
+using System.Linq;
 using IOLicence;
 using RepGestionBase;
 
-namespace piu_GestionStock.Metier
+namespace Port.Params
 {
-    public enum TypeSaisie { Reception, Transfert, Inventaire, Commande }
-
     /// <summary>How an entry is printed: criteria shown (0 none, 1 label, 2 code), model code and label shown, sort (0 model, 1 criterion).</summary>
     public class ParametrageEditionSaisieBarre
     {
@@ -16,22 +16,22 @@ namespace piu_GestionStock.Metier
         public int TriCriteres { get; set; }
     }
 
-    /// <summary>The options of a barcode entry of a kind, from the settings "ParamEditionSaisie&lt;kind&gt;…".</summary>
-    public class OptionSaisieBarre
+    public partial class OptionSaisieBarre
     {
-        public List<string> Parametres { get; }
+        /// <summary>Print options of the kind, from the settings "ParamEditionSaisie&lt;kind&gt;…".</summary>
         public ParametrageEditionSaisieBarre OptionsEdition { get; }
 
-        public OptionSaisieBarre(List<string> parametres, TypeSaisie type, UserParams up, HashSet<CSTRights> rights)
+        public OptionSaisieBarre(List<string> parametres, Port.TypeSaisie type, UserParams up, HashSet<CSTRights> rights)
         {
-            Parametres = parametres;
+            Nos = parametres.Select(p => long.TryParse(p, out var n) ? n : 0).Where(n => n != 0).ToList();
+            Type = type;
             string p = "ParamEditionSaisie" + type;
             OptionsEdition = new ParametrageEditionSaisieBarre
             {
-                AffichageCriteres = System.Math.Max(up.GetInt32(p + "Criteres"), 0),
+                AffichageCriteres = Math.Max(up.GetInt32(p + "Criteres"), 0),
                 AfficherCodeModele = up.GetString(p + "CodeModele") != "0",
                 AfficherLibelleModele = up.GetBool(p + "LibelleModele"),
-                TriCriteres = System.Math.Max(up.GetInt32(p + "Tri"), 0)
+                TriCriteres = Math.Max(up.GetInt32(p + "Tri"), 0)
             };
         }
     }
