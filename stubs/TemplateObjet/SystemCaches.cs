@@ -10,8 +10,8 @@ namespace TemplateObjet.SystemCaches
     public partial class Magasin
     {
         public long No { get; set; }
+        public long NoMagasin { get => No; set => No = value; }
         public int Code { get; set; }
-        public long NoMagasin => No;
         public string Nom { get; set; }
         public string Ville { get; set; }
         public string EMail { get; set; }
