@@ -1,6 +1,6 @@
 // Stand-in for the missing CustomReports library: only the members this back end calls.
 // TRANSFERT_TICKET_DEFAUT lists the transfers whose numbers are given; any other report is a definition
-// (see MetierDefinitions) whose query gets the given values as a quoted list in {0}.
+// (see MetierDefinitions) whose query gets the given values as a text array parameter {0} (e.g. "x::text = ANY({0})").
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -34,8 +34,6 @@ namespace CustomReports
         public CustomReportFormater BuildAndRender(ContexteMetier ctx, object data, CustomReportOptions options, object monnaie, bool apercu, string watermark, string[] args)
         {
             options ??= new CustomReportOptions();
-            string list = string.Join(",", (args ?? new string[0]).Select(a => "'" + a.Replace("'", "''") + "'"));
-            if (list == "") list = "NULL";
             var f = new CustomReportFormater { Watermark = watermark, PrintsFolder = ctx.Daemon.Folder("Prints") };
             string sql;
             if (name == "TRANSFERT_TICKET_DEFAUT")
@@ -44,16 +42,16 @@ namespace CustomReports
                 string cols = (options.Is("code_modele") ? "mo.code_modele, " : "") + (options.Is("lib_modele") ? "mo.libelle, " : "") + "c.libelle, lt.libelle, d.qt_cde::text";
                 sql = $@"SELECT mm.code_ent::text, {cols} FROM mvtmagasin AS mm JOIN mvtlig AS l USING(no_mvtmagasin) JOIN mvtdet AS d USING(no_mvtlig)
                     LEFT JOIN critmod AS c ON(c.no_critmod = l.no_critmod) LEFT JOIN modele AS mo ON(mo.no_modele = c.no_modele) LEFT JOIN libtaille AS lt ON(lt.no_libtaille = d.no_libtaille)
-                    WHERE mm.code_ent::text IN ({list}) ORDER BY mm.code_ent, {(options.Values.TryGetValue("tri", out var t) && Convert.ToInt32(t) == 1 ? "c.libelle, lt.ordre" : "mo.code_modele, lt.ordre")}";
+                    WHERE mm.code_ent::text = ANY({{0}}) ORDER BY mm.code_ent, {(options.Values.TryGetValue("tri", out var t) && Convert.ToInt32(t) == 1 ? "c.libelle, lt.ordre" : "mo.code_modele, lt.ordre")}";
             }
             else
             {
                 var def = piu_GestionStock.Metier.BaseSetup.MetierDefinitions.LoadFromDefinitions(ctx, name);
                 if (def == null) throw new Exception("Rapport non trouvé : " + name);
                 f.Title = f.SubName = def.Titre;
-                sql = def.Requete.Replace("{0}", list);
+                sql = def.Requete;
             }
-            ctx.SQLReader(sql, r => f.Rows.Add(Enumerable.Range(0, r.DataReader.FieldCount).Select(i => r.DataReader.IsDBNull(i) ? "" : Convert.ToString(r.DataReader.GetValue(i))).ToArray()));
+            ctx.SqlRows(sql, r => f.Rows.Add(Enumerable.Range(0, r.DataReader.FieldCount).Select(i => r.DataReader.IsDBNull(i) ? "" : Convert.ToString(r.DataReader.GetValue(i))).ToArray()), (object)(args ?? new string[0]));
             return f;
         }
     }

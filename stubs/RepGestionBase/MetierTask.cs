@@ -14,13 +14,13 @@ namespace RepGestionBase.Metier
         public static MetierTask LoadFromTask(ContexteMetier ctx, string no)
         {
             MetierTask t = null;
-            ctx.SQLReader($"SELECT no_task, traite, traite2, datemodif FROM task WHERE no_task = {Convert.ToInt64(no)}", data => t = new MetierTask
+            ctx.SqlRows("SELECT no_task, traite, traite2, datemodif FROM task WHERE no_task = {0}", data => t = new MetierTask
             {
                 No = data.DataReader.GetInt64(0),
                 Traite = data.DataReader.GetBoolean(1),
                 Traite2 = data.DataReader.GetBoolean(2),
                 DateModif = data.DataReader.IsDBNull(3) ? DateTime.MinValue : data.DataReader.GetDateTime(3)
-            });
+            }, Convert.ToInt64(no));
             if (t == null) throw new Exception("Tâche non trouvée : " + no);
             return t;
         }

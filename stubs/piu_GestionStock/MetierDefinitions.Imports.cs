@@ -18,8 +18,8 @@ namespace piu_GestionStock.Metier.BaseSetup
         public static MetierDefinitions LoadFromDefinitions(ContexteMetier ctx, string name)
         {
             MetierDefinitions d = null;
-            ctx.SQLReader(string.Format("SELECT no_definitions, COALESCE(uid, nom), def, category FROM definitions WHERE (nom = '{0}' OR uid = '{0}') AND category IN (1024, 2048) ORDER BY COALESCE(no_profil, 0) DESC LIMIT 1", (name ?? "").Replace("'", "''")), r =>
-                d = new MetierDefinitions { no = r.DataReader.GetInt64(0), uid = r.DataReader.GetString(1), def = r.DataReader.GetString(2), category = (Category)r.DataReader.GetInt32(3) });
+            ctx.SqlRows("SELECT no_definitions, COALESCE(uid, nom), def, category FROM definitions WHERE (nom = {0} OR uid = {0}) AND category IN (1024, 2048) ORDER BY COALESCE(no_profil, 0) DESC LIMIT 1", r =>
+                d = new MetierDefinitions { no = r.DataReader.GetInt64(0), uid = r.DataReader.GetString(1), def = r.DataReader.GetString(2), category = (Category)r.DataReader.GetInt32(3) }, name ?? "");
             return d;
         }
 

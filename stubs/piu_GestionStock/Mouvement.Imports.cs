@@ -70,7 +70,7 @@ namespace piu_GestionStock.Metier.Mouvement
         public static MetierEntrer LoadCommand(ContexteMetier ctx, long noEntcde)
         {
             var m = new MetierEntrer();
-            ctx.SQLReader($"SELECT no_entcde, no_magasin, entmulti, libelle, coef_pa, no_collection, no_fournisseur, flagtype FROM entcde WHERE no_entcde = {noEntcde} OR entmulti = (SELECT entmulti FROM entcde WHERE no_entcde = {noEntcde}) ORDER BY no_entcde", data =>
+            ctx.SqlRows("SELECT no_entcde, no_magasin, entmulti, libelle, coef_pa, no_collection, no_fournisseur, flagtype FROM entcde WHERE no_entcde = {0} OR entmulti = (SELECT entmulti FROM entcde WHERE no_entcde = {0}) ORDER BY no_entcde", data =>
             {
                 var r = data.DataReader;
                 m.entetes.Add(new Entete { No = r.GetInt64(0), No_Magasin = r.GetInt64(1) });
@@ -80,18 +80,18 @@ namespace piu_GestionStock.Metier.Mouvement
                 m.noCollection = r.IsDBNull(5) ? null : r.GetInt64(5);
                 m.noFournisseur = r.IsDBNull(6) ? null : r.GetInt64(6);
                 m.flagType = (TypeCde)r.GetInt32(7);
-            });
+            }, noEntcde);
             if (m.entetes.Count == 0)
                 throw new Exception("Commande non trouvée : " + noEntcde);
             foreach (var e in m.entetes)
-                ctx.SQLReader($"SELECT no_ligcde, no_critmod, dateprev FROM ligcde WHERE no_entcde = {e.No}", data =>
-                    e.Lignes.Add(new Ligne { Entete = e, No = data.DataReader.GetInt64(0), No_CritMod = data.DataReader.GetInt64(1), DatePrev = data.DataReader.IsDBNull(2) ? null : data.DataReader.GetDateTime(2) }));
+                ctx.SqlRows("SELECT no_ligcde, no_critmod, dateprev FROM ligcde WHERE no_entcde = {0}", data =>
+                    e.Lignes.Add(new Ligne { Entete = e, No = data.DataReader.GetInt64(0), No_CritMod = data.DataReader.GetInt64(1), DatePrev = data.DataReader.IsDBNull(2) ? null : data.DataReader.GetDateTime(2) }), e.No.Value);
             foreach (var l in m.entetes.SelectMany(e => e.Lignes))
-                ctx.SQLReader($"SELECT no_detcde, COALESCE(d.no_libtaille, a.no_libtaille), pcf, d.pa, pv, qt_cde FROM detcde AS d LEFT JOIN article AS a USING(no_article) WHERE no_ligcde = {l.No}", data =>
+                ctx.SqlRows("SELECT no_detcde, COALESCE(d.no_libtaille, a.no_libtaille), pcf, d.pa, pv, qt_cde FROM detcde AS d LEFT JOIN article AS a USING(no_article) WHERE no_ligcde = {0}", data =>
                 {
                     var r = data.DataReader;
                     l.Details.Add(new Detail { No = r.GetInt64(0), NoLibTaille = r.GetInt64(1), PCF = r.GetDecimal(2), PA = r.GetDecimal(3), PV = r.GetDecimal(4), Qte = r.GetInt32(5) });
-                });
+                }, l.No.Value);
             return m;
         }
 
@@ -162,7 +162,7 @@ namespace piu_GestionStock.Metier.Mouvement
         {
             long id = Convert.ToInt64(idCde);
             var nos = GetNoEntetes();
-            ctx.SQLExecute($"UPDATE detcde SET qt_ann = GREATEST(qt_cde - qt_liv, 0) WHERE no_ligcde IN (SELECT no_ligcde FROM ligcde WHERE no_entcde IN ({RepCommon.StringSQL.GenerationIN(nos)}))");
+            ctx.SqlGet<int>("UPDATE detcde SET qt_ann = GREATEST(qt_cde - qt_liv, 0) WHERE no_ligcde IN (SELECT no_ligcde FROM ligcde WHERE no_entcde = ANY({0}))", nos.ToArray());
             ctx.Logs.Info("Annulation des quantités de la commande {0} ({1}) par {2}", idCde, options, session?.NoProfil);
             var daemon = ctx.Daemon;
             enCours[id] = Task.Run(() =>
@@ -283,8 +283,8 @@ namespace piu_GestionStock.Metier.BaseSetup
         public static MetierGrilleTaille LoadFromGrilleTaille(ContexteMetier ctx, long noGrille)
         {
             var g = new MetierGrilleTaille();
-            ctx.SQLReader($"SELECT libelle, no_libtaille, ordre FROM libtaille WHERE no_grille_taille = {noGrille} AND quarantaine = 0 ORDER BY ordre", data =>
-                g.tailles[data.DataReader.GetString(0)] = new LibTaille { NoLibTaille = data.DataReader.GetInt64(1), Ordre = data.DataReader.GetInt32(2) });
+            ctx.SqlRows("SELECT libelle, no_libtaille, ordre FROM libtaille WHERE no_grille_taille = {0} AND quarantaine = 0 ORDER BY ordre", data =>
+                g.tailles[data.DataReader.GetString(0)] = new LibTaille { NoLibTaille = data.DataReader.GetInt64(1), Ordre = data.DataReader.GetInt32(2) }, noGrille);
             return g;
         }
 

@@ -91,10 +91,10 @@ namespace piu_Referencier.Importateur
         /// <summary>The model part (modele, brand, its first supplier, size grid) of a model number.</summary>
         private static void LoadModele(ContexteMetier ctx, long noModele, StructureModele into)
         {
-            ctx.SQLReader($@"SELECT m.no_modele, m.code_modele, m.libelle, m.no_marque, ma.nom, m.no_grille_taille, g.libelle, f.no_fournisseur, f.nom
+            ctx.SqlRows(@"SELECT m.no_modele, m.code_modele, m.libelle, m.no_marque, ma.nom, m.no_grille_taille, g.libelle, f.no_fournisseur, f.nom
                 FROM modele AS m LEFT JOIN marque AS ma USING(no_marque) LEFT JOIN grille_taille AS g USING(no_grille_taille)
                 LEFT JOIN fournisseur AS f ON(f.no_fournisseur = (SELECT no_fournisseur FROM lienfourmarque AS fm WHERE fm.no_marque = m.no_marque ORDER BY no_fournisseur LIMIT 1))
-                WHERE m.no_modele = {noModele}", data =>
+                WHERE m.no_modele = {0}", data =>
             {
                 var r = data.DataReader;
                 into.No_Modele = r.GetInt64(0);
@@ -103,7 +103,7 @@ namespace piu_Referencier.Importateur
                 into.Marque = new GroupRef { No = Get<long?>(r, 3), LibelleFourn = Get<string>(r, 4), LibellePolaris = Get<string>(r, 4) };
                 into.GrilleTaille = new GroupRef { No = Get<long?>(r, 5), LibelleFourn = Get<string>(r, 6), LibellePolaris = Get<string>(r, 6) };
                 into.Fournisseur = new GroupRef { No = Get<long?>(r, 7), LibelleFourn = Get<string>(r, 8), LibellePolaris = Get<string>(r, 8) };
-            });
+            }, noModele);
         }
 
         public static StructureModele LoadCritmod(ContexteMetier ctx, long noCritmod, long noMagasin) => LoadCritmod(ctx, noCritmod, noMagasin, new StructureModele());
@@ -117,15 +117,15 @@ namespace piu_Referencier.Importateur
             into.No_CritMod = noCritmod;
             into.LibelleCritere = ctx.SqlGet<string>("SELECT libelle FROM critmod WHERE no_critmod = {0}", noCritmod);
             var tailles = new List<structureTaille>();
-            ctx.SQLReader($@"SELECT lt.libelle, d.libellefour, lt.no_libtaille FROM dispotaille AS d LEFT JOIN libtaille AS lt USING(no_libtaille)
-                WHERE d.no_critmod = {noCritmod} ORDER BY lt.ordre", data =>
-                tailles.Add(new structureTaille { Taille = data.DataReader.GetString(0), TailleFour = Get<string>(data.DataReader, 1) ?? data.DataReader.GetString(0) }));
+            ctx.SqlRows(@"SELECT lt.libelle, d.libellefour, lt.no_libtaille FROM dispotaille AS d LEFT JOIN libtaille AS lt USING(no_libtaille)
+                WHERE d.no_critmod = {0} ORDER BY lt.ordre", data =>
+                tailles.Add(new structureTaille { Taille = data.DataReader.GetString(0), TailleFour = Get<string>(data.DataReader, 1) ?? data.DataReader.GetString(0) }), noCritmod);
             foreach (var t in tailles)
             {
                 var cdes = new List<CdeMagasin>();
-                ctx.SQLReader($@"SELECT m.code_magasin, a.cde FROM article AS a LEFT JOIN libtaille AS lt USING(no_libtaille) LEFT JOIN magasin AS m USING(no_magasin)
-                    WHERE a.no_critmod = {noCritmod} AND lt.libelle = '{t.Taille.Replace("'", "''")}' ORDER BY m.code_magasin", data =>
-                    cdes.Add(new CdeMagasin { CodeMagasin = data.DataReader.GetInt32(0), Qte = Get<int?>(data.DataReader, 1) }));
+                ctx.SqlRows(@"SELECT m.code_magasin, a.cde FROM article AS a LEFT JOIN libtaille AS lt USING(no_libtaille) LEFT JOIN magasin AS m USING(no_magasin)
+                    WHERE a.no_critmod = {0} AND lt.libelle = {1} ORDER BY m.code_magasin", data =>
+                    cdes.Add(new CdeMagasin { CodeMagasin = data.DataReader.GetInt32(0), Qte = Get<int?>(data.DataReader, 1) }), noCritmod, t.Taille);
                 t.CdeMagasins = cdes.ToArray();
             }
             into.Tailles = tailles.ToArray();
@@ -138,8 +138,8 @@ namespace piu_Referencier.Importateur
             LoadModele(ctx, noRef, into);
             if (into.No_Modele == null) return into;
             var tailles = new List<structureTaille>();
-            ctx.SQLReader($"SELECT libelle FROM libtaille WHERE no_grille_taille = {into.GrilleTaille.No ?? 0} AND quarantaine = 0 ORDER BY ordre", data =>
-                tailles.Add(new structureTaille { Taille = data.DataReader.GetString(0), TailleFour = data.DataReader.GetString(0) }));
+            ctx.SqlRows("SELECT libelle FROM libtaille WHERE no_grille_taille = {0} AND quarantaine = 0 ORDER BY ordre", data =>
+                tailles.Add(new structureTaille { Taille = data.DataReader.GetString(0), TailleFour = data.DataReader.GetString(0) }), into.GrilleTaille.No ?? 0);
             into.Tailles = tailles.ToArray();
             return into;
         }
@@ -177,8 +177,8 @@ namespace piu_Referencier.Importateur
             if (s.GrilleTaille?.No == null)
                 return "Grille de tailles manquante : " + s.Code_Modele;
             var grille = new Dictionary<string, long>();
-            ctx.SQLReader($"SELECT libelle, no_libtaille FROM libtaille WHERE no_grille_taille = {s.GrilleTaille.No} AND quarantaine = 0", data =>
-                grille[data.DataReader.GetString(0)] = data.DataReader.GetInt64(1));
+            ctx.SqlRows("SELECT libelle, no_libtaille FROM libtaille WHERE no_grille_taille = {0} AND quarantaine = 0", data =>
+                grille[data.DataReader.GetString(0)] = data.DataReader.GetInt64(1), s.GrilleTaille.No.Value);
             foreach (var t in s.Tailles)
                 if (!grille.ContainsKey(t.Taille))
                     return "Taille non trouvée : " + t.Taille + " sur le modèle " + s.Code_Modele;
