@@ -989,3 +989,112 @@ ALTER TABLE tableprepare ADD COLUMN nomtable varchar(50), ADD COLUMN dateinsert 
 ALTER TABLE fournisseur ADD COLUMN IF NOT EXISTS t_lastmodif timestamp NOT NULL DEFAULT now();
 ALTER TABLE grille_taille ADD COLUMN IF NOT EXISTS t_lastmodif timestamp NOT NULL DEFAULT now();
 ALTER TABLE clidiffusion ADD COLUMN IF NOT EXISTS t_lastmodif timestamp NOT NULL DEFAULT now();
+-- imports (model-import drafts, supplier orders, receipts, transfers and shop orders, preparation tables, tasks)
+-- Columns the catalogue tables above lack and this area's SQL reads.
+ALTER TABLE collection ADD COLUMN IF NOT EXISTS date_debut date;
+ALTER TABLE marque ADD COLUMN IF NOT EXISTS coef_pa numeric(12,4);
+ALTER TABLE libtaille ADD COLUMN IF NOT EXISTS no_grille_taille bigint;
+ALTER TABLE dispotaille ADD COLUMN IF NOT EXISTS no_critmod bigint;
+ALTER TABLE dispotaille ADD COLUMN IF NOT EXISTS no_libtaille bigint;
+ALTER TABLE critcode ADD COLUMN IF NOT EXISTS no_dispotaille bigint;
+ALTER TABLE critmod ADD COLUMN IF NOT EXISTS pm boolean NOT NULL DEFAULT true;
+-- Report definitions (category 1024 page layout, 2048 custom report) are named by nom or uid
+ALTER TABLE definitions ADD COLUMN IF NOT EXISTS nom varchar(200);
+ALTER TABLE definitions ADD COLUMN IF NOT EXISTS uid varchar(100);
+
+CREATE TABLE lienfourmarque (
+    no_fournisseur bigint NOT NULL,
+    no_marque bigint NOT NULL,
+    PRIMARY KEY (no_fournisseur, no_marque)
+);
+
+-- Model-import drafts: modele holds the StructureModele JSON
+CREATE TABLE tmpmodele (
+    no_tmpmodele bigserial PRIMARY KEY,
+    modele jsonb,
+    datemodification timestamp,
+    datemodele timestamp,
+    no_fournisseur bigint,
+    no_classification bigint,
+    no_collection bigint,
+    no_marque bigint,
+    no_modele bigint,
+    no_critmod bigint,
+    auto_importation boolean NOT NULL DEFAULT false,
+    iscde boolean NOT NULL DEFAULT false,
+    groupinsert varchar(100),
+    dateinsert timestamp NOT NULL DEFAULT now(),
+    erreur text NOT NULL DEFAULT '',
+    quarantaine integer NOT NULL DEFAULT 0
+);
+
+CREATE TABLE tmpmodelecde (
+    no_entcde bigint NOT NULL,
+    no_tmpmodele bigint NOT NULL,
+    PRIMARY KEY (no_entcde, no_tmpmodele)
+);
+
+-- Preparation tables: what the received-parcel SQL reads besides the lists' columns
+ALTER TABLE tableprepare ADD COLUMN IF NOT EXISTS nomtable varchar(100);
+ALTER TABLE tableprepare ADD COLUMN IF NOT EXISTS dateinsert timestamp NOT NULL DEFAULT now();
+ALTER TABLE tableprepare ADD COLUMN IF NOT EXISTS annuler boolean NOT NULL DEFAULT false;
+ALTER TABLE tableprepare ADD COLUMN IF NOT EXISTS t_lastmodif timestamp NOT NULL DEFAULT now();
+
+-- Receipts of supplier goods (tag = the preparation table's)
+CREATE TABLE entmvt (
+    no_entmvt bigserial PRIMARY KEY,
+    tag varchar(50),
+    no_collection bigint,
+    annulation boolean NOT NULL DEFAULT false,
+    quarantaine integer NOT NULL DEFAULT 0
+);
+
+CREATE TABLE ligmvt (
+    no_ligmvt bigserial PRIMARY KEY,
+    no_entmvt bigint NOT NULL
+);
+
+CREATE TABLE detmvt (
+    no_detmvt bigserial PRIMARY KEY,
+    no_ligmvt bigint NOT NULL,
+    no_article bigint,
+    qt_liv integer NOT NULL DEFAULT 0,
+    t_flag_type integer NOT NULL DEFAULT 0
+);
+
+CREATE TABLE mvtlig (
+    no_mvtlig bigserial PRIMARY KEY,
+    no_mvtmagasin bigint NOT NULL,
+    no_critmod bigint
+);
+
+CREATE TABLE mvtdet (
+    no_mvtdet bigserial PRIMARY KEY,
+    no_mvtlig bigint NOT NULL,
+    no_article bigint,
+    no_libtaille bigint,
+    qt_cde integer NOT NULL DEFAULT 0
+);
+
+CREATE TABLE task (
+    no_task bigserial PRIMARY KEY,
+    libelle varchar(255),
+    traite boolean NOT NULL DEFAULT false,
+    traite2 boolean NOT NULL DEFAULT false,
+    datemodif timestamp,
+    quarantaine integer NOT NULL DEFAULT 0
+);
+
+-- Supplier orders (rfid's entcde/ligcde/detcde): the shop headers of one order share the number entmulti
+CREATE SEQUENCE entcde_entmulti_seq;
+ALTER TABLE entcde ALTER COLUMN entmulti DROP NOT NULL, ALTER COLUMN entmulti DROP DEFAULT, ALTER COLUMN entmulti TYPE bigint USING NULL;
+ALTER TABLE entcde ADD COLUMN IF NOT EXISTS libelle varchar(255), ADD COLUMN IF NOT EXISTS flagtype integer NOT NULL DEFAULT 0;
+ALTER TABLE ligcde ADD COLUMN IF NOT EXISTS dateprev date;
+ALTER TABLE detcde ADD COLUMN IF NOT EXISTS no_libtaille bigint, ADD COLUMN IF NOT EXISTS pcf numeric(12,2) NOT NULL DEFAULT 0,
+    ADD COLUMN IF NOT EXISTS pa numeric(12,2) NOT NULL DEFAULT 0, ADD COLUMN IF NOT EXISTS pv numeric(12,2) NOT NULL DEFAULT 0;
+
+-- Transfers and shop orders (rfid's mvtent/mvtmagasin; typeent 32): lines and details per shop row
+ALTER TABLE mvtent ADD COLUMN IF NOT EXISTS libelle varchar(255), ADD COLUMN IF NOT EXISTS typeent integer NOT NULL DEFAULT 0,
+    ADD COLUMN IF NOT EXISTS tag varchar(100), ADD COLUMN IF NOT EXISTS datemvt date, ADD COLUMN IF NOT EXISTS coef_pa numeric(12,4) NOT NULL DEFAULT 1;
+ALTER TABLE mvtmagasin ADD COLUMN IF NOT EXISTS datevalidation timestamp;
+ALTER TABLE soldeprix ADD COLUMN IF NOT EXISTS no_dispotaille bigint;

@@ -11,7 +11,7 @@ using RepGestionBase;
 
 namespace Port
 {
-    public enum TypeSaisie { TRANSFERT, BARREWEB }
+    public enum TypeSaisie { TRANSFERT, BARREWEB, Transfert = TRANSFERT }
 
     public partial class TOptionPort
     {
@@ -55,7 +55,7 @@ namespace Port
 
 namespace Port.Params
 {
-    public class OptionSaisieBarre
+    public partial class OptionSaisieBarre
     {
         public List<long> Nos { get; }
         public TypeSaisie Type { get; }
