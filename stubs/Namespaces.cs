@@ -283,3 +283,4 @@ namespace piu_Ventes.CdeClient { internal static class NamespaceMarker { } }
 namespace piu_Ventes.CdeClient.WebConnect { internal static class NamespaceMarker { } }
 namespace piu_Ventes.Metier.Publipostage { internal static class NamespaceMarker { } }
 namespace piu_Ventes.Metier.Reunion { internal static class NamespaceMarker { } }
+namespace Microsoft.VisualStudio.TestTools.UnitTesting { internal static class NamespaceMarker { } }
