@@ -10,4 +10,3 @@ namespace ApiPolaris.Metier.BaseSetup.CommonApi.Models { internal static class N
 namespace ApiPolaris.Model { internal static class NamespaceMarker { } }
 namespace ApiPolaris.Tools { internal static class NamespaceMarker { } }
 namespace ApiPolaris.Utils.ExtensionMethods { internal static class NamespaceMarker { } }
-namespace ApiPolaris.WebConnect { internal static class NamespaceMarker { } }
