@@ -7,11 +7,6 @@ namespace RepGestionBase
     public partial class ContexteMetier
     {
         /// <summary>Each row of a query whose {n} placeholders are parameters.</summary>
-        internal void ForEach(string sql, Action<DbDataReader> onRow, params object[] args)
-        {
-            using var cmd = Command(sql, args);
-            using var reader = cmd.ExecuteReader();
-            while (reader.Read()) onRow(reader);
-        }
+        internal void ForEach(string sql, Action<DbDataReader> onRow, params object[] args) => SqlRows(sql, r => onRow(r.DataReader), args);
     }
 }

@@ -33,10 +33,6 @@ namespace RepGestionBase.Replication
         public string Where { get; }
         public InsUpdateConditionMagic(string tableName, Field[] fields, string where) { Table = tableName; Fields = fields; Where = where; }
 
-        internal override void Apply(ContexteMetier ctx, RepGestionBase.NoReturns returns)
-        {
-            using var cmd = Command(ctx, $"UPDATE {Table} SET {string.Join(", ", Fields.Select((f, i) => $"{f.Name} = @f{i}"))} WHERE {Where}", Fields);
-            cmd.ExecuteNonQuery();
-        }
+        internal override void Apply(ContexteMetier ctx, RepGestionBase.NoReturns returns) => Update(ctx, Table, Fields, Where);
     }
 }

@@ -52,12 +52,7 @@ namespace RepGestionBase.Replication
         public bool MAJUpdate { get; set; }
         public InsUpdateMagic(string tableName, Field[] fields, long? wheres) { Table = tableName; Fields = fields; Where = wheres; }
 
-        internal override void Apply(ContexteMetier ctx, RepGestionBase.NoReturns returns)
-        {
-            using var cmd = Command(ctx, $"UPDATE {Table} SET {string.Join(", ", Fields.Select((f, i) => $"{f.Name} = @f{i}"))} WHERE no_{Table} = @key", Fields);
-            cmd.Parameters.AddWithValue("key", (object)Where ?? DBNull.Value);
-            cmd.ExecuteNonQuery();
-        }
+        internal override void Apply(ContexteMetier ctx, RepGestionBase.NoReturns returns) => Update(ctx, Table, Fields, $"no_{Table} = @key", (object)Where ?? DBNull.Value);
     }
 
     /// <summary>Puts the row numbered no in quarantine (column quarantaine takes the state's value).</summary>

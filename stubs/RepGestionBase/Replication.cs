@@ -31,6 +31,14 @@ namespace RepGestionBase.Replication
             return cmd;
         }
 
+        /// <summary>Sets the fields on the rows matching the condition; @key in it takes key when given.</summary>
+        internal static void Update(ContexteMetier ctx, string table, Field[] fields, string where, object key = null)
+        {
+            using var cmd = Command(ctx, $"UPDATE {table} SET {string.Join(", ", fields.Select((f, i) => $"{f.Name} = @f{i}"))} WHERE {where}", fields);
+            if (key != null) cmd.Parameters.AddWithValue("key", key);
+            cmd.ExecuteNonQuery();
+        }
+
         /// <summary>Updates the rows whose keys match, inserts when none does.</summary>
         internal static void Upsert(ContexteMetier ctx, string table, Field[] fields, string[] keys, RepGestionBase.NoReturns returns = null)
         {
@@ -67,12 +75,7 @@ namespace RepGestionBase.Replication
         public string Key { get; }
         public InstructionUpdate(string table, Field[] fields, string key) { Table = table; Fields = fields; Key = key; }
 
-        internal override void Apply(ContexteMetier ctx, RepGestionBase.NoReturns returns)
-        {
-            using var cmd = Command(ctx, $"UPDATE {Table} SET {string.Join(", ", Fields.Select((f, i) => $"{f.Name} = @f{i}"))} WHERE no_{Table}::text = @key", Fields);
-            cmd.Parameters.AddWithValue("key", Key);
-            cmd.ExecuteNonQuery();
-        }
+        internal override void Apply(ContexteMetier ctx, RepGestionBase.NoReturns returns) => Update(ctx, Table, Fields, $"no_{Table}::text = @key", Key);
     }
 
     /// <summary>Inserts the row, or updates it when a row with the same keys (by default the table's key, else the first field) exists.</summary>

@@ -65,6 +65,9 @@ namespace TemplateObjet.API
             var v = reader.GetValue(reader.GetOrdinal(name));
             return v is DBNull ? null : v;
         }
+
+        public static int GetInt32(this IDataReader reader, string name) => Convert.ToInt32(reader.GetValue(reader.GetOrdinal(name)));
+        public static long GetInt64(this IDataReader reader, string name) => Convert.ToInt64(reader.GetValue(reader.GetOrdinal(name)));
     }
 }
 
