@@ -127,12 +127,12 @@ namespace WebServiceCore.RestApi
                 foreach (var p in e.Method.GetParameters())
                 {
                     var t = p.ParameterType;
-                    if (typeof(ContexteMetier).IsAssignableFrom(t)) args.Add(ctx ??= new ContexteReplicateur(Daemon, session, null));
+                    if (typeof(ContexteMetier).IsAssignableFrom(t)) args.Add(ctx ??= call.NewContext(session));
                     else if (typeof(WebServiceSession).IsAssignableFrom(t)) args.Add(t.IsInstanceOfType(session) ? session : null);
                     else if (t == typeof(HttpRequest)) args.Add(request);
                     else if (t == typeof(HttpResponse)) args.Add(response);
                     else if (typeof(ReplicationDaemon).IsAssignableFrom(t)) args.Add(Daemon);
-                    else if (t == typeof(ProgressTraitment)) args.Add((ctx ??= new ContexteReplicateur(Daemon, session, null)).ProgressTraitment);
+                    else if (t == typeof(ProgressTraitment)) args.Add((ctx ??= call.NewContext(session)).ProgressTraitment);
                     else if (t == typeof(Stream)) args.Add(new MemoryStream(body));
                     else if (FromBody(p)) args.Add(body.Length == 0 ? Default(p) : FromJson(Encoding.UTF8.GetString(body), t));
                     else args.Add(Bind(p.Name, t, values, p));
@@ -158,7 +158,7 @@ namespace WebServiceCore.RestApi
                     response.ConfigureResponseString(ex.Message, "text/plain; charset=utf-8", HttpStatusCode.InternalServerError);
                 }
             }
-            finally { ctx?.Dispose(); call?.Dispose(); }
+            finally { call?.Dispose(); }
             await Send(c, response);
         }
 
