@@ -115,7 +115,7 @@ CREATE TABLE tablepreparecritmod (
 CREATE TABLE modele (
     no_modele bigint PRIMARY KEY,
     quarantaine integer NOT NULL DEFAULT 0,
-    coderef varchar(20),
+    coderef bigint,
     code_modele varchar(50),
     libelle varchar(255),
     zonage varchar(50),
@@ -140,6 +140,9 @@ CREATE TABLE modele (
     no_moyen bigint,
     no_taille bigint,
     no_genre bigint,
+    no_categori bigint,
+    garantielegale varchar(255),
+    garantiedure varchar(255),
     t_lastmodif timestamp NOT NULL DEFAULT now(),
     propriete1 varchar(255),
     propriete2 varchar(255),
@@ -206,7 +209,7 @@ CREATE TABLE critmod (
     no_critmod bigint PRIMARY KEY,
     no_modele bigint,
     quarantaine integer NOT NULL DEFAULT 0,
-    coderef varchar(20),
+    coderef integer,
     t_n_artenstock integer NOT NULL DEFAULT 0,
     no_sequencephoto bigint,
     no_collection bigint,
@@ -537,11 +540,12 @@ CREATE TABLE urlproduit (
     no_magasin bigint,
     url text,
     index integer NOT NULL DEFAULT 0,
-    typeurl integer NOT NULL DEFAULT 0
+    typeurl integer NOT NULL DEFAULT 0,
+    PRIMARY KEY (no_critmod, no_magasin, typeurl, index)
 );
--- Reference code of a variant: the model's code followed by the variant's.
-CREATE FUNCTION coderef(m text, c text) RETURNS text LANGUAGE sql IMMUTABLE AS $$ SELECT COALESCE(TRIM(m), '') || COALESCE(TRIM(c), '') $$;
-CREATE FUNCTION coderefint(m text, c text) RETURNS bigint LANGUAGE sql IMMUTABLE AS $$ SELECT COALESCE(NULLIF(regexp_replace(coderef(m, c), '[^0-9]', '', 'g'), '')::bigint, 0) $$;
+-- Reference code of a variant: the model's code followed by the variant's on three digits.
+CREATE FUNCTION coderef(m bigint, c integer) RETURNS text LANGUAGE sql IMMUTABLE AS $$ SELECT COALESCE(m::text, '') || COALESCE(lpad(c::text, 3, '0'), '') $$;
+CREATE FUNCTION coderefint(m bigint, c integer) RETURNS bigint LANGUAGE sql IMMUTABLE AS $$ SELECT COALESCE(NULLIF(regexp_replace(coderef(m, c), '[^0-9]', '', 'g'), '')::bigint, 0) $$;
 -- A 12-digit code completed with its EAN-13 check digit (other codes unchanged).
 CREATE FUNCTION calcodage(s text) RETURNS text LANGUAGE sql IMMUTABLE AS $$
   SELECT CASE WHEN s ~ '^[0-9]{12}$' THEN s || ((10 - (SELECT sum(substr(s, i, 1)::int * CASE WHEN i % 2 = 0 THEN 3 ELSE 1 END) FROM generate_series(1, 12) i) % 10) % 10)::text ELSE s END $$;

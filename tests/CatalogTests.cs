@@ -62,6 +62,7 @@ INSERT INTO parametres (no_profil, cle, valeur) VALUES (3, 'UCategorie1', '1'), 
 INSERT INTO taxe VALUES (6401, 64, 61);
 INSERT INTO tauxtaxe VALUES (6401, 20, '2000-01-01', '2100-01-01');
 UPDATE modele SET no_groupe_taxe = 64 WHERE no_modele IN (691, 692);
+UPDATE modele SET no_taille = 681, no_categori = 651 WHERE no_modele = 691;
 UPDATE photo SET format = 'png', size = 100 WHERE no_photo = 6901;
 ");
             File.WriteAllBytes(Path.Combine(TestAPIWeb.Server.Daemon.Folder("Photos"), "6901.png"), System.Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAIAAACQd1PeAAAADElEQVR4nGP4z8AAAAMBAQDJ/pLvAAAAAElFTkSuQmCC"));
@@ -89,6 +90,8 @@ UPDATE photo SET format = 'png', size = 100 WHERE no_photo = 6901;
             Assert.AreEqual("1", (string)page["PagerNext"]["From"]);
             // sizes in stock: M only through variant 6921
             CollectionAssert.AreEqual(new long[] { 682 }, Nos(Get("/api/WebConnect/Catalog/Tailles?NoModeles=692&AvecStock=true")));
+            // the model's size number
+            CollectionAssert.AreEqual(new long[] { 681 }, Nos(Get("/api/v1/setups/tailles?NoModeles=691")));
             Assert.AreEqual("Cadeaux", (string)Get("/api/WebConnect/Catalog/Themes?NoModeles=691")["Items"].Single()["Libelle"]);
             CollectionAssert.AreEqual(new long[] { 671 }, Nos(Get("/api/WebConnect/Catalog/GroupesThemes?NoModeles=691")));
         }
@@ -103,6 +106,7 @@ UPDATE photo SET format = 'png', size = 100 WHERE no_photo = 6901;
             Assert.AreEqual("Pour lui", (string)Get("/api/WebConnect/Catalog/Categories1?NoModeles=691")["Items"].Single()["Libelle"]);
             CollectionAssert.AreEqual(new long[] { 664 }, Nos(Get("/api/WebConnect/Catalog/Niveaux4?NoModeles=691")));
             CollectionAssert.AreEqual(new long[] { 661 }, Nos(Get("/api/v1/setups/niveaux1?NoProduits=6911")));
+            CollectionAssert.AreEqual(new long[] { 651 }, Nos(Get("/api/v1/setups/categories?NoModeles=691")));
         }
 
         [TestMethod]
@@ -129,6 +133,8 @@ UPDATE photo SET format = 'png', size = 100 WHERE no_photo = 6901;
             // without the sale plan, the normal price
             var plain = Get("/api/WebConnect/Catalog/Produits?NoProduits=6911&isSolde=false")["Items"].Single();
             Assert.AreEqual(79.90m, (decimal)plain["Tailles"][0]["Magasins"][0]["PrixTTC"]);
+            // an enabled property left empty
+            Assert.AreEqual("", (string)Get("/api/WebConnect/Catalog/Produits?NoProduits=6921")["Items"].Single()["Proprietes"].Single()["Data"]);
             var groups = Get("/api/WebConnect/Catalog/GroupeProduits?NoModeles=691")["Items"].Single();
             Assert.AreEqual(2, groups["Produits"].Count());
             TestAPIWeb.Sql("UPDATE article SET quarantaine = 1 WHERE no_article = 69113");
@@ -144,6 +150,9 @@ UPDATE photo SET format = 'png', size = 100 WHERE no_photo = 6901;
             Assert.AreEqual(HttpStatusCode.NotFound, Call("GET", "/api/WebConnect/Media/Photo?noPhoto=6999").Status);
             Assert.AreEqual(HttpStatusCode.OK, Call("PUT", "/api/WebConnect/Media/Url?sku=2000000692110&TypeUrl=0&Index=1", "\"https://shop.example/bottes\"").Status);
             Assert.AreEqual("https://shop.example/bottes", TestAPIWeb.Sql("SELECT url FROM urlproduit WHERE no_critmod = 6921 AND no_magasin = 601 AND index = 1"));
+            // a photo URL at the same index is another row
+            Assert.AreEqual(HttpStatusCode.OK, Call("PUT", "/api/WebConnect/Media/Url?sku=2000000692110&TypeUrl=1&Index=1", "\"https://shop.example/bottes.jpg\"").Status);
+            Assert.AreEqual(2L, TestAPIWeb.Sql("SELECT count(*) FROM urlproduit WHERE no_critmod = 6921"));
             Assert.AreEqual(HttpStatusCode.NotFound, Call("PUT", "/api/WebConnect/Media/Url?sku=0999&TypeUrl=1", "\"https://x\"").Status);
         }
     }

@@ -57,8 +57,11 @@ namespace ApiPolaris
             r = Call("GET", D + "References?CodeMagasin=8501");
             StringAssert.Contains(r.Body, "T8-R1");
             Assert.IsFalse(r.Body.Contains("T8-R2"));
-            // once sold, the item leaves the unsold list and shows in the sales
-            Sql("UPDATE dorrilix SET date_vente = now(), pv_vente = 35 WHERE code = 'T8-R1'");
+            // once sold through a sale, the item leaves the unsold list and shows in the sales; it is sold once
+            Magasin1();
+            string sale = "{\"RefExt\":\"T8-CMD1\",\"Lignes\":[{\"CodeBarre\":\"T8-R1\",\"PVT\":35}],\"Paiements\":[{\"Type\":\"CB\",\"Montant\":35}]}";
+            Assert.AreEqual(HttpStatusCode.OK, Call("POST", V + "Vente", sale, Web).Status);
+            Assert.AreEqual(HttpStatusCode.BadRequest, Call("POST", V + "Vente", sale.Replace("CMD1", "CMD2"), Web).Status);
             Assert.IsFalse(Call("GET", D + "References?CodeMagasin=8501").Body.Contains("T8-R1"));
             StringAssert.Contains(Call("GET", D + "Ventes?date=2000-01-01&CodeMagasin=8501").Body, "\"PrixVente\":35");
             Assert.AreEqual("true", Call("DELETE", D + "Reference", "\"T8-R2\"").Body);

@@ -31,7 +31,7 @@ INSERT INTO niveau1 (no_niveau1, libelle) VALUES (5100, 'Rouge');
 INSERT INTO niveau2 (no_niveau2, libelle) VALUES (5100, 'Homme');
 INSERT INTO niveau3 (no_niveau3, libelle) VALUES (5100, 'Chemises');
 INSERT INTO niveau4 (no_niveau4, libelle) VALUES (5100, 'Été');
-INSERT INTO modele (no_modele, code_modele, libelle, no_marque, no_grille_taille, coderef) VALUES (5100, 'M5100', 'Chemise', 5100, 5100, 'R51');
+INSERT INTO modele (no_modele, code_modele, libelle, no_marque, no_grille_taille, coderef) VALUES (5100, 'M5100', 'Chemise', 5100, 5100, '51');
 INSERT INTO critmod (no_critmod, no_modele, libelle, no_niveau1, no_niveau2, no_niveau3, no_niveau4, coderef) VALUES (5100, 5100, 'Rouge', 5100, 5100, 5100, 5100, '01'), (5101, 5100, 'Vert', 5100, 5100, 5100, 5100, '02');
 INSERT INTO dispotaille (no_dispotaille, no_critmod, no_libtaille, libellefour, zonage) VALUES (5101, 5100, 5101, 'S', 'Z1'), (5102, 5100, 5102, 'M', 'Z1'), (5103, 5100, 5103, 'L', 'Z2');
 INSERT INTO article (no_article, no_critmod, no_magasin, no_libtaille, no_dispotaille, stock, cde, pva) VALUES
@@ -184,6 +184,9 @@ INSERT INTO parametres (no_profil, cle, valeur) VALUES (0, 'ParamsOrderNiveau', 
             CollectionAssert.AreEqual(new[] { true, true, false }, zone.Select(t => (bool)t["actif"]).ToArray());
             var prix = Json("GET", Q + "InfoTailles?Regoupement=prix&codeBarre=5100000000035");
             CollectionAssert.AreEqual(new[] { false, false, true }, prix.Select(t => (bool)t["actif"]).ToArray());
+            TestAPIWeb.Sql("INSERT INTO soldeprix (no_soldemagasin, no_article, pvs2) VALUES (5100, 5111, 20), (5100, 5112, 20), (5100, 5113, 25)");
+            var solde = Json("GET", Q + "InfoTailles?Regoupement=prix-solde&NoArticle=5111&Datas=5100,2");
+            CollectionAssert.AreEqual(new[] { true, true, false }, solde.Select(t => (bool)t["actif"]).ToArray());
             Assert.AreEqual(0, Json("GET", Q + "InfoTailles?Regoupement=autre&NoArticle=5111").Count());
         }
 

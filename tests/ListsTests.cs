@@ -150,6 +150,7 @@ namespace ApiPolaris
             Assert.IsFalse((bool)p["droit:INCONNU"]);
             Assert.AreEqual("profil1", (string)p["ZltReglage"]);
             Assert.IsFalse(p.ContainsKey("zlt_absente"));
+            StringAssert.Contains(Call("GET", "Params?paramsKeys=parampropietes").Body, "garantiedure");
             Assert.AreEqual("{\"BorneArrondis\":[]}", (string)JArray.Parse(Call("GET", "Params?paramsKeys=ParamsArrondi").Body)[0]["Value"]);
             Assert.AreEqual("\"general\"", JObject.Parse(Call("GET", "Param?paramsKey=ZltReglage", token: "clerk-token").Body)["Value"].ToString(Newtonsoft.Json.Formatting.None));
             // without a session only the public keys are given

@@ -164,6 +164,7 @@ INSERT INTO detcde (no_ligcde, no_article, qt_cde, date_liv) VALUES (7101, 71000
             Assert.AreEqual(710001L, (long)item["No"]);
             var s = item["Tailles"].Single(t => (string)t["Taille"] == "S");
             CollectionAssert.Contains(s["GTIN_P"].ToObject<string[]>(), "03760710001017");
+            Assert.AreEqual("00710000101", (string)s["CodeLien"]);
             var paris = s["Magasins"].Single(m => (int)m["CodeMagasin"] == 11);
             Assert.AreEqual(35m, (decimal)paris["PrixTTC"]);
             Assert.AreEqual(50m, (decimal)paris["PrixNormalTTC"]);

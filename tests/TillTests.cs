@@ -89,6 +89,7 @@ INSERT INTO parametres VALUES (0, 'paramscaissiervendeur', '7'), (0, 'paramsPara
                 var refused = TestAPIWeb.Call("POST", V + "Ticket?sauvegarde=true", $"{{\"MagicTicket\":{m}}}");
                 Assert.AreEqual(HttpStatusCode.InternalServerError, refused.Status);
                 StringAssert.Contains(refused.Body, "clôturée ou protégée");
+                StringAssert.Contains(refused.Body, "\"Error\":1001");
             }
             finally { TestAPIWeb.Sql($"UPDATE entvte SET cloture = false WHERE no_entvte = {Day()}"); }
 

@@ -36,8 +36,8 @@ namespace RepGestionBase
         public override long GetInt64(int i) => Convert.ToInt64(r.GetValue(i));
         public override string GetName(int i) => r.GetName(i);
         public override int GetOrdinal(string name) => r.GetOrdinal(name);
-        // numbers are read as text too (the code reads key columns as strings)
-        public override string GetString(int i) => r.IsDBNull(i) || r.GetFieldType(i) == typeof(string) ? r.GetString(i) : Convert.ToString(r.GetValue(i), System.Globalization.CultureInfo.InvariantCulture);
+        // numbers are read as text too (the code reads key columns as strings); NULL as null
+        public override string GetString(int i) => r.IsDBNull(i) ? null : r.GetFieldType(i) == typeof(string) ? r.GetString(i) : Convert.ToString(r.GetValue(i), System.Globalization.CultureInfo.InvariantCulture);
         public override object GetValue(int i) => r.GetValue(i);
         public override int GetValues(object[] values) => r.GetValues(values);
         public override bool IsDBNull(int i) => r.IsDBNull(i);

@@ -245,8 +245,10 @@ namespace WebServiceCore.RestApi
         {
             if (result is RestApiResult r)
             {
-                response.ConfigureResponseString(r.Message ?? (r.Result.Error != 0 ? JsonConvert.SerializeObject(r.Result) : ""),
-                    r.Message != null ? "text/plain; charset=utf-8" : "application/json", r.StatusCode);
+                // an error number goes with its message, so the caller can tell the cases apart
+                bool error = r.Result.Error != 0;
+                response.ConfigureResponseString(error ? JsonConvert.SerializeObject(new { r.Result.Error, r.Message }) : r.Message ?? "",
+                    r.Message != null && !error ? "text/plain; charset=utf-8" : "application/json", r.StatusCode);
                 return;
             }
             if (result != null && result.GetType().IsGenericType && result.GetType().GetGenericTypeDefinition() == typeof(RestApiResult<>))

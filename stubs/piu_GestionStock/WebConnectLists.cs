@@ -25,12 +25,13 @@ namespace piu_GestionStock.Metier.BaseSetup.MetierSaison
 
 namespace piu_GestionStock.Metier.BaseSetup.MetierTaille
 {
-    /// <summary>A size, known by its label.</summary>
+    /// <summary>A size, matched by its label or its number, as the keys' subquery selects.</summary>
     public class WebConnectTaille
     {
         public long No; public string Libelle; public int Ordre; public DateTime DerniereModification;
         public static Task<PagedResult<WebConnectTaille>> LoadAsync(ContexteMetier ctx, long noSite, string keys, DateTime? since = null, PagerConfig pager = null) =>
-            L.LoadAsync<WebConnectTaille>(ctx, "SELECT t.no_libtaille AS \"No\", t.libelle AS \"Libelle\", t.ordre AS \"Ordre\", t.t_lastmodif AS \"DerniereModification\" FROM libtaille AS t", "t.libelle", keys, noSite, since, pager, "t.quarantaine = 0");
+            L.LoadAsync<WebConnectTaille>(ctx, "SELECT t.no_libtaille AS \"No\", t.libelle AS \"Libelle\", t.ordre AS \"Ordre\", t.t_lastmodif AS \"DerniereModification\" FROM libtaille AS t",
+                keys != null && keys.TrimStart().StartsWith("SELECT DISTINCT libtaille.libelle") ? "t.libelle" : "t.no_libtaille", keys, noSite, since, pager, "t.quarantaine = 0");
     }
 }
 

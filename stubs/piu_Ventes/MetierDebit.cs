@@ -101,6 +101,7 @@ namespace piu_Ventes
             internal MetierDebit Debit;
             public MagicNumber MagicNumber { get; } = MagicNumber.New();
             public long? NoArticle { get; set; }
+            internal long? NoDorrilix;
             public string CodeBarre { get; set; }
             public string Libelle { get; set; }
             public int QT_Vte { get; set; } = 1;
@@ -200,15 +201,17 @@ namespace piu_Ventes
 
         public string InfoVente() => $"Ticket {MagicNumber.Magic} caissier {noCaissier}: {details.Count} ligne(s) pour {Total:0.00}, {reglements.Count} règlement(s) pour {TotalRegle:0.00}";
 
-        /// <summary>Adds the article of a barcode at its store price; null for an unknown barcode.</summary>
+        /// <summary>Adds the article of a barcode at its store price, else the unsold consignment item of that code at its price;
+        /// null for an unknown barcode.</summary>
         public DetVte AddDetail(ContexteMetier ctx, string codeBarre, TAction action)
         {
-            var a = Db.Rows(ctx, @"SELECT a.no_article, TRIM(COALESCE(cm.libelle, '') || ' ' || COALESCE(lt.libelle, '')), COALESCE(a.pva, 0)
+            var a = Db.Rows(ctx, @"(SELECT a.no_article, TRIM(COALESCE(cm.libelle, '') || ' ' || COALESCE(lt.libelle, '')), COALESCE(a.pva, 0), NULL::bigint
 FROM code c JOIN critcode cc USING (no_code) JOIN article a ON a.no_critmod = cc.no_critmod AND a.no_libtaille = cc.no_libtaille
 LEFT JOIN critmod cm ON cm.no_critmod = cc.no_critmod LEFT JOIN libtaille lt ON lt.no_libtaille = cc.no_libtaille
-WHERE c.code = {0} AND a.no_magasin = {1} LIMIT 1", codeBarre, MetierJourneeVente?.NoMagasin ?? Convert.ToInt64(ctx.RepNoMagasin)).FirstOrDefault();
+WHERE c.code = {0} AND a.no_magasin = {1} LIMIT 1)
+UNION ALL (SELECT NULL, libelle, COALESCE(pvttc, 0), no_dorrilix FROM dorrilix WHERE code = {0} AND date_vente IS NULL AND quarantaine = 0)", codeBarre, MetierJourneeVente?.NoMagasin ?? Convert.ToInt64(ctx.RepNoMagasin)).FirstOrDefault();
             if (a == null) return null;
-            var detail = new DetVte { Debit = this, NoArticle = (long)a[0], CodeBarre = codeBarre, Libelle = (string)a[1], PVT = (decimal)a[2] };
+            var detail = new DetVte { Debit = this, NoArticle = (long?)a[0], NoDorrilix = (long?)a[3], CodeBarre = codeBarre, Libelle = (string)a[1], PVT = (decimal)a[2] };
             details.Add(detail);
             return detail;
         }
@@ -301,6 +304,7 @@ VALUES ({0}, {1}, {2}, {3}, {4}, {5}, {6}, {7}, {8}, {9}, {10}, {11}) RETURNING 
                     ctx.SqlGet<int>("INSERT INTO detvte (no_ligvte, no_article, code_barre, libelle, qt_vte, pvt, pvtttc, statut, defectueux) VALUES ({0}, {1}, {2}, {3}, {4}, {5}, {6}, {7}, {8})",
                         noLigVte.Value, d.NoArticle, d.CodeBarre, d.Libelle, d.QT_Vte, d.PVT, d.PVTTTC, d.Statut, d.Defectueux);
                     if (d.NoArticle != null) ctx.SqlGet<int>("UPDATE article SET stock = stock - {0} WHERE no_article = {1}", d.QT_Vte, d.NoArticle.Value);
+                    if (d.NoDorrilix != null) ctx.SqlGet<int>("UPDATE dorrilix SET date_vente = {0}, pv_vente = {1}, t_lastmodif = now() WHERE no_dorrilix = {2}", heure.Value, d.PVT, d.NoDorrilix.Value);
                 }
                 foreach (var r in reglements)
                 {

@@ -220,7 +220,7 @@ namespace ApiPolaris.CommonApi
                         {
                             position = $"(SELECT pvs{i} FROM soldeprix LEFT JOIN article as a USING(no_dispotaille) LEFT JOIN critcode USING(no_dispotaille) LEFT JOIN code as co USING(no_code) WHERE (((co.type < 3 or co.type >= 14) and co.code = '{codeBarre}'){(((ContexteMetier)ctx).UserParams.LocalComportement.ParamCodeBarres.PrologBase ? $" or (co.type = 2 and co.code = calcodage('{codeBarre}'))" : "")}) and a.no_magasin = {((ContexteMetier)ctx).RepNoMagasin} and no_soldemagasin = {soldemagasin})";
                         }
-                        ((ContexteMetier)ctx).SQLReader(String.Format("SELECT lt.libelle, a.no_libtaille, a.pvs{3} = {1} as actif, c.pm FROM article as a LEFT JOIN soldeprix as sp USING(no_article) LEFT JOIN critmod as c USING(no_critmod) LEFT JOIN libtaille as lt USING(no_libtaille) LEFT JOIN dispotaille as d USING(no_dispotaille) WHERE {0} and no_soldemagasin  = {2} ORDER BY lt.ordre", where, position, soldemagasin, i), new Action<SQLReaderResult>(data =>
+                        ((ContexteMetier)ctx).SQLReader(String.Format("SELECT lt.libelle, a.no_libtaille, sp.pvs{3} = {1} as actif, c.pm FROM article as a LEFT JOIN soldeprix as sp USING(no_article) LEFT JOIN critmod as c USING(no_critmod) LEFT JOIN libtaille as lt USING(no_libtaille) WHERE {0} and no_soldemagasin  = {2} ORDER BY lt.ordre", where, position, soldemagasin, i), new Action<SQLReaderResult>(data =>
                         {
                             if (data.DataReader.GetBoolean(3))
                             {

@@ -109,7 +109,7 @@ namespace piu_GestionStock.Metier.Mouvement
                     while (r.Read())
                         list.Add(new Modele
                         {
-                            NoCritmod = r.GetInt64(0), NoModele = r.GetInt64(1), CodeModele = r.IsDBNull(2) ? null : r.GetString(2), Coderef = r.IsDBNull(3) ? null : r.GetString(3),
+                            NoCritmod = r.GetInt64(0), NoModele = r.GetInt64(1), CodeModele = r.IsDBNull(2) ? null : r.GetString(2), Coderef = r.IsDBNull(3) ? null : Convert.ToString(r.GetValue(3)),
                             Libelle = r.IsDBNull(4) ? null : r.GetString(4), NoClassification = r.IsDBNull(5) ? null : r.GetInt64(5), NoCollection = r.IsDBNull(6) ? null : r.GetInt64(6), DerniereModification = r.GetDateTime(7)
                         });
                 var stores = (etat?.NoMagasins ?? new List<long>()).ToArray();
