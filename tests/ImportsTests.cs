@@ -127,6 +127,18 @@ INSERT INTO parametres (no_profil, cle, valeur) VALUES (0, 'ParamsOrderNiveau', 
         }
 
         [TestMethod]
+        public void Importation_TransferTakesTheFirstTagOfTheSelectedTables()
+        {
+            TestAPIWeb.Sql(@"INSERT INTO critmod (no_critmod, no_modele, libelle, coderef) VALUES (5102, 5100, 'Bleu', '03');
+INSERT INTO tableprepare (no_tableprepare, tag, code) VALUES (5102, 'TP5102', 'T5102'), (5103, 'TP5103', 'T5103');
+INSERT INTO tablepreparecritmod VALUES (5102, 5102), (5103, 5102);");
+            long no = (long)Json("POST", Q + "TmpModele", Draft("M5100", 5102, "{\"Taille\":\"S\",\"CdeMagasins\":[{\"CodeMagasin\":5152,\"QtePreEcla\":1}]}"))["NoTmpModele"];
+            Assert.AreEqual(1, JArray.Parse((string)Json("POST", Q + "Importation?type=1", $"{{\"NoTmpModeles\":[{no}],\"NoMagasins\":[1],\"NoMagasinsEclat\":[5102],\"NoTablePrepares\":[5102,5103]}}")).Count);
+            string tag = (string)TestAPIWeb.Sql("SELECT e.tag FROM mvtent e JOIN mvtmagasin mm USING(no_mvtent) JOIN mvtlig l USING(no_mvtmagasin) WHERE l.no_critmod = 5102");
+            CollectionAssert.Contains(new[] { "TP5102", "TP5103" }, tag);
+        }
+
+        [TestMethod]
         public void PreEclatement_SharesReceivedStockRoundRobin()
         {
             long no = (long)Json("POST", Q + "TmpModele", Draft("M5100", 5100,

@@ -217,6 +217,16 @@ INSERT INTO detcde (no_ligcde, no_article, qt_cde, date_liv) VALUES (7101, 71000
         }
 
         [TestMethod]
+        public void SerialNumbersStayInTheConfiguredShops()
+        {
+            Data();
+            TestAPIWeb.Sql(@"INSERT INTO magasin (no_magasin, code_magasin, nom, no_monnaies) VALUES (7103, 7103, 'Marseille', 1);
+INSERT INTO serialrfid VALUES ('03760710001024', (7::bigint << 14) | 1, 1, 7103, 71000102, now());");
+            Assert.IsFalse(Json("GET", "/api/ApiRFID/Stocks/SerialRFID?Nb=1000")["Items"].Any(i => (long)i["no_magasin"] == 7103));
+            Assert.AreEqual(0, Json("GET", "/api/ApiRFID/Stocks/SerialRFID?NoMagasins=7103")["Items"].Count());
+        }
+
+        [TestMethod]
         public void ParcelsOnTheTableListOrderedGtins()
         {
             Data();

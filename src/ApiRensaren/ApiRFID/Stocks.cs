@@ -583,6 +583,8 @@ namespace ApiPolaris.ApiRFID
             {
                 filter.Add(string.Format("m.code_magasin IN ({0})", string.Join(", ", FiltreRFID.CodeMagasins)));
             }
+            // Only serials of the configured shops, or of every shop not in quarantine without a list.
+            filter.Add(string.Format("m.no_magasin IN ({0})", cfg.NoMagasins != null ? string.Join(", ", cfg.NoMagasins) : "(SELECT no_magasin FROM magasin WHERE quarantaine = 0)"));
             if (derniereModification != null)
             {
                 filter.Add(string.Format("s.t_lastmodif >= '{0}'", derniereModification.Value.ToString("u")));

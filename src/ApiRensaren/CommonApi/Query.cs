@@ -132,7 +132,7 @@ namespace ApiPolaris.CommonApi
         sb.Append("[");
         foreach (var cde in commandes)
         {
-          sb.Append("\"" + cde + "\",");
+          sb.Append(Newtonsoft.Json.JsonConvert.SerializeObject(cde) + ",");
         }
         // Drops the trailing comma after the last element; a length of 1 means only "[" was
         // written and there is nothing to drop.
@@ -349,7 +349,7 @@ namespace ApiPolaris.CommonApi
           sb.Append("[");
           foreach (var cde in mvts)
           {
-            sb.Append("\"" + cde + "\",");
+            sb.Append(Newtonsoft.Json.JsonConvert.SerializeObject(cde) + ",");
           }
           if (sb.Length > 1)
             sb.Remove(sb.Length - 1, 1);
@@ -416,8 +416,8 @@ namespace ApiPolaris.CommonApi
                 dicGrille.Add(grille, dicTailles);
               }
 
-              // Only the part before the first comma is kept as the transfer tag.
-              string codeCouleur = data.DataReader.GetString(4).Split(',')[0];
+              // Only the part before the first '§' is kept as the transfer tag.
+              string codeCouleur = data.DataReader.GetString(4).Split('§')[0];
 
               foreach (var taille in s.Tailles)
               {

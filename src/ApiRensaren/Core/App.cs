@@ -122,14 +122,13 @@ namespace ApiPolaris.Core
             [RestApiDoc("Code PIN correspondant à l'application à associer")] string pinCode)
         {
             // Charge l'accès visé
-            var access = MetierAppAccess.LoadFromPinCode(ctx, Convert.ToInt32(pinCode));
+            var access = int.TryParse(pinCode, out int pin) ? MetierAppAccess.LoadFromPinCode(ctx, pin) : null;
 
             // Failed PIN attempts are counted per remote address so the server guard can limit
             // guessing.
             if (access == null)
             {
-                // Convert.ToInt32 above throws on a non-numeric PIN before this check, so such
-                // input is never counted here.
+                // An empty or non-numeric PIN finds no access and is counted here too.
                 request.HttpServer.Guard.AddFail(request.RemoteEndpoint.Address);
                 throw new HttpErrorException(HttpStatusCode.Unauthorized, "Code PIN invalide !");
             }
