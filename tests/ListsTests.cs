@@ -51,6 +51,38 @@ namespace ApiPolaris
         }
 
         [TestMethod]
+        public void BrowseOfPageSizeZeroGivesAllRows()
+        {
+            Assert.AreEqual(3, JObject.Parse(Call("GET", $"Browse?GUID={Shops}&rechercher=zlb&Nb=0").Body)["Items"].Count());
+            Sql("INSERT INTO definitions (def, category) VALUES ('<CategorieBrowse><GUID>{zlt-tout}</GUID><Libelle>Tout</Libelle><Requete>SELECT m.no_magasin AS no, m.nom FROM magasin m WHERE ({0}) AND ({3}) AND m.no_magasin BETWEEN 9401 AND 9403</Requete><AliasNo>no</AliasNo><SqlNo>m.no_magasin</SqlNo><NbPage>0</NbPage><Colonnes><ColonneBrowse><Alias>nom</Alias><Sql>m.nom</Sql></ColonneBrowse></Colonnes></CategorieBrowse>', 128)");
+            Assert.AreEqual(3, JObject.Parse(Call("GET", "Browse?GUID=%7Bzlt-tout%7D").Body)["Items"].Count());
+        }
+
+        [TestMethod]
+        public void BrowseDateWordFiltersOnlyItsOwnWord()
+        {
+            Sql("INSERT INTO definitions (def, category) VALUES ('<CategorieBrowse><GUID>{zlt-jours}</GUID><Libelle>Jours</Libelle><Requete>SELECT v.no, v.nom FROM (VALUES (1, ''alpha'', date ''2024-05-12''), (2, ''beta'', date ''2024-05-12''), (3, ''gamma'', date ''2024-06-01'')) v(no, nom, jour) WHERE ({0}) AND ({3})</Requete><WhereRecherche>v.nom LIKE ''%{0}%'' OR v.jour::text = ''{3}''</WhereRecherche><WhereSousRecherche>v.nom LIKE ''%{0}%'' OR v.jour::text = ''{3}''</WhereSousRecherche><AliasNo>no</AliasNo><SqlNo>v.no</SqlNo><Colonnes><ColonneBrowse><Alias>nom</Alias><Sql>v.nom</Sql></ColonneBrowse></Colonnes></CategorieBrowse>', 128)");
+            var page = JObject.Parse(Call("GET", "Browse?GUID=%7Bzlt-jours%7D&rechercher=12/05/2024%20beta&Nb=10").Body);
+            CollectionAssert.AreEqual(new[] { "beta" }, page["Items"].Select(i => (string)i["Datas"][0]).ToArray());
+        }
+
+        [TestMethod]
+        public void BrowseKeepsLinkedNumbersThatRepeatOrAreEmpty()
+        {
+            Sql("INSERT INTO definitions (def, category) VALUES ('<CategorieBrowse><GUID>{zlt-liens}</GUID><Libelle>Liens</Libelle><Requete>SELECT m.no_magasin AS no, m.nom, m.no_magasin AS lien, m.no_magasin AS lien2, NULL::int AS vide FROM magasin m WHERE ({0}) AND ({3}) AND m.no_magasin BETWEEN 9401 AND 9403</Requete><AliasNo>no</AliasNo><SqlNo>m.no_magasin</SqlNo><Tor><TorBrowse><AliasNo>lien</AliasNo></TorBrowse><TorBrowse><AliasNo>lien2</AliasNo></TorBrowse><TorBrowse><AliasNo>vide</AliasNo></TorBrowse></Tor><Colonnes><ColonneBrowse><Alias>nom</Alias><Sql>m.nom</Sql></ColonneBrowse></Colonnes></CategorieBrowse>', 128)");
+            var items = JObject.Parse(Call("GET", "Browse?GUID=%7Bzlt-liens%7D&Nb=10").Body)["Items"];
+            CollectionAssert.AreEqual(new[] { "Zlb Alpha", "Zlb Beta", "Zlb Gamma" }, items.Select(i => (string)i["Datas"][0]).ToArray());
+            Assert.AreEqual(9402L, (long)items[1]["Champ"]["9402"]);
+        }
+
+        [TestMethod]
+        public void BrowseErrorIsAnErrorNotAnEmptyPage()
+        {
+            Sql("INSERT INTO definitions (def, category) VALUES ('<CategorieBrowse><GUID>{zlt-casse}</GUID><Libelle>Casse</Libelle><Requete>SELECT m.no_magasin AS no, m.colonne_absente AS nom FROM magasin m WHERE ({0}) AND ({3})</Requete><AliasNo>no</AliasNo><SqlNo>m.no_magasin</SqlNo><Colonnes><ColonneBrowse><Alias>nom</Alias><Sql>m.nom</Sql></ColonneBrowse></Colonnes></CategorieBrowse>', 128)");
+            Assert.AreEqual(HttpStatusCode.InternalServerError, Call("GET", "Browse?GUID=%7Bzlt-casse%7D&Nb=10").Status);
+        }
+
+        [TestMethod]
         public void NewerBrowseCancelsTheOlderOne()
         {
             Sql("INSERT INTO definitions (def, category) VALUES ('<CategorieBrowse><GUID>{zlt-lente}</GUID><Libelle>Lente</Libelle><Requete>SELECT m.no_magasin AS no, m.nom, (SELECT 1 FROM pg_sleep(2)) AS attente FROM magasin m WHERE ({0}) AND ({3}) AND m.no_magasin = 9401</Requete><AliasNo>no</AliasNo><SqlNo>m.no_magasin</SqlNo><Colonnes><ColonneBrowse><Alias>nom</Alias><Sql>m.nom</Sql></ColonneBrowse></Colonnes></CategorieBrowse>', 128)");
@@ -87,6 +119,15 @@ namespace ApiPolaris
             Assert.AreEqual("9402", (string)found[0]["TrouverElements"][0]["CodeBarre"]);
             CollectionAssert.AreEqual(new[] { "Zlb Beta", "Zlbville" }, found[0]["TrouverElements"][0]["Datas"].Select(d => (string)d).ToArray());
             Assert.AreEqual("9403", (string)JArray.Parse(Call("GET", "Recherche?typeRecherche=magasin&rechercher=9403").Body)[0]["TrouverElements"][0]["No"]);
+        }
+
+        [TestMethod]
+        public void QuickSearchKeepsTheTextOfEachCategory()
+        {
+            Sql("INSERT INTO definitions (def, category) VALUES ('<CategorieRecherche><GUID>zlt-une</GUID><Libelle>Une</Libelle><OneSearch>true</OneSearch><Requete>SELECT m.no_magasin::text AS no, COALESCE(m.nom, '''') AS nom FROM magasin m WHERE ({0})</Requete><Where>lower(m.nom) LIKE ''%{0}%''</Where><AliasNo>no</AliasNo><Champs><ChampRecherche><Alias>nom</Alias><ClassEx>Nom</ClassEx></ChampRecherche></Champs></CategorieRecherche>', 256)");
+            var found = JArray.Parse(Call("GET", "Recherche?typeRecherche=zlt-une,magasin&rechercher=zlb%20beta").Body);
+            CollectionAssert.AreEqual(new[] { "Une", "Magasins" }, found.Select(f => (string)f["Categorie"]).ToArray());
+            Assert.AreEqual("9402", (string)found[1]["TrouverElements"][0]["No"]);
         }
 
         [TestMethod]

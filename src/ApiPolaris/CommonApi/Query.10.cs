@@ -212,12 +212,11 @@ namespace ApiPolaris.CommonApi
 					if (e.IndexAlias >= 0) {
 						// When no format is set, it is inferred once from the first non-blank
 						// value's type and kept for all later rows.
-						if ((e.Format == null) || e.Format == "") {
+						if (((e.Format == null) || e.Format == "") && !data.DataReader.IsDBNull(e.IndexAlias.Value)) {
 							object value = data.DataReader.GetValue(e.IndexAlias.Value);
 							if ((value is short) || (value is int)) {
 								e.Format = "entier";
-							}
-							if (value is long) {
+							}else if (value is long) {
 								e.Format = "normal";
 							}else if ((value is decimal) || (value is double) || (value is float)) {
 								e.Format = "decimal";

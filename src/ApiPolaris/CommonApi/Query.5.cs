@@ -366,7 +366,8 @@ namespace ApiPolaris.CommonApi
                             {
                                 if (recherche_tbl_cpt > 0) whereOtherSearch.Append(" AND ");
                                 whereOtherSearch.Append('(');
-                                if (rtrim.Length >= 4)
+                                dtW = null;
+                                if (rtrim2.Length >= 4)
                                 {
                                     try
                                     {
@@ -577,7 +578,7 @@ namespace ApiPolaris.CommonApi
                     else
                     {
                         whereQuery = whereOtherSearch;
-                        wherepage = " ORDER BY " + sb + " LIMIT " + (Math.Abs(pager.Nb) + 1);
+                        wherepage = " ORDER BY " + sb + " LIMIT " + (pager.Nb == 0 ? "ALL" : (Math.Abs(pager.Nb) + 1).ToString());
                     }
 
 
@@ -617,7 +618,7 @@ namespace ApiPolaris.CommonApi
                             {
                                 if (v.AliasNo != null)
                                 {
-                                    autreChamp.Add((int)row.GetValue(v.AliasNo));
+                                    autreChamp.Add(Convert.ToInt32(row.GetValue(v.AliasNo)));
                                 }
                             }
                         }
@@ -630,7 +631,7 @@ namespace ApiPolaris.CommonApi
                                 Tag = tag,
                                 No_tarif = (long?)row.GetValue("NoTar"),
                                 Niveau = row.Has("Niveau") ? row.GetInt32("Niveau") : 0,
-                                Champ = cat.Tor.Select(t => row.GetValue(t.AliasNo)).ToDictionary(d => d),
+                                Champ = cat.Tor.Select(t => row.GetValue(t.AliasNo)).Where(d => d != null).Distinct().ToDictionary(d => d),
                                 Datas = cat.GetColumnsData(row, ColonnesAdd)
                             });
                         }
@@ -777,6 +778,7 @@ namespace ApiPolaris.CommonApi
                 ctx.Logs.Warning(GUID);
                 ctx.Logs.Warning("GetBrowse " + ex.ToString());
                 ctx.Logs.Warning(tempquery);
+                throw;
             }
             finally
             {

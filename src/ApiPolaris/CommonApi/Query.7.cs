@@ -447,10 +447,10 @@ namespace ApiPolaris.CommonApi
                     if (DicCategorieRecherches.ContainsKey(cle2))
                     {
                         var cat = DicCategorieRecherches[cle2];
-                        rechercher = fitreDeRecherche(cat.OneSearch ? rechercher.Replace(" ", "*") : rechercher);
+                        var rechercherCat = fitreDeRecherche(cat.OneSearch ? rechercher.Replace(" ", "*") : rechercher);
 
                         List<string> search2 = new List<string>();
-                        search2.AddRange(rechercher.Split(' '));
+                        search2.AddRange(rechercherCat.Split(' '));
                         if (search2.Count > 1)
                         {
                             search2.RemoveAll(d => d.Length < 1);
@@ -458,7 +458,7 @@ namespace ApiPolaris.CommonApi
 
                         StringBuilder sb = new StringBuilder();
 
-                        var lettre2 = (cat.SousWhere != null) ? search2[0] : rechercher;
+                        var lettre2 = (cat.SousWhere != null) ? search2[0] : rechercherCat;
 
                         search2.RemoveAt(0);
                         var search3 = "'-'";

@@ -142,9 +142,9 @@ namespace ApiPolaris.CommonApi.Models
 				}
 				else if (value is decimal || value is float || value is double)
 				{
-					// Invariant culture with "F" keeps the decimal separator as a dot, so 1234.5
-					// is stored as "1234.50" whatever the server culture.
-					fieldvalues.Add(string.Format(System.Globalization.CultureInfo.InvariantCulture, "{0:F}", value));
+					// Invariant culture keeps the decimal separator as a dot and every decimal, so
+					// 1234.567 is stored as "1234.567" whatever the server culture.
+					fieldvalues.Add(string.Format(System.Globalization.CultureInfo.InvariantCulture, "{0}", value));
 				}
 				else if (value is DateTime)
 				{
