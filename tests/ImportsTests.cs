@@ -174,6 +174,33 @@ INSERT INTO parametres (no_profil, cle, valeur) VALUES (0, 'ParamsOrderNiveau', 
         }
 
         [TestMethod]
+        public void Fiche_ReferenceFieldsGetTheirDetailGroups()
+        {
+            TestAPIWeb.Sql(@"INSERT INTO modele (no_modele, code_modele, libelle, no_grille_taille) VALUES (5195, 'M5195', 'Veste', 5100);
+INSERT INTO critmod (no_critmod, no_modele, libelle) VALUES (5195, 5195, 'Noir');
+INSERT INTO dispotaille (no_dispotaille, no_critmod, no_libtaille) VALUES (5195, 5195, 5101), (5196, 5195, 5102);
+INSERT INTO article (no_article, no_critmod, no_magasin, no_libtaille, no_dispotaille, stock, pva) VALUES (5195, 5195, 1, 5101, 5195, 2, 30), (5196, 5195, 5102, 5101, 5195, 5, 28), (5197, 5195, 1, 5102, 5196, 1, 40), (5198, 5195, 5102, 5102, 5196, 3, 40);
+INSERT INTO code (no_code, code, type) VALUES (5195, '5195000000011', 0), (5196, '5196000000011', 0);
+INSERT INTO critcode (no_code, no_critmod, no_libtaille, no_dispotaille) VALUES (5195, 5195, 5101, 5195), (5196, 5195, 5102, 5196);");
+            // one sheet line for this shop; a reference field lists the size's price and stock in each shop
+            string where = "a.no_dispotaille IN (SELECT cc.no_dispotaille FROM code c JOIN critcode cc USING(no_code) WHERE c.code = ''{1}'')";
+            string champ(string alias, bool diffOnly) => $"<ChampMiniFiche><Alias>{alias}</Alias><Titre>{alias}</Titre><Reference>true</Reference><indexData>14</indexData><IgnoreLeParamtrageAffichage>true</IgnoreLeParamtrageAffichage><Valeurs><int>1</int></Valeurs>"
+                + $"<Groups><Type>Detail</Type><Requete>SELECT m.nom AS libelle, a.stock::numeric AS stock, a.pva::text AS data FROM article a JOIN magasin m USING(no_magasin) WHERE ({{0}}) ORDER BY m.code_magasin</Requete><Where>{where}</Where><IsDiffOnly>{(diffOnly ? "true" : "false")}</IsDiffOnly></Groups></ChampMiniFiche>";
+            string fiche(string guid, string champs) => $"('<CategorieMiniFiche><GUID>{guid}</GUID><Libelle>{guid}</Libelle><Requete>SELECT m.nom AS libelle, '''' AS complement, a.cde::bigint AS cde, a.pva AS prix, a.pa AS prix_achat, NULL::numeric AS prix_dernier_achat, NULL::timestamp AS prix_date_dernier_achat, "
+                + "NULL::numeric AS prix_dernier_fac_achat, NULL::timestamp AS prix_date_der_fac_achat, NULL::numeric AS prix_memoire, NULL::timestamp AS date_memoire, NULL::numeric AS prix_promo, a.no_article, m.code_magasin::text AS code, a.pva::text AS data "
+                + $"FROM article a JOIN magasin m USING(no_magasin) WHERE ({{0}}) AND a.no_magasin = {{1}}</Requete><Where>{where}</Where><Champs>{champs}</Champs></CategorieMiniFiche>', 512)";
+            TestAPIWeb.Sql("INSERT INTO definitions (def, category) VALUES " + fiche("zlt-ref", champ("prix", true)) + ", " + fiche("zlt-ref2", champ("prix", true) + champ("stock", false)));
+            // shown only where the shops' prices differ
+            var lines = Json("GET", Q + "Fiche?categorie=zlt-ref&codeBarre=5195000000011")["infoLines"];
+            Assert.AreEqual("30.00", (string)lines.Single()["data"]);
+            CollectionAssert.AreEqual(new[] { "Paris", "Boutique Nord" }, lines[0]["Groups"]["lines"].Select(g => (string)g["titre"]).ToArray());
+            Assert.AreEqual(JTokenType.Null, Json("GET", Q + "Fiche?categorie=zlt-ref&codeBarre=5196000000011")["infoLines"].Single()["Groups"].Type);
+            // two reference fields on the line
+            var both = Json("GET", Q + "Fiche?categorie=zlt-ref2&codeBarre=5196000000011")["infoLines"].Single();
+            CollectionAssert.AreEqual(new[] { 1, 3 }, both["Groups"]["lines"].Select(g => (int)g["content"]["values"][0]).ToArray());
+        }
+
+        [TestMethod]
         public void StockMagasin_AndInfoTailles()
         {
             var shops = Json("GET", Q + "StockMagasin?NoDispoTaille=5101");
@@ -188,6 +215,20 @@ INSERT INTO parametres (no_profil, cle, valeur) VALUES (0, 'ParamsOrderNiveau', 
             var solde = Json("GET", Q + "InfoTailles?Regoupement=prix-solde&NoArticle=5111&Datas=5100,2");
             CollectionAssert.AreEqual(new[] { true, true, false }, solde.Select(t => (bool)t["actif"]).ToArray());
             Assert.AreEqual(0, Json("GET", Q + "InfoTailles?Regoupement=autre&NoArticle=5111").Count());
+        }
+
+        [TestMethod]
+        public void InfoTailles_PriceByBarcode_TakesThisShopsPrice()
+        {
+            TestAPIWeb.Sql(@"INSERT INTO modele (no_modele, code_modele, libelle, no_grille_taille) VALUES (5190, 'M5190', 'Pull', 5100);
+INSERT INTO critmod (no_critmod, no_modele, libelle) VALUES (5190, 5190, 'Bleu');
+INSERT INTO dispotaille (no_dispotaille, no_critmod, no_libtaille) VALUES (5191, 5190, 5101), (5192, 5190, 5102);
+INSERT INTO article (no_article, no_critmod, no_magasin, no_libtaille, no_dispotaille, pva) VALUES (5191, 5190, 1, 5101, 5191, 30), (5192, 5190, 1, 5102, 5192, 40), (5193, 5190, 5102, 5101, 5191, 28);
+INSERT INTO code (no_code, code, type) VALUES (5191, '5190000000011', 0);
+INSERT INTO critcode (no_code, no_critmod, no_libtaille, no_dispotaille) VALUES (5191, 5190, 5101, 5191);");
+            // another shop sells the size at another price
+            var prix = Json("GET", Q + "InfoTailles?Regoupement=prix&codeBarre=5190000000011");
+            CollectionAssert.AreEqual(new[] { true, false }, prix.Select(t => (bool)t["actif"]).ToArray());
         }
 
         [TestMethod]

@@ -336,7 +336,7 @@ namespace ApiPolaris.CommonApi
 			optionBrowse.pager.Nb = 10000;
 			optionBrowse.pager.TI = false;
 			initDicCategorieBrowse(ctx);
-			if (!DicCategorieBrowse[optionBrowse.GUID.ToLower()].Exportable)
+			if (!DicCategorieBrowse.TryGetValue(optionBrowse.GUID.ToLower(), out var catExport) || !catExport.Exportable)
 				return false;
 
 			var Data = GetBrowse(ctx, session, optionBrowse.GUID, optionBrowse.rechercher, optionBrowse.no_lien, -1, optionBrowse.FiltreGUID, optionBrowse.FiltreParams, optionBrowse.NoMagasin, optionBrowse.Option, optionBrowse.pager);
@@ -363,7 +363,7 @@ namespace ApiPolaris.CommonApi
 				using (StreamWriter file = new StreamWriter(tmpFile, false, System.Text.UTF8Encoding.UTF8))
 				{
 					foreach (var col in Data.Colonnes)
-						if (col.Visible && col.ActifUser)
+						if (col.Visible && col.ActifUser && col.Index.HasValue)
 						{
 							file.Write(paramscote + Filtre(col.Titre, paramscote) + paramscote);
 							file.Write(sep);

@@ -79,7 +79,7 @@ namespace ApiPolaris.CommonApi
 
 			CultureInfo culture = CultureInfo.InstalledUICulture;
 
-			foreach (string adrdemand in URL.Split(','))
+			foreach (string adrdemand in URL.Split(',', StringSplitOptions.TrimEntries))
 			{
 				UserFilterComponent filter = ctx.CreateFilter(ctx.UserParams.XmlFilter);
 				filter.IncludeQuarantineDatas = QuarantineState.Exclusif;
@@ -385,7 +385,7 @@ Le magasin du réplicateur est utilisé par défaut.")] long? NoMagasin = null,
 					#region info de la réponse
 
 					List<IMFSLine> listline = new List<IMFSLine>();
-					Dictionary<IMFSLine, ChampMiniFiche> listousgroupe = new Dictionary<IMFSLine, ChampMiniFiche>();
+					List<KeyValuePair<IMFSLine, ChampMiniFiche>> listousgroupe = new List<KeyValuePair<IMFSLine, ChampMiniFiche>>();
 
 
 					ctx.SQLReader(string.Format(cat.Requete, string.Format(cat.Where, NoMagasin, codeBarre, NoArticle, NoDispoTaille, StringSQL.GenerationIN(magSource), nbMag), NoMagasin, codeBarre, NoArticle, NoDispoTaille, StringSQL.GenerationIN(magSource), nbMag), 12, 50, 50, (result) =>
@@ -559,7 +559,7 @@ Le magasin du réplicateur est utilisé par défaut.")] long? NoMagasin = null,
 									if (d.indexData >= 0)
 										l1.data = result.DataReader[d.indexData].ToString();
 								}
-								listousgroupe.Add(l1, d);
+								listousgroupe.Add(new KeyValuePair<IMFSLine, ChampMiniFiche>(l1, d));
 							}
 						}
 
@@ -604,21 +604,24 @@ Le magasin du réplicateur est utilisé par défaut.")] long? NoMagasin = null,
 								{
 									ctx.Logs.Info(e);
 								}
-								group.content.values = new List<decimal?>(item.Value.Valeurs.Length + 1);
-
-								donneesDif = indexData == -1 ? false :
-									(!item.Value.Groups.IsDiffOnly && (oldData == null || (oldData != "" && !result.DataReader.IsDBNull(indexData) && oldData != result.DataReader.GetString(indexData))));
-
-								if (indexLibelle >= 0)
-								{
-									if (result.DataReader.IsDBNull(indexLibelle))
-										group.titre = null;
-									else
-										group.titre = result.DataReader.GetString(indexLibelle);
-								}
-
-								group.content.type = item.Value.ConfigValeurs.TypeResult;
 							}
+							group.content.values = new List<decimal?>(item.Value.Valeurs.Length + 1);
+
+							// donneesDif becomes true as soon as a row's data differs from the previous row's
+							donneesDif |= indexData == -1 ? false :
+								(oldData != null && (oldData != "" && !result.DataReader.IsDBNull(indexData) && oldData != result.DataReader.GetString(indexData)));
+							if (indexData >= 0 && !result.DataReader.IsDBNull(indexData))
+								oldData = result.DataReader.GetString(indexData);
+
+							if (indexLibelle >= 0)
+							{
+								if (result.DataReader.IsDBNull(indexLibelle))
+									group.titre = null;
+								else
+									group.titre = result.DataReader.GetString(indexLibelle);
+							}
+
+							group.content.type = item.Value.ConfigValeurs.TypeResult;
 
 							if (item.Value.Valeurs.Length > 0)
 							{

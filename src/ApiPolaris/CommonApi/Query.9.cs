@@ -191,7 +191,7 @@ namespace ApiPolaris.CommonApi
                         position = $"(SELECT distinct pva FROM article WHERE no_article = {NoArticle})";
                     else if (codeBarre != null)
                     {
-                        position = $"(SELECT distinct pva FROM code as co LEFT JOIN critcode USING(no_code) LEFT JOIN article as a USING(no_dispotaille) WHERE ((co.type < 3 or co.type >= 14) and co.code ='{codeBarre}'){(((ContexteMetier)ctx).UserParams.LocalComportement.ParamCodeBarres.PrologBase ? $" or (co.type = 2 and co.code = calcodage('{codeBarre}'))" : "")}) and a.no_magasin = {((ContexteMetier)ctx).RepNoMagasin}";
+                        position = $"(SELECT distinct pva FROM code as co LEFT JOIN critcode USING(no_code) LEFT JOIN article as a USING(no_dispotaille) WHERE (((co.type < 3 or co.type >= 14) and co.code ='{codeBarre}'){(((ContexteMetier)ctx).UserParams.LocalComportement.ParamCodeBarres.PrologBase ? $" or (co.type = 2 and co.code = calcodage('{codeBarre}'))" : "")}) and a.no_magasin = {((ContexteMetier)ctx).RepNoMagasin})";
                     }
                     ((ContexteMetier)ctx).SQLReader(String.Format("SELECT lt.libelle, a.no_libtaille, a.pva = {1} as actif, c.pm FROM article as a LEFT JOIN critmod as c USING(no_critmod)LEFT JOIN libtaille as lt USING(no_libtaille) LEFT JOIN dispotaille as d USING(no_dispotaille) WHERE {0} ORDER BY lt.ordre", where, position), new Action<SQLReaderResult>(data =>
                     {
@@ -208,7 +208,7 @@ namespace ApiPolaris.CommonApi
                     }));
                     break;
                 case "prix-solde":
-                    if (Datas != null && Datas.Length > 0)
+                    if (Datas != null && Datas.Contains(','))
                     {
                         var donnees = Datas.Split(',');
                         var soldemagasin = new string(donnees[0].Trim().Where(char.IsDigit).ToArray());

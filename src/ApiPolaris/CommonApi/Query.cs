@@ -227,7 +227,7 @@ namespace ApiPolaris.CommonApi
                     OperatingSystem os = Environment.OSVersion;
                     switch (os.Version.Major)
                     {
-                        case 7: // win7
+                        case 6 when os.Platform == PlatformID.Win32NT && os.Version.Minor == 1: // win7 (6.1)
                             if (true)
                             {
                                 TypeSante typeSante = TypeSante.info;
@@ -248,10 +248,10 @@ namespace ApiPolaris.CommonApi
                                 infos.Add(new InfoSante(MaCpt++, LoadPack.Translate("Alerte sécurité"), alert, typeSante, "Plus d'informations ?|?url=https://support.microsoft.com/fr-fr/help/4057281/windows-7-support-will-end-on-january-14-2020", "_blank"));
                             }
                             break;
-                        case 8:
-                            // Windows 8.0 (minor version 0) is always danger. Any other 8.x minor
-                            // version follows the 8.1 dates.
-                            if (os.Version.Minor == 0)
+                        case 6 when os.Platform == PlatformID.Win32NT && os.Version.Minor >= 2:
+                            // Windows 8.0 (version 6.2) is always danger. A later 6.x version,
+                            // Windows 8.1 (6.3), follows the 8.1 dates.
+                            if (os.Version.Minor == 2)
                             {
                                 string alert = LoadPack.Translate("Votre Windows 8.0 est obsolète. Il faut le mettre à jour en 8.1 ou 10");
                                 infos.Add(new InfoSante(MaCpt++, LoadPack.Translate("Alerte sécurité"), alert, TypeSante.danger, "Plus d'informations ?|?url=https://support.microsoft.com/fr-fr/help/13853/windows-lifecycle-fact-sheet", "_blank"));
