@@ -137,6 +137,11 @@ UPDATE photo SET format = 'png', size = 100 WHERE no_photo = 6901;
             Assert.AreEqual("", (string)Get("/api/WebConnect/Catalog/Produits?NoProduits=6921")["Items"].Single()["Proprietes"].Single()["Data"]);
             var groups = Get("/api/WebConnect/Catalog/GroupeProduits?NoModeles=691")["Items"].Single();
             Assert.AreEqual(2, groups["Produits"].Count());
+            // a group keeps all its products, beyond one default page of them
+            TestAPIWeb.Sql(@"INSERT INTO modele (no_modele, code_modele, libelle, coderef, no_classification) VALUES (693, 'GRAND', 'Grand modèle', '6930', 622);
+INSERT INTO critmod (no_critmod, no_modele, coderef, libelle) SELECT 693000 + g, 693, g, 'v' || g FROM generate_series(1, 51) g;
+INSERT INTO article (no_article, no_critmod, no_magasin, no_libtaille, pva) SELECT 6930000 + g, 693000 + g, 601, 681, 10 FROM generate_series(1, 51) g;");
+            Assert.AreEqual(51, Get("/api/WebConnect/Catalog/GroupeProduits?NoModeles=693")["Items"].Single()["Produits"].Count());
             TestAPIWeb.Sql("UPDATE article SET quarantaine = 1 WHERE no_article = 69113");
             var invalid = Get("/api/WebConnect/Catalog/ProduitsInvalides?Nb=1000")["Items"].Select(i => (string)i["Code"]).ToArray();
             CollectionAssert.Contains(invalid, "2000000691130");

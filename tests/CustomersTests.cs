@@ -124,6 +124,15 @@ namespace ApiPolaris
             // e-mails are exported by this channel: an account without one is refused
             Assert.AreEqual(HttpStatusCode.BadRequest, Call("POST", W + "Client", "{\"RefsExt\":[\"T7-2\"],\"Nom\":\"SansMail\"}", Web).Status);
             Assert.AreEqual(HttpStatusCode.NotFound, Call("GET", W + "Client?No=987654321", null, Web).Status);
+            Assert.AreEqual(HttpStatusCode.NotFound, Call("PUT", W + "ClientCarte?RefsExt=T22-NONE", "{\"Ajout\":1}", Web).Status);
+            // the modify right alone changes the points and gets the account back
+            Assert.AreEqual(HttpStatusCode.OK, Call("POST", W + "Client", "{\"RefsExt\":[\"T22-1\"],\"Nom\":\"Modif\",\"Mail\":\"t22-1@example.org\"}", Web).Status);
+            Sql("INSERT INTO carteclient (code, no_membre, no_magasin, points, date_fin) SELECT 'T22-CF', no_membre, 1, 10, NULL FROM membre_refext WHERE prefix = 'WEBC' AND refext = 'T22-1'");
+            var modify = Session("webconnect-t22-modify", "WebConnect.Cfg", "{\"NoSite\":1,\"NoMagasin\":1,\"NoMagasins\":[1],\"NoMagasinsClients\":[],\"Prefix\":\"WEBC\",\"ModifyClients\":true}");
+            var r = Call("PUT", W + "ClientCarte?RefsExt=T22-1", "{\"Ajout\":5}", modify);
+            Assert.AreEqual(HttpStatusCode.OK, r.Status, r.Body);
+            StringAssert.Contains(r.Body, "T22-CF");
+            Assert.AreEqual(15m, Sql("SELECT points FROM carteclient WHERE code = 'T22-CF'"));
             // the import right creates accounts; changing an existing one also needs the modify right
             Assert.AreEqual(HttpStatusCode.OK, Call("POST", W + "Client", "{\"RefsExt\":[\"T7-4\"],\"Nom\":\"Nouveau\"}", "webconnect-import-token").Status);
             Assert.AreEqual(HttpStatusCode.Forbidden, Call("POST", W + "Client", "{\"RefsExt\":[\"T7-4\"],\"Nom\":\"Change\"}", "webconnect-import-token").Status);

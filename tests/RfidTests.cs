@@ -132,6 +132,9 @@ INSERT INTO detcde (no_ligcde, no_article, qt_cde, date_liv) VALUES (7101, 71000
             Assert.AreEqual(no, (long)bon["No"]);
             Assert.AreEqual(32, (int)bon["TypeRealMvt"]);
             Assert.AreEqual(0L, (long)Json("GET", "/api/Barcode/Scan/BonParBarre?codeBarre=0000199999999")["No"]);
+            // An order is also found by its tag, letters included
+            TestAPIWeb.Sql("INSERT INTO entcde (no_entcde, code_ent, no_magasin, tag, qt_cde) VALUES (71221, (71221::bigint << 14) | 1, 1, 'ORD-7122A', 2)");
+            Assert.AreEqual(71221L, (long)Json("GET", "/api/Barcode/Scan/BonParBarre?codeBarre=ORD-7122A")["No"]);
         }
 
         [TestMethod]
@@ -186,6 +189,10 @@ INSERT INTO detcde (no_ligcde, no_article, qt_cde, date_liv) VALUES (7101, 71000
             Assert.AreEqual(35m, (decimal)info["Demarques"][0]["PVS"]);
             Assert.AreEqual(0, Json("GET", "/api/ApiRFID/Solde/SoldeInfos?NoMagasins=2")["Items"].Count(i => (string)i["GTIN_P"] == "03760710001017"));
             Assert.IsTrue(Json("GET", "/api/ApiRFID/Solde/SoldeInfoEntetes")["Items"].Any(e => (long)e["Id"] == 7101));
+            // An empty store list in the configuration limits nothing, as no list does
+            var r = TestAPIWeb.Call("GET", "/api/ApiRFID/Solde/SoldeInfos?NoMagasins=1", null, TestAPIWeb.Session("rfid-t22-nostores", "ApiRFID.Cfg", "{\"NoMagasins\":[]}"));
+            Assert.AreEqual(HttpStatusCode.OK, r.Status, r.Body);
+            Assert.IsTrue(JToken.Parse(r.Body)["Items"].Any(i => (string)i["GTIN_P"] == "03760710001017"));
         }
 
         [TestMethod]

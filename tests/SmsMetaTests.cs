@@ -79,6 +79,14 @@ namespace ApiPolaris
             Assert.AreEqual(100m, (decimal)s1["Objectif"]);
             Assert.AreEqual(40m, (decimal)s1["DetailPaiements"][0]["Montant"]);
             Assert.AreEqual(HttpStatusCode.Forbidden, Call("GET", "/api/PolarisPlus/PolarisPlus/DescriptionSysteme", token: "clerk-token").Status);
+
+            // Two currencies with the same code share one total, as the description lists one per code
+            TestAPIWeb.Sql(@"INSERT INTO monnaies (no_monnaies, code_int, code_int_a, nom, symbole) VALUES (88002, 756, 'CHF', 'franc', 'F'), (88003, 756, 'CHF', 'franc suisse', 'F');
+                INSERT INTO magasin (no_magasin, code_magasin, nom, ordre, no_monnaies) VALUES (88083, 883, 'S3', 3, 88002), (88084, 884, 'S4', 4, 88003)");
+            r = Call("GET", "/api/PolarisPlus/PolarisPlus/InfosPeriode?Periodes=" + System.Uri.EscapeDataString("[{\"CodePeriode\":\"J\",\"DateDebut\":\"2031-03-11\",\"DateFin\":\"2031-03-11\"}]"),
+                token: TestAPIWeb.Session("polarisplus-t22-chf", "PolarisPlus.Cfg", "{\"Nom\":\"CHF\",\"NoMagasins\":[88083,88084]}"));
+            Assert.AreEqual(HttpStatusCode.OK, r.Status, r.Body);
+            Assert.AreEqual(1, Newtonsoft.Json.Linq.JArray.Parse(r.Body).Count(i => (int)i["CodeMagasin"] == -756));
         }
 
         static void MetaData()

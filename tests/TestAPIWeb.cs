@@ -65,6 +65,15 @@ namespace ApiPolaris
             return (response.StatusCode, response.Content.ReadAsStringAsync().Result);
         }
 
+        /// <summary>Opens a profile session under a new token with one session datum (JSON), as a token of settings.json would; gives the token.</summary>
+        public static string Session(string token, string key, string json)
+        {
+            var session = new WebServiceSessionProfil { SessionName = token, NoProfil = "1", NoOperateur = 1 };
+            session.SetData(key, Newtonsoft.Json.Linq.JToken.Parse(json));
+            WebServiceSession.Opened[token] = session;
+            return token;
+        }
+
         [TestMethod]
         public void Test1()
         {

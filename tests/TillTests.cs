@@ -52,6 +52,7 @@ INSERT INTO parametres VALUES (0, 'paramscaissiervendeur', '7'), (0, 'paramsPara
             Assert.AreEqual(25m, (decimal)Post("Reglement", $"{{\"MagicTicket\":{m},\"CodeBarre\":\"B97701\"}}")["Rg"]);
             Assert.AreEqual(5m, (decimal)Post("Reglement", $"{{\"MagicTicket\":{m},\"Type\":\"CB\"}}")["Rg"]);
             Assert.AreEqual(HttpStatusCode.OK, TestAPIWeb.Call("POST", V + "Client", $"{{\"MagicTicket\":{m},\"NoCarte\":97501}}").Status);
+            Assert.AreEqual(HttpStatusCode.NotFound, TestAPIWeb.Call("POST", V + "Client", $"{{\"MagicTicket\":{m},\"NoMembre\":97999}}").Status);
             var saved = Post("Ticket?sauvegarde=true", $"{{\"MagicTicket\":{m}}}");
             long no = (long)saved["NoLigVte"];
             Assert.AreEqual(30.00m, (decimal)TestAPIWeb.Sql($"SELECT montant FROM ligvte WHERE no_ligvte = {no} AND no_carte = 97501 AND nom_logiciel = 'CaisseWeb'"));
@@ -59,6 +60,8 @@ INSERT INTO parametres VALUES (0, 'paramscaissiervendeur', '7'), (0, 'paramsPara
             var read = JObject.Parse(TestAPIWeb.Call("GET", V + $"Ticket?NoTicket={no}").Body);
             Assert.AreEqual(1, ((JArray)read["Details"]).Count);
             Assert.AreEqual(2, ((JArray)read["Reglements"]).Count);
+            // an unknown ticket number reads as null
+            Assert.AreEqual("null", TestAPIWeb.Call("GET", V + "Ticket?NoTicket=97999999").Body);
             Assert.AreEqual("true", TestAPIWeb.Call("PUT", V + $"TicketPrint?NoTicket={no}&TypePrint=4", "").Body);
             Assert.AreEqual("caisse-t", TestAPIWeb.Sql($"SELECT imprimante FROM impression WHERE document = 'Ticket_{System.DateTime.Today:yyyyMMdd}_{saved["NoDebit"]}' ORDER BY no_impression DESC LIMIT 1"));
             Assert.IsTrue((long)JObject.Parse(TestAPIWeb.Call("GET", V + "Journee").Body)["NbTickets"] >= 1);
@@ -99,6 +102,13 @@ INSERT INTO parametres VALUES (0, 'paramscaissiervendeur', '7'), (0, 'paramsPara
             Assert.AreEqual("true", TestAPIWeb.Call("POST", V + "TicketAnnulation", $"{{\"MagicTicket\":{m}}}").Body);
             Assert.AreEqual(true, TestAPIWeb.Sql($@"SELECT a.operation = 320 AND a.derniere_signature = b.signature AND b.operation = 90 FROM nf525_audit a JOIN nf525_audit b ON b.terminal = a.terminal AND b.id = a.id - 1
 WHERE a.informations LIKE 'Ticket {m} %' ORDER BY a.id DESC LIMIT 1"));
+
+            // a ticket begun in the other mode is dropped as the message says: the next entry starts afresh
+            TestAPIWeb.Call("POST", V + "TicketAnnulation", "{}");
+            TestAPIWeb.Sql($"UPDATE entvte SET mode_ecole = true WHERE no_entvte = {Day()}");
+            try { StringAssert.Contains(TestAPIWeb.Call("POST", V + "Ticket", "{}").Body, "\"Error\":10003"); }
+            finally { TestAPIWeb.Sql($"UPDATE entvte SET mode_ecole = false WHERE no_entvte = {Day()}"); }
+            Post("Ticket", "{}");
         }
 
         [TestMethod]

@@ -53,7 +53,7 @@ namespace ApiPolaris.ApiRFID
             // Apart from the caller's filter, results are always limited to the configured stores,
             // or to every store not in quarantine when no stores are configured.
             strb.Append("sm.no_magasin IN(");
-            strb.Append(cfg.NoMagasins != null ? string.Join(", ", cfg.NoMagasins) : "(SELECT no_magasin FROM magasin WHERE quarantaine = 0)");
+            strb.Append(cfg.NoMagasins != null && cfg.NoMagasins.Count > 0 ? string.Join(", ", cfg.NoMagasins) : "(SELECT no_magasin FROM magasin WHERE quarantaine = 0)");
             strb.Append(")");
             conditions.Add(strb.ToString());
 

@@ -322,8 +322,8 @@ namespace ApiPolaris.Barcode
             strCleanCode = strCleanCode.Substring(0, strCleanCode.Length - 1).PadLeft(13, '0');
             // Example: "0001200000345" gives 12 + (345 << 14) = 12 + 5652480 = 5652492. The SQL
             // reverses this with code_ent & 16383 and code_ent >> 14, so the low part must stay
-            // below 16384.
-            var ul = Convert.ToInt64(strCleanCode.Substring(0, 5)) + (Convert.ToInt64(strCleanCode.Substring(5, strCleanCode.Length - 5)) << 14);
+            // below 16384. A code that is not such a number (an order tag) gives 0, which no movement has.
+            var ul = long.TryParse(strCleanCode.Substring(0, 5), out long bas) && long.TryParse(strCleanCode.Substring(5, strCleanCode.Length - 5), out long haut) ? bas + (haut << 14) : 0;
 
             var cpt = 0;
             // The three branches return, in order, the movement itself (type 32), the type-128

@@ -216,13 +216,12 @@ WITH NO DATA");
                 Dictionary<int, Models.PolarisPlusInfo> infosParMagasin = new Dictionary<int, Models.PolarisPlusInfo>();
                 Dictionary<long, Models.PolarisPlusInfo> totauxParMonnaie = new Dictionary<long, Models.PolarisPlusInfo>();
 
-                // One currency total is created for each currency present, whether or not total is
-                // requested. Its CodeMagasin is minus the currency code, so stores with different
-                // currency numbers but the same integer code would collide in infosParMagasin and
-                // make Add throw.
+                // When total is requested, one currency total is created for each currency code
+                // present. Its CodeMagasin is minus the currency code, so currency numbers with the
+                // same integer code share one total, as GetDescriptionSysteme lists one per code.
                 foreach (var m in infosMag)
                 {
-                    if (!totauxParMonnaie.ContainsKey(m.Value.Item2))
+                    if (total && !totauxParMonnaie.ContainsKey(m.Value.Item2))
                     {
                         Models.PolarisPlusInfo ip = new Models.PolarisPlusInfo()
                         {
@@ -230,8 +229,8 @@ WITH NO DATA");
                             CodeMagasin = -m.Value.Item3,
                             Libelle = $"Total {m.Value.Item4}"
                         };
-                        totauxParMonnaie.Add(m.Value.Item2, ip);
-                        infosParMagasin.Add(ip.CodeMagasin, ip);
+                        infosParMagasin.TryAdd(ip.CodeMagasin, ip);
+                        totauxParMonnaie.Add(m.Value.Item2, infosParMagasin[ip.CodeMagasin]);
                     }
                 }
 

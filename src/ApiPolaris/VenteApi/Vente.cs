@@ -95,6 +95,7 @@ namespace ApiPolaris.VenteApi
                 {
                     erreurMode = new RestApiResult(System.Net.HttpStatusCode.InternalServerError, "Le serveur est en mode normal et votre saisie est en mode école.\nLe serveur à ré-initialise votre saisie") { Result = { Error = 10003 } };
                 }
+                dicTicket.Remove(debit.MagicNumber.Magic);
                 return (erreurMode);
             }
 
@@ -172,7 +173,7 @@ namespace ApiPolaris.VenteApi
             [RestApiDoc("Numéro de ticket")] Int64 NoTicket)
         {
             var Ticket = MetierDebit.LoadLigVte(ctx, NoTicket, true);
-            if (Ticket != null)
+            if (Ticket != null && !Ticket.IsCreation())
             {
                 return Ticket.GetTicketApi(ctx);
             }
@@ -188,7 +189,7 @@ namespace ApiPolaris.VenteApi
             [RestApiDoc("E-mail d'envoie")] string Email)
         {
             var Ticket = MetierDebit.LoadLigVte(ctx, NoTicket, true);
-            if (Ticket != null)
+            if (Ticket != null && !Ticket.IsCreation())
             {
                 try
                 {
@@ -272,9 +273,9 @@ namespace ApiPolaris.VenteApi
             {
                 var ticket = dicTicket[Detail.MagicTicket.Value];
 
-                if (Detail.MagicDetail != null)
+                if (Detail.MagicDetail != null && ticket.GetDetVte(MagicNumber.CreateMagic(Detail.MagicDetail.Value)) is MetierDebit.DetVte detail)
                 {
-                    ticket.GetDetVte(MagicNumber.CreateMagic(Detail.MagicDetail.Value)).Remove();
+                    detail.Remove();
                     return true;
                 }
             }
@@ -343,9 +344,9 @@ namespace ApiPolaris.VenteApi
             {
                 var ticket = dicTicket[Reglement.MagicTicket.Value];
 
-                if (Reglement.MagicReg != null)
+                if (Reglement.MagicReg != null && ticket.GetModReg(MagicNumber.CreateMagic(Reglement.MagicReg.Value)) is MetierDebit.ModReg reg)
                 {
-                    ticket.GetModReg(MagicNumber.CreateMagic(Reglement.MagicReg.Value)).Remove();
+                    reg.Remove();
                     return true;
                 }
             }
@@ -395,6 +396,8 @@ namespace ApiPolaris.VenteApi
                         if (cartetrouver)
                         {
                             var loadcarte = MetierCarteClient.LoadFromCarteClient(ctx, null, Client.NoMembre);
+                            if (loadcarte.Count == 0)
+                                throw new EmbeddedHttpServer.Exceptions.HttpErrorException(System.Net.HttpStatusCode.NotFound, "Aucune carte client pour ce membre");
 
                             ticket.AddCarte(ctx, loadcarte[0]);
                         }

@@ -262,11 +262,11 @@ namespace ApiPolaris.WebConnect
                 );
             
             query.SetCustomMacro("NoMagasin", cfg.NoMagasin.ToString());
-            // When no store list is configured, the macro falls back to a subquery of all stores
+            // When the store list is absent or empty, the macro falls back to a subquery of all stores
             // whose quarantaine = 0. NoMagasinsCompat and NoMagasins always receive the same
             // value.
-            query.SetCustomMacro("NoMagasinsCompat", cfg.NoMagasins != null ? String.Join(", ", cfg.NoMagasins) : "(SELECT no_magasin FROM magasin WHERE quarantaine = 0)");
-            query.SetCustomMacro("NoMagasins", cfg.NoMagasins != null ? String.Join(", ", cfg.NoMagasins) : "(SELECT no_magasin FROM magasin WHERE quarantaine = 0)");
+            query.SetCustomMacro("NoMagasinsCompat", cfg.NoMagasins != null && cfg.NoMagasins.Count > 0 ? String.Join(", ", cfg.NoMagasins) : "(SELECT no_magasin FROM magasin WHERE quarantaine = 0)");
+            query.SetCustomMacro("NoMagasins", cfg.NoMagasins != null && cfg.NoMagasins.Count > 0 ? String.Join(", ", cfg.NoMagasins) : "(SELECT no_magasin FROM magasin WHERE quarantaine = 0)");
 
             Dictionary<long, Produit> critmods = new Dictionary<long, Produit>();
             WebServiceCore.SQL.PagedResult<Produit> results = null;
@@ -438,8 +438,8 @@ namespace ApiPolaris.WebConnect
                     null);
 
             query.SetCustomMacro("NoMagasin", cfg.NoMagasin.ToString());
-            query.SetCustomMacro("NoMagasinsCompat", cfg.NoMagasins != null ? String.Join(", ", cfg.NoMagasins) : "(SELECT no_magasin FROM magasin WHERE quarantaine = 0)");
-            query.SetCustomMacro("NoMagasins", cfg.NoMagasins != null ? String.Join(", ", cfg.NoMagasins) : "(SELECT no_magasin FROM magasin WHERE quarantaine = 0)");
+            query.SetCustomMacro("NoMagasinsCompat", cfg.NoMagasins != null && cfg.NoMagasins.Count > 0 ? String.Join(", ", cfg.NoMagasins) : "(SELECT no_magasin FROM magasin WHERE quarantaine = 0)");
+            query.SetCustomMacro("NoMagasins", cfg.NoMagasins != null && cfg.NoMagasins.Count > 0 ? String.Join(", ", cfg.NoMagasins) : "(SELECT no_magasin FROM magasin WHERE quarantaine = 0)");
 
             WebServiceCore.SQL.PagedResult<ProduitGroupe> results = null;
 
@@ -490,11 +490,11 @@ namespace ApiPolaris.WebConnect
                 };
             }
 
-            // .Result blocks the thread until GetProduits completes. ConfigureAwait(false) is used
-            // on its internal awaits. The call uses no pager, so the pager applied is
-            // AssureDefaultPager's default, which may return only part of the products of these
-            // models.
-            PagedResult<Produit> produits = GetProduits(ctx, session, filtreModele).Result;
+            // An empty page has no models to fill; otherwise every product of the page's models is
+            // read in one call (PagerConfig.All), not just a default page of them.
+            if (critmodGroups.Count == 0)
+                return results;
+            PagedResult<Produit> produits = await GetProduits(ctx, session, filtreModele, null, PagerConfig.All).ConfigureAwait(false);
 
             foreach (Produit produit in produits.Items)
             {

@@ -164,9 +164,11 @@ Les champs non précisés ou nuls ne provoquent aucune modification.")]
 			}
 			else
 			{
+				// Unmatched external references or e-mail leave no account to take a card from.
+				if (noMembre == null)
+					throw new HttpErrorException(HttpStatusCode.NotFound);
+
 				DateTime now = DateTime.Now;
-				// noMembre.Value throws here when only unmatched external references or an e-mail
-				// were given, since nothing above stops that case without a card code.
 				List<MetierCarteClient> cartes = MetierCarteClient.LoadFromCarteClient(ctx, null, noMembre.Value, null);
 				
 				if (cartes.Count > 0)
@@ -192,9 +194,9 @@ Les champs non précisés ou nuls ne provoquent aucune modification.")]
 
 			carteModification.Update(ctx, carte);
 			
-			// Re-reads through GetClient, which also needs the export right, so a caller with only
-			// the modify right gets a 403 after the points have already changed.
-			return GetClient(ctx, session, id);
+			// Re-reads the account the card belongs to, as DeleteClient does, so a caller with only
+			// the modify right gets the changed account rather than a 403 after the change.
+			return WebConnectClient.Load(ctx, cfg, noMembre.Value, cfg.ExportBons);
 		}
 
 		[RestApi("", Summary = "Marque un compte client pour sa suppression.", Description = "La suppression réelle ne sera effectuée qu'une fois le compte ne sera plus du tout utilisé par le système, en attendant, il possédera l'état 'quarantaine' et sera vidé de toutes informations personnelles (nom, prénom, adresse mail, téléphone, ...)")]

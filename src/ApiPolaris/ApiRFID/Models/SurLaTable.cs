@@ -55,11 +55,11 @@ namespace ApiPolaris.ApiRFID.Models
 	public class ArticleSurLaTable
 	{
         /// <summary>
-        /// Both fields name the same column expression.
+        /// The article's GTIN and ordered quantity, the columns Stocks.GetSurLaTable reads.
         /// </summary>
-        [AutoSqlAttribute("{tableprepare}.table", "Numéro de table")]
+        [AutoSqlAttribute("{code}.code", "GTIN de l'article")]
         public string GTIN_P;
-		[AutoSqlAttribute("{tableprepare}.table", "Numéro de table")]
+		[AutoSqlAttribute("{article}.cde", "Quantité commandée")]
 		public int QteCde;
 	}
 }
