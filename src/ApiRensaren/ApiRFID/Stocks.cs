@@ -136,8 +136,8 @@ namespace ApiPolaris.ApiRFID
                                       "                                            LEFT JOIN monnaies AS mon ON (mon.no_monnaies = mag.no_monnaies)\r\n" +
                                       "                                            WHERE a.quarantaine = 0 AND (a.no_magasin = {1} OR a.no_magasin IN ({2})) AND a.no_critmod IN ({0}) ORDER BY a.no_critmod ASC, lt.ordre ASC, a.no_magasin ASC",
                 new Object[] { string.Join(", ", critmods.Keys),
-                    cfg.NoMagasins != null ? cfg.NoMagasins[0].ToString() : "(SELECT no_magasin FROM magasin WHERE quarantaine = 0 limit 1)",
-                    cfg.NoMagasins != null ? string.Join(", ", cfg.NoMagasins) : "(SELECT no_magasin FROM magasin WHERE quarantaine = 0)",
+                    cfg.NoMagasins != null && cfg.NoMagasins.Count > 0 ? cfg.NoMagasins[0].ToString() : "(SELECT no_magasin FROM magasin WHERE quarantaine = 0 limit 1)",
+                    cfg.NoMagasins != null && cfg.NoMagasins.Count > 0 ? string.Join(", ", cfg.NoMagasins) : "(SELECT no_magasin FROM magasin WHERE quarantaine = 0)",
                     StringSQL.FormatSQLDate(dateSolde.Value),
                     isSolde.ToString().ToUpper(),
                     isPromo.ToString().ToUpper(),
@@ -456,9 +456,9 @@ namespace ApiPolaris.ApiRFID
             // The movement's shop must be one of the configured shops, and any linked shop must be
             // one too. Without a configured list, every shop not in quarantine is allowed.
             strMagasins.Append("m.no_magasin IN(");
-            strMagasins.Append(cfg.NoMagasins != null ? string.Join(", ", cfg.NoMagasins) : "(SELECT no_magasin FROM magasin WHERE quarantaine = 0)");
+            strMagasins.Append(cfg.NoMagasins != null && cfg.NoMagasins.Count > 0 ? string.Join(", ", cfg.NoMagasins) : "(SELECT no_magasin FROM magasin WHERE quarantaine = 0)");
             strMagasins.Append(") and (m.no_magasinlien is null or m.no_magasinlien IN(");
-            strMagasins.Append(cfg.NoMagasins != null ? string.Join(", ", cfg.NoMagasins) : "(SELECT no_magasin FROM magasin WHERE quarantaine = 0)");
+            strMagasins.Append(cfg.NoMagasins != null && cfg.NoMagasins.Count > 0 ? string.Join(", ", cfg.NoMagasins) : "(SELECT no_magasin FROM magasin WHERE quarantaine = 0)");
             strMagasins.Append("))");
 
             filter.Add(strMagasins.ToString());
@@ -520,9 +520,9 @@ namespace ApiPolaris.ApiRFID
 
 
             strMagasins.Append("mm.no_magasin IN(");
-            strMagasins.Append(cfg.NoMagasins != null ? string.Join(", ", cfg.NoMagasins) : "(SELECT no_magasin FROM magasin WHERE quarantaine = 0)");
+            strMagasins.Append(cfg.NoMagasins != null && cfg.NoMagasins.Count > 0 ? string.Join(", ", cfg.NoMagasins) : "(SELECT no_magasin FROM magasin WHERE quarantaine = 0)");
             strMagasins.Append(") and (mm.no_magasinlien is null or mm.no_magasinlien IN(");
-            strMagasins.Append(cfg.NoMagasins != null ? string.Join(", ", cfg.NoMagasins) : "(SELECT no_magasin FROM magasin WHERE quarantaine = 0)");
+            strMagasins.Append(cfg.NoMagasins != null && cfg.NoMagasins.Count > 0 ? string.Join(", ", cfg.NoMagasins) : "(SELECT no_magasin FROM magasin WHERE quarantaine = 0)");
             strMagasins.Append("))");
 
             filter.Add(strMagasins.ToString());
@@ -584,7 +584,7 @@ namespace ApiPolaris.ApiRFID
                 filter.Add(string.Format("m.code_magasin IN ({0})", string.Join(", ", FiltreRFID.CodeMagasins)));
             }
             // Only serials of the configured shops, or of every shop not in quarantine without a list.
-            filter.Add(string.Format("m.no_magasin IN ({0})", cfg.NoMagasins != null ? string.Join(", ", cfg.NoMagasins) : "(SELECT no_magasin FROM magasin WHERE quarantaine = 0)"));
+            filter.Add(string.Format("m.no_magasin IN ({0})", cfg.NoMagasins != null && cfg.NoMagasins.Count > 0 ? string.Join(", ", cfg.NoMagasins) : "(SELECT no_magasin FROM magasin WHERE quarantaine = 0)"));
             if (derniereModification != null)
             {
                 filter.Add(string.Format("s.t_lastmodif >= '{0}'", derniereModification.Value.ToString("u")));
