@@ -137,6 +137,11 @@ namespace ApiPolaris
             Call("POST", "WriteIU", "{\"Table\":\"societe\",\"Keys\":[\"no_societe\"],\"ListeChamp\":[{\"NomChamp\":\"no_societe\",\"ValeurChamp\":9431},{\"NomChamp\":\"ville\",\"ValeurChamp\":\"Zltville\"}]}");
             Assert.AreEqual("Zlt IU/Zltville", Sql("SELECT nom || '/' || ville FROM societe WHERE no_societe = 9431"));
             Assert.AreEqual("true", Call("GET", "IsDroit?Table=societe").Body);
+            // a session without the right to write tables writes nothing
+            Assert.AreEqual("false", Call("GET", "IsDroit?Table=societe", token: "clerk-token").Body);
+            StringAssert.Contains(Call("POST", "Write", "{\"Table\":\"societe\",\"NoTable\":9431,\"ListeChamp\":[{\"NomChamp\":\"nom\",\"ValeurChamp\":\"Zlt Clerk\"}]}", "clerk-token").Body, "pas le droit");
+            StringAssert.Contains(Call("POST", "WriteIU", "{\"Table\":\"societe\",\"Keys\":[\"no_societe\"],\"ListeChamp\":[{\"NomChamp\":\"no_societe\",\"ValeurChamp\":9431},{\"NomChamp\":\"nom\",\"ValeurChamp\":\"Zlt Clerk\"}]}", "clerk-token").Body, "pas le droit");
+            Assert.AreEqual("Zlt IU", Sql("SELECT nom FROM societe WHERE no_societe = 9431"));
         }
 
         [TestMethod]

@@ -6,7 +6,7 @@ namespace IOLicence
 {
     public enum TokenKind { SERVICES, REPLICATEUR, ADMINISTRATEUR, RESPONSABLE, MASTER_TERRAIN, Local }
 
-    public enum CSTRights { APPLI_ASSOCIATION, MAILING_SMS, RIGHT_COMPTA_LIVRE_RECETTES, RIGHT_HDE_PRESET, RIGHT_SRV_DIFFUSE_INFOS }
+    public enum CSTRights { APPLI_ASSOCIATION, MAILING_SMS, RIGHT_COMPTA_LIVRE_RECETTES, RIGHT_HDE_PRESET, RIGHT_SRV_DIFFUSE_INFOS, RIGHT_ECRITURE_TABLES }
 
     /// <summary>A public key no signature ever matches: no reply of the licence server is confirmed here.</summary>
     public class UnconfirmedPublicKey

@@ -27,7 +27,7 @@ namespace ApiPolaris.CommonApi
         [return: RestApiDoc("Retourne si l'utilisateur a le droit d'écrire sur la table")]
         public bool GetIsDroit(ContexteReplicateur ctx, WebServiceSession session, [RestApiDoc("Nom de la table")] string Table)
         {
-            return true;
+            return ctx.Rights.Contains(IOLicence.CSTRights.RIGHT_ECRITURE_TABLES);
         }
 
 
@@ -46,7 +46,7 @@ namespace ApiPolaris.CommonApi
         private bool _GetIsDroit(ContexteReplicateur ctx, WebServiceSession session, string Table, string Champ)
         {
            
-                return true;
+                return GetIsDroit(ctx, session, Table);
             
         }
         
@@ -96,7 +96,7 @@ namespace ApiPolaris.CommonApi
                         }
                         else if (Champ.ValeurChamp is int || Champ.ValeurChamp is long)
                         {
-                            ListeChampTable.Add(new Field(Champ.NomChamp, (long)Champ.ValeurChamp));
+                            ListeChampTable.Add(new Field(Champ.NomChamp, Convert.ToInt64(Champ.ValeurChamp)));
                         }
                         if (Champ.ValeurChamp is double)
                         {
@@ -148,7 +148,7 @@ namespace ApiPolaris.CommonApi
                         if (_GetIsDroit(ctx, session, StuctureWrite.Table, Champ.NomChamp))
                         {
 
-                            int ordinal = data.DataReader.GetOrdinal(Champ.NomChamp);
+                            int ordinal = prop.Any(c => c.Nom == Champ.NomChamp) ? data.DataReader.GetOrdinal(Champ.NomChamp) : -1;
                             if (ordinal >= 0)
                             {
                                 object tobj = data.DataReader.GetValue(ordinal);
@@ -247,7 +247,7 @@ namespace ApiPolaris.CommonApi
                     }
                     else if (Champ.ValeurChamp is int || Champ.ValeurChamp is long)
                     {
-                        _ListeChampTable.Add(new Field(Champ.NomChamp, (long)Champ.ValeurChamp));
+                        _ListeChampTable.Add(new Field(Champ.NomChamp, Convert.ToInt64(Champ.ValeurChamp)));
                     }
                     if (Champ.ValeurChamp is double)
                     {
