@@ -139,11 +139,33 @@ INSERT INTO parametres (no_profil, cle, valeur) VALUES (0, 'ParamsOrderNiveau', 
         }
 
         [TestMethod]
+        public void PreEclatement_CountsEveryEarlierLineOfAShop()
+        {
+            // 4 S received on order 5109; shop 5152 has 1 + 1 S on the earlier order 5108
+            TestAPIWeb.Sql(@"INSERT INTO critmod (no_critmod, no_modele, libelle, no_niveau1, no_niveau2, no_niveau3, no_niveau4, coderef) VALUES (5110, 5100, 'Bleu', 5100, 5100, 5100, 5100, '03');
+INSERT INTO article (no_article, no_critmod, no_magasin, no_libtaille, stock, pva) VALUES (5141, 5110, 1, 5101, 0, 30);
+INSERT INTO tableprepare (no_tableprepare, tag, code) VALUES (5108, 'TP5108', 'T5108'), (5109, 'TP5109', 'T5109');
+INSERT INTO tablepreparecritmod VALUES (5108, 5110), (5109, 5110);
+INSERT INTO entmvt (no_entmvt, tag, no_collection) VALUES (5108, 'TP5108', 5100), (5109, 'TP5109', 5100);
+INSERT INTO ligmvt (no_ligmvt, no_entmvt) VALUES (5109, 5109);
+INSERT INTO detmvt (no_ligmvt, no_article, qt_liv) VALUES (5109, 5141, 4);
+INSERT INTO mvtmagasin (no_mvtmagasin, typeent, no_magasinlien, tag) VALUES (5108, 32, 5102, 'TP5108');
+INSERT INTO mvtlig (no_mvtlig, no_mvtmagasin, no_critmod) VALUES (5108, 5108, 5110);
+INSERT INTO mvtdet (no_mvtlig, no_article, no_libtaille, qt_cde) VALUES (5108, 5141, 5101, 1), (5108, 5141, 5101, 1);");
+            long no = (long)Json("POST", Q + "TmpModele", Draft("M5100", 5110, "{\"Taille\":\"S\",\"CdeMagasins\":[{\"CodeMagasin\":5152,\"QteEcla\":2},{\"CodeMagasin\":5153,\"QteEcla\":2}]}"))["NoTmpModele"];
+            Assert.AreEqual("", (string)Json("POST", Q + "PreEclatement", "{\"NoTablePrepares\":[5109],\"NoMagasins\":[1],\"NoMagasinsEclat\":[5102,5103]}"));
+            // 5152 already has its 2, so only 5153 is given some
+            var split = JToken.Parse((string)TestAPIWeb.Sql($"SELECT jsonb_path_query_array(modele, '$.Tailles[*].CdeMagasins[*].QtePreEcla')::text FROM tmpmodele WHERE no_tmpmodele = {no}"));
+            CollectionAssert.AreEqual(new[] { 0, 2 }, split.Select(v => (int)v).ToArray());
+        }
+
+        [TestMethod]
         public void ModelePreEclatement_AddsADraftWithTheProperty()
         {
-            Assert.AreEqual("", (string)Json("POST", Q + "ModelePreEclatement", "{\"NoCritmods\":[5101],\"NoMagasins\":[1],\"Collection\":{\"No\":5100},\"ProprieteListe\":\"x-?c3\",\"Propriete\":\"Coton\"}"));
-            Assert.AreEqual("Fournisseur 51", TestAPIWeb.Sql("SELECT modele->'Fournisseur'->>'LibellePolaris' FROM tmpmodele WHERE no_critmod = 5101 AND modele->'ProprieteCritmod'->>2 = 'Coton'"));
-            Assert.AreEqual(HttpStatusCode.InternalServerError, TestAPIWeb.Call("POST", Q + "ModelePreEclatement", "{\"NoCritmods\":[5101],\"ProprieteListe\":\"x-?c99\",\"Propriete\":\"Coton\"}").Status);
+            TestAPIWeb.Sql("INSERT INTO critmod (no_critmod, no_modele, libelle, no_niveau1, no_niveau2, no_niveau3, no_niveau4, coderef) VALUES (5105, 5100, 'Jaune', 5100, 5100, 5100, 5100, '05'), (5106, 5100, 'Noir', 5100, 5100, 5100, 5100, '06')");
+            string no = (string)Json("POST", Q + "ModelePreEclatement", "{\"NoCritmods\":[5105],\"NoMagasins\":[1],\"Collection\":{\"No\":5100},\"ProprieteListe\":\"x-?c3\",\"Propriete\":\"Coton\"}");
+            Assert.AreEqual("Fournisseur 51", TestAPIWeb.Sql($"SELECT modele->'Fournisseur'->>'LibellePolaris' FROM tmpmodele WHERE no_tmpmodele = {no} AND no_critmod = 5105 AND modele->'ProprieteCritmod'->>2 = 'Coton'"));
+            Assert.AreEqual(HttpStatusCode.InternalServerError, TestAPIWeb.Call("POST", Q + "ModelePreEclatement", "{\"NoCritmods\":[5106],\"ProprieteListe\":\"x-?c99\",\"Propriete\":\"Coton\"}").Status);
         }
 
         [TestMethod]

@@ -259,9 +259,9 @@ namespace ApiPolaris.CommonApi
                                     {
                                         var a = dicTaille[taille.Taille].no_article ?? 0;
                                         // Example: article 512 seen in two collections, with
-                                        // collection 7, gives the key "5127". When nbcol is 0, the
+                                        // collection 7, gives the key "512-7". When nbcol is 0, the
                                         // key is "512".
-                                        string tailleclef = a.ToString() + (dicTaille[taille.Taille].nbcol < 1 ? "" : no_collection.ToString());
+                                        string tailleclef = a.ToString() + (dicTaille[taille.Taille].nbcol < 1 ? "" : "-" + no_collection.ToString());
                                         // The pool is seeded only by the first row that reaches
                                         // this key. Later rows keep what is left of it.
                                         if (!dicstockmax.ContainsKey(tailleclef))
@@ -273,7 +273,7 @@ namespace ApiPolaris.CommonApi
                                         // and size on prepared orders numbered below every
                                         // requested one, limited to the collections of the
                                         // requested orders.
-                                        ctx.SQLReader($@"SELECT m.code_magasin, d.qt_cde , d.no_article
+                                        ctx.SQLReader($@"SELECT m.code_magasin, SUM(d.qt_cde)::int
                                                     FROM mvtdet as d 
                                                     LEFT JOIN article as a USING(no_article) 
                                                     LEFT JOIN mvtlig as l USING(no_mvtlig) 
@@ -287,13 +287,13 @@ namespace ApiPolaris.CommonApi
                                                         WHERE tpc.no_critmod = {dicTaille[taille.Taille].no_critmod} and tp.no_tableprepare < ALL(ARRAY[{StringSQL.GenerationIN(structureCde.NoTablePrepares)}]) and e1.no_collection IN( 
                                                         SELECT e.no_collection FROM tableprepare as tp LEFT JOIN entmvt as e ON(e.tag = tp.tag) WHERE tp.no_tableprepare IN({StringSQL.GenerationIN(structureCde.NoTablePrepares)}) and e.annulation = false and e.quarantaine = 0     
                                                         )
-                                                    )",
+                                                    ) GROUP BY m.code_magasin",
                                                     (data2) =>
                                                     {
                                                         int no_magasinbt = data2.DataReader.GetInt32(0);
                                                         string key = $"{no_magasinbt}-{taille.Taille}-{no_critmod}";
-                                                        // When a shop appears on several earlier lines, only
-                                                        // the first quantity is kept.
+                                                        // A shop's earlier lines are summed by the query. The
+                                                        // key is seeded once, so later rows keep what is left.
                                                         if (!dicEclat.ContainsKey(key))
                                                             dicEclat.Add(key, data2.DataReader.GetInt32(1));
                                                     });
@@ -467,7 +467,8 @@ namespace ApiPolaris.CommonApi
 
         /// <summary>
         /// Creates a pending split (tmpmodele) for the given critmods and applies an optional
-        /// property to the model or to the critmod. Returns the collected messages.
+        /// property to the model or to the critmod. Returns the number of the new tmpmodele, empty
+        /// when none is created.
         /// </summary>
         [RestApi]
         [RestApiDoc("Ajoute un modèle à l'éclatement")]
@@ -493,16 +494,15 @@ namespace ApiPolaris.CommonApi
                                 FROM critmod as c
                                 LEFT JOIN modele AS m USING(no_modele)
                                 LEFT JOIN fournisseur AS f on(f.no_fournisseur = (SELECT no_fournisseur FROM lienfourmarque as fm WHERE fm.no_marque = m.no_marque ORDER BY no_fournisseur limit 1))
-                                LEFT JOIN tmpmodele As tm ON(tm.no_critmod = c.no_critmod)  
+                                LEFT JOIN tmpmodele As tm ON(tm.no_critmod = c.no_critmod and tm.quarantaine = 0)  
                                 WHERE c.no_critmod IN({StringSQL.GenerationIN(structureCritmod.NoCritmods)}) ORDER BY no_fournisseur LIMIT 1",
                     (data) =>
                     {
                         long no_critmod = data.DataReader.GetInt64(0);
                         long? NoNouveauCritmod = null;
-                        // An existing tmpmodele sets noTablePrepare to its critmod number. The row
-                        // is still added, because NoNouveauCritmod stays null.
+                        // A critmod that already has a tmpmodele is not added again.
                         if (!data.DataReader.IsDBNull(1))
-                            noTablePrepare = data.DataReader.GetInt64(1);
+                            NoNouveauCritmod = data.DataReader.GetInt64(1);
                         infoEclatement a = new infoEclatement()
                         {
                             NoCritmod = no_critmod,
@@ -533,7 +533,7 @@ namespace ApiPolaris.CommonApi
                             index = Convert.ToInt32(proprietedata.Substring(2)) - 1;
                         }
                     }
-                    catch { }
+                    catch { isMagasin = null; }
                 }
                 foreach (infoEclatement info in listcritsansEclatement)
                 {
@@ -571,7 +571,7 @@ namespace ApiPolaris.CommonApi
                 sb.AppendLine(ex.Source);
                 throw new Exception("RollBack", ex);
             }
-            return sb.ToString();
+            return noTablePrepare?.ToString() ?? sb.ToString();
         }
 
         [RestApi]
