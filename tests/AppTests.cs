@@ -147,7 +147,34 @@ namespace ApiPolaris
             Assert.AreEqual("nom", (string)result["Columns"][1]["Name"]);
             Assert.AreEqual("[[9106,\"c\"]]", result["Rows"].ToString(Newtonsoft.Json.Formatting.None));
             Assert.AreEqual(HttpStatusCode.BadRequest, TestAPIWeb.Call("GET", Maint + "QueryAsync?sqlQuery=DELETE%20FROM%20profil", null).Status);
+            // one statement only: what follows a ';' would run unchecked
+            Assert.AreEqual(HttpStatusCode.BadRequest, TestAPIWeb.Call("GET", Maint + "QueryAsync?sqlQuery=" + Uri.EscapeDataString("SELECT 1; INSERT INTO profil (no_profil, nom) VALUES (9107, 'x'); SELECT 2"), null).Status);
+            Assert.AreEqual(0L, TestAPIWeb.Sql("SELECT count(*) FROM profil WHERE no_profil = 9107"));
             Assert.AreEqual(HttpStatusCode.Forbidden, TestAPIWeb.Call("GET", Maint + "QueryAsync?sqlQuery=SELECT%201", null, "clerk-token").Status);
+        }
+
+        [TestMethod]
+        public void LogFiltersLineRangesAndDefaultDay()
+        {
+            // an open end or a part that is no number doesn't fail the search
+            var nf525 = new ApiPolaris.Core.Models.NF525LogFilter { LineRanges = "5-,x-3,7-9" };
+            CollectionAssert.AreEqual(new[,] { { 5, int.MaxValue }, { 0, 0 }, { 7, 9 } }, nf525.GetLinesRange());
+
+            // with no start, the day searched is the service's local day (a zone whose day differs from UTC's now)
+            string tz = Environment.GetEnvironmentVariable("TZ");
+            try
+            {
+                Environment.SetEnvironmentVariable("TZ", DateTime.UtcNow.Hour >= 12 ? "Etc/GMT-14" : "Etc/GMT+12");
+                TimeZoneInfo.ClearCachedData();
+                var filter = new ApiPolaris.Core.Models.LogFilter { NURs = new[] { 1 } };
+                filter.ApplyLimitsAndDefaults(null);
+                Assert.AreEqual(DateTime.Now.Date, filter.StartDate);
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("TZ", tz);
+                TimeZoneInfo.ClearCachedData();
+            }
         }
 
         [TestMethod]

@@ -170,6 +170,12 @@ namespace ApiPolaris
             Assert.AreEqual(HttpStatusCode.Forbidden, Call("DELETE", "/api/Files/Archives/Resource?filename=backups/b88.zip", token: "clerk-token").Status);
             Assert.AreEqual("true", Call("DELETE", "/api/Files/Archives/Resource?filename=backups/b88.zip").Body);
             Assert.IsFalse(File.Exists(Path.Combine(zone, "backups", "b88.zip")));
+
+            // the path stays inside its zone, even when what a cleaning removes leaves a "/../"
+            File.WriteAllText(Path.Combine(zone, "z2088.txt"), "Z2088");
+            Assert.AreEqual(HttpStatusCode.NotFound, Call("GET", "/api/Files/Archives/Resource?path=archives/./~/./z2088.txt").Status);
+            Assert.AreEqual(HttpStatusCode.NotFound, Call("DELETE", "/api/Files/Archives/Resource?filename=backups/./~/./z2088.txt").Status);
+            Assert.IsTrue(File.Exists(Path.Combine(zone, "z2088.txt")));
         }
     }
 }

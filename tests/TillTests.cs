@@ -1,3 +1,4 @@
+using System.Linq;
 using System.Net;
 using Microsoft.VisualStudio.TestTools.UnitTesting;
 using Newtonsoft.Json.Linq;
@@ -113,7 +114,11 @@ INSERT INTO detvte (no_ligvte, no_article, libelle, qt_vte, pvt, pvtttc) SELECT 
             var info = JObject.Parse(TestAPIWeb.Call("GET", T + $"Ticket?CodePin={pin}", null, null).Body);
             Assert.AreEqual(970101, (long)info["noTicket"]);
             Assert.AreEqual("sig970101", (string)info["Signature"]);
+            // a wrong PIN is counted on the server's guard
+            var guard = TestAPIWeb.Server.Daemon.HttpServer.Guard.Fails;
+            int fails = guard.TryGetValue("127.0.0.1", out var n) ? n : 0;
             Assert.AreEqual(0, (long)JObject.Parse(TestAPIWeb.Call("GET", T + $"Ticket?CodePin={(pin + 1) % 10000}", null, null).Body)["noTicket"]);
+            Assert.AreEqual(fails + 1, guard["127.0.0.1"]);
 
             var pdf = TestAPIWeb.Call("GET", T + "TicketPDF?noticket=970101&signature=sig970101", null, null);
             StringAssert.StartsWith(pdf.Body, "%PDF-1.4");
@@ -126,6 +131,23 @@ INSERT INTO detvte (no_ligvte, no_article, libelle, qt_vte, pvt, pvtttc) SELECT 
             Assert.AreEqual("false", TestAPIWeb.Call("POST", T + "TicketEmail?email=not-a-mail", "{\"noTicket\":970101,\"Signature\":\"sig970101\"}", null).Body);
             Assert.AreEqual("true", TestAPIWeb.Call("POST", T + "TicketEmail?email=Till.Client@Example.org", "{\"noTicket\":970101,\"Signature\":\"sig970101\"}", null).Body);
             StringAssert.EndsWith((string)TestAPIWeb.Sql("SELECT fichier FROM impression WHERE email = 'till.client@example.org' ORDER BY no_impression DESC LIMIT 1"), ".json");
+        }
+
+        [TestMethod]
+        public void PendingTicketsKeepTheirOwnPin()
+        {
+            // more pending tickets than the 200 last codes (called in process: 800 calls over HTTP are slow)
+            var api = new Ticket.Ticket();
+            var pending = new System.Collections.Generic.List<Ticket.Ticket.TicketInfo>();
+            for (int i = 0; i < 800; i++)
+                pending.Add(api.PostTicketActif(null, null, new Ticket.Ticket.TicketInfo { noTicket = 972000 + i, Signature = "sig-pin-" + i }));
+            int distinct = pending.Select(t => t.CodePin).Distinct().Count();
+            foreach (var t in pending) // collected, then released as the till does
+            {
+                t.Activer = true;
+                api.PostTicketActif(null, null, t);
+            }
+            Assert.AreEqual(800, distinct);
         }
     }
 }

@@ -78,7 +78,8 @@ namespace ApiPolaris.Core
                 return new RestApiResult(HttpStatusCode.Forbidden, "Accès refusé");
             }
 
-            if (!sqlQuery.StartsWith("SELECT", StringComparison.CurrentCultureIgnoreCase))
+            // une seule requête : un ';' ferait exécuter les suivantes sans contrôle
+            if (!sqlQuery.StartsWith("SELECT", StringComparison.CurrentCultureIgnoreCase) || sqlQuery.Contains(';'))
             {
                 return new RestApiResult(HttpStatusCode.BadRequest, "Seules les requêtes SELECT sont autorisées");
             }
@@ -200,9 +201,10 @@ namespace ApiPolaris.Core
                             {
                                 if (line[i] == '\\' && !inString && !inDef && line.Length > i + 1) // escape next char
                                 {
-                                    builder.Append('\\');
+                                    builder.Append(line, startPos, i - startPos).Append('\\');
                                     i = i + 1;
                                     builder.Append(line[i]);
+                                    startPos = i + 1; // déjà ajoutés : hors du mot suivant
                                 }
                                 else if (seps.Contains(line[i]))
                                 {

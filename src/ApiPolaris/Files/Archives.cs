@@ -31,8 +31,8 @@ namespace ApiPolaris.Files
             path = path.Replace('\\', '/');
             if (path.StartsWith("./")) { path = path.Substring(2); }
             if (path.StartsWith("/")) { path = path.Substring(1); }
-            path = path.Replace("/../", "").Replace("/~/", "");
-            for (var last = ""; last != path; last = path, path = path.Replace("//", "/"))
+            // jusqu'à stabilité : une seule passe laisserait les restes se recombiner en "/../"
+            for (var last = ""; last != path; last = path, path = path.Replace("/../", "").Replace("/~/", "").Replace("//", "/"))
             {
             }
 

@@ -26,6 +26,7 @@ namespace ApiPolaris.Maintenance
         /// example 25 of 200 articles gives 0.125.
         /// </summary>
         private static decimal? PoucentageTraitemement = null;
+        private static readonly object oMutex = new object();
 
         /// <summary>
         /// Returns the number read from the licence server reply, or -1 when remote maintenance is
@@ -61,7 +62,7 @@ namespace ApiPolaris.Maintenance
             sb.Append(@"&check=" + apicheck);
             sb.Append(@"&nur=" + daemon.Environment.NUR);
             sb.Append(@"&ip_user=" + Uri.EscapeUriString(request.RemoteEndpoint.Address.ToString()));
-            sb.Append(@"&password=" + Uri.EscapeUriString(Code));
+            sb.Append(@"&password=" + Uri.EscapeDataString(Code));
             sb.Append(@"&slot_id=" + "0");
 
             string reply = client.DownloadString(sb.ToString());
@@ -110,14 +111,16 @@ namespace ApiPolaris.Maintenance
         public int PutGenerateurArticle(EmbeddedHttpServer.Core.HttpRequest request, ContexteReplicateur ctx,
              [RestApiDocAttribute("Code de maintenance")] string pinCode) {
 
-            // Returns -1 while another run is active. The check and the set are separate steps, so
-            // two calls arriving together can both pass.
-            if (PoucentageTraitemement != null)
-                return -1;
-            try {
+            // Returns -1 while another run is active. The check and the set are one locked step, so
+            // of two calls arriving together only one passes.
+            lock (oMutex) {
+                if (PoucentageTraitemement != null)
+                    return -1;
                 // Set before the PIN check so a second request is turned away during the remote
                 // call as well.
                 PoucentageTraitemement = 0;
+            }
+            try {
                 using (ProgressTraitment.DoLogToken token = ctx.Doing("Génération articles")) {
                     using (ctx.UseLog("Maintenance", true)) {
                         try {

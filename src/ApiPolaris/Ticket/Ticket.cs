@@ -7,6 +7,7 @@ namespace ApiPolaris.Ticket
     using RepGestionBase;
     using System;
     using System.Collections.Generic;
+    using System.Linq;
     using System.Net;
     using System.Security.Cryptography;
     using TemplateObjet.API;
@@ -31,7 +32,7 @@ namespace ApiPolaris.Ticket
         [RestApi]
         [RestApiDoc("Obtient le numéro de lien vers le ticket")]
         [return: RestApiDoc("Code de ticket")]
-        public TicketInfo GetTicket(ContexteReplicateur ctx, [RestApiDoc("Pin Code")]int CodePin)
+        public TicketInfo GetTicket(ContexteReplicateur ctx, HttpRequest request, [RestApiDoc("Pin Code")]int CodePin)
         {
             TicketInfo leReturn = new TicketInfo();
 
@@ -40,7 +41,7 @@ namespace ApiPolaris.Ticket
                 List<TicketInfo> tinfoTodel = new List<TicketInfo>();
                 foreach (var itinfo in ticketInfos.Values)
                 {
-                    if (itinfo.CodePin == CodePin)
+                    if (itinfo.CodePin == CodePin && itinfo.dateInsert >= DateTime.Now.AddMinutes(-30))
                     {
                         leReturn = itinfo;
                         itinfo.Activer = true;
@@ -56,6 +57,12 @@ namespace ApiPolaris.Ticket
                     ticketInfos.Remove(tinfo.Signature);
                 }
             }
+
+            // les codes PIN faux sont comptés par adresse pour que le garde du serveur limite les essais
+            if (leReturn.Signature != null)
+                request.HttpServer.Guard.AddSuccess(request.RemoteEndpoint.Address);
+            else
+                request.HttpServer.Guard.AddFail(request.RemoteEndpoint.Address);
 
             return leReturn;
         }
@@ -119,7 +126,7 @@ namespace ApiPolaris.Ticket
 
         private int CodeTicket()
         {
-            RNGCryptoServiceProvider rngNumber = new RNGCryptoServiceProvider();
+            using RNGCryptoServiceProvider rngNumber = new RNGCryptoServiceProvider();
             byte[] rn = new byte[4];
 
             int code;
@@ -127,7 +134,7 @@ namespace ApiPolaris.Ticket
             {
                 rngNumber.GetBytes(rn);
                 code = Math.Abs((BitConverter.ToInt32(rn, 0) % 10000));
-            } while (codes.Contains(code));
+            } while (codes.Contains(code) || ticketInfos.Values.Any(t => t.CodePin == code && t.dateInsert >= DateTime.Now.AddMinutes(-30))); // ni récent ni en attente
 
             codes.Add(code);
             if (codes.Count > 200) codes.RemoveAt(0);

@@ -109,16 +109,15 @@ namespace ApiPolaris.Core.Models
                     _Ranges = new int[Senders.Length, 2];
                     for (int i = 0; i < Senders.Length; i++)
                     {
-                        // Convert.ToInt32 throws on non-numeric text, so a malformed range fails
-                        // the whole call instead of being skipped. "5-" gives an empty second
-                        // bound, which also throws.
+                        // A start that is not a number leaves the row at [0, 0], as in LogFilter;
+                        // an empty or non-numeric end gives the open-ended case, so "5-" runs from 5 on.
                         string[] bounds = Senders[i].Trim().Split('-');
-                        _Ranges[i, 0] = Convert.ToInt32(bounds[0].Trim());
+                        if (!int.TryParse(bounds[0].Trim(), out _Ranges[i, 0])) continue;
                         // Only an exact "a-b" form uses the second bound. "a-b-c" splits into
                         // three parts and falls to the open-ended case.
-                        if (bounds.Length == 2)
+                        if (bounds.Length == 2 && int.TryParse(bounds[1].Trim(), out int end))
                         {
-                            _Ranges[i, 1] = Convert.ToInt32(bounds[1].Trim());
+                            _Ranges[i, 1] = end;
                         }
                         else
                         {
@@ -292,7 +291,7 @@ namespace ApiPolaris.Core.Models
 
         private int[,] _CachedLineRanges = null;
         /// <summary>
-        /// Parses LineRanges like the version in NF525LogFilter, but uses TryParse. A part whose
+        /// Parses LineRanges like the version in NF525LogFilter. A part whose
         /// start does not parse leaves its row at [0, 0], so the array always has one row per
         /// comma-separated part.
         /// </summary>
@@ -382,9 +381,8 @@ namespace ApiPolaris.Core.Models
         public void ApplyLimitsAndDefaults(ProgressTraitment tt)
         {
             if (NURs == null || NURs.Length == 0) NURs = new[] { tt.Logs.NUR };
-            // The default start uses the UTC date, although StartDate is documented as local
-            // service time.
-            if (!StartDate.HasValue) StartDate = DateTime.UtcNow.Date;
+            // The default start is the current day in local service time, as StartDate is documented.
+            if (!StartDate.HasValue) StartDate = DateTime.Now.Date;
             if (!EndDate.HasValue) EndDate = StartDate?.Date.AddDays(1).AddMilliseconds(-1);
             // An empty level list is treated the same as null, meaning all levels.
             if (Levels != null && Levels.Count == 0) Levels = null;
