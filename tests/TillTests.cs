@@ -129,6 +129,14 @@ INSERT INTO detvte (no_ligvte, no_article, libelle, qt_vte, pvt, pvtttc) SELECT 
             int fails = guard.TryGetValue("127.0.0.1", out var n) ? n : 0;
             Assert.AreEqual(0, (long)JObject.Parse(TestAPIWeb.Call("GET", T + $"Ticket?CodePin={(pin + 1) % 10000}", null, null).Body)["noTicket"]);
             Assert.AreEqual(fails + 1, guard["127.0.0.1"]);
+            // guessing stops: after ten wrong PINs in a row, even the right one is refused for a while
+            try
+            {
+                for (int i = guard["127.0.0.1"]; i < EmbeddedHttpServer.Core.HttpGuard.MaxFails; i++)
+                    TestAPIWeb.Call("GET", T + $"Ticket?CodePin={10000 + i}", null, null);
+                Assert.AreEqual(HttpStatusCode.TooManyRequests, TestAPIWeb.Call("GET", T + $"Ticket?CodePin={pin}", null, null).Status);
+            }
+            finally { guard.Clear(); }
 
             var pdf = TestAPIWeb.Call("GET", T + "TicketPDF?noticket=970101&signature=sig970101", null, null);
             StringAssert.StartsWith(pdf.Body, "%PDF-1.4");

@@ -26,12 +26,22 @@ namespace EmbeddedHttpServer.Exceptions
 
 namespace EmbeddedHttpServer.Core
 {
-    /// <summary>Counts failed and successful attempts per remote address.</summary>
+    /// <summary>Counts failed and successful attempts per remote address; an address with MaxFails failures
+    /// in a row is refused for BlockTime after its last one.</summary>
     public class HttpGuard
     {
+        public const int MaxFails = 10;
+        public static readonly TimeSpan BlockTime = TimeSpan.FromMinutes(5);
         public ConcurrentDictionary<string, int> Fails { get; } = new ConcurrentDictionary<string, int>();
-        public void AddFail(IPAddress address) => Fails.AddOrUpdate(address.ToString(), 1, (k, n) => n + 1);
+        private readonly ConcurrentDictionary<string, DateTime> lastFails = new ConcurrentDictionary<string, DateTime>();
+        public void AddFail(IPAddress address)
+        {
+            Fails.AddOrUpdate(address.ToString(), 1, (k, n) => n + 1);
+            lastFails[address.ToString()] = DateTime.UtcNow;
+        }
         public void AddSuccess(IPAddress address) => Fails.TryRemove(address.ToString(), out _);
+        public bool IsBlocked(IPAddress address) => Fails.TryGetValue(address.ToString(), out var n) && n >= MaxFails
+            && lastFails.TryGetValue(address.ToString(), out var last) && DateTime.UtcNow - last < BlockTime;
     }
 
     /// <summary>The embedded server's identity: a self-signed certificate made at start, and its guard.</summary>

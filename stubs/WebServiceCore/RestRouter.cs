@@ -108,6 +108,8 @@ namespace WebServiceCore.RestApi
             RestCall call = null;
             try
             {
+                if (Daemon.HttpServer.Guard.IsBlocked(request.RemoteEndpoint.Address))
+                    throw new HttpErrorException(HttpStatusCode.TooManyRequests, "Trop d'échecs, réessayez plus tard", false);
                 var values = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
                 var e = Match(c.Request.HttpMethod, c.Request.Url.AbsolutePath.Trim('/').Split('/'), values)
                     ?? throw new HttpErrorException(HttpStatusCode.NotFound, "Route inconnue", false);
