@@ -44,8 +44,7 @@ INSERT INTO tablepreparecritmod VALUES (5100, 5100);
 INSERT INTO entmvt (no_entmvt, tag, no_collection) VALUES (5100, 'TP5100', 5100);
 INSERT INTO ligmvt (no_ligmvt, no_entmvt) VALUES (5100, 5100);
 INSERT INTO detmvt (no_ligmvt, no_article, qt_liv) VALUES (5100, 5111, 3), (5100, 5112, 2);
-INSERT INTO task (no_task, libelle) VALUES (5101, 'Relancer'), (5102, 'Étiqueter');
-INSERT INTO parametres (no_profil, cle, valeur) VALUES (0, 'ParamsOrderNiveau', '+niveau1|');");
+INSERT INTO task (no_task, libelle) VALUES (5101, 'Relancer'), (5102, 'Étiqueter');");
         }
 
         static JToken Json(string method, string path, string body = null)

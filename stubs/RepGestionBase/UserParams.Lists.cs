@@ -16,6 +16,7 @@ namespace RepGestionBase
             ["Paramscote"] = "\"",
             ["Paramsspedecimal"] = ",",
             ["ParamsArrondi"] = "{}",
+            ["ParamsOrderNiveau"] = "+niveau1|",
         };
 
         private readonly Dictionary<string, string> guids = new Dictionary<string, string>();
