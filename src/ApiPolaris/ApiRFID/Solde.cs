@@ -64,7 +64,7 @@ namespace ApiPolaris.ApiRFID
                 conditions.Add(string.Format("greatest(sp.t_lastmodif, sm.t_lastmodif) >= '{0}'", derniereModification.Value.ToString("u")));
             }
 
-            AutoSqlQuery<SoldeInfo> aa = new AutoSqlQuery<SoldeInfo>(
+            AutoSqlQuery<SoldeInfo> autoSql = new AutoSqlQuery<SoldeInfo>(
 @"soldeprix as sp 
 LEFT JOIN article as a USING(no_article)
 LEFT JOIN critmod as cm USING(no_critmod)
@@ -116,7 +116,7 @@ string.Join(" AND ", conditions), null, null, "", "",
 });
 
             // The default sort is by last modification when the caller sets no order.
-            return await PagedQuery<SoldeInfo>.RunAsync(ctx, aa, Stocks.AssureDefaultPager(pager, "DerniereModification")).ConfigureAwait(false);
+            return await PagedQuery<SoldeInfo>.RunAsync(ctx, autoSql, Stocks.AssureDefaultPager(pager, "DerniereModification")).ConfigureAwait(false);
 
         }
 
@@ -138,12 +138,12 @@ string.Join(" AND ", conditions), null, null, "", "",
                 conditions.Add(string.Format("se.t_lastmodif >= '{0}'", derniereModification.Value.ToString("u")));
             }
 
-            AutoSqlQuery<SoldeInfoEntete> aa = new AutoSqlQuery<SoldeInfoEntete>(
+            AutoSqlQuery<SoldeInfoEntete> autoSql = new AutoSqlQuery<SoldeInfoEntete>(
 @"soldeentete as se",
 string.Join(" AND ", conditions), null, null, "", ""
 );
 
-            return await PagedQuery<SoldeInfoEntete>.RunAsync(ctx, aa, Stocks.AssureDefaultPager(pager, "DerniereModification")).ConfigureAwait(false);
+            return await PagedQuery<SoldeInfoEntete>.RunAsync(ctx, autoSql, Stocks.AssureDefaultPager(pager, "DerniereModification")).ConfigureAwait(false);
         }
 
 
