@@ -228,7 +228,7 @@ namespace ApiPolaris.ApiRFID
         /// Adds only size and code data from dispotaille for each critmod, without shops, stock or
         /// prices. The callback never creates shop entries.
         /// </summary>
-        internal static async Task FillStocksAsync2<T>(ContexteReplicateur ctx, ApiRFIDConfig cfg, Dictionary<long, T> critmods,
+        internal static async Task FillTaillesAsync<T>(ContexteReplicateur ctx, ApiRFIDConfig cfg, Dictionary<long, T> critmods,
            [RestApiDoc("Date de prise en compte des plans de promotion ou de solde, par défaut la date de jour est utilisé")] DateTime? dateSolde = null,
            [RestApiDoc("Le plan est en plan de solde")] bool isSolde = true,
            [RestApiDoc("Le plan est en plan de promotions")] bool isPromo = true,
