@@ -670,10 +670,10 @@ namespace ApiPolaris.ApiRFID
                                                         WHERE ts.no_tableprepare = {0} AND c.type = 14 and no_magasin = {1} 
                                                         group by cde, no_article, no_tableprepare, cc.no_critmod, lt.ordre order by cc.no_critmod, lt.ordre",
                    result.No, ctx.RepNoMagasin),
-                   delegate (DataVega gtin)
+                   delegate (DataVega reader)
                    {
-                       long noTablePrepare = gtin.GetInt64("no_tableprepare");
-                       long noCritMod = gtin.GetInt64("no_critmod");
+                       long noTablePrepare = reader.GetInt64("no_tableprepare");
+                       long noCritMod = reader.GetInt64("no_critmod");
 
                        try
                        {
@@ -700,8 +700,8 @@ namespace ApiPolaris.ApiRFID
 
                            ArticleSurLaTable article = new ArticleSurLaTable()
                            {
-                               GTIN_P = (gtin.GetValue("GTIN_P") as string[])[0],
-                               QteCde = gtin.IsDBNull(gtin.GetOrdinal("cde")) ? 0 : gtin.GetInt32("cde"),
+                               GTIN_P = (reader.GetValue("GTIN_P") as string[])[0],
+                               QteCde = reader.IsDBNull(reader.GetOrdinal("cde")) ? 0 : reader.GetInt32("cde"),
                            };
 
 
