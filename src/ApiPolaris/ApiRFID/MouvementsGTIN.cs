@@ -153,7 +153,7 @@ namespace ApiPolaris.ApiRFID
             data.DateModification = metier.DateModification;
             data.NoMagasin = metier.NoMagasin;
             data.Id = metier.NoBarreEnt;
-            data.Option = (metier.Option == "" || metier.Option == null) ? null : (MetierBarre.OptionBarreEnt)TemplateObjet.SerializableJSON<MetierBarre.OptionBarreEnt>.LoadFromJSON(metier.Option);
+            data.Option = (metier.Option == "" || metier.Option == null) ? null : TemplateObjet.SerializableJSON<MetierBarre.OptionBarreEnt>.LoadFromJSON(metier.Option);
             return data;
         }
 
