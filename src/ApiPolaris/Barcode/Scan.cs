@@ -323,7 +323,7 @@ namespace ApiPolaris.Barcode
             // Example: "0001200000345" gives 12 + (345 << 14) = 12 + 5652480 = 5652492. The SQL
             // reverses this with code_ent & 16383 and code_ent >> 14, so the low part must stay
             // below 16384. A code that is not such a number (an order tag) gives 0, which no movement has.
-            var ul = long.TryParse(strCleanCode.Substring(0, 5), out long bas) && long.TryParse(strCleanCode.Substring(5, strCleanCode.Length - 5), out long haut) ? bas + (haut << 14) : 0;
+            var noMvtMagasin = long.TryParse(strCleanCode.Substring(0, 5), out long bas) && long.TryParse(strCleanCode.Substring(5, strCleanCode.Length - 5), out long haut) ? bas + (haut << 14) : 0;
 
             var cpt = 0;
             // The three branches return, in order, the movement itself (type 32), the type-128
@@ -339,7 +339,7 @@ namespace ApiPolaris.Barcode
                                           "                                          UNION \r\n" +
                                           "                                          SELECT no_entcde, {2},  FORMAT('%s-%s %s', e.code_ent & 16383, to_char(e.code_ent >> 14, 'FM000000MI'), UPPER(co.libelle)) as libelle, e.annulation ,(e.qt_cde - e.qt_liv - e.qt_ann) as qte, e.maj \r\n" +
                                           "                                          FROM entcde as e \r\n" +
-                                          "                                          LEFT JOIN collection as co USING(no_collection) WHERE (e.tag = '{1}') and e.quarantaine = 0", ul, codeBarre.Trim().Trim('*').Replace("'", "''"), 16), (data) =>
+                                          "                                          LEFT JOIN collection as co USING(no_collection) WHERE (e.tag = '{1}') and e.quarantaine = 0", noMvtMagasin, codeBarre.Trim().Trim('*').Replace("'", "''"), 16), (data) =>
                                           {
                                               int i = 0;
                                               // Every row overwrites the same BonInfo, so only the
