@@ -339,7 +339,7 @@ namespace ApiPolaris.Barcode
                                           "                                          UNION \r\n" +
                                           "                                          SELECT no_entcde, {2},  FORMAT('%s-%s %s', e.code_ent & 16383, to_char(e.code_ent >> 14, 'FM000000MI'), UPPER(co.libelle)) as libelle, e.annulation ,(e.qt_cde - e.qt_liv - e.qt_ann) as qte, e.maj \r\n" +
                                           "                                          FROM entcde as e \r\n" +
-                                          "                                          LEFT JOIN collection as co USING(no_collection) WHERE (e.tag = '{1}') and e.quarantaine = 0", noMvtMagasin, codeBarre.Trim().Trim('*').Replace("'", "''"), 16), (data) =>
+                                          "                                          LEFT JOIN collection as co USING(no_collection) WHERE (e.tag = '{1}') and e.quarantaine = 0", noMvtMagasin, codeBarre.Trim().Trim('*').Replace("'", "''"), (int)TypeRealMvt.COMMANDE), (data) =>
                                           {
                                               int i = 0;
                                               // Every row overwrites the same BonInfo, so only the
