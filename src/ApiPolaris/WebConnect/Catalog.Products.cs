@@ -308,14 +308,14 @@ namespace ApiPolaris.WebConnect
                                                 g.quarantaine = 0 AND t.quarantaine = 0 AND c.no_critmod IN ({1})", cfg.NoSite, String.Join(", ", critmods.Keys)),
                                             (DataVega result) =>
                                             {
-                                                long critmodCpt = result.GetInt64("no_critmod");
+                                                long noCritmod = result.GetInt64("no_critmod");
                                                 // The indexer throws KeyNotFoundException if a row's
                                                 // critmod is not on this page. The IN clause on
                                                 // critmods.Keys limits rows to this page's critmods.
                                                 // Because the WHERE clause filters on g and t
                                                 // quarantine, rows from the FULL JOIN with no theme
                                                 // are excluded.
-                                                critmods[critmodCpt].Themes.Add(new ProduitTheme
+                                                critmods[noCritmod].Themes.Add(new ProduitTheme
                                                 {
                                                     No = result.GetInt64("no_theme"),
                                                     NoGroupe = result.GetInt64("no_groupetheme"),
@@ -329,8 +329,8 @@ namespace ApiPolaris.WebConnect
                 // critmod properties 1 to 40. A property is skipped when its UsePropriete user
                 // parameter equals -1. The reading loop at 304-305 must walk the same order with
                 // the same test, because values are read by position.
-                for (int i = 1; i <= 60; i++) { queryPropiete(sp, i, ctx.UserParams, true); }
-                for (int i = 1; i <= 40; i++) { queryPropiete(sp, i, ctx.UserParams, false); }
+                for (int i = 1; i <= 60; i++) { QueryPropriete(sp, i, ctx.UserParams, true); }
+                for (int i = 1; i <= 40; i++) { QueryPropriete(sp, i, ctx.UserParams, false); }
 
                 await ctx.SqlForEachAsync(string.Format(@"SELECT 
                                             c.no_critmod{1}
@@ -340,8 +340,8 @@ namespace ApiPolaris.WebConnect
                                                 c.no_critmod IN ({0})", String.Join(", ", critmods.Keys), sp.ToString()),
                                             (DataVega result) =>
                                             {
-                                                long critmodCpt = result.GetInt64("no_critmod");
-                                                Produit critmod = critmods[critmodCpt];
+                                                long noCritmod = result.GetInt64("no_critmod");
+                                                Produit critmod = critmods[noCritmod];
 
                                                 int cpt = 1;
                                                 // The index cpt starts at 1 because ordinal 0 is
@@ -363,7 +363,7 @@ namespace ApiPolaris.WebConnect
         /// property, when user parameter "Params{Mod|Crit}UsePropriete{i}" is not -1. For example,
         /// i = 3 and isMod = true appends ",m.propriete3".
         /// </summary>
-        internal void queryPropiete(StringBuilder sp, int i, ParamsControl.IParamsValues UserParams, bool isMod)
+        internal void QueryPropriete(StringBuilder sp, int i, ParamsControl.IParamsValues UserParams, bool isMod)
         {
             if (UserParams.GetInt32("Params" + (isMod ? "Mod" : "Crit") + "UsePropriete" + i) != -1)
             {
@@ -374,7 +374,7 @@ namespace ApiPolaris.WebConnect
 
         /// <summary>
         /// This reads the next positional column into a property of type "m{i}" or "c{i}", then
-        /// advances cpt. It runs only under the same condition as queryPropiete, so the column
+        /// advances cpt. It runs only under the same condition as QueryPropriete, so the column
         /// count and the reads stay aligned. A null value becomes an empty string.
         /// </summary>
         internal void ProduitPropriete(DataVega result, Produit critmod, bool isMod, ParamsControl.IParamsValues UserParams, ref int cpt, int i)
