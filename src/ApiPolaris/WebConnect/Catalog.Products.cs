@@ -327,7 +327,7 @@ namespace ApiPolaris.WebConnect
                                     
                 // The column list is built in a fixed order: model properties 1 to 60 first, then
                 // critmod properties 1 to 40. A property is skipped when its UsePropriete user
-                // parameter equals -1. The reading loop at 304-305 must walk the same order with
+                // parameter equals -1. The reading loop below must walk the same order with
                 // the same test, because values are read by position.
                 for (int i = 1; i <= 60; i++) { QueryPropriete(sp, i, ctx.UserParams, true); }
                 for (int i = 1; i <= 40; i++) { QueryPropriete(sp, i, ctx.UserParams, false); }
@@ -347,7 +347,7 @@ namespace ApiPolaris.WebConnect
                                                 // The index cpt starts at 1 because ordinal 0 is
                                                 // no_critmod. Each enabled property takes the next
                                                 // ordinal, so this order and the skip test must stay
-                                                // identical to the loops at 289-290. Otherwise
+                                                // identical to the loops above. Otherwise
                                                 // values land on the wrong property names.
                                                 for (int i = 1; i <= 60; i++) { ProduitPropriete(result, critmod, true, ctx.UserParams, ref cpt, i); }
                                                 for (int i = 1; i <= 40; i++) { ProduitPropriete(result, critmod, false, ctx.UserParams, ref cpt, i); }
