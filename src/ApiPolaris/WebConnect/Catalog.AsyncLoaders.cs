@@ -115,10 +115,10 @@ namespace ApiPolaris.WebConnect
             // product-filter subquery, so it serves as the list of accepted brand numbers. The
             // date and pager are both null, so no date filter is applied and no default pager is
             // set here.
-            WebServiceCore.SQL.PagedResult<piu_GestionStock.Metier.BaseSetup.MetierMarque.WebConnectMarqueComplete> WebConnectMarqueCompletes = await WebConnectMarqueComplete.LoadAsync(ctx, cfg.NoSite, no.ToString(), null, null).ConfigureAwait(false);
+            WebServiceCore.SQL.PagedResult<piu_GestionStock.Metier.BaseSetup.MetierMarque.WebConnectMarqueComplete> marques = await WebConnectMarqueComplete.LoadAsync(ctx, cfg.NoSite, no.ToString(), null, null).ConfigureAwait(false);
             // The result is null when the number matches no brand for the site; only the first
             // item is returned.
-            return WebConnectMarqueCompletes.Items.Count > 0 ? WebConnectMarqueCompletes.Items[0] : null;
+            return marques.Items.Count > 0 ? marques.Items[0] : null;
         }
 
         /// <summary>
@@ -167,9 +167,9 @@ namespace ApiPolaris.WebConnect
             // The store number, turned into text, goes where the other methods pass a filter
             // subquery. The date and pager are null, so neither a date filter nor a default pager
             // is set.
-            WebServiceCore.SQL.PagedResult<piu_GestionStock.Metier.BaseSetup.MetierMagasin.WebConnectMagasinComplet> WebConnectMagasinCompletes = await WebConnectMagasinComplet.LoadAsync(ctx, cfg.NoSite, no.ToString(), null, null).ConfigureAwait(false);
+            WebServiceCore.SQL.PagedResult<piu_GestionStock.Metier.BaseSetup.MetierMagasin.WebConnectMagasinComplet> magasins = await WebConnectMagasinComplet.LoadAsync(ctx, cfg.NoSite, no.ToString(), null, null).ConfigureAwait(false);
             // The result is null when no store matches the number for the site.
-            return WebConnectMagasinCompletes.Items.Count > 0 ? WebConnectMagasinCompletes.Items[0] : null;
+            return magasins.Items.Count > 0 ? magasins.Items[0] : null;
         }
     }
 }
