@@ -220,11 +220,11 @@ namespace ApiPolaris.WebConnect
                     // the change-date filter below reads critmod.t_lastmodif; that column is the
                     // only difference between the two filters. The "u" format writes the date as
                     // sortable text, for example 2020-03-01 14:05:00Z.
-                    parts.Add($"GREATEST({{critmod}}.t_lastmaj, {{modele}}.t_lastmodif, {{si_modele}}.t_lastmodif, {{si_critmod}}.t_lastmodif)".Replace("{","").Replace("}", "") + $" > '{filter.DerniereDateModif.Value.ToString("u")}'");
+                    parts.Add(Models.Produit.LastModif.Replace("{","").Replace("}", "") + $" > '{filter.DerniereDateModif.Value.ToString("u")}'");
                 }
                 if (filter.DerniereDateChangement != null)
                 {
-                    parts.Add($"GREATEST({{critmod}}.t_lastmodif, {{modele}}.t_lastmodif, {{si_modele}}.t_lastmodif, {{si_critmod}}.t_lastmodif)".Replace("{", "").Replace("}", "") + $" > '{filter.DerniereDateChangement.Value.ToString("u")}'");
+                    parts.Add(Models.Produit.LastChangement.Replace("{", "").Replace("}", "") + $" > '{filter.DerniereDateChangement.Value.ToString("u")}'");
                 }
 
                 if (filter.RechercheTxt != null && filter.RechercheTxt.Trim() != "")

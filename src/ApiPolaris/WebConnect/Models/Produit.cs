@@ -302,13 +302,13 @@ namespace ApiPolaris.WebConnect.Models
         /// <summary>
         /// Date dernière modification
         /// </summary>
-        [AutoSql.AutoSqlAttribute("GREATEST({critmod}.t_lastmaj, {modele}.t_lastmodif, {si_modele}.t_lastmodif, {si_critmod}.t_lastmodif)", "Date de dernière modification des propriétés du produit")]
+        [AutoSql.AutoSqlAttribute(LastModif, "Date de dernière modification des propriétés du produit")]
         public DateTime DerniereModification;
 
         /// <summary>
         /// Date dernière modification sensible
         /// </summary>
-        [AutoSql.AutoSqlAttribute("GREATEST({critmod}.t_lastmodif, {modele}.t_lastmodif, {si_modele}.t_lastmodif, {si_critmod}.t_lastmodif)", "Date de dernière modification des propriétés du produit, des stocks et des prix")]
+        [AutoSql.AutoSqlAttribute(LastChangement, "Date de dernière modification des propriétés du produit, des stocks et des prix")]
         public DateTime DerniereChangement;
 
 
