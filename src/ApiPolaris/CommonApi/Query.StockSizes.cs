@@ -92,20 +92,20 @@ namespace ApiPolaris.CommonApi
             var result = new List<Models.MagasinStock>();
             long noMagasin = Convert.ToInt64(ctx.RepNoMagasin);
             List<long> listMagasin = new List<long>();
-            foreach(var mag in ((ContexteMetier)ctx).UserParams.SystemCache.Profils.GetByNo(session.NoProfil).GetMagasinsRecepteur(((ContexteMetier)ctx).UserParams.SystemCache.Magasins))
+            foreach(var mag in ctx.UserParams.SystemCache.Profils.GetByNo(session.NoProfil).GetMagasinsRecepteur(ctx.UserParams.SystemCache.Magasins))
                 if(noMagasin != mag.No)
                     listMagasin.Add(mag.No);
 
             string CommandeFournisseur = String.Format("SELECT SUM(mm.t_qt_cde - mm.t_qt_mvtcde - mm.t_qt_a) as qtecde, mm.no_magasin from mvtmagasin as mm WHERE mm.no_magasinlien = {0} and mm.typeent = 32 and (mm.t_qt_cde - mm.t_qt_mvtcde - mm.t_qt_a) > 0 and mm.datevalidation >= now() - interval '1 week' GROUP BY mm.no_magasin", noMagasin);
-            int paramcompagnonrefmvt = ((ContexteMetier)ctx).UserParams.GetInt32("paramcompagnonrefmvt");
+            int paramcompagnonrefmvt = ctx.UserParams.GetInt32("paramcompagnonrefmvt");
             if (paramcompagnonrefmvt >= 0 && paramcompagnonrefmvt < 7)
                 CommandeFournisseur = String.Format($"SELECT SUM(mm.t_qt_cde - mm.t_qt_a) as qtecde, mm.no_magasin from mvtmagasin as mm WHERE mm.no_magasinlien = {noMagasin} and mm.typeent = 32 and (mm.t_qt_cde - mm.t_qt_a) > 0 and mm.datevalidation >= '{DebutDeLaSemaine(DateTime.Now.Date, (DayOfWeek)paramcompagnonrefmvt)}'  GROUP BY mm.no_magasin");
-            ((ContexteMetier)ctx).SQLReader(String.Format("SELECT stock, {0}, a.no_magasin, (select code FROM code LEFT JOIN critcode as cc USING(no_code) WHERE type = 0 and cc.no_critmod = a.no_critmod and cc.no_libtaille = a.no_libtaille limit 1), mo.code_modele, coderef(mo.coderef, c.coderef), lt.libelle, n1.libelle, n2.libelle, n3.libelle, n4.libelle, COALESCE(qtecde.qtecde, 0)  FROM dispotaille as dp LEFT JOIN libtaille as lt USING(no_libtaille) LEFT JOIN critmod as c USING(no_critmod) LEFT JOIN niveau1 as n1 USING(no_niveau1) LEFT JOIN niveau2 as n2 USING(no_niveau2) LEFT JOIN niveau3 as n3 USING(no_niveau3) LEFT JOIN niveau4 as n4 USING(no_niveau4) LEFT JOIN modele as mo USING(no_modele) LEFT JOIN article as a USING(no_dispotaille) LEFT JOIN magasin as m USING(no_magasin) LEFT JOIN ({3}) as qtecde ON(qtecde.no_magasin = m.no_magasin) WHERE a.stock > 0 and m.no_magasin IN({1})  and  dp.no_dispotaille = {2} ORDER BY COALESCE(qtecde.qtecde, 0) desc, m.ordermagasin", ProcedureFormatage.ChampSqlMagasin("m"), StringSQL.GenerationIN(listMagasin), NoDispoTaille, CommandeFournisseur), (data) =>
+            ctx.SQLReader(String.Format("SELECT stock, {0}, a.no_magasin, (select code FROM code LEFT JOIN critcode as cc USING(no_code) WHERE type = 0 and cc.no_critmod = a.no_critmod and cc.no_libtaille = a.no_libtaille limit 1), mo.code_modele, coderef(mo.coderef, c.coderef), lt.libelle, n1.libelle, n2.libelle, n3.libelle, n4.libelle, COALESCE(qtecde.qtecde, 0)  FROM dispotaille as dp LEFT JOIN libtaille as lt USING(no_libtaille) LEFT JOIN critmod as c USING(no_critmod) LEFT JOIN niveau1 as n1 USING(no_niveau1) LEFT JOIN niveau2 as n2 USING(no_niveau2) LEFT JOIN niveau3 as n3 USING(no_niveau3) LEFT JOIN niveau4 as n4 USING(no_niveau4) LEFT JOIN modele as mo USING(no_modele) LEFT JOIN article as a USING(no_dispotaille) LEFT JOIN magasin as m USING(no_magasin) LEFT JOIN ({3}) as qtecde ON(qtecde.no_magasin = m.no_magasin) WHERE a.stock > 0 and m.no_magasin IN({1})  and  dp.no_dispotaille = {2} ORDER BY COALESCE(qtecde.qtecde, 0) desc, m.ordermagasin", ProcedureFormatage.ChampSqlMagasin("m"), StringSQL.GenerationIN(listMagasin), NoDispoTaille, CommandeFournisseur), (data) =>
             {
                 result.Add(new Models.MagasinStock
                 {
                     nom = ProcedureFormatage.PMagasin(
-                        ((ContexteMetier)ctx).UserParams,
+                        ctx.UserParams,
                         null,
                         data.DataReader.GetValue(1),
                         data.DataReader.GetValue(2),
@@ -158,7 +158,7 @@ namespace ApiPolaris.CommonApi
             } else if(codeBarre != null)
             {
                 codeBarre = codeBarre.Trim().TrimStart('0').Replace("'", "''");
-                where = $"a.no_critmod = (SELECT distinct no_critmod FROM code as co LEFT JOIN critcode USING(no_code) WHERE ((co.type < 3 or co.type >= 14) and co.code ='{codeBarre}'){(((ContexteMetier)ctx).UserParams.LocalComportement.ParamCodeBarres.PrologBase ? $" or (co.type = 2 and co.code = calcodage('{codeBarre}'))" : "")}) and a.no_magasin = {((ContexteMetier)ctx).RepNoMagasin}";
+                where = $"a.no_critmod = (SELECT distinct no_critmod FROM code as co LEFT JOIN critcode USING(no_code) WHERE ((co.type < 3 or co.type >= 14) and co.code ='{codeBarre}'){(ctx.UserParams.LocalComportement.ParamCodeBarres.PrologBase ? $" or (co.type = 2 and co.code = calcodage('{codeBarre}'))" : "")}) and a.no_magasin = {ctx.RepNoMagasin}";
             }
 
             var result = new List<Models.InfoTaille>();
@@ -172,9 +172,9 @@ namespace ApiPolaris.CommonApi
                         position = $"(SELECT distinct no_dispotaille FROM article WHERE no_article = {NoArticle})";
                     else if(codeBarre != null)
                     {
-                        position = $"(SELECT distinct no_dispotaille FROM code as co LEFT JOIN critcode USING(no_code) WHERE ((co.type < 3 or co.type >= 14) and co.code ='{codeBarre}'){(((ContexteMetier)ctx).UserParams.LocalComportement.ParamCodeBarres.PrologBase ? $" or (co.type = 2 and co.code = calcodage('{codeBarre}'))" : "")})";
+                        position = $"(SELECT distinct no_dispotaille FROM code as co LEFT JOIN critcode USING(no_code) WHERE ((co.type < 3 or co.type >= 14) and co.code ='{codeBarre}'){(ctx.UserParams.LocalComportement.ParamCodeBarres.PrologBase ? $" or (co.type = 2 and co.code = calcodage('{codeBarre}'))" : "")})";
                     }
-                    ((ContexteMetier)ctx).SQLReader(String.Format("SELECT lt.libelle, d.no_dispotaille, d.zonage = (SELECT zonage FROM dispotaille as d1 WHERE no_dispotaille = {1}) as actif FROM article as a LEFT JOIN libtaille as lt USING(no_libtaille) LEFT JOIN dispotaille as d USING(no_dispotaille) WHERE {0} ORDER BY lt.ordre", where, position), new Action<SQLReaderResult>(data =>
+                    ctx.SQLReader(String.Format("SELECT lt.libelle, d.no_dispotaille, d.zonage = (SELECT zonage FROM dispotaille as d1 WHERE no_dispotaille = {1}) as actif FROM article as a LEFT JOIN libtaille as lt USING(no_libtaille) LEFT JOIN dispotaille as d USING(no_dispotaille) WHERE {0} ORDER BY lt.ordre", where, position), new Action<SQLReaderResult>(data =>
                     {
                         var r = new Models.InfoTaille
                         {
@@ -191,9 +191,9 @@ namespace ApiPolaris.CommonApi
                         position = $"(SELECT distinct pva FROM article WHERE no_article = {NoArticle})";
                     else if (codeBarre != null)
                     {
-                        position = $"(SELECT distinct pva FROM code as co LEFT JOIN critcode USING(no_code) LEFT JOIN article as a USING(no_dispotaille) WHERE (((co.type < 3 or co.type >= 14) and co.code ='{codeBarre}'){(((ContexteMetier)ctx).UserParams.LocalComportement.ParamCodeBarres.PrologBase ? $" or (co.type = 2 and co.code = calcodage('{codeBarre}'))" : "")}) and a.no_magasin = {((ContexteMetier)ctx).RepNoMagasin})";
+                        position = $"(SELECT distinct pva FROM code as co LEFT JOIN critcode USING(no_code) LEFT JOIN article as a USING(no_dispotaille) WHERE (((co.type < 3 or co.type >= 14) and co.code ='{codeBarre}'){(ctx.UserParams.LocalComportement.ParamCodeBarres.PrologBase ? $" or (co.type = 2 and co.code = calcodage('{codeBarre}'))" : "")}) and a.no_magasin = {ctx.RepNoMagasin})";
                     }
-                    ((ContexteMetier)ctx).SQLReader(String.Format("SELECT lt.libelle, a.no_libtaille, a.pva = {1} as actif, c.pm FROM article as a LEFT JOIN critmod as c USING(no_critmod)LEFT JOIN libtaille as lt USING(no_libtaille) LEFT JOIN dispotaille as d USING(no_dispotaille) WHERE {0} ORDER BY lt.ordre", where, position), new Action<SQLReaderResult>(data =>
+                    ctx.SQLReader(String.Format("SELECT lt.libelle, a.no_libtaille, a.pva = {1} as actif, c.pm FROM article as a LEFT JOIN critmod as c USING(no_critmod)LEFT JOIN libtaille as lt USING(no_libtaille) LEFT JOIN dispotaille as d USING(no_dispotaille) WHERE {0} ORDER BY lt.ordre", where, position), new Action<SQLReaderResult>(data =>
                     {
                         if (data.DataReader.GetBoolean(3))
                         {
@@ -218,9 +218,9 @@ namespace ApiPolaris.CommonApi
                             position = $"(SELECT pvs{i} FROM soldeprix WHERE no_article = {NoArticle} and no_soldemagasin = {soldemagasin})";
                         else if (codeBarre != null)
                         {
-                            position = $"(SELECT pvs{i} FROM soldeprix LEFT JOIN article as a USING(no_dispotaille) LEFT JOIN critcode USING(no_dispotaille) LEFT JOIN code as co USING(no_code) WHERE (((co.type < 3 or co.type >= 14) and co.code = '{codeBarre}'){(((ContexteMetier)ctx).UserParams.LocalComportement.ParamCodeBarres.PrologBase ? $" or (co.type = 2 and co.code = calcodage('{codeBarre}'))" : "")}) and a.no_magasin = {((ContexteMetier)ctx).RepNoMagasin} and no_soldemagasin = {soldemagasin})";
+                            position = $"(SELECT pvs{i} FROM soldeprix LEFT JOIN article as a USING(no_dispotaille) LEFT JOIN critcode USING(no_dispotaille) LEFT JOIN code as co USING(no_code) WHERE (((co.type < 3 or co.type >= 14) and co.code = '{codeBarre}'){(ctx.UserParams.LocalComportement.ParamCodeBarres.PrologBase ? $" or (co.type = 2 and co.code = calcodage('{codeBarre}'))" : "")}) and a.no_magasin = {ctx.RepNoMagasin} and no_soldemagasin = {soldemagasin})";
                         }
-                        ((ContexteMetier)ctx).SQLReader(String.Format("SELECT lt.libelle, a.no_libtaille, sp.pvs{3} = {1} as actif, c.pm FROM article as a LEFT JOIN soldeprix as sp USING(no_article) LEFT JOIN critmod as c USING(no_critmod) LEFT JOIN libtaille as lt USING(no_libtaille) WHERE {0} and no_soldemagasin  = {2} ORDER BY lt.ordre", where, position, soldemagasin, i), new Action<SQLReaderResult>(data =>
+                        ctx.SQLReader(String.Format("SELECT lt.libelle, a.no_libtaille, sp.pvs{3} = {1} as actif, c.pm FROM article as a LEFT JOIN soldeprix as sp USING(no_article) LEFT JOIN critmod as c USING(no_critmod) LEFT JOIN libtaille as lt USING(no_libtaille) WHERE {0} and no_soldemagasin  = {2} ORDER BY lt.ordre", where, position, soldemagasin, i), new Action<SQLReaderResult>(data =>
                         {
                             if (data.DataReader.GetBoolean(3))
                             {
