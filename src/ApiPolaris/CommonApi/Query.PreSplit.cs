@@ -77,12 +77,12 @@ namespace ApiPolaris.CommonApi
                         (data) =>
                         {
                             long no_critmod = data.DataReader.GetInt64(1);
-                            long? NoNouveauCritmod = (long?)null;
+                            long? NoNouveauCritmod = null;
                             if (!data.DataReader.IsDBNull(2))
                                 NoNouveauCritmod = data.DataReader.GetInt64(2);
                             // Column 8 holds no_collection. Column 5 is the supplier number, so
                             // the collection's No is taken from column 8.
-                            long noshortmodeletags = data.DataReader.GetInt64(8);
+                            long noCollection = data.DataReader.GetInt64(8);
                             infoEclatement a = new infoEclatement()
                             {
                                 NoCritmod = no_critmod,
@@ -290,8 +290,8 @@ namespace ApiPolaris.CommonApi
                                                     ) GROUP BY m.code_magasin",
                                                     (data2) =>
                                                     {
-                                                        int no_magasinbt = data2.DataReader.GetInt32(0);
-                                                        string key = $"{no_magasinbt}-{taille.Taille}-{no_critmod}";
+                                                        int codeMagasin = data2.DataReader.GetInt32(0);
+                                                        string key = $"{codeMagasin}-{taille.Taille}-{no_critmod}";
                                                         // A shop's earlier lines are summed by the query. The
                                                         // key is seeded once, so later rows keep what is left.
                                                         if (!dicEclat.ContainsKey(key))
@@ -484,7 +484,7 @@ namespace ApiPolaris.CommonApi
             // The first shop listed in the request replaces the replicator's shop.
             if (structureCritmod.NoMagasins != null && structureCritmod.NoMagasins.Length > 0)
                 noMagasin = structureCritmod.NoMagasins[0];
-            long? noTablePrepare = null ;
+            long? noTmpModele = null ;
             StringBuilder sb = new StringBuilder();
             try
             {
@@ -512,7 +512,7 @@ namespace ApiPolaris.CommonApi
                         if (!NoNouveauCritmod.HasValue)
                             listcritsansEclatement.Add(a);
                     });
-                bool? isMagasin = null;
+                bool? isModele = null;
                 int index = 0;
                 if (structureCritmod.ProprieteListe != null && structureCritmod.ProprieteListe != "")
                 {
@@ -524,16 +524,16 @@ namespace ApiPolaris.CommonApi
                         string proprietedata = structureCritmod.ProprieteListe.Split('-')[1];
                         if (proprietedata[1] == 'c')
                         {
-                            isMagasin = false;
+                            isModele = false;
                             index = Convert.ToInt32(proprietedata.Substring(2)) - 1;
                         }
                         else if (proprietedata[1] == 'm')
                         {
-                            isMagasin = true;
+                            isModele = true;
                             index = Convert.ToInt32(proprietedata.Substring(2)) - 1;
                         }
                     }
-                    catch { isMagasin = null; }
+                    catch { isModele = null; }
                 }
                 foreach (infoEclatement info in listcritsansEclatement)
                 {
@@ -546,9 +546,9 @@ namespace ApiPolaris.CommonApi
                         }
                         // Index 0 comes from "1". An index outside the array throws and leads to
                         // the rollback below.
-                        if (isMagasin == true)
+                        if (isModele == true)
                             a.ProprieteModele[index] = structureCritmod.Propriete;
-                        else if (isMagasin == false)
+                        else if (isModele == false)
                             a.ProprieteCritmod[index] = structureCritmod.Propriete;
                         Instruction send = piu_Referencier.Importateur.IModeleNew.InstTmpModele(ctx, a, info.Fournisseur, ctx.UserParams.Username);
                         //Envoi au réplicateur
@@ -556,7 +556,7 @@ namespace ApiPolaris.CommonApi
                         // Only the first valid critmod is processed. The reply must contain
                         // exactly one generated number.
                         if (rep == null || rep.ListMagic.Count != 1) break;
-                        noTablePrepare = Convert.ToInt64(rep.ListMagic[0].Valeur);
+                        noTmpModele = Convert.ToInt64(rep.ListMagic[0].Valeur);
                         break;
                     }
                 }
@@ -571,7 +571,7 @@ namespace ApiPolaris.CommonApi
                 sb.AppendLine(ex.Source);
                 throw new Exception("RollBack", ex);
             }
-            return noTablePrepare?.ToString() ?? sb.ToString();
+            return noTmpModele?.ToString() ?? sb.ToString();
         }
 
         [RestApi]
