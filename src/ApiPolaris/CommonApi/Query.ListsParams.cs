@@ -60,13 +60,13 @@ namespace ApiPolaris.CommonApi
 					{
 						using (Stream cxmlStream = assembly.GetManifestResourceStream(resourceName))
 						{
-							XmlSerializer Moinsvu = new XmlSerializer(typeof(CategorieBrowse));
-							CategorieBrowse collci = Moinsvu.Deserialize(cxmlStream) as CategorieBrowse;
-							collci.GUID = collci.GUID.ToLower();
-							if (TableBrowse.ContainsKey(collci.GUID))
-								TableBrowse[collci.GUID] = collci;
+							XmlSerializer serializer = new XmlSerializer(typeof(CategorieBrowse));
+							CategorieBrowse categorie = serializer.Deserialize(cxmlStream) as CategorieBrowse;
+							categorie.GUID = categorie.GUID.ToLower();
+							if (TableBrowse.ContainsKey(categorie.GUID))
+								TableBrowse[categorie.GUID] = categorie;
 							else
-								TableBrowse.Add(collci.GUID, collci);
+								TableBrowse.Add(categorie.GUID, categorie);
 						}
 					}
 					catch (Exception ex)
@@ -83,12 +83,12 @@ namespace ApiPolaris.CommonApi
 				{
 					try
 					{
-						CategorieBrowse collci = SerializableXml<CategorieBrowse>.LoadFromXML(data.DataReader.GetString(0));
-						collci.GUID = collci.GUID.ToLower();
-						if (TableBrowse.ContainsKey(collci.GUID))
-							TableBrowse[collci.GUID] = collci;
+						CategorieBrowse categorie = SerializableXml<CategorieBrowse>.LoadFromXML(data.DataReader.GetString(0));
+						categorie.GUID = categorie.GUID.ToLower();
+						if (TableBrowse.ContainsKey(categorie.GUID))
+							TableBrowse[categorie.GUID] = categorie;
 						else
-							TableBrowse.Add(collci.GUID, collci);
+							TableBrowse.Add(categorie.GUID, categorie);
 					}
 					catch (Exception ex)
 					{
@@ -344,7 +344,7 @@ namespace ApiPolaris.CommonApi
 				return false;
 			string nomDuBrowse = DicCategorieBrowse[optionBrowse.GUID.ToLower()].Libelle;
 
-			List<string> pdfs = new List<string>();
+			List<string> fileNames = new List<string>();
 			List<string> curTempFile = new List<string>();
 			try
 			{
@@ -358,7 +358,7 @@ namespace ApiPolaris.CommonApi
 
 				string tmpFile = Path.GetTempFileName();
 				string filename = $"{nomDuBrowse}-{DateTime.Now:yyyy-MM-dd HH-mm-ss}.CSV";
-				pdfs.Add(filename);
+				fileNames.Add(filename);
 				curTempFile.Add(tmpFile);
 				using (StreamWriter file = new StreamWriter(tmpFile, false, System.Text.UTF8Encoding.UTF8))
 				{
@@ -398,7 +398,7 @@ namespace ApiPolaris.CommonApi
 					}
 				}
 
-				if (pdfs.Count > 0)
+				if (fileNames.Count > 0)
 				{
 					UMessage newMsg = new UMessage();
 					newMsg.Subject = "Export CSV de " + nomDuBrowse;
@@ -407,9 +407,9 @@ namespace ApiPolaris.CommonApi
 
 					newMsg.AddRecipient(ctx.UserParams.Username);
 
-					for (int i = 0; i < pdfs.Count; i++)
+					for (int i = 0; i < fileNames.Count; i++)
 					{
-						newMsg.AddAttachment(UMessageAttachment.CreateFromFile(curTempFile[i], pdfs[i]));
+						newMsg.AddAttachment(UMessageAttachment.CreateFromFile(curTempFile[i], fileNames[i]));
 					}
 
 					newMsg.Send(ctx);
@@ -544,8 +544,7 @@ namespace ApiPolaris.CommonApi
 							var magasin = ctx.UserParams.SystemCache.Magasins.GetByNo(ctx.UserParams.No_Magasin);
 							if (magasin != null)
 							{
-								var inst = ProcedureFormatage.PMagasin(ctx.UserParams, null, magasin.OrdreMagasin, magasin.Code, magasin.Nom, magasin.Ville, magasin.NomSociete);
-								valeur = inst;
+								valeur = ProcedureFormatage.PMagasin(ctx.UserParams, null, magasin.OrdreMagasin, magasin.Code, magasin.Nom, magasin.Ville, magasin.NomSociete);
 							}
 							else
 							{
