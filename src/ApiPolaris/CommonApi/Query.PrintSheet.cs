@@ -203,16 +203,16 @@ namespace ApiPolaris.CommonApi
 					}
 					if (file.Count > 0)
 					{
-						UMessage pdf = new UMessage();
-						pdf.Subject = "Auto impression PDF";
-						pdf.BigBody = UMessage.ConvertHtmlMsg("Voici les documents imprimés.");
-						pdf.SenderName = "Systeme";
-						pdf.AddRecipient(ctx.UserParams.Username);
+						UMessage mail = new UMessage();
+						mail.Subject = "Auto impression PDF";
+						mail.BigBody = UMessage.ConvertHtmlMsg("Voici les documents imprimés.");
+						mail.SenderName = "Systeme";
+						mail.AddRecipient(ctx.UserParams.Username);
 						for (int i = 0; i < file.Count; i++)
 						{
-							pdf.AddAttachment(UMessageAttachment.CreateFromFile(file[i], filenames[i]));
+							mail.AddAttachment(UMessageAttachment.CreateFromFile(file[i], filenames[i]));
 						}
-						pdf.Send(ctx);
+						mail.Send(ctx);
 					}
 				}
 				// Suppression de fichiers temporaires
