@@ -568,7 +568,7 @@ namespace ApiPolaris.CommonApi
                                     trouverElement.CodeBarre = data.DataReader.GetString(code_barre).Trim();
                                 if (no >= 0)
                                     trouverElement.No = data.DataReader.GetString(no);
-                                var lcdr2 = new List<string>();
+                                var datas = new List<string>();
                                 foreach (var a in autreChamp)
                                 {
                                     if (a >= 0)
@@ -576,13 +576,13 @@ namespace ApiPolaris.CommonApi
                                         var c = data.DataReader.GetString(a).Trim();
                                         if (c != "")
                                         {
-                                            lcdr2.Add(c);
+                                            datas.Add(c);
                                         }
                                     }
                                     else if (a < -1)
-                                        lcdr2.Add("");
+                                        datas.Add("");
                                 }
-                                trouverElement.Datas = lcdr2.ToArray();
+                                trouverElement.Datas = datas.ToArray();
                                 listTE.Add(trouverElement);
                             });
                         if (listTE.Count > 0)
