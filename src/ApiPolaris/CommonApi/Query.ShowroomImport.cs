@@ -140,15 +140,15 @@ namespace ApiPolaris.CommonApi
           sb.Remove(sb.Length - 1, 1);
         sb.Append("]");
 
-        var lisntins = new Instructions();
+        var instructions = new Instructions();
         // Links each order header to the showroom rows that fed it and marks those rows as
         // ordered, limited to the rows of this import.
         ctx.SQLReader($"SELECT DISTINCT e.no_entcde, t.no_tmpmodele FROM entcde AS e LEFT JOIN ligcde as l USING(no_entcde) LEFT JOIN tmpmodele as t USING(no_critmod) WHERE e.entmulti IN(SELECT entmulti FROM entcde WHERE no_entcde IN({StringSQL.GenerationIN(nos)})) and t.no_tmpmodele IN({StringSQL.GenerationIN(structureCde.NoTmpModeles)})", (data) =>
         {
-          lisntins.Add(new InstInsertToUpdateMagic("tmpmodelecde", new[] { "no_entcde", "no_tmpmodele" }, new Field("no_entcde", data.DataReader.GetInt64(0)), new Field("no_tmpmodele", data.DataReader.GetInt64(1))));
-          lisntins.Add(new InsUpdateMagic("tmpmodele", new[] { new Field("iscde", true) }, data.DataReader.GetInt64(1)));
+          instructions.Add(new InstInsertToUpdateMagic("tmpmodelecde", new[] { "no_entcde", "no_tmpmodele" }, new Field("no_entcde", data.DataReader.GetInt64(0)), new Field("no_tmpmodele", data.DataReader.GetInt64(1))));
+          instructions.Add(new InsUpdateMagic("tmpmodele", new[] { new Field("iscde", true) }, data.DataReader.GetInt64(1)));
         });
-        ctx.SendToReplicateur(100, lisntins, Constantes.RepPriorities.TraitementRapide, Constantes.JobTypes.Preparation, null);
+        ctx.SendToReplicateur(100, instructions, Constantes.RepPriorities.TraitementRapide, Constantes.JobTypes.Preparation, null);
         // Cleared after use so that a second firing of the commit event does not close the same
         // headers again.
         dicMetier.Clear();
@@ -417,7 +417,7 @@ namespace ApiPolaris.CommonApi
               }
 
               // Only the part before the first '§' is kept as the transfer tag.
-              string codeCouleur = data.DataReader.GetString(4).Split('§')[0];
+              string tagTra = data.DataReader.GetString(4).Split('§')[0];
 
               foreach (var taille in s.Tailles)
               {
@@ -451,7 +451,7 @@ namespace ApiPolaris.CommonApi
                     tra.No_Collection = no_collection.Value;
                     tra.Coef_Pa = 1;
 
-                    tra.TagTra = codeCouleur;
+                    tra.TagTra = tagTra;
                     tra.TypeUniversalMvt = TemplateObjet.TemplateObjets.Commandes.TemplateTransfert.TYPETRANSFERTAUTOMAT;
                     dicLignes.Add(key, tra);
                   }
