@@ -419,11 +419,9 @@ namespace ApiPolaris.CommonApi
             {
                 // The posted body is not used. Both branches load into a fresh structure, and the
                 // critmod path is scoped to this context's store number.
-                var modele = LoadCritmod(ctx, noRef, Convert.ToInt64(ctx.RepNoMagasin), new StructureModele());
-                return modele;
+                return LoadCritmod(ctx, noRef, Convert.ToInt64(ctx.RepNoMagasin), new StructureModele());
             }
-            var modele1 = LoadModeleGrille(ctx, noRef, new StructureModele());
-            return modele1;
+            return LoadModeleGrille(ctx, noRef, new StructureModele());
         }
 
         [RestApi]
