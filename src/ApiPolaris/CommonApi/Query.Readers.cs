@@ -64,8 +64,8 @@ namespace ApiPolaris.CommonApi
 	public partial class Query : IRestAPI
 	{
 #if LEGACY_BROWSE_READERS // older GetBrowse/GetFiche readers, used nowhere (their other partial half is absent)
-		private sealed partial class ef {
-			internal void aam (SQLReaderResult  data) {
+		private sealed partial class BrowseLecteur {
+			internal void LireLigne (SQLReaderResult  data) {
 				try {
 				int a = done;
 				done = a + 1;
@@ -191,7 +191,7 @@ namespace ApiPolaris.CommonApi
 						try {
 							// A column whose condition fails gets IndexAlias -1, so it is skipped
 							// on every row even though its field was found.
-							if (aak.IsCondition(ctx, e) == false) {
+							if (query.IsCondition(ctx, e) == false) {
 								e.IndexAlias = -1;
 							}
 						}catch ( Exception  ex4 ) {
@@ -422,7 +422,7 @@ namespace ApiPolaris.CommonApi
 			/// Reads the single totals row. Each field is formatted like its column, but zero is
 			/// not blanked.
 			/// </summary>
-			internal void aan (SQLReaderResult  datatotal) {
+			internal void LireTotaux (SQLReaderResult  datatotal) {
 				for (int a = 0; a < datatotal.DataReader.FieldCount; a++) {
 				string b= datatotal.DataReader.GetName(a);
 				string c= datatotal.DataReader.GetValue(a)?.ToString();
