@@ -105,13 +105,13 @@ namespace ApiPolaris.Core.Models
                 int[,] _Ranges = null;
                 if (LineRanges != null && LineRanges.Trim() != "")
                 {
-                    string[] Senders = LineRanges.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
-                    _Ranges = new int[Senders.Length, 2];
-                    for (int i = 0; i < Senders.Length; i++)
+                    string[] rangeTexts = LineRanges.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
+                    _Ranges = new int[rangeTexts.Length, 2];
+                    for (int i = 0; i < rangeTexts.Length; i++)
                     {
                         // A start that is not a number leaves the row at [0, 0], as in LogFilter;
                         // an empty or non-numeric end gives the open-ended case, so "5-" runs from 5 on.
-                        string[] bounds = Senders[i].Trim().Split('-');
+                        string[] bounds = rangeTexts[i].Trim().Split('-');
                         if (!int.TryParse(bounds[0].Trim(), out _Ranges[i, 0])) continue;
                         // Only an exact "a-b" form uses the second bound. "a-b-c" splits into
                         // three parts and falls to the open-ended case.
@@ -144,13 +144,13 @@ namespace ApiPolaris.Core.Models
                 if (TimeRanges != null && TimeRanges.Trim() != "")
                 {
                     _Ranges = new List<Tuple<TimeSpan, TimeSpan>>();
-                    string[] Senders = TimeRanges.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
-                    foreach (string Sender in Senders)
+                    string[] rangeTexts = TimeRanges.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
+                    foreach (string rangeText in rangeTexts)
                     {
                         // Normalises "8h30-10h" style input to colon form: "8h30-10h" becomes
                         // "8:30:-10:", then "8:30-10:", then trim of ':' gives "8:30-10", split on
                         // '-' gives ["8:30", "10"].
-                        string[] splits = Sender.Trim().Replace("h", ":").Replace("m", ":").Replace("::", ":").Replace(":-", "-").Trim(':').Split('-');
+                        string[] splits = rangeText.Trim().Replace("h", ":").Replace("m", ":").Replace("::", ":").Replace(":-", "-").Trim(':').Split('-');
                         // The start is padded up to three parts: "8:30" becomes "8:30:00". A bare
                         // "8" becomes "8:00", which TimeSpan reads as 8 hours.
                         if (splits[0].Split(':').Length < 3) splits[0] += ":00";
@@ -302,17 +302,17 @@ namespace ApiPolaris.Core.Models
                 int[,] _Ranges = null;
                 if (LineRanges != null && LineRanges.Trim() != "")
                 {
-                    string[] Senders = LineRanges.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
-                    _Ranges = new int[Senders.Length, 2];
-                    for (int i = 0; i < Senders.Length; i++)
+                    string[] rangeTexts = LineRanges.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
+                    _Ranges = new int[rangeTexts.Length, 2];
+                    for (int i = 0; i < rangeTexts.Length; i++)
                     {
-                        if (int.TryParse(Senders[i].Trim().Split('-')[0].Trim(), out int number))
+                        if (int.TryParse(rangeTexts[i].Trim().Split('-')[0].Trim(), out int number))
                         {
                             _Ranges[i, 0] = number;
                             // The split here is on the untrimmed text, unlike the parse of the
                             // start. If the end does not parse, the range becomes open-ended at
                             // Int32.MaxValue.
-                            if (Senders[i].Split('-').Length == 2 && int.TryParse(Senders[i].Trim().Split('-')[1].Trim(), out number))
+                            if (rangeTexts[i].Split('-').Length == 2 && int.TryParse(rangeTexts[i].Trim().Split('-')[1].Trim(), out number))
                             {
                                 _Ranges[i, 1] = number;
                             }
@@ -337,10 +337,10 @@ namespace ApiPolaris.Core.Models
                 if (TimeRanges != null && TimeRanges.Trim() != "")
                 {
                     _Ranges = new List<Tuple<TimeSpan, TimeSpan>>();
-                    string[] Senders = TimeRanges.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
-                    foreach (string Sender in Senders)
+                    string[] rangeTexts = TimeRanges.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
+                    foreach (string rangeText in rangeTexts)
                     {
-                        string[] splits = Sender.Trim().Replace("h", ":").Replace("m", ":").Replace("::", ":").Replace(":-", "-").Trim(':').Split('-');
+                        string[] splits = rangeText.Trim().Replace("h", ":").Replace("m", ":").Replace("::", ":").Replace(":-", "-").Trim(':').Split('-');
                         if (splits[0].Split(':').Length < 3) splits[0] += ":00";
                         if (splits.Length > 1 && splits[1].Split(':').Length < 2) splits[1] += ":00";
                         if (TimeSpan.TryParse(splits[0], out TimeSpan startTime))
