@@ -41,22 +41,22 @@ namespace ApiPolaris.Mailing
             {
                 _HttpClient = new HttpClient();
 
-                using var md5 = SHA1.Create();
+                using var sha1 = SHA1.Create();
                 using var sha256 = SHA256.Create();
 
                 // The fixed prefix is hashed together with the licence passphrase, so the
                 // passphrase is never sent as is.
                 var saltedPass = "SMS_API_SALT_PLACEHOLDER" + ctx.IOLicence.Passphrase;
-                var passHash = md5.ComputeHash(Encoding.UTF8.GetBytes(saltedPass));
+                var passHash = sha1.ComputeHash(Encoding.UTF8.GetBytes(saltedPass));
 
                 // The hash becomes lowercase hex without separators. The 20-byte digest gives 40
                 // characters.
-                var sB = BitConverter.ToString(passHash)
+                var passHashHex = BitConverter.ToString(passHash)
                     .Replace("-", "")
                     .ToLower();
 
                 // The header value has the form "customerCode/hexhash".
-                _HttpClient.DefaultRequestHeaders.Add("X-Api-Key", GetSmsCustomerCode(ctx) + "/" + sB);
+                _HttpClient.DefaultRequestHeaders.Add("X-Api-Key", GetSmsCustomerCode(ctx) + "/" + passHashHex);
             }
             return _HttpClient;
         }
@@ -172,9 +172,9 @@ namespace ApiPolaris.Mailing
             tocrypt.Append(GetSmsCustomerCode(ctx));
             tocrypt.Append(ctx.IOLicence.Passphrase);
 
-            using var md5 = SHA256.Create();
+            using var sha256 = SHA256.Create();
             // SHA-256 gives 32 bytes, so the link token is 64 lowercase hex characters.
-            var hashLink = BitConverter.ToString(md5.ComputeHash(Encoding.UTF8.GetBytes(tocrypt.ToString()))).Replace("-", "").ToLower();
+            var hashLink = BitConverter.ToString(sha256.ComputeHash(Encoding.UTF8.GetBytes(tocrypt.ToString()))).Replace("-", "").ToLower();
             return $"/api/Mailing/SMS/Download/Report/{from.ToString("yyyy-MM-dd")}/{to.ToString("yyyy-MM-dd")}/{hashLink}";
         }
 
@@ -203,13 +203,13 @@ namespace ApiPolaris.Mailing
             tocrypt.Append(customerCode);
             tocrypt.Append(ctx.IOLicence.Passphrase);
 
-            using var md5 = SHA256.Create();
-            var wl = BitConverter.ToString(md5.ComputeHash(Encoding.UTF8.GetBytes(tocrypt.ToString())))
+            using var sha256 = SHA256.Create();
+            var expectedHash = BitConverter.ToString(sha256.ComputeHash(Encoding.UTF8.GetBytes(tocrypt.ToString())))
                 .Replace("-", "")
                 .ToLower();
 
             // The comparison is an ordinal string equality, so an uppercase hex token is rejected.
-            if (wl != hashLink)
+            if (expectedHash != hashLink)
                 throw new HttpErrorException(HttpStatusCode.Forbidden, "Invalid hash link", false);
 
             // The end date becomes inclusive. Midnight of a day becomes 23:59:59 of that same day,
