@@ -141,8 +141,8 @@ namespace ApiPolaris.Mailing
             var r = await api.GetCampaignAsync(campaignId, true, ctx.ProgressTraitment.CancellationToken);
             // A null answer from the service is turned into a 404 instead of an empty campaign.
             if (r == null)
-                return (RestApiResult<Campaign>)new RestApiResult(HttpStatusCode.NotFound, "Campagne introuvable");
-            return (Campaign)r;
+                return new RestApiResult(HttpStatusCode.NotFound, "Campagne introuvable");
+            return r;
         }
 
         [RestApi]
@@ -271,8 +271,7 @@ namespace ApiPolaris.Mailing
         public async Task<RestApiResult<Campaign>> PostCancelCampaign(ContexteReplicateur ctx, [RestApiDoc("ID de la campagne à annuler")] long campaignId)
         {
             var api = new CampaignsClient(GetHttpClient(ctx));
-            var r = await api.DeleteCampaignAsync(campaignId, ctx.ProgressTraitment.CancellationToken);
-            return (Campaign)r;
+            return await api.DeleteCampaignAsync(campaignId, ctx.ProgressTraitment.CancellationToken);
         }
 
         [RestApi]
@@ -288,10 +287,9 @@ namespace ApiPolaris.Mailing
             // is attempted.
             var checkCampaign = await api.GetCampaignAsync(campaignId, true, ctx.ProgressTraitment.CancellationToken);
             if (checkCampaign == null)
-                return (RestApiResult<Campaign>)new RestApiResult(HttpStatusCode.NotFound, "Campagne introuvable");
+                return new RestApiResult(HttpStatusCode.NotFound, "Campagne introuvable");
 
-            var r = await api.PutCampaignReplanSendAsync(campaignId, expeditionDate, ctx.ProgressTraitment.CancellationToken);
-            return (Campaign)r;
+            return await api.PutCampaignReplanSendAsync(campaignId, expeditionDate, ctx.ProgressTraitment.CancellationToken);
         }
     }
 }
