@@ -17,12 +17,12 @@ namespace ApiPolaris.Meta
     {
 		[RestApi]
 		[RestApiDoc("Retourne le prochain mouvement de la liste")]
-		public piu_GestionStock.Metier.Mouvement.MetierEntrer.Mouvement PostMouvement(ContexteReplicateur ctx, WebServiceSession session, [RestApiParam( Location = ParamLocation.Body ), RestApiDoc("Tag Max")] string TaxMax)
+		public piu_GestionStock.Metier.Mouvement.MetierEntrer.Mouvement PostMouvement(ContexteReplicateur ctx, WebServiceSession session, [RestApiParam( Location = ParamLocation.Body ), RestApiDoc("Tag Max")] string TagMax)
 		{
             // The behaviour settings are read from the session under "cfg.MetaComportement";
             // GetMandatoryData is expected to fail the call if that entry is absent rather than
             // pass null on.
-            return piu_GestionStock.Metier.Mouvement.MetierEntrer.Mouvement.GetMouvement(ctx, session.GetMandatoryData<piu_Systeme.MetaCentral.MetaComportement>("cfg.MetaComportement"), TaxMax, null);
+            return piu_GestionStock.Metier.Mouvement.MetierEntrer.Mouvement.GetMouvement(ctx, session.GetMandatoryData<piu_Systeme.MetaCentral.MetaComportement>("cfg.MetaComportement"), TagMax, null);
         }
 
 		[RestApi]
