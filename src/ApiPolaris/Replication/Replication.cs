@@ -46,9 +46,9 @@ namespace ApiPolaris.Replication
 
             RepJob result = null;
 
-            ctx.SQLReader($"SELECT * FROM operations WHERE op_id = {noOperation}", (list) =>
+            ctx.SQLReader($"SELECT * FROM operations WHERE op_id = {noOperation}", (row) =>
             {
-                result = new RepJob(list.DataReader);
+                result = new RepJob(row.DataReader);
             });
 
             if (result != null) return result;
